@@ -1,0 +1,8 @@
+using AvalonDock.Layout;
+
+namespace WelreDor.DockingManagerDataModels
+{
+    public partial class CompareReplicationLayoutDocument : LayoutDocument
+    {
+    }
+}

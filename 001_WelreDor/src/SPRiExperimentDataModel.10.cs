@@ -1,0 +1,153 @@
+/*
+ * Fits the configured kinetic curve model to each chosen spot's response curve, once for every
+ * group of included sample flow phases that share a TReBase value. The groups are built on the
+ * calling thread. Fitting then runs on a background task that starts one task per spot and group
+ * pair. Each task writes its result into the group's per-spot slot and advances a shared progress
+ * counter. When all the tasks end, even after failures, the progress object is disposed and the
+ * major value mode is switched to "KD".
+ */
+using CommunityToolkit.Mvvm.ComponentModel;
+using WeltaDor;
+using WeltaDor.DataFitting;
+using WeltaDor.DataStructures;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace WelreDor
+{
+    public partial class SPRiExperimentDataModel : ObservableObject
+    {
+        /// <summary>
+        /// Returns at once, because the work runs on a thread-pool task; callers see results only
+        /// through the groups' spot slots and the progress reports.
+        /// </summary>
+        public void AnalyzeKinetics(List<SampleSpotDisplayModel> fittingSpots, bool forceFitting)
+        {
+            // Excluded phases are dropped before grouping, and groups are ordered by TReBase; a
+            // group's Key is the name of its first phase.
+            var fittingPhaseGroupTodo = SampleFlowPhases
+                .Where(s => !s.ExcludeFromAnalysis)
+                .GroupBy(s => s.TReBase)
+                .OrderBy(s => s.Key)
+                .Select(s => new FittingResultGroup(GetDataAccessor().NRow, GetDataAccessor().NCol)
+                {
+                    FittingPhases = s.ToList(),
+                    Key = s.FirstOrDefault()?.Name ?? "",
+                    FittingModelName = CurveFittingModelName,
+                    ScreeningSNR = ScreeningSNR
+                }).ToList();
+
+            CPUBasedProcessor dataAccessor = GetDataAccessor() as CPUBasedProcessor;
+
+            Func<SampleSpot, double[]> getCurve = spot => dataAccessor[spot, true, true, default(UnitMode)].Item2;
+
+            // The total is set inside the task, so the count passed here is only its starting
+            // value.
+            var progress = new Progress(nameof(AnalyzeKinetics), 1);
+
+            Task.Run(() =>
+            {
+                try
+                {
+                    List<Task> taskList = new List<Task>();
+                    // One progress step is counted per spot and group pair, e.g. 10 spots and 3
+                    // groups give 30 steps.
+                    progress.TotalValue = fittingSpots.Count * fittingPhaseGroupTodo.Count;
+
+                    foreach (var i in fittingSpots)
+                    {
+                        // Declared once per spot and captured by every group task for that spot,
+                        // so the curve is loaded on first use rather than once per group.
+                        double[] curve = null;
+                        foreach (var phaseGp in fittingPhaseGroupTodo)
+                        {
+                            bool spFilterPassed = false;
+                            float possibleMaxKd = phaseGp.FittingPhases.Select(s => s.Concentration).Max() * 10f;
+
+                            var maxMfreq = phaseGp.FittingPhases.Select(s => s.AssosiatedFilterResults[i.Row][i.Col].AssosiationReadOut).Max();
+
+                            var maxSNR = phaseGp.FittingPhases.Select(s => s.AssosiatedFilterResults[i.Row][i.Col].SNR).Max();
+                            var regenParams = phaseGp.FittingPhases.Select(s => Math.Min(s.AssosiatedFilterResults[i.Row][i.Col].RegenerationRatio, s.AssosiatedFilterResults[i.Row][i.Col].DissosiationRatio)).Where(s=> !double.IsNaN(s));
+
+                            if (double.IsNaN(maxSNR))
+                            {
+                                if (phaseGp.FittingPhases.Count == 1 && phaseGp.FittingPhases[0].AssosiatedFilterResults[i.Row][i.Col].IsFilterPassed)
+                                    spFilterPassed = true;
+                                else if (phaseGp.FittingPhases.Count(s => s.AssosiatedFilterResults[i.Row][i.Col].IsFilterPassed) >= 2)
+                                    spFilterPassed = true;
+                            }
+                            else
+                            {
+                                if (maxSNR > ScreeningSNR)
+                                {
+                                    if (double.IsNaN(ScreeningRegenResidual) || (regenParams.Any() && regenParams.Min() < ScreeningRegenResidual))
+                                        spFilterPassed = true;
+                                }
+                            }
+
+                            // Each fit runs as its own task, so fits for different spots and
+                            // groups can run at the same time.
+                            taskList.Add(Task.Run(() =>
+                            {
+                                if (curve is null)
+                                    curve = getCurve(i);
+
+
+                                // A new fitter is created for each task, so no fitter state is
+                                // shared between tasks.
+                                var fitter = Function.GetFunc(CurveFittingModelName).CreateDefaultFitter();
+
+                                var curveReadout = new CurveReadout(i.Id, curve);
+
+                                var rr = new BlockFitter(1, 8, 4, i.RatioRadius, 1).Process(fitter, curveReadout);
+
+                                // The stored tuple holds the baseline, the peak, the span of the
+                                // fitted curve and the MSE; for example, fitted values ranging
+                                // from 0.2 to 1.7 give a span of 1.5. The per-phase array is left
+                                // with all zeros.
+                                phaseGp[i] =
+                                           new SpotFittingResult(
+                                               (CurveFittingModelName,
+                                                new List<(double, double, double, double)>() { (rr.baselineValue, rr.peakValue, (rr.fittingCurve.yFitted.Max() - rr.fittingCurve.yFitted.Min()), rr.mse) },
+                                                new double[phaseGp.FittingPhases.Count],
+                                                rr.preprocessCurve,
+                                                rr.fittingCurve.yFitted),
+                                               phaseGp.FittingPhases
+                                               , i, ScreeningSNR, ScreeningRegenResidual);
+
+                                // The counter is advanced only after a fit has been stored, so a
+                                // task that throws does not count toward the total.
+                                progress.Invoke(s => s.OngoingPrimaryValue++, true);
+                            }));
+                        }
+                    }
+
+                    // Each task is awaited separately and its exception is swallowed, so one
+                    // failed fit does not stop the waiting for the other tasks.
+                    foreach (var task in taskList)
+                    {
+                        try
+                        {
+                            task.Wait();
+                        }
+                        catch { }
+                    }
+                    return;
+                }
+                catch
+                {
+                    return;
+                }
+                finally
+                {
+                    // This runs on success and on failure alike, so the progress object is always
+                    // released and the value mode is always set to KD.
+                    progress.Dispose();
+                    ValueModeMajor = "KD";
+                }
+            });
+        }
+    }
+}

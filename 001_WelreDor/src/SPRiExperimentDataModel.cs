@@ -1,0 +1,432 @@
+/*
+ * Opens an experiment file and exposes its sample spots to the UI as groups keyed by spot name.
+ * LoadData runs on a worker thread: it reads the native analysis file next to the source file, or
+ * builds and saves one from the raw data. It then rebuilds SampleSpotGroups and refreshes. The
+ * filter handlers attached to SpotGroupViewSource read shared state (search text, name list, pass
+ * ratio, value mode) to decide which groups stay visible. Saving writes the experiment to a given
+ * path, also off the UI thread.
+ */
+using WeltaDor;
+using System.Collections.ObjectModel;
+using OpenCvSharp;
+using System.IO;
+using System.Windows;
+using WelreDor.Properties;
+using NumSharp;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using WeltaDor.Logger;
+using WelreDor.BindingModels;
+using System.Reflection.Emit;
+using WelreDor.Dialogs;
+using WelreDor.Helpers;
+using System.Windows.Threading;
+using WelreDor.Dialogs.Export;
+using WeltaDor.Analytics;
+using WeltaDor.RawDataIO;
+using WelreDor.Dialogs.Simulator;
+using WelreDor.Dialogs.Assay.Concentration;
+using WelreDor.Dialogs.Assay.GroupList;
+using StringHelper = WeltaDor.Helpers.StringHelper;
+using Path = System.IO.Path;
+using SignalHelper = WeltaDor.Helpers.SignalHelper;
+using System.IO.Packaging;
+using System.Resources;
+using WelreDor.Dialogs.Tools.Script;
+using System.ComponentModel;
+
+namespace WelreDor
+{
+    /// <summary>
+    /// Defines the View Models for UI
+    /// </summary>
+    public partial class SPRiExperimentDataModel : ObservableObject
+    {
+        private WeltaDor.SpriExperiment _experimentData;
+
+        /// <summary>
+        /// Backing delegate for the DataLoaded event, kept private so subscribers can only add or
+        /// remove handlers.
+        /// </summary>
+        private Action dataLoaded;
+
+        public event Action DataLoaded
+        {
+            add { dataLoaded += value; }
+            remove { dataLoaded -= value; }
+        }
+
+        [ObservableProperty]
+        private bool loadingInitiated;
+
+        [ObservableProperty]
+        private bool isLoaded;
+
+        public string Id { get; set; }
+
+        public int TotalCount { get; set; }
+
+        private bool showPassedGpOnly = false;
+
+        [ObservableProperty]
+        private bool computeNoiseDeNoise;
+
+        [ObservableProperty]
+        private bool computeNoiseAUUnit;
+
+        [ObservableProperty]
+        private bool skipFittingValidation;
+
+        private const int plotPixSize = 2840;
+        private const int plotPixLMargin = 2;
+        private const int plotPixRMargin = 2836;
+
+        private double percentage;
+
+        public List<AbstractBindingDataModel> FittingModelOptions =>
+            AbstractBindingDataModel.AvaliableModels;
+
+        public ObservableCollection<string> DataTypeMajorList
+        {
+            get { return dataTypeMajorList; }
+        }
+
+        public ObservableCollection<string> DataTypeMinorList
+        {
+            get { return dataTypeMinorList; }
+        }
+
+        /// <summary>
+        /// The minor value mode only applies when the major mode is not KD.
+        /// </summary>
+        public bool ValueModeMinorVisible => ValueModeMajor != "KD";
+
+        /// <summary>
+        /// Reading gives "KD" alone or the major and minor modes joined. Setting only acts on "KD";
+        /// any other value is ignored.
+        /// </summary>
+        public string ValueMode 
+        { 
+            get
+            {
+                return ValueModeMajor == "KD" ? "KD" : ValueModeMajor + ValueModeMinor;
+            }
+            set
+            {
+                if (value == "KD")
+                {
+                    ValueModeMajor = "KD";
+                }
+            }
+        }
+
+        private WeltaDor.SpriExperiment experimentData
+        {
+            get
+            {
+                return _experimentData;
+            }
+            set
+            {
+                _experimentData = value;
+            }
+        }
+
+
+        /// <summary>
+        /// LoadingInitiated is set on the calling thread before the work starts, so bindings can
+        /// react at once. The returned task gives false only when the progress bar cannot be
+        /// created; open failures still give true.
+        /// </summary>
+        public Task<bool> LoadData(string url)
+        {
+            LoadingInitiated = true;
+            return Task.Run(() =>
+            {
+                using var loadingProgress = ProgressBarManager.InitProgress("Loading Experiment");
+                if (!loadingProgress.IsValid)
+                {
+                    return false;
+                }
+                
+                bool newData = false;
+                try
+                {
+                    var fileInfo = new FileInfo(url);
+                    // For a source file the last three characters of the name are replaced, so
+                    // run.abc becomes run.sprianalysis in the same folder.
+                    var workingPath = fileInfo.Extension == ".sprianalysis" ? fileInfo : new FileInfo(fileInfo.DirectoryName + @"\" + fileInfo.Name[..^3] + "sprianalysis");
+                    var nativeFormatValid = false;
+                    if (workingPath.Exists)
+                    {
+                        // A native file that fails to read is treated as absent, so the experiment
+                        // is rebuilt from the source file below.
+                        try
+                        {
+                            experimentData = WeltaDor.SpriExperiment.ReadData(workingPath.FullName, false);
+                            nativeFormatValid = true;
+                        }
+                        catch
+                        {
+
+                        }
+                    }
+                    if (!nativeFormatValid)
+                    {
+                        // The rebuilt experiment is saved to the native path right away, so later
+                        // loads take the faster native branch.
+                        experimentData = new WeltaDor.SpriExperiment(url);
+                        experimentData.SpriFileName = workingPath.FullName;
+                        experimentData.SaveData(workingPath.FullName);
+                        newData = true;
+                        // If any phase name occurs more than once, each phase whose name occurs
+                        // only once is excluded. For example, names A, A, B exclude B. If all
+                        // names are unique, nothing is excluded. With no phases at all, Max throws
+                        // and the outer catch reports an open failure.
+                        var phaseGroups = experimentData.SampleFlowPhases.GroupBy(s => s.Name);
+                        if (phaseGroups.Max(s => s.Count()) > 1)
+                        {
+                            foreach(var group in phaseGroups)
+                            {
+                                if (group.Count() == 1)
+                                {
+                                    group.First().ExcludeFromAnalysis = true;
+                                }
+                            }
+                        }
+                    }
+
+                    SampleSpotGroups.Clear();
+                    // Only spots the user left marked valid are grouped. The list is cleared first
+                    // so a reload does not duplicate groups.
+                    foreach (var group in experimentData.SampleSpots.Where(s => s.UserMarkValid).GroupBy(s => s.Name))
+                    {
+                        SampleSpotGroups.Add(new(group));
+                    }
+                    // The unit calibration properties are raised by hand because they depend on
+                    // the newly loaded experiment.
+                    OnPropertyChanged(nameof(UnitCalibrationMode));
+                    OnPropertyChanged(nameof(UnitCalibrationIsAU));
+                    OnPropertyChanged(nameof(UnitCalibrationIsRU));
+                    OnPropertyChanged(nameof(UnitCalibrationIsDmRIU));
+                    IsLoaded = true;
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Spri File Open Faliure. Error: \n" + ex.Message);
+                }
+                if (newData)
+                {
+                    // For new data the major mode is set to Subtracted before refreshing, on a
+                    // continuation that runs on a thread-pool thread.
+                    Task.CompletedTask.ContinueWith(t =>
+                    {
+                        ValueModeMajor = "Subtracted";
+                        SaveData();
+                        RefreshData();
+                    });
+                }
+                else
+                {
+                    RefreshData();
+                }
+                OnPropertyChanged(nameof(DisplayName));
+                return true;
+            });
+        }
+
+        public bool ShowPassedGpOnly
+        {
+            get { return showPassedGpOnly; }
+            set
+            {
+                // The callback runs only when the new value differs from the current one. The
+                // filter is always detached first, so toggling on twice never adds the handler
+                // twice.
+                SetProperty(ShowPassedGpOnly, value, v =>
+                {
+                    showPassedGpOnly = value;
+                    // The view source is a UI object, so its handlers are changed on the
+                    // dispatcher thread.
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        SpotGroupViewSource.Filter -= SampleSpotsPassedFilter;
+                        if (value)
+                        {
+                            SpotGroupViewSource.Filter += SampleSpotsPassedFilter;
+                        }
+                    });
+                }, nameof(ShowPassedGpOnly));
+            }
+        }
+
+        /// <summary>
+        /// Returning without setting Accepted keeps the group visible. A group passes if any
+        /// non-excluded phase has more passing spots than the expectation. With 4 spots and a ratio
+        /// of 0.5 the expectation is 2, so 3 passing spots are needed.
+        /// </summary>
+        private void SampleSpotsPassedFilter(object sender, System.Windows.Data.FilterEventArgs e)
+        { 
+            if (e.Item is not IGrouping<string, SampleSpotDisplayModel> spotGroup)
+            {
+                e.Accepted = false;
+                return;
+            }
+
+            var passExpectation = (int)(spotGroup.Count() * GroupPassRatio);
+            foreach (var phase in SampleFlowPhases?.Where(s => !s.ExcludeFromAnalysis) ?? Enumerable.Empty<SampleFlowPhase>())
+            {
+                if (spotGroup.Count(s => s.SignalPass(phase)) > passExpectation)
+                {
+                    return;
+                }
+            }
+            e.Accepted = false;
+        }
+
+        [RelayCommand]
+        public void Search(string text)
+        {
+            resultFilterText = text;
+            // Detaching before attaching keeps a single handler however often the search runs.
+            SpotGroupViewSource.Filter -= SampleSpotFilter;
+            SpotGroupViewSource.Filter += SampleSpotFilter;
+            if (SpotGroupViewSource.Source is IEnumerable<IGrouping<string, SampleSpotDisplayModel>> itemSource && SampleFlowPhases != null)
+            {
+                // The count matches group keys only and multiplies by all phases, excluded ones
+                // included. For example, 5 matching groups and 3 phases give 15.
+                var groupCount = itemSource.Where(it => it.Key.Contains(text)).Count();
+                TotalCount = groupCount * SampleFlowPhases.Count;
+            }
+        }
+
+        /// <summary>
+        /// The name list is read by SampleSpotFilter, so the view is refreshed to apply it.
+        /// </summary>
+        public void SpotsNamesFilter(List<string> text)
+        {
+            resultFilterTexts = text;
+            SpotGroupViewSource.View.Refresh();
+        }
+
+        [RelayCommand]
+        public void ClearFilter()
+        {
+            resultFilterText = "";
+            resultFilterTexts = new List<string>();
+            SearchText = "";
+            SpotGroupViewSource.View.Refresh();
+        }
+
+        /// <summary>
+        /// Text match checks the first spot of the group: name containing the text, exact plate
+        /// position, or molecule CAS or Cat containing it.
+        /// </summary>
+        private void SampleSpotFilter(object sender, System.Windows.Data.FilterEventArgs e)
+        {
+            var spotGroup = e.Item as IGrouping<string, SampleSpotDisplayModel>;
+            if (string.IsNullOrEmpty(resultFilterText))
+            {
+                e.Accepted = true;
+            }
+            else
+            {
+                var data = spotGroup.First();
+                e.Accepted = data.Name.Contains(resultFilterText) || data.PlatePosition == resultFilterText || 
+                   (data.Molecule != null && (data.Molecule.CAS.Contains(resultFilterText) 
+                   || data.Molecule.Cat.Contains(resultFilterText)));
+            }
+            // A non-empty name list replaces the text-match result entirely rather than narrowing
+            // it.
+            if (resultFilterTexts.Count > 0)
+            {
+                e.Accepted = resultFilterTexts.Contains(spotGroup.First().Name);
+            }
+            // In KD mode a group stays only if some spot has a fitting result at its row and
+            // column in any fitted kinetics set.
+            if (ValueModeMajor == "KD" && e.Accepted)
+            {
+                e.Accepted &= spotGroup.Any(s => FittedKinetics.Any(u => u?.FittingResults?[s.Row]?[s.Col] != null));
+            }
+        }
+
+        /// <summary>
+        /// The progress handle is disposed in finally on the worker thread, so it closes whether or
+        /// not the save throws.
+        /// </summary>
+        public Task SaveAsync(string url)
+        {
+            var saveProgress = ProgressBarManager.InitProgress("Saving Data");
+            if (!saveProgress.IsValid)
+            {
+                MessageBox.Show("Error");
+                saveProgress.Dispose();
+                return Task.CompletedTask;
+            }
+            return Task.Run(() =>
+            {
+                try
+                {
+                    SaveData(url);
+                }
+                catch (Exception ex)
+                {
+                    // The message box is shown through the dispatcher because this code runs on a
+                    // worker thread.
+                    Application.Current.Dispatcher.Invoke(() => MessageBox.Show("Data Save Failure. Error: \n" + ex.Message));
+                }
+                finally
+                {
+                    saveProgress.Dispose();
+                }
+            });
+        }
+
+        /// <summary>
+        /// An empty or omitted url returns without writing anything.
+        /// </summary>
+        public void SaveData(string url = "")
+        {
+            if (string.IsNullOrEmpty(url))
+            {
+                return;
+            }
+            experimentData.SaveData(url);
+        }
+
+        public WeltaDor.CPUBasedProcessor GetDataAccessor()
+        {
+            return experimentData?.DataAccessor;
+        }
+
+        public string FileName => experimentData == null ? "" : experimentData.SpriFileName;
+
+        public string DisplayName
+        {
+            get
+            {
+                return experimentData?.DisplayName ?? "";
+            }
+            set
+            {
+                // The change events are raised around the write so listeners see the old and new
+                // names.
+                OnPropertyChanging(nameof(DisplayName));
+                experimentData.DisplayName = value;
+                OnPropertyChanged(nameof(DisplayName));
+            }
+        }
+
+        /// <summary>
+        /// Returns an empty sequence rather than null before any experiment is loaded.
+        /// </summary>
+        public IEnumerable<SampleSpotDisplayModel> GetSampleSpots()
+        {
+            if (experimentData != null)
+            {
+                return experimentData.SampleSpots;
+            }
+            return Enumerable.Empty<SampleSpotDisplayModel>();
+        }
+    }
+}

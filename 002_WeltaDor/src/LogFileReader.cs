@@ -1,0 +1,15 @@
+/*
+ * Declares LogFileReader, which has only an empty parameterless constructor and no members.
+ */
+using NumSharp;
+
+namespace WeltaDor
+{
+    public class LogFileReader
+    {
+        public LogFileReader()
+        {
+
+        }
+    }
+}
