@@ -7,7 +7,6 @@
  * RetriveSTDEVValue, and nothing is kept between calls.
  */
 using WeltaDor;
-using WeltaDor.WpfUI.ResultsAnalysisControls.ExperimentDataControls;
 using MathNet.Numerics.Statistics;
 using ScottPlot.Statistics;
 using System;

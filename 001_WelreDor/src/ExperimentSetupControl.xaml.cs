@@ -10,7 +10,6 @@
  */
 using WeltaDor;
 using WeltaDor.DataService;
-using WeltaDor.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -8,7 +8,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using WeltaDor;
-using WeltaDor.DataFitting;
 using WeltaDor.DataStructures;
 using System;
 using System.Collections.Generic;

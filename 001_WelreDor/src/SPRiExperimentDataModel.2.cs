@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using NumSharp.Utilities;
-using OpenTK;
 using WeltaDor;
 using WeltaDor.Chemistry;
 using WelreDor.DockingManagerWindows;
@@ -37,7 +36,6 @@ using System.Xml.Linq;
 using ScottPlot;
 using System.Security.Cryptography;
 using WelreDor.BindingModels;
-using WeltaDor.SPRiFittingResultModels;
 
 namespace WelreDor
 {

@@ -11,12 +11,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MathNet.Numerics;
 using Microsoft.Win32;
-using OpenTK.Mathematics;
 using WeltaDor;
-using WeltaDor.Analysis;
 using WeltaDor.Chemistry;
-using WeltaDor.Concentration;
-using WeltaDor.Exporter;
 using ScottPlot;
 using ScottPlot.WPF;
 using System.ComponentModel;
@@ -45,7 +41,7 @@ namespace WelreDor
         /// </summary>
         public UnitMode UnitCalibrationMode
         {
-            get => experimentData?.UnitCalibrationMode ?? UnitMode.DmRIU;
+            get => experimentData?.UnitCalibrationMode ?? UnitMode.dmRIU;
             set
             {
                 if (value != UnitCalibrationMode && experimentData != null)
@@ -85,11 +81,11 @@ namespace WelreDor
 
         public bool UnitCalibrationIsDmRIU
         {
-            get => UnitCalibrationMode == UnitMode.DmRIU;
+            get => UnitCalibrationMode == UnitMode.dmRIU;
             set
             {
                 if (value)
-                    UnitCalibrationMode = UnitMode.DmRIU;
+                    UnitCalibrationMode = UnitMode.dmRIU;
             }
         }
 
@@ -597,7 +593,7 @@ namespace WelreDor
             var passed = new List<(double[], List<double>, SampleSpotDisplayModel)>();
             foreach (var spt in SampleSpotGroups.SelectMany(g => g))
             {
-                (_, double[] ofs, _) = processor[spt, subOffset: true, unitMode: UnitMode.DmRIU];
+                (_, double[] ofs, _) = processor[spt, subOffset: true, unitMode: UnitMode.dmRIU];
                 // Sums the trace into bins of 80 samples and drops any remainder. A 1000-sample
                 // trace gives 12 bins, and its last 40 samples are ignored.
                 double[] binArr = new double[ofs.Length / 80];

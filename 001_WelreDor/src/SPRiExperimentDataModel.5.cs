@@ -19,19 +19,12 @@ using MathNet.Numerics.Statistics;
 using OpenCvSharp;
 using WeltaDor;
 using WelreDor.BindingModels;
-using WelreDor.BlobAlgorithm;
-using WelreDor.Data;
-using WelreDor.ParticleTracing;
-using WelreDor.UserControls;
-using WelreDor.Utilities;
-using WelreDor.ViewModel;
 using ScottPlot;
 using System.Numerics;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Windows;
 using System.Xml.Serialization;
-using static WelreDor.ViewModel.ExperimentDataModelUI;
 
 namespace WelreDor;
 public partial class SPRiExperimentDataModel : ObservableObject

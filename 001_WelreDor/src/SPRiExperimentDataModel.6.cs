@@ -21,7 +21,6 @@ using System.Text;
 using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelreDor.BindingModels.CurveFittingModel;
 using System.Threading;
 using System.Windows.Controls;
 

@@ -14,7 +14,6 @@ using MathNet.Numerics;
 using MathNet.Numerics.Statistics;
 using Microsoft.Win32;
 using WeltaDor;
-using WeltaDor.CurveFittingModels;
 using ScottPlot;
 using System.Collections.Concurrent;
 using System.IO;

@@ -11,29 +11,18 @@ using System.Collections.ObjectModel;
 using OpenCvSharp;
 using System.IO;
 using System.Windows;
-using WelreDor.Properties;
 using NumSharp;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WeltaDor.Logger;
 using WelreDor.BindingModels;
 using System.Reflection.Emit;
-using WelreDor.Dialogs;
-using WelreDor.Helpers;
 using System.Windows.Threading;
-using WelreDor.Dialogs.Export;
-using WeltaDor.Analytics;
-using WeltaDor.RawDataIO;
-using WelreDor.Dialogs.Simulator;
-using WelreDor.Dialogs.Assay.Concentration;
-using WelreDor.Dialogs.Assay.GroupList;
-using StringHelper = WeltaDor.Helpers.StringHelper;
 using Path = System.IO.Path;
-using SignalHelper = WeltaDor.Helpers.SignalHelper;
 using System.IO.Packaging;
 using System.Resources;
-using WelreDor.Dialogs.Tools.Script;
 using System.ComponentModel;
+using System.Windows.Data;
+using System.Text.RegularExpressions;
 
 namespace WelreDor
 {
@@ -42,6 +31,122 @@ namespace WelreDor
     /// </summary>
     public partial class SPRiExperimentDataModel : ObservableObject
     {
+        /// <summary>
+        /// The source generator turns this field into the ValueModeMajor property. A change also
+        /// raises notifications for ValueMode and ValueModeMinorVisible, so bindings that derive
+        /// from the major mode refresh with it. The default is one of the entries in
+        /// dataTypeMajorList.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor("ValueMode")]
+        [NotifyPropertyChangedFor("ValueModeMinorVisible")]
+        private string valueModeMajor = "Subtracted";
+
+        /// <summary>
+        /// Generates ValueModeMinor. A change re-notifies only ValueMode, because the visibility of
+        /// the minor selector depends on the major mode alone. The default is one of the entries in
+        /// dataTypeMinorList.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor("ValueMode")]
+        private string valueModeMinor = "SpotAssosiation";
+
+        [ObservableProperty]
+        private string searchText = "";
+
+        private string resultFilterText = string.Empty;
+
+        private List<string> resultFilterTexts = new List<string>();
+
+        public string LoadUrl { get; set; } = string.Empty;
+
+        [ObservableProperty]
+        private double groupPassRatio = 0.5;
+
+        /// <summary>
+        /// The clipboard comparison commands replace its Source with
+        /// LastResultViewModel.Spots.Values, so any grid bound to this view shows the full spot set
+        /// after those commands run.
+        /// </summary>
+        public CollectionViewSource SpotGroupViewSource { get; private set; } = new CollectionViewSource();
+
+        [ObservableProperty]
+        private ObservableCollection<SpotGroup> sampleSpotGroups = new ObservableCollection<SpotGroup>();
+
+        /// <summary>
+        /// Parses a spot's TimelineName. It is anchored at both ends and needs digits for every
+        /// time field, so any other text fails and the spot is grouped as unspecified. Group 1 is
+        /// the greedy name text before TBase and becomes the grouping key. Example:
+        /// Name:runATBase:0Tstart:5TPeak:280TEnd:300TFin:400TReBase:500 gives the key runA.
+        /// </summary>
+        private Regex TimelineRegex = new Regex("^Name:(.*)TBase:(\\d+)Tstart:(\\d+)TPeak:(\\d+)TEnd:(\\d+)TFin:(\\d+)TReBase:(\\d+)$", RegexOptions.Compiled);
+
+        /// <summary>
+        /// Holds four calibration coefficients as a tuple and generates CalibrationParams, which
+        /// also notifies CalibrationParamsStr. Each calibration path below overwrites it with the
+        /// Coefficients of the GlycerolCalibrator it builds, so the initial values apply only until
+        /// a calibration succeeds.
+        /// </summary>
+        [ObservableProperty]
+        [NotifyPropertyChangedFor("CalibrationParamsStr")]
+        public (double, double, double, double) calibrationParams = (-0.21888259508908936, 993.2358732514829, -238.44744864536398, 0.10794519196607018);
+
+        /// <summary>
+        /// Passed to TrimMixtureList when the calibration curve is built from loaded references.
+        /// The external-file and reference-folder calibrations set it to 1 after they build their
+        /// calibrator.
+        /// </summary>
+        [ObservableProperty]
+        private int calibrationPolynomialOrder = -1;
+
+        /// <summary>
+        /// Init-only. Each Progress call returns a scope that the commands dispose with using, so
+        /// nested scopes open and close in stack order around the long steps.
+        /// </summary>
+        public Progress.ProgressBarManager ProgressBarManager { get; private init; } = new Progress.ProgressBarManager();
+
+        [ObservableProperty]
+        private double screeningSNR = 10d;
+
+        [ObservableProperty]
+        private double screeningRegenResidual = 0.5;
+
+        [ObservableProperty]
+        private double fittingMinQualityR = 0.9;
+
+        [ObservableProperty]
+        private double fittingMaxErrorChi = 0.4;
+
+        [ObservableProperty]
+        private double fittingMinpKD = 1d;
+
+        [ObservableProperty]
+        private double fittingMaxRmax = 500d;
+
+        [ObservableProperty]
+        private bool rejectNegativeRmax = true;
+
+        private SampleFlowPhase selectedPhase = new SampleFlowPhase();
+
+        private List<string> spotsNames = new List<string>();
+
+        /// <summary>
+        /// Has no body: all state comes from the field initializers above, and the calibration,
+        /// drift and result objects used by the commands are reached through members of the other
+        /// parts of this class.
+        /// </summary>
+        public SPRiExperimentDataModel()
+        {
+        }
+
+        /// <summary>
+        /// Static option lists for the two value-mode selectors. They are shared by every instance,
+        /// and the default strings of valueModeMajor and valueModeMinor appear in them.
+        /// </summary>
+        private static ObservableCollection<string> dataTypeMajorList = new ObservableCollection<string>() { "Satellite", "Original", "Subtracted", "KD", "Z Score" };
+
+        private static ObservableCollection<string> dataTypeMinorList = new ObservableCollection<string>() { "Baseline", "SpotAssosiation", "Dissosiation", "DissosiationRatio", "Regeneration", "RegenerationRatio" };
+
         private WeltaDor.SpriExperiment _experimentData;
 
         /// <summary>

@@ -3,7 +3,6 @@
  * rows light pink, copied from the System.Drawing color by its ARGB parts. The binding is one-way,
  * so converting back throws.
  */
-using WeltaDor.Utilities;
 using System;
 using System.Globalization;
 using System.Windows.Data;

@@ -43,8 +43,8 @@ namespace WeltaDor
             float valMaxCumulator = 0;
             // Per-pixel maximum of the averaged frames, taken only over frames whose stage X is
             // below 5; on shutdown it becomes the divisor that normalises every stored frame.
-            UMat valMax = new(UMatUsageFlags.ReadWrite);
-            UMat valMin = new(UMatUsageFlags.ReadWrite);
+            UMat valMax = new(UMatUsageFlags.None);
+            UMat valMin = new(UMatUsageFlags.None);
             // Any existing file at url is removed first, and a new archive is created there only
             // when url is non-empty.
             if (File.Exists(url)) { File.Delete(url); }
@@ -56,8 +56,8 @@ namespace WeltaDor
             var cumulativeWeight = 0f;
             var sumX = 0f;
             var sumXSq = 0f;
-            UMat sumY = new(UMatUsageFlags.ReadWrite);
-            UMat sumXY = new(UMatUsageFlags.ReadWrite);
+            UMat sumY = new(UMatUsageFlags.None);
+            UMat sumXY = new(UMatUsageFlags.None);
 
 
             var (feeder, pout) =
@@ -234,7 +234,7 @@ namespace WeltaDor
             {
                 // Subtracting db saturates darker pixels to zero, so FindContours treats only
                 // pixels brighter than db as foreground.
-                using var tmp = (Mat)(图像 - db);
+                using var tmp = (Mat)(图像 - Scalar.All(db));
                 tmp.FindContours(out var tpoints, out _, RetrievalModes.External, ContourApproximationModes.ApproxNone);
                 // The longest external contour is taken as the edge outline; when no contour
                 // exists at this threshold, reading tpoints[0] throws IndexOutOfRangeException.

@@ -38,7 +38,7 @@ namespace WeltaDor
             for (int i = min; i < max; i += step)
             {
                 Mat[] tPoints;
-                Cv2.FindContours(tInp - i, out tPoints, tmp, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                Cv2.FindContours(tInp - Scalar.All(i), out tPoints, tmp, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
                 // A contour is kept only if it is longer than a quarter of the longest contour at
                 // this threshold and also longer than sll.
                 var minSize = 0;

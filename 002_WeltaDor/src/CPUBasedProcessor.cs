@@ -907,7 +907,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
             }
             else if (liveCurves != null)
             {
-               var ret = liveCurves[row, col, substract];
+               var ret = liveCurves[row, col, substract, false];
 
                 if (noiseDown)
                 {
@@ -928,7 +928,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
     /// denoise, drift subtraction scaled by the spot's DriftFactors entry, then unit conversion.
     /// The satellite curve is recomputed as spot minus difference only when units are converted.
     /// </summary>
-    public (double[], double[], double[]) this[SampleSpot sp, bool denoise = true, bool correctDrift = true, UnitMode unitCorrection = UnitMode.Default]
+    public (double[] OriginalReadOuts, double[] BackgroundReadOuts, double[] SubtractedReads) this[SampleSpot sp, bool denoise = true, bool correctDrift = true, UnitMode unitCorrection = UnitMode.Default]
     {
         get
         {

@@ -65,7 +65,7 @@ namespace WeltaDor
                 datStarts[i] = (byte*)ys[i].DataStart;
             // Row i holds 1, xs[i], xs[i]², …, each column made by multiplying the previous one by
             // xs[i]. The matrix is filled once and only read by the parallel loop.
-            using(var 范德蒙 = new Mat(xs.Count, 次数 + 1, MatType.CV_64FC1, 1.0))
+            using(var 范德蒙 = new Mat(xs.Count, 次数 + 1, MatType.CV_64FC1, Scalar.All(1.0)))
             {
                 double* datStart = (double*)范德蒙.DataStart;
                 for (int i = 0; i < xs.Count; i++)
@@ -92,7 +92,7 @@ namespace WeltaDor
                 Parallel.For(0, ys[0].Rows * ys[0].Cols, (int id) =>
                 {
                     using (var 返回系数 = new Mat())
-                    using (var 对应点值 = new Mat(xs.Count, 1, MatType.CV_64FC1, 1.0))
+                    using (var 对应点值 = new Mat(xs.Count, 1, MatType.CV_64FC1, Scalar.All(1.0)))
                     {
                         double* 对应点值DatStart = (double*)对应点值.DataStart;
                         for (int i = 0; i < xs.Count; i++)
@@ -132,8 +132,8 @@ namespace WeltaDor
         public static unsafe double[] 高次最小二乘(IReadOnlyList<double> xs, IReadOnlyList<double> ys, int 次数)
         {
             if (次数 > 10) throw new ArgumentException("过高的拟合次数不被支持");
-            using (var 范德蒙 = new Mat(xs.Count, 次数 + 1, MatType.CV_64FC1, 1.0))
-            using (var 对应点值 = new Mat(xs.Count, 1, MatType.CV_64FC1, 1.0))
+            using (var 范德蒙 = new Mat(xs.Count, 次数 + 1, MatType.CV_64FC1, Scalar.All(1.0)))
+            using (var 对应点值 = new Mat(xs.Count, 1, MatType.CV_64FC1, Scalar.All(1.0)))
             using (var 返回系数 = new Mat())
             {
                 double* 范德蒙DatStart = (double*)范德蒙.DataStart;
@@ -173,8 +173,8 @@ namespace WeltaDor
                 else
                     avgData.Add(xy.x, (1, xy.y));
 
-            using (var 范德蒙 = new Mat(avgData.Count, 3, MatType.CV_32FC1, 1.0))
-            using (var _ = new Mat(avgData.Count, 1, MatType.CV_32FC1, 1.0))
+            using (var 范德蒙 = new Mat(avgData.Count, 3, MatType.CV_32FC1, Scalar.All(1.0)))
+            using (var _ = new Mat(avgData.Count, 1, MatType.CV_32FC1, Scalar.All(1.0)))
             using (var 返回系数 = new Mat())
             {
                 float* 范德蒙DatStart = (float*)范德蒙.DataStart;

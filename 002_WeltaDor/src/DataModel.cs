@@ -8,9 +8,6 @@
  * and the mean and SD of the response measures and PKD values.
  */
 using MathNet.Numerics.Statistics;
-using WeltaDor.BackgroundCompute;
-using WeltaDor.BackgroundCompute.MachineLearning;
-using WeltaDor.BackgroundCompute.TorchSharpEx;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;

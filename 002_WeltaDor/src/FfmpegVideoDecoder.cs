@@ -90,7 +90,7 @@ namespace WeltaDor
                     {
                         if (pFrame->pts == targetPts)
                         {
-                            return new Mat(pFrame->width, pFrame->height, MatType.CV_8UC1, (IntPtr)pFrame->data[0]);
+                            return Mat.FromPixelData(pFrame->width, pFrame->height, MatType.CV_8UC1, (IntPtr)pFrame->data[0]);
                         }
                         else if (pFrame->pts > targetPts)
                         {

@@ -8,7 +8,6 @@
 using CommunityToolkit.HighPerformance;
 using CommunityToolkit.HighPerformance.Helpers;
 using OpenCvSharp;
-using WeltaDor.WebAccessProcess;
 using System;
 using System.Collections.Generic;
 using System.Linq;

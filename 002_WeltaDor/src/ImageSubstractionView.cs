@@ -99,13 +99,13 @@ namespace WeltaDor
 
         private Mat Render(bool grayScale = false)
         {
-            // The kernel width is fixed at 4, and RenderedData calls this with the default
+            // The difference gain (level) is fixed at 4, and RenderedData calls this with the default
             // grayScale of false.
-            return ContrastiveView.Compute(imgStart, imgEnd, SobelLikeKernelWidth: 4, grayScale: grayScale);
+            return ContrastiveView.Compute(imgStart, imgEnd, level: 4, monoTune: grayScale);
         }
         private Mat Render(Mat compareTo, bool grayScale = false)
         {
-            return ContrastiveView.Compute(imgStart, compareTo, SobelLikeKernelWidth: 4, grayScale: grayScale);
+            return ContrastiveView.Compute(imgStart, compareTo, level: 4, monoTune: grayScale);
         }
     }
 }

@@ -6,7 +6,6 @@
  * Render build on its minimum maps. The indexers evaluate all pixels at one point or average the
  * coefficients over a region, and Save and the loading constructor share one binary layout.
  */
-using Indigo.Net;
 using OpenCvSharp;
 using WeltaDor.SprModeling;
 using System;
@@ -339,7 +338,7 @@ namespace WeltaDor
             for (int i = 0; i < datStarts.Length; i++) datStarts[i] = (float*)vals[i].DataStart;
             // Row i is [1, a, a², …, a^次数] for a = angles[i]; for example, a = 0.7 with 次数 2 gives
             // [1, 0.7, 0.49].
-            using (Mat angleMat = new Mat(angles.Count, 次数 + 1, MatType.CV_64FC1, 1))
+            using (Mat angleMat = new Mat(angles.Count, 次数 + 1, MatType.CV_64FC1, Scalar.All(1)))
             {
                 double* angPtr = (double*)angleMat.DataStart;
                 for (int i = 0; i < angles.Count; i++)
@@ -366,7 +365,7 @@ namespace WeltaDor
                 Parallel.For(0, vals[0].Rows * vals[0].Cols, (id) =>
                 {
                     using Mat result = new Mat();
-                    using Mat yMat = new Mat(angles.Count, 1, MatType.CV_64FC1, 1);
+                    using Mat yMat = new Mat(angles.Count, 1, MatType.CV_64FC1, Scalar.All(1));
                     double* yMatPtr = (double*)yMat.DataStart;
                     for (int i = 0; i < angles.Count; i++) yMatPtr[i] = datStarts[i][id];
                     Cv2.Solve(angleMat, yMat, result, DecompTypes.SVD);

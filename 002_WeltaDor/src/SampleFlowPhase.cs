@@ -15,7 +15,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using WeltaDor.CoreComponents.Biosensing;
 
 
 namespace WeltaDor

@@ -5,7 +5,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WeltaDor.Minitab;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

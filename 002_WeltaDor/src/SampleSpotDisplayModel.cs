@@ -281,6 +281,31 @@ namespace WeltaDor
         public float PKD => kinetics.PKD;
         public string Discription => kinetics.Discription;
 
+        // Names the compare and report views read, for members above and in SampleSpot.
+        public SampleSpotKineticsBase Kinetics => kinetics;
+        public float PKd => PKD;
+        public float rMax => RMax;
+        public float signal => kinetics.Signal;
+        /// <summary>
+        /// The regeneration residual of the fit.
+        /// </summary>
+        public float bulkEffect => kinetics.Regeneration;
+        /// <summary>
+        /// A good spot passed the filter and is marked valid by the user.
+        /// </summary>
+        public bool IsGood => Valid;
+        /// <summary>
+        /// The user-set radius ratio (RatioRadius); it is fit when set, NaN otherwise.
+        /// </summary>
+        public double UserMarkRadius => RatioRadius;
+        public bool UserMarkRadiusFit => !double.IsNaN(RatioRadius);
+        /// <summary>
+        /// pKon and pKoff of the first binding site; NaN unless kinetics is a SampleSpotKinetics,
+        /// as for KOn1.
+        /// </summary>
+        public float PKon => kinetics?.GetType() == typeof(SampleSpotKinetics) ? ((SampleSpotKinetics)kinetics).PKOn1 : float.NaN;
+        public float PKoff => kinetics?.GetType() == typeof(SampleSpotKinetics) ? ((SampleSpotKinetics)kinetics).PKOff1 : float.NaN;
+
         // Proxies to the corresponding values of the filterReadOut
         public double DissosiationRatio => filterReadOut.DissosiationRatio;
         public double RegenerationRatio => filterReadOut.RegenerationRatio;

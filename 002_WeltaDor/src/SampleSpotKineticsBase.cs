@@ -38,13 +38,17 @@ namespace WeltaDor
         public virtual float SNR { get; set; } = Single.NaN;
         public virtual float Regeneration { get; set; } = Single.NaN;
         public virtual float PKD { get; set; } = Single.NaN;
+        /// <summary>
+        /// PKD where it is above 0 (KD below 1 M); 0 for a lower or missing (NaN) PKD.
+        /// </summary>
+        public float PKdPositive => PKD > 0 ? PKD : 0;
         public double QualityRSq { get; set; } = Double.NaN;
         public double QualityChi { get; set; } = Double.NaN;
         public string Comment { get; set; } = "";
 
         public virtual string Discription { get; } = "No Fitting Data Avaliable";
 
-        public List<(int, int, float, float[])> PlottingData { get; set; } = new List<(int, int, float, float[])>();
+        public List<(int xStart, int xEnd, float startLevel, float[] data)> PlottingData { get; set; } = new List<(int xStart, int xEnd, float startLevel, float[] data)>();
 
         public SampleSpotKineticsBase()
         {

@@ -12,7 +12,6 @@ using System.Xml.Serialization;
 using System.Collections;
 using OpenCvSharp;
 using NumSharp;
-using WeltaDor.HelperClasses.Math;
 
 namespace WeltaDor
 {
@@ -83,8 +82,8 @@ namespace WeltaDor
         public SpotMatrixLookupable(NDArray ptCenters)
         {
             this.ptCenters = ptCenters;
-            nRow = ptCenters.shape[0];
-            nCol = ptCenters.shape[1];
+            nRow = (int)ptCenters.shape[0];
+            nCol = (int)ptCenters.shape[1];
             rowYMin = new int[nRow];
             rowYMax = new int[nRow];
             colXMin = new int[nCol];
@@ -244,9 +243,9 @@ namespace WeltaDor
         {
             if (dimension > 0 && dimension < ptCenters.shape.Length)
             {
-                return ptCenters.shape[dimension];
+                return (int)ptCenters.shape[dimension];
             }
-            return ptCenters.shape[0];
+            return (int)ptCenters.shape[0];
         }
         /// <summary>
         /// Returns {min Y, max Y} for nth row, or {min X, max X} for nth column

@@ -18,7 +18,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using FundamentalLib;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace WelreDor.ArraySelection

@@ -39,12 +39,12 @@ namespace WelreDor.ArraySelection
         /// also rebuilds contrastCorrectedMat from it, and its raw values are read by MouseVal and
         /// AutoMoveSpotsOperation.
         /// </summary>
-        private Mat originalMonoMat = new(height: 2448, width: 2448, type: MatType.CV_8UC1);
+        private Mat originalMonoMat = new(rows: 2448, cols: 2448, type: MatType.CV_8UC1);
         /// <summary>
         /// Float copy of the image with the local background subtracted, so values sit around zero;
         /// RefreshImage scales and offsets it for display.
         /// </summary>
-        private Mat contrastCorrectedMat = new(height: 2448, width: 2448, type: MatType.CV_32FC1);
+        private Mat contrastCorrectedMat = new(rows: 2448, cols: 2448, type: MatType.CV_32FC1);
         /// <summary>
         /// Display gain applied in RefreshImage; LogContrast exposes it on a log10 scale.
         /// </summary>

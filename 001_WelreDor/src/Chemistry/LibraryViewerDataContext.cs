@@ -16,7 +16,6 @@ using com.epam.indigo;
 
 using System.Windows;
 using WeltaDor.Chemistry;
-using WelreDor.Chromatography;
 using System.Collections.Concurrent;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -26,7 +25,6 @@ using WeltaDor;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WeltaDor.Chemistry.Drug;
 
 namespace WelreDor.Chemistry
 {

@@ -8,21 +8,13 @@
  * reduced to the two- or three-set counts in VennDataOri.
  */
 using OpenCvSharp;
-using OpenTK;
 using WeltaDor;
 using WeltaDor.Chemistry;
-using WeltaDor.Chemistry.Amino;
-using WeltaDor.Chemistry.Molecule;
-using WelreDor.Other;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using WelreDor.Libraries;
-using WeltaDor.Experiment;
-using WeltaDor.Abstraction;
-using ReproducabilityResultEntry = WeltaDor.ReproducabilityResultEntry;
-using Ralmera.Revvity.io;
+using ReproducabilityResultEntry = WelreDor.DockingManagerDataModels.ReproducabilityResultEntry;
 using System.Collections.Concurrent;
 using Microsoft.Win32;
 using System.Windows.Threading;
@@ -30,8 +22,6 @@ using System.Windows.Documents;
 using AvalonDock.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using WelreDor.Commands;
-using WelreDor.Extends;
 using MathNet.Numerics.LinearRegression;
 
 namespace WelreDor.DockingManagerDataModels

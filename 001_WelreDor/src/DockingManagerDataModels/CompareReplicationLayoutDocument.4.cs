@@ -8,7 +8,6 @@
  */
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
-using WelreDor.CompareReplication;
 using System;
 using System.IO;
 using System.Linq;

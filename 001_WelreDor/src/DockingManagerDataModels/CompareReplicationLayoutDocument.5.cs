@@ -19,10 +19,6 @@ using Microsoft.Win32;
 using WeltaDor;
 using WeltaDor.Chemistry;
 using WeltaDor.ReportGeneration;
-using WeltaDor.ResearchManagement;
-using WeltaDor.VennResaultModel;
-using WelreDor.Controls;
-using WelreDor.UserControls.RatedCompareUserControl;
 using OpenCvSharp;
 using ScottPlot;
 using System;
@@ -49,6 +45,12 @@ namespace WelreDor.DockingManagerDataModels
 {
     public partial class CompareReplicationLayoutDocument : LayoutDocument
     {
+
+        /// <summary>
+        /// Matches a sign followed by one or more zeros, capturing the sign. In "1.2E-004" it
+        /// matches "-00".
+        /// </summary>
+        private static Regex SciNumReplaceRegex = new Regex("([+-])0+", RegexOptions.Compiled | RegexOptions.Singleline);
 
         #region Export PPTX
 
@@ -799,7 +801,7 @@ namespace WelreDor.DockingManagerDataModels
                                 }
                                 else
                                 {
-                                    paragraph.Parent?.InsertAfter(NewSubParagraph, CurrentInsertParagraph);
+                                    CurrentInsertParagraph.Parent?.InsertAfter(NewSubParagraph, CurrentInsertParagraph);
                                     CurrentInsertParagraph = NewSubParagraph;
                                 }
                                 var NewFilePathParagraph = (Paragraph)ClonedFilePathParagraph.Clone();
@@ -1039,7 +1041,7 @@ namespace WelreDor.DockingManagerDataModels
                         if (group.Key != null)
                         {
                             if(Counter % 11 == 1 && Counter != 1) RowList = PowerPointTools.CloneSlidePart(presentationPart2, (SlidePart)presentationPart.GetPartById("rId17"), 2, "rId17")!.Slide.Descendants<TableRow>().ToArray();
-                            var CurrentRow = RowList[(Counter % 11) - 1];
+                            var CurrentRow = RowList[(Counter - 1) % 11];
                             var CellList = CurrentRow.Descendants<TableCell>().ToArray();
 
                             CellList[0].Descendants<Paragraph>().FirstOrDefault()?.AddChild(MakeTextRun(group.Key, 1600));

@@ -314,12 +314,6 @@ namespace WelreDor.DockingManagerDataModels
 		}
 		
         /// <summary>
-        /// Matches a sign followed by one or more zeros, capturing the sign. In "1.2E-004" it
-        /// matches "-00".
-        /// </summary>
-        private static Regex SciNumReplaceRegex = new Regex("([+-])0+", RegexOptions.Compiled | RegexOptions.Singleline);
-
-        /// <summary>
         /// Rejects spots rated negative by the user and any kinetics that are not
         /// SampleSpotKinetics. Failed fits pass only when AcceptBadFitting is set.
         /// </summary>

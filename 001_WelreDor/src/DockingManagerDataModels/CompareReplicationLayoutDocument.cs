@@ -7,7 +7,6 @@
  * yields every subset of a sequence.
  */
 using AvalonDock.Layout;
-using WelreDor.DockingManagerDataModels.ExportDataModels;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media.Media3D;
@@ -20,11 +19,10 @@ using WeltaDor;
 using WeltaDor.Chemistry;
 using System.Collections.ObjectModel;
 using System.Reflection;
-using WeltaDor.Mathematic;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
-using WelreDor.Progress;
+using static WelreDor.Progress;
 
 namespace WelreDor.DockingManagerDataModels
 {

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using WeltaDor.Chemistry;
-using WeltaDor.MassSpectrometry;
 
 
 using AvalonDock;
@@ -24,12 +23,7 @@ using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
 using WelreDor.DockingManagerUserControls;
-using WeltaDor.MassSpectrometry.Chromatography;
-using WeltaDor.MassSpectrometry.IonMobility;
-using CSMath;
-using WeltaDor.MassSpectrometry.MassSpectra;
 using CommunityToolkit.Mvvm.Input;
-using WeltaDor.ML;
 using WeltaDor;
 
 

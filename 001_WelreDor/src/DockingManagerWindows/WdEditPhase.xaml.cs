@@ -3,7 +3,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using WeltaDor;
-using WelreDor.Models;
 using System.Collections.ObjectModel;
 using System.Windows.Controls.Primitives;
 

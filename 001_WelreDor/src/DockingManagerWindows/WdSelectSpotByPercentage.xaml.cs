@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using WeltaDor;
-using WelreDor.Models;
 using WelreDor.DockingManagerWindows.ViewModels;
 namespace WelreDor.DockingManagerWindows
 {

@@ -15,7 +15,7 @@ namespace WelreDor.SPRScan;
 /// <summary>
 /// Interaction logic for ScanCalibrator.xaml
 /// </summary>
-public partial class ScanCalibrator : Window
+public partial class ScanCalibrator : System.Windows.Window
 {
     public ScanCalibratorModel DataModel { get; private set; }
     /// <summary>

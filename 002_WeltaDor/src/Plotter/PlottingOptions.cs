@@ -59,7 +59,18 @@ namespace WeltaDor.Plotter
 			InjectionOnly,
 			InjectionAndPeak,
 			AllKeyPotins,
-			All
+			All,
+			/// <summary>
+			/// No time lines of a single phase; the group-mean plot still marks every phase's
+			/// injection with its concentration, as for any level but None.
+			/// </summary>
+			Multi,
+			// Names the plot views use for the levels above.
+			none = None,
+			injection = InjectionOnly,
+			injectionAndPeak = InjectionAndPeak,
+			allTimepoints = AllKeyPotins,
+			all = All
 		}
 	}
 }

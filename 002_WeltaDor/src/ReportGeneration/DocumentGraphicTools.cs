@@ -6,7 +6,6 @@
  */
 using DocumentFormat.OpenXml.Office.CoverPageProps;
 using OpenCvSharp;
-using WeltaDor.ReportingAssistant;
 using System.Collections.Generic;
 
 namespace WeltaDor.ReportGeneration;

@@ -23,6 +23,7 @@ using OpenCvSharp;
 using WeltaDor.SprModeling;
 using TorchSharp;
 using Size = System.Drawing.Size;
+using Scalar = OpenCvSharp.Scalar;
 
 namespace WeltaDor.SprModeling
 {

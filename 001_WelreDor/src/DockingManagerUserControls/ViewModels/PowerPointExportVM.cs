@@ -441,10 +441,10 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 			SlideMasterPart slideMasterPart;
 			ThemePart themePart;
 			foreach (var item in Pages) {
-				// The slide id and relationship id come from PageId, so page 3 becomes Id 3 with
-				// "pId3". The same relationship id is passed to CreateSlidePart so the list entry
-				// and the slide part line up.
-				slideIdList1.Append(new DocumentFormat.OpenXml.Presentation.SlideId() { Id = (UInt32)item.PageId, RelationshipId = "pId" + item.PageId });
+				// The slide id and relationship id come from PageId, so page 3 becomes Id 258 (slide
+				// ids start at 256) with "pId3". The same relationship id is passed to CreateSlidePart
+				// so the list entry and the slide part line up.
+				slideIdList1.Append(new DocumentFormat.OpenXml.Presentation.SlideId() { Id = (UInt32)(255 + item.PageId), RelationshipId = "pId" + item.PageId });
 				SlidePart slide = PowerPointTools.CreateSlidePart(presentationPart, "pId" + item.PageId);
 				// A page with one document is titled by that document. A page with several
 				// documents is titled by its PhaseName.

@@ -1,0 +1,28 @@
+/*
+ * Unit in which spot curves are read out and plotted. Default means "use the experiment's own
+ * setting" (CPUBasedProcessor.DefaultUnitCalibrationMode, then AU). AU leaves the readings as they
+ * were recorded; every other mode applies the spot's unit-correction polynomial, and RU scales
+ * its result by 100.
+ */
+namespace WeltaDor
+{
+    public enum UnitMode
+    {
+        Default = 0,
+        AU,
+        RU,
+        dmRIU,
+        RIU,
+        DRU,
+        Raw,
+        RawData,
+        RefinedSignal,
+        ResponseUnit,
+        delta_AU,
+        delta_mRIU,
+        FixedPlateau,
+        FixedTick,
+        CorrectionsByPanel,
+        CorrectionsByPeakHeightsScaled100,
+    }
+}
