@@ -8,7 +8,6 @@
  */
 using CommunityToolkit.Mvvm.Input;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using WeltaDor;
 using Rect = OpenCvSharp.Rect;
 using Math = System.Math;

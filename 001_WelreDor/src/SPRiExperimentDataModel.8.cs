@@ -5,7 +5,6 @@
  * direction. Each command reads GetSampleSpots afresh and reads the clipboard as
  * newline-separated, trimmed names; the paste-driven commands end with RefreshData.
  */
-using AvalonDock.Themes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using WeltaDor;

@@ -27,7 +27,6 @@ using A = DocumentFormat.OpenXml.Drawing;
 using Rectangle = OpenCvSharp.Rect;
 using DocumentFormat.OpenXml.Office2010.Ink;
 using System.Diagnostics.Eventing.Reader;
-using static WeltaDor.ReportGeneration.PresetExperimentReport;
 using DocumentFormat.OpenXml.Office2010.ExcelAc;
 
 namespace WelreDor

@@ -16,7 +16,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using OpenCvSharp;
-using OpenCvSharp.Blob;
 using System.IO;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;

@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Packaging;
-using MaterialDesignThemes.Wpf.Converters;
 using OpenCvSharp;
 using WeltaDor;
 using WeltaDor.Plotter;
