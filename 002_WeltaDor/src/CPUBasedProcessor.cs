@@ -51,7 +51,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
 
     /// <summary>
     /// fileURL is the base path without an extension, used for the .zip and .mov files. dirURL is
-    /// the recording directory and always ends in a backslash.
+    /// the recording directory and always ends in a directory separator (a backslash on Windows).
     /// </summary>
     private string dirURL, fileURL;
 
@@ -119,11 +119,11 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
     public CPUBasedProcessor(string url, int[,,] indPt, int[,,] indSat, float eps, int fps = 1, Size? size = null)
     {
         // Removes trailing '/' characters and then trailing '\\' characters, so dirURL gets a
-        // single appended backslash.
+        // single appended directory separator.
         url = url.TrimEnd('/');
         url = url.TrimEnd('\\');
         fileURL = url;
-        dirURL = url + "\\";
+        dirURL = url + Path.DirectorySeparatorChar;
         // The grid size comes from the first two dimensions of the point-index array. The third
         // dimension holds each spot's pixel list.
         NRow = indPt.GetLength(0);           
@@ -297,7 +297,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
         url = url.TrimEnd('/');
         url = url.TrimEnd('\\');
         fileURL = url;
-        dirURL = url + "\\";
+        dirURL = url + Path.DirectorySeparatorChar;
 
         FileDescription = url;
         FPS = fps;

@@ -86,8 +86,8 @@ namespace WeltaDor
 
         public ILog logger = LogManager.GetLogger(typeof(曲线动态处理器));
         /// <summary>
-        /// Trailing backslashes are trimmed because file paths are later built by appending a
-        /// backslash and a name. The buffer grid comes from the first two dimensions of pointIndex,
+        /// Trailing backslashes are trimmed; file paths are later built by joining SaveDir and a
+        /// name with the platform's directory separator. The buffer grid comes from the first two dimensions of pointIndex,
         /// so satIndex needs at least the same row and column counts.
         /// </summary>
         public 曲线动态处理器(int[,,] pointIndex, int[,,] satIndex, string saveDir)
@@ -624,9 +624,9 @@ namespace WeltaDor
                 {
                     try
                     {
-                        using (BinaryWriter pointBw = new BinaryWriter(File.OpenWrite(SaveDir + string.Format("\\{0}-{1}-p.curve", i, j))))
+                        using (BinaryWriter pointBw = new BinaryWriter(File.OpenWrite(Path.Combine(SaveDir, string.Format("{0}-{1}-p.curve", i, j)))))
                         {
-                            using (BinaryWriter satBw = new BinaryWriter(File.OpenWrite(SaveDir + string.Format("\\{0}-{1}-s.curve", i, j))))
+                            using (BinaryWriter satBw = new BinaryWriter(File.OpenWrite(Path.Combine(SaveDir, string.Format("{0}-{1}-s.curve", i, j)))))
                             {
                                 //从数据库中取历史数据
                                 var logStr = string.Format("SELECT saveIndex , sat,plain FROM ralmera.cruvedata where ncol = {0} and nrow = {1} order by saveIndex; ", j, i);
@@ -673,7 +673,7 @@ namespace WeltaDor
             logger.Info($"结束打包点位数据，开始打包FinishingMeta文件");
 
             // Layout: nRow as int32, nCol as int32, then a float 0.
-            using (BinaryWriter bw = new BinaryWriter(File.OpenWrite(SaveDir + "\\FinishingMeta")))
+            using (BinaryWriter bw = new BinaryWriter(File.OpenWrite(Path.Combine(SaveDir, "FinishingMeta"))))
             {
                 bw.Write(nRow);
                 bw.Write(nCol);
