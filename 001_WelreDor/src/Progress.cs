@@ -113,6 +113,23 @@ namespace WelreDor
             //call invalid for all bindings
             ReleaseAction?.Invoke(this);
         }
+
+        /// <summary>
+        /// Applies an update to this progress. With synchronized set, updates made from several
+        /// worker threads run one at a time, so a step such as ProcessedValue++ is never lost.
+        /// </summary>
+        public void Invoke(Action<Progress> update, bool synchronized = false)
+        {
+            if (!synchronized)
+            {
+                update(this);
+                return;
+            }
+            lock (this)
+            {
+                update(this);
+            }
+        }
         private ProgressBarManager manager;
         /// <summary>
         /// False for the detached objects returned while another operation holds the manager.

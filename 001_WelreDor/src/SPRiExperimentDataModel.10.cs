@@ -44,7 +44,7 @@ namespace WelreDor
 
             // The total is set inside the task, so the count passed here is only its starting
             // value.
-            var progress = new Progress(nameof(AnalyzeKinetics), 1);
+            var progress = ProgressBarManager.InitProgress(nameof(AnalyzeKinetics));
 
             Task.Run(() =>
             {
@@ -94,31 +94,17 @@ namespace WelreDor
                                     curve = getCurve(i);
 
 
-                                // A new fitter is created for each task, so no fitter state is
-                                // shared between tasks.
-                                var fitter = Function.GetFunc(CurveFittingModelName).CreateDefaultFitter();
+                                // The model is found by its name; FitCurve returns a new
+                                // result object, so no fitter state is shared between tasks.
+                                var fitter = CurveFittingModel;
 
-                                var curveReadout = new CurveReadout(i.Id, curve);
-
-                                var rr = new BlockFitter(1, 8, 4, i.RatioRadius, 1).Process(fitter, curveReadout);
-
-                                // The stored tuple holds the baseline, the peak, the span of the
-                                // fitted curve and the MSE; for example, fitted values ranging
-                                // from 0.2 to 1.7 give a span of 1.5. The per-phase array is left
-                                // with all zeros.
-                                phaseGp[i] =
-                                           new SpotFittingResult(
-                                               (CurveFittingModelName,
-                                                new List<(double, double, double, double)>() { (rr.baselineValue, rr.peakValue, (rr.fittingCurve.yFitted.Max() - rr.fittingCurve.yFitted.Min()), rr.mse) },
-                                                new double[phaseGp.FittingPhases.Count],
-                                                rr.preprocessCurve,
-                                                rr.fittingCurve.yFitted),
-                                               phaseGp.FittingPhases
-                                               , i, ScreeningSNR, ScreeningRegenResidual);
+                                // The model fits the whole group of phases at 8 frames per
+                                // second and its result is stored in the spot's slot.
+                                phaseGp.FittingResults[i.Row][i.Col] = fitter.FitCurve(curve, null, phaseGp.FittingPhases, 1.0 / 8);
 
                                 // The counter is advanced only after a fit has been stored, so a
                                 // task that throws does not count toward the total.
-                                progress.Invoke(s => s.OngoingPrimaryValue++, true);
+                                progress.Invoke(s => s.ProcessedValue++, true);
                             }));
                         }
                     }

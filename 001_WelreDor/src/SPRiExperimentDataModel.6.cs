@@ -134,7 +134,7 @@ namespace WelreDor
         [RelayCommand(AllowConcurrentExecutions =true)]
         Task PerformFitting(object fittingRange, CancellationToken cancellation)
         {
-            ProgressBarManager.ProgressBarStatus progress = ProgressBarManager.InitProgress("Fitting Curves");
+            Progress progress = ProgressBarManager.InitProgress("Fitting Curves");
             if (!progress.IsValid) return Task.FromException(new InvalidOperationException("Task Occupied"));
 
             var dataAccessor = GetDataAccessor();
@@ -223,9 +223,9 @@ namespace WelreDor
             Func<SampleSpot, double[]> getCurve = (SampleSpot s) =>
             {
                 var curveReads = dataAccessor[s, true, true];
-                if (curveReads.HasValue)
+                if (curveReads.SubtractedReads != null)
                 {
-                    return curveReads.Value.SubtractedReads;
+                    return curveReads.SubtractedReads;
                 }
                 else
                 {
@@ -236,7 +236,7 @@ namespace WelreDor
             return Task.Run(()=> {
                 // The fitter is resolved once from the stored model name and shared by all worker
                 // threads.
-                var fitter = ExperimentDataHelpers.GetCurveFittingModel(experimentData.CurveFittingModelName);
+                var fitter = CurveFittingModel;
 
                 Parallel.ForEach(fittingSpots, (spot) =>
                 {
@@ -249,7 +249,7 @@ namespace WelreDor
                         return;
                     }
                     
-                    var originalData = dataAccessor[spot, true, false]?.OriginalReadOuts;
+                    var originalData = dataAccessor[spot, true, false].OriginalReadOuts;
                     var phaseData = fittingPhaseGroupTodo
                     .Select(gp => gp.FittingPhases)
                     .ToList();
@@ -264,14 +264,14 @@ namespace WelreDor
                     Parallel.For(0, fittingPhaseGroupTodo.Count, i =>
                     {
                         var phases = phaseData[i];
-                        var kinetics = fitter.FitCurve(spot, dataAccessor, phases, out var succ);
+                        var kinetics = fitter.FitCurve(getCurve(spot), null, phases);
                         fittingPhaseGroupTodo[i].FittingResults[spot.Row][spot.Col] = kinetics;
                     });
 
-                    // The fitting cache is saved after every spot, so the cache on disk follows
-                    // progress spot by spot.
-                    ExperimentDataHelpers.SaveAllFittingCache(GetDirectoryOfExperiment(), true);
-                    progress.CurrentValue ++;
+                    // The analysis file holding the fits is saved after every spot, one save at a
+                    // time, so the file on disk follows progress spot by spot.
+                    lock (FittedKinetics) SaveData(FileName);
+                    progress.ProcessedValue ++;
                 });
                 // Disposed only after all spots finish, releasing the progress bar for other
                 // tasks.
@@ -491,7 +491,7 @@ namespace WelreDor
                                         {
                                             swWrite1.WriteLine($"Spot Name,{spot.Name},Row,{spot.Row},Column,{spot.Col}");
                                             swWrite1.WriteLine($"signal,{ret.Signal}");
-                                            swWrite1.WriteLine($"background_noise,{ret.BackgroundSignal}");
+                                            swWrite1.WriteLine($"background_noise,{ret.Signal / ret.SNR}");
                                             // Signal and background lines come first, then the
                                             // result writes its own details using the experiment
                                             // data.
@@ -505,7 +505,7 @@ namespace WelreDor
                                         }
                                     }
                                 }
-                                progress.CurrentValue++;
+                                progress.ProcessedValue++;
                             }
 
                         }

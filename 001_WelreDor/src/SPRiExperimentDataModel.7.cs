@@ -246,7 +246,7 @@ namespace WelreDor
                                             // standard deviation. A mean of 7.2345 and sd of 0.051
                                             // become the text "7.23±0.05"; KD gets the raw mean
                                             // only.
-                                            var (mean, sd) = MeanStandardDeviation(spot.Select(s => kineticsGroup[s.Row][s.Col]));
+                                            var (mean, sd) = AutoStatistics.MeanStandardDeviation(spot.Select(s => kineticsGroup[s.Row][s.Col]));
                                             cells.Add($"{mean.PKD:F2}±{sd.PKD:F2}");
                                             cells.Add(mean.KD);
                                         }
@@ -267,7 +267,7 @@ namespace WelreDor
                                             // looks at IsFilterPassed.
                                             var allData = spot.Select(s => phase.AssosiatedFilterResults[s.Row][s.Col]);
                                             var validCount = allData.Where(s => s.IsFilterPassed).Count();
-                                            var (mean, sd) = MeanStandardDeviation(allData);
+                                            var (mean, sd) = AutoStatistics.MeanStandardDeviation(allData);
                                             // Count and pass-ratio rows carry NaN in the Mean and
                                             // Stdev columns, since they are not averaged
                                             // quantities.

@@ -3,7 +3,7 @@
  * CurveFittingExport asks for a file name and then, on a background task, writes four things: the
  * names of user-excluded spots, a tab-separated data file and a JPEG plot for every sample spot,
  * and a CSV summary built up row by row while the spots are written. FitCurves goes through each
- * phase group in the fitting manager and starts one task per non-reference spot. Each task fits or
+ * phase group in FittedKinetics and starts one task per non-reference spot. Each task fits or
  * only screens the spot and stores its result in the group's FittingResults grid at the spot's row
  * and column. The export reads that same grid through ExperimentFittingResults, so spots whose
  * fits are still running are exported without kinetic values.
@@ -43,7 +43,7 @@ namespace WelreDor
             // task starts, so the export uses these snapshots.
             var expKin = this.ExperimentFittingResults;
             var sps = this.GetSampleSpots();
-            var progress = new Progress(cts, null);
+            var progress = ProgressBarManager.InitProgress("Exporting Kinetics");
 
             var t = Task.Factory.StartNew(() =>
             {
@@ -261,7 +261,7 @@ namespace WelreDor
 
                             // The plot is drawn from the spot, its full fit result (which may be
                             // null), this model and the exported phases.
-                            DockingManagerDataModels.CompareReplicationLayoutDocument.MakePlot(plot, (i, fr, this, flowPhases));
+                            DockingManagerDataModels.CompareReplicationLayoutDocument.MakePlot(plot, [(i, fr, this, flowPhases)]);
                             var imgData = plot.GetImageBytes(800, 600, ScottPlot.ImageFormat.Jpeg);
                             imageStream.Write(imgData, 0, imgData.Length);
                         }
@@ -296,46 +296,28 @@ namespace WelreDor
         public void FitCurves(bool forceFitting)
         {
             // Without sensogram curves there is nothing to fit, so no tasks are started.
-            if (dataModifiers.Sensogram.Curves == null) return;
+            if (GetDataAccessor() == null) return;
 
 
-            foreach (var phaseGp in this.fittingManager.ProcessRepo)
+            foreach (var phaseGp in FittedKinetics)
             {
                 // A per-spot pass or fail grid from the group's screening filter; it decides which
                 // spots are fitted when forceFitting is false.
-                var spFilterResult = phaseGp.GetSpFilterResult(dataModifiers.Journal,  mostRecentFillAccessor, sampleSpots!);
+                var spFilterResult = GetSpFilterResult(phaseGp);
 
-                // The largest concentration in the group times 1e-3 is the upper KD limit used for
-                // the Abnormal Kinetics flag, e.g. 500 gives 0.5.
-                var possibleMaxKd = phaseGp.FittingPhases.Where(s => s.ConcentrationAnyType.HasValue).Max(s => s.ConcentrationAnyType.Value) * 1e-3f;
+                // The largest molar concentration in the group is the upper KD limit used for the
+                // Abnormal Kinetics flag, e.g. 500 nM gives 5e-7.
+                var possibleMaxKd = phaseGp.FittingPhases.Where(s => !float.IsNaN(s.Concentration)).Max(s => s.Concentration);
                 var getCurve = GetCurveCacheInvoker();
                 // Reference spots are skipped; every sample spot is expected to have a Molecule.
-                SampleSpot[] filteredSP = [.. sampleSpots!.Where(s => !s.Molecule!.IsReference)];
+                SampleSpot[] filteredSP = [.. GetSampleSpots().Where(s => !s.Molecule!.IsReference)];
                 int totalSpotCount = filteredSP.Length;
-                // The callback builds a DataAccessor over non-subtracted treatments and reports,
-                // in filteredSP order, 1 for each spot that already has a result and 0 for the
-                // rest.
-                var progress = new Progress(cts, d =>
-                {
-                    var dv = new DataAccessor(this, s => s.Treatment != ReferenceTreatmentType.Subtracted, this.SampleFlowPhases!);
-                    dv.LoadMap(dataModifiers.DataMaps);
-
-
-                    float?[] progressArray = new float?[totalSpotCount];
-
-                    // Here i is the spot and j is its position in filteredSP.
-                    foreach (var (i, j) in filteredSP.Select((s,i)=>(s,i)))
-                    {
-                        progressArray[j] = phaseGp.FittingResults[i.Row][i.Col] != null ? 1f : 0;
-                    }
-
-
-                    d.Report(progressArray);
-                    return dv;
-                });
+                var progress = ProgressBarManager.InitProgress("Fitting Curves");
 
                 progress.ProcessedValue = 0;
                 progress.TotalValue = filteredSP.Length;
+                // With no spot to fit no task would release the progress bar.
+                if (filteredSP.Length == 0) progress.Dispose();
 
                 foreach (var i in filteredSP)
                 {
@@ -359,9 +341,9 @@ namespace WelreDor
                                 if (forceFitting || spFilterPassed || i.UserMarkRating > 0)
                                 {
                                     curve ??= getCurve(i);
-                                    curveFitResult = Config.Fitting.CurveFittingModel.FitCurve(curve, null, phaseGp.FittingPhases, 0.125);
+                                    curveFitResult = CurveFittingModel.FitCurve(curve, null, phaseGp.FittingPhases, 0.125);
                                     {
-                                        if (!Config.Fitting.SkipFittingValidation)
+                                        if (!SkipFittingValidation)
                                         {
                                             // The fit fails if any limit is broken: chi above the
                                             // square of FittingMaxErrorChi (0.1 gives 0.01), KD
@@ -369,12 +351,12 @@ namespace WelreDor
                                             // 0.001), RMax too large or negative when negatives
                                             // are rejected, or regeneration too high unless that
                                             // limit is NaN.
-                                            if (curveFitResult.QualityRSq < Config.Fitting.FittingMinQualityR ||
-                                            curveFitResult.QualityChi > Config.Fitting.FittingMaxErrorChi * Config.Fitting.FittingMaxErrorChi ||
-                                            Math.Abs(curveFitResult.RMax) > Config.Fitting.FittingMaxRmax ||
-                                            curveFitResult.KD > Math.Pow(10, -Config.Fitting.FittingMinpKD)
-                                            || (Config.Fitting.RejectNegativeRmax && curveFitResult.RMax < 0)
-                                            || (!double.IsNaN(Config.Fitting.ScreeningRegenResidual) && curveFitResult.Regeneration > Config.Fitting.ScreeningRegenResidual))
+                                            if (curveFitResult.QualityRSq < FittingMinQualityR ||
+                                            curveFitResult.QualityChi > FittingMaxErrorChi * FittingMaxErrorChi ||
+                                            Math.Abs(curveFitResult.RMax) > FittingMaxRmax ||
+                                            curveFitResult.KD > Math.Pow(10, -FittingMinpKD)
+                                            || (RejectNegativeRmax && curveFitResult.RMax < 0)
+                                            || (!double.IsNaN(ScreeningRegenResidual) && curveFitResult.Regeneration > ScreeningRegenResidual))
                                                 curveFitResult.IsFittingSuccessful = false;
                                             else
                                                 curveFitResult.IsFittingSuccessful = true;
@@ -388,7 +370,7 @@ namespace WelreDor
                                     phaseGp.FittingResults[i.Row][i.Col] = curveFitResult;
                                 }
 
-                                if (Config.Fitting.CurveFittingModel.IsKineticTitration)
+                                if (CurveFittingModel.IsKineticTitration)
                                 {
                                     // For kinetic titration, the baseline comes from the first
                                     // phase's subtracted readout, and the top is the highest
@@ -427,11 +409,11 @@ namespace WelreDor
 
                                     // Flags are added with a trailing space, so several can
                                     // combine, e.g. "Low Signal Bad Regen ".
-                                    if (bestMatch < Config.Fitting.ScreeningSNR)
+                                    if (bestMatch < ScreeningSNR)
                                         curveFitResult.Comment += "Low Signal ";
                                     if (curveFitResult.RMax < 0 || curveFitResult.KD > possibleMaxKd)
                                         curveFitResult.Comment += "Abnormal Kinetics ";
-                                    if (double.IsNaN(regenResidual) || regenResidual > Config.Fitting.ScreeningRegenResidual)
+                                    if (double.IsNaN(regenResidual) || regenResidual > ScreeningRegenResidual)
                                         curveFitResult.Comment += "Bad Regen ";
                                 }
                                 phaseGp.FittingResults[i.Row][i.Col] = curveFitResult;
@@ -443,8 +425,8 @@ namespace WelreDor
                                 phaseGp.FittingResults[i.Row][i.Col] = SampleSpotKineticsBase.fittingInvalid;
                             }
                             // Counted after the try and catch, so failed spots also advance the
-                            // progress.
-                            progress.ProcessedValue++;
+                            // progress; the last spot of the group releases the progress bar.
+                            progress.Invoke(s => { if (++s.ProcessedValue == s.TotalValue) s.Dispose(); }, true);
                         });
                     }
                 }

@@ -278,6 +278,8 @@ namespace WelreDor
 
             var details = report["Details"];
             var curvePlotsSectionEnding = report["Figures"];
+            // Charts go into the Figures section, and the kinetics tables link to them.
+            var section = new PlotSectionContext { curvePlotsSectionEnding = curvePlotsSectionEnding, reportContext = new ReportPlotContext { owner = this, fps = fps, report = report } };
 
             // This collects analytes with no entry in FittedKinetics and at most three phases.
             // They skip full fitting here and share one preview table after the loop.
@@ -328,12 +330,41 @@ namespace WelreDor
                         // pKD, split before the exponent. For example, pKD 8.5 gives "3.16E-009",
                         // shown as "3.16" over "E-009".
                         List<object> computed = [
-                            Text.HyperlinkFromText(Link),
+                            DocumentTools.HyperlinkFromText(Text, Link),
                             stats.ToText(true, "F2", "F2"),
                             Math.Pow(10, -stats.Item1).ToString("E2").Replace("E-", "\nE-")
                             ];
                         computed.AddRange(statSets.Select(s => s.ToText(true, "F2", "F2")));
                         tinyTable.WriteRow(computed.ToArray());
+                    }
+
+                    // Draws the spot group's curves in every phase of this analyte into the Figures
+                    // section and returns the chart's bookmark name.
+                    string GenerateStatisticsChartsPerSpot(IGrouping<string, SampleSpotDisplayModel> spGp, List<SampleFlowPhase> phasesList) =>
+                        new AnalyteSpotPlotter { phasesList = phasesList, analyte = new AnalytePhasesContext { phases = phases, section = section } }.PlotSpotGroup(spGp).Item2;
+
+                    // pKD mean and deviation of the named spot group, from this analyte's result
+                    // group or, with none, from fitting each spot over phasesList with the chosen
+                    // model; then the readout mean and deviation per phase and the group's average
+                    // radius.
+                    ((double, double), (double, double)[], double) PerformKineticsFitting(string key, List<SampleFlowPhase> phasesList)
+                    {
+                        var spGp = spots.First(g => g.Key == key);
+                        var fittedGroup = FittedKinetics.FirstOrDefault(new AnalyteKeyFilter { phase = phases }.IsSameAnalyte);
+                        var kinetics = fittedGroup?.FittingResults;
+                        if (kinetics == null)
+                        {
+                            var accessor = GetDataAccessor();
+                            var fitter = CurveFittingModel;
+                            kinetics = new SampleSpotKineticsBase[accessor.NRow][];
+                            for (int r = 0; r < kinetics.Length; r++)
+                                kinetics[r] = new SampleSpotKineticsBase[accessor.NCol];
+                            foreach (var sp in spGp)
+                                kinetics[sp.Row][sp.Col] = fitter.FitCurve(accessor[sp].SubtractedReads, null, phasesList);
+                        }
+                        var pkds = spGp.Select(new SpotKineticsLookup { kinetics = kinetics }.GetPKD).Where(s => !float.IsNaN(s));
+                        var statSets = phases.Select(new SpotGroupReadOut { spGp = spGp }.ReadOutStatistics).ToArray();
+                        return (MathNet.Numerics.Statistics.Statistics.MeanStandardDeviation(pkds), statSets, spGp.Average(s => s.UserMarkRadius));
                     }
                 }
             }
@@ -373,9 +404,18 @@ namespace WelreDor
                 var curveTable = details!.InsertBeforeSelf(TableStyled.CreateWithHeader([.. columnsList]));
                 foreach (var (Text, Link, _, _, StatSets, _) in statsPreview)
                 {
-                    List<object> computed = [Text.HyperlinkFromText(Link)];
+                    List<object> computed = [DocumentTools.HyperlinkFromText(Text, Link)];
                     computed.AddRange(StatSets.Select(s => s.ToText(true, "F2", "F2")));
                     curveTable.WriteRow([.. computed]);
+                }
+
+                // Draws the spot group's curves in every remaining phase into the Figures section
+                // and returns the chart's bookmark name, the readout mean and deviation per phase
+                // and the group's average radius.
+                (string, (double, double)[], double) PerformKineticsFittingPreview(IGrouping<string, SampleSpotDisplayModel> spGp, List<SampleFlowPhase> phases)
+                {
+                    var (_, link, _, _, statSets, _) = new SpotCurvePlotter { phases = phases, section = section }.PlotSpotGroup(spGp);
+                    return (link, statSets, spGp.Average(s => s.UserMarkRadius));
                 }
             }
 
