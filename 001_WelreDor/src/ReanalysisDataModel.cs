@@ -412,8 +412,8 @@ namespace WelreDor
                 // (satID). Lists end at the first negative value or at the third dimension's
                 // length.
                 var result = CPUBasedProcessor.GeneratePtIDs(Spots, new Size(2448, 2448), nrow, ncol);
-                spotID = result.id;
-                satID = result.satID;
+                spotID = result.indPt;
+                satID = result.indSat;
             }
             catch(Exception)
             {

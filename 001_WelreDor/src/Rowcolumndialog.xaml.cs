@@ -16,7 +16,7 @@ namespace WelreDor
         /// <summary>
         /// Yields (rows, columns) after OK; any other close leaves ShowDialog false, giving null.
         /// </summary>
-        public static (int, int)? Ask()
+        public static (int Row, int Col)? Ask()
         {
             var dialog = new RowColumnDialog();
             if (dialog.ShowDialog().GetValueOrDefault())

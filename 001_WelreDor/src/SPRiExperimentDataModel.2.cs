@@ -114,7 +114,7 @@ namespace WelreDor
                 {
                     // Phase times are offsets from T0, so the slice covers T0 up to T0 + TReBase
                     // in the reflectance series.
-                    var top = experimentData.DataAccessor[s, true, true].refl.Slice(ph.T0, ph.T0 + ph.TReBase);
+                    var top = experimentData.DataAccessor[s, true, true].OriginalReadOuts.Slice(ph.T0, ph.T0 + ph.TReBase);
                     double avgBaseSignal = 0;
                     // Baseline is the middle third of the pre-injection span. With TStart = 30 the
                     // loop averages indices 10 to 19 and divides by 10. With TStart = 31 integer
@@ -193,14 +193,14 @@ namespace WelreDor
         {
             TextBox tbStringDialog = new TextBox() { Width = 280, Text = initText, FontSize = 18, TextAlignment = TextAlignment.Center };
 
-            StackPanel spTitleDialog = new StackPanel() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10) };
-            Window dialog = new Window { Title = title, ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight, VerticalAlignment = VerticalAlignment.Center, WindowStartupLocation = WindowStartupLocation.CenterScreen, Height = 200, Content = spTitleDialog };
+            StackPanel spTitleDialog = new StackPanel() { VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(10) };
+            Window dialog = new Window { Title = title, ResizeMode = ResizeMode.NoResize, SizeToContent = SizeToContent.WidthAndHeight, VerticalAlignment = System.Windows.VerticalAlignment.Center, WindowStartupLocation = WindowStartupLocation.CenterScreen, Height = 200, Content = spTitleDialog };
             Button okDialog = new Button() { Content = "OK", IsDefault = true, Style = null, Width = 80, Margin = new Thickness(10) };
             // Setting DialogResult to true is what makes ShowDialog return true, which decides
             // between the text and null.
             okDialog.Click += (s, e) => { dialog.DialogResult = true; dialog.Close(); };
             spTitleDialog.Children.Add(tbStringDialog);
-            StackPanel spButtons = new StackPanel() { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+            StackPanel spButtons = new StackPanel() { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
             spButtons.Children.Add(okDialog);
             spButtons.Children.Add(new Button() { Content = "Cancel", IsCancel = true, Style = null, Width = 80, Margin = new Thickness(10) });
             spTitleDialog.Children.Add(spButtons);

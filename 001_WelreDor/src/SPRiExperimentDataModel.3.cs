@@ -472,7 +472,7 @@ namespace WelreDor
                             S[si + 1] = refPhases[si].RelativeRU / 100f;
                         foreach (var spot in spots)
                         {
-                            (double[] raw, double[] _, double[] ru) = processor[spot, false, unitMode: UnitMode.AU];
+                            (double[] raw, double[] _, double[] ru) = processor[spot, false, unitCorrection: UnitMode.AU];
                             double[] spotDn = new double[refPhases.Count + 1];
                             double[] sateliteDn = new double[refPhases.Count + 1];
                             {
@@ -593,7 +593,7 @@ namespace WelreDor
             var passed = new List<(double[], List<double>, SampleSpotDisplayModel)>();
             foreach (var spt in SampleSpotGroups.SelectMany(g => g))
             {
-                (_, double[] ofs, _) = processor[spt, subOffset: true, unitMode: UnitMode.dmRIU];
+                (_, double[] ofs, _) = processor[spt, correctDrift: true, unitCorrection: UnitMode.dmRIU];
                 // Sums the trace into bins of 80 samples and drops any remainder. A 1000-sample
                 // trace gives 12 bins, and its last 40 samples are ignored.
                 double[] binArr = new double[ofs.Length / 80];

@@ -34,7 +34,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         {
             if (spot.UseForDriftCorrection)
             {
-                var (t, s1, s2) = dataAccessor[(SampleSpot)spot, false, fitDrift: false, UnitMode.RIU];
+                var (t, s1, s2) = dataAccessor[(SampleSpot)spot, false, correctDrift: false, UnitMode.RIU];
                 // Frames are summed in bins of 80, and any tail past the last full bin is dropped.
                 // For example, 1000 frames give 12 bins covering 960 frames, and the last 40
                 // frames are ignored.
@@ -89,7 +89,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
 
         foreach (SampleSpotDisplayModel spot in SampleSpotGroups.SelectMany(s=>s).Where(s=>s.UseForDriftCorrection))
         {
-            var (t, s1, s2) = dataAccessor[(SampleSpot)spot, true, fitDrift: false, UnitMode.RIU];
+            var (t, s1, s2) = dataAccessor[(SampleSpot)spot, true, correctDrift: false, UnitMode.RIU];
             double[] c = new double[dataAccessor.FrameCount];
             for (int i = 0; i < c.Length; i++)
             {
@@ -161,7 +161,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
 
         foreach (var region in regions)
         {
-            var curves = dataAccessor[(SampleSpot)region, true, fitDrift: false, UnitMode.DRU];
+            var curves = dataAccessor[(SampleSpot)region, true, correctDrift: false, UnitMode.DRU];
 
             double[] curve1 = ranges.SelectMany(s =>
             {
@@ -225,7 +225,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
 
         foreach (var region in regions)
         {
-            var curves = dataAccessor[(SampleSpot)region, true, fitDrift: false, UnitMode.DRU];
+            var curves = dataAccessor[(SampleSpot)region, true, correctDrift: false, UnitMode.DRU];
 
             // The spot curves are cut from the same windows as the reference, so all three arrays
             // have the same length.
@@ -273,7 +273,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         {
             foreach (var spot in grp)
             {
-                var curves = dataAccessor[(SampleSpot)spot, initial: true, fitDrift: false, UnitMode.DRU];
+                var curves = dataAccessor[(SampleSpot)spot, denoise: true, correctDrift: false, UnitMode.DRU];
                 // The slope pair is looked up by the spot's grid position; Item1 scales the
                 // reference for set 1 and Item2 for set 2.
                 var driftFactor = dataAccessor.DriftFactors[((SampleSpot)spot).Row][((SampleSpot)spot).Col];

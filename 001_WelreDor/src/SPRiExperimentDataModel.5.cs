@@ -23,6 +23,7 @@ using ScottPlot;
 using System.Numerics;
 using System.Runtime.Versioning;
 using System.Text;
+using System.Threading;
 using System.Windows;
 using System.Xml.Serialization;
 
@@ -54,6 +55,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         var sensitivity = new double[accessor.NRow * accessor.NCol];
         var spotBrightness = new double[accessor.NRow * accessor.NCol];
         var spotSensitivity = new double[accessor.NRow * accessor.NCol];
+        int yy(int row, int col) => row * accessor.NCol + col;
         // Holds one point list per phase. Each spot appends exactly one point to every list, so
         // index k in any list belongs to the k-th spot, and the paired plots at the end rely on
         // that.
@@ -67,7 +69,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         foreach (var spot in spots)
         {
             // Both noise flags are off here, and the values come in FixedPlateau units.
-            var (c, i, r) = accessor[spot, computeNoise: false, computeDeNoise: false, UnitMode.FixedPlateau];
+            var (c, i, r) = accessor[spot, false, false, UnitMode.FixedPlateau];
             int Yindex = yy(spot.Row, spot.Col);
             // Brightness is the mean of the TStart samples that begin at T0; Take counts samples
             // and is not an end index.
@@ -332,9 +334,9 @@ public partial class SPRiExperimentDataModel : ObservableObject
     /// extraction starts even if calibration faulted.
     /// </summary>
     [RelayCommand(AllowConcurrentExecutions = true)]
-    private Task AnalyzeAll()
+    private Task AnalyzeAll(CancellationToken ct)
     {
-        return IndependentGlycerolCalibration().ContinueWith(t =>
+        return IndependentGlycerolCalibration(ct).ContinueWith(t =>
         {
             // Wait blocks this continuation until extraction ends. If the extraction task is
             // faulted, such as "Task Occupied", Wait throws; this faults the continuation, and the
@@ -359,7 +361,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
             }
         }).ContinueWith(t =>
         {
-            PerformFitting().Wait();
+            PerformFitting(null, ct).Wait();
         });
     }
 
@@ -450,7 +452,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
                             // configured UnitCalibrationMode, and all phases share them. Each
                             // SampleSpotFilterReadOut receives the series together with its own
                             // phase.
-                            var (AU_Values, AU_DOUBLE_DERIVE, RU_Values) = filters[entry, computeNoise: false, computeDeNoise: true, UnitMode: UnitCalibrationMode];
+                            var (AU_Values, AU_DOUBLE_DERIVE, RU_Values) = filters[entry, correctDrift: false, denoise: true, unitCorrection: UnitCalibrationMode];
                             for (int i = 0; i < timeSetups.Count; i++)
                             {
                                 var result = new SampleSpotFilterReadOut((AU_Values, AU_DOUBLE_DERIVE, RU_Values), timeSetups[i]);

@@ -381,7 +381,7 @@ namespace WelreDor
             var passExpectation = (int)(spotGroup.Count() * GroupPassRatio);
             foreach (var phase in SampleFlowPhases?.Where(s => !s.ExcludeFromAnalysis) ?? Enumerable.Empty<SampleFlowPhase>())
             {
-                if (spotGroup.Count(s => s.SignalPass(phase)) > passExpectation)
+                if (spotGroup.Count(new PhaseFilterCheck { phase = phase }.IsFilterPassed) > passExpectation)
                 {
                     return;
                 }

@@ -244,7 +244,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
             };
             // Starts from the given log10 guesses and returns the minimizing (log10 kon, log10
             // koff) pair.
-            var tup = FindMinimum.OfFunction(f, logkonInit, logkoffInit);
+            var tup = MathNet.Numerics.FindMinimum.OfFunction(f, logkonInit, logkoffInit);
             // make-up plottings
             plottingData = generationxs
                 .Select((s) => ComputeSignalRatio(s.xsg, s.cs, Math.Pow(10, tup.Item1), Math.Pow(10, tup.Item2)))
@@ -345,7 +345,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
 
                 return signalSquare;
             };
-            var tup = FindMinimum.OfScalarFunction(f, logkonInit, 500d);
+            var tup = MathNet.Numerics.FindMinimum.OfScalarFunction(f, logkonInit, 500d);
             plottingData = generationxs
                 .Select((s) => ComputeSignalRatio(s.xsg, s.cs, Math.Pow(10, tup), Math.Pow(10, logkoff)))
                 .Select((s) => s.Select((ss) => (ss * argMinb)).ToArray()).ToArray();

@@ -239,7 +239,7 @@ public class KineticTitrationBaselineDriftDataModel : KineticTitrationDataModel
         // Each sorted phase gets the fitted segment from its T0 to the next phase's T0, shifted by
         // the earliest T0 into fittedCurve indices, e.g. T0s 100 and 600 with 1000 points give
         // indices 0–500 and 500–999, sharing the boundary point.
-        foreach (var (phaseIndex, phase) in phases_combined.WithIndex())
+        foreach (var (phaseIndex, phase) in phases_combined.Index())
         {
             var plotPhaseBegin = phase.T0;
             var plotPhaseEnd = phaseIndex < phases_combined.Count - 1

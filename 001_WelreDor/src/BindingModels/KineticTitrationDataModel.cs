@@ -261,7 +261,7 @@ public class KineticTitrationDataModel : BasicBindingDataModel
 
             // 3. plot results
             var oriPhaseStarts = phases.Select(s => s.T0).Min();
-            foreach (var (phaseIndex, phase) in phases_combined.WithIndex())
+            foreach (var (phaseIndex, phase) in phases_combined.Index())
             {
                 var plotPhaseBegin = phase.T0;
                 var plotPhaseEnd = phaseIndex < phases_combined.Count - 1

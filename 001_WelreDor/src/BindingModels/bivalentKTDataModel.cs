@@ -97,7 +97,7 @@ namespace WelreDor.BindingModels
             // residual sum is 0.
             double func(double logkon, double logkloff, double logkon2, double logkoff2)
             {
-                var infy = BivalentBindingDataModel.ComputeSignalRatio(xs, concs, Math.Pow(10, logkon), Math.Pow(10, logkloff), Math.Pow(10, logkon2), Math.Pow(10, logkoff2)).Select(s => s.X + s.Y).ToArray();
+                var infy = BivalentBindingDataModel.ComputeSignalRatio(xs, concs, Math.Pow(10, logkon), Math.Pow(10, logkloff), Math.Pow(10, logkon2), Math.Pow(10, logkoff2)).Select(s => (double)(s.X + s.Y)).ToArray();
                 var b = MathNet.Numerics.Fit.LineThroughOrigin(infy, signals);
                 var tmpSqSum = 0.0;
                 for (var i = 0; i < signals.Length; i++)

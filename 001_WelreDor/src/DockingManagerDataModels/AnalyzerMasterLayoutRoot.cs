@@ -468,6 +468,8 @@ namespace WelreDor.DockingManagerDataModels
                     FileURL = path,
                     ContentId = Guid.NewGuid().ToString(),
                 };
+                // The experiment takes the document's ContentId, which is set only after the constructor.
+                doc.ExperimentDataModel.Id = doc.ContentId;
 
                 // A new document joins the pane of the active experiment, else the pane of the
                 // first experiment document found, else a new pane appended to the root panel.

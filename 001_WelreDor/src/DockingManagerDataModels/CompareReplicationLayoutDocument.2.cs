@@ -47,7 +47,7 @@ namespace WelreDor.DockingManagerDataModels
             List<(SPRiExperimentDataModel, IEnumerable<SampleFlowPhase>, IDictionary<string, IEnumerable<(SampleSpotDisplayModel, SampleSpotKineticsBase)>>)> goods = chosen
                 .SelectMany(x => new (SPRiExperimentDataModel, IEnumerable<SampleFlowPhase>, IDictionary<string, IEnumerable<(SampleSpotDisplayModel, SampleSpotKineticsBase)>>)[]
                 {
-                    (x, x.CurrentPhases, x.GetSampleSpots()
+                    (x, x.SampleFlowPhases, x.GetSampleSpots()
                         .GroupBy(s => s.Name)
                         .ToDictionary(g => g.Key, g => g.Select(s => (s, (SampleSpotKineticsBase)s.Kinetics))))
                 })

@@ -681,7 +681,7 @@ namespace WelreDor.DockingManagerDataModels
                                     // re-sorted before each lookup, so the order of runs in the
                                     // template does not affect these values. If the phases are
                                     // null or empty, all these runs are left untouched.
-                                    var FlowPhaseList = model.ComparedFrom[i].FlowPhases;
+                                    var FlowPhaseList = model.ComparedFrom[i].Item2;
                                     if (FlowPhaseList != null && FlowPhaseList.Any())
                                     {
                                         if (text.Text == "StartC")
@@ -749,7 +749,7 @@ namespace WelreDor.DockingManagerDataModels
                                 var firstTimeInBlock = true;
                                 foreach (var text in NewSubParagraph.Descendants<Text>())
                                 {
-                                    var FlowPhaseList = model.ComparedFrom[i].FlowPhases;
+                                    var FlowPhaseList = model.ComparedFrom[i].Item2;
                                     if (FlowPhaseList != null && FlowPhaseList.Any())
                                     {
 
@@ -882,7 +882,7 @@ namespace WelreDor.DockingManagerDataModels
                         // Produces one image per flow phase, in ascending concentration order.
                         // Without a video, an empty byte array is added, so the list still has one
                         // entry per phase.
-                        foreach (var info in model.ComparedFrom[i].FlowPhases.OrderBy(it => it.Concentration))
+                        foreach (var info in model.ComparedFrom[i].Item2.OrderBy(it => it.Concentration))
                         {
                             byte[] ImageBytes;
                             if (Accessor?.LowQualityVideo == null)
@@ -903,7 +903,7 @@ namespace WelreDor.DockingManagerDataModels
                                 // The peak frame is contrasted against the start frame with a
                                 // factor of 8, and the label drawn on the result repeats that
                                 // factor after the concentration.
-                                ContrastEndImage = ContrastiveView.Compute(PeakMat, BaseMat, 8, yMin: double.NaN);
+                                ContrastEndImage = ContrastiveView.Compute(PeakMat, BaseMat, 8);
                                 Cv2.PutText(ContrastEndImage, $"{info.ConcentrationWithUnit} x{8}", new OpenCvSharp.Point(10, ContrastEndImage.Width - 10), HersheyFonts.HersheySimplex, 1, Scalar.White);
 
                                 ImageBytes = new byte[ContrastEndImage.Total() * 3];
@@ -926,7 +926,7 @@ namespace WelreDor.DockingManagerDataModels
                                 var firstTimeInBlock = true;
                                 foreach (var text in paragraph.Descendants<Text>())
                                 {
-                                    var FlowPhaseList = model.ComparedFrom[i].FlowPhases;
+                                    var FlowPhaseList = model.ComparedFrom[i].Item2;
                                     if (FlowPhaseList != null && FlowPhaseList.Any())
                                     {
                                         if (text.Text == "StartC")
@@ -1094,7 +1094,7 @@ namespace WelreDor.DockingManagerDataModels
                             HitInfo = PowerPointTools.CloneSlidePart(presentationPart2, (SlidePart)presentationPart.GetPartById("rId12"), 2, "rId12");
                         }
                         var capturedPlots = new List<ScottPlot.Plot>();
-                        var plotelements = hit.Results?.GroupBy(it => it.FlowPhase).ToList();
+                        var plotelements = hit.Results?.GroupBy(it => it.refphases).ToList();
                         // When Results is null, the remaining steps for this hit are skipped and
                         // its copied slide keeps the template text.
                         if (plotelements == null) continue;
@@ -1113,7 +1113,7 @@ namespace WelreDor.DockingManagerDataModels
                             else if (hit.Results.Count() > 3)
                             {
                                 var plt = new Plot();
-                                MakePlot(plt, hit.Results,multi:true);
+                                MakePlot(plt, hit.Results,overlayPhases:true);
                                 capturedPlots.Add(plt);
                             }
                             else
@@ -1121,7 +1121,7 @@ namespace WelreDor.DockingManagerDataModels
                                 foreach (var curve in hit.Results)
                                 {
                                     var plt = new Plot();
-                                    MakePlot(plt, [curve], multi: true);
+                                    MakePlot(plt, [curve], overlayPhases: true);
                                     capturedPlots.Add(plt);
                                 }
                             }

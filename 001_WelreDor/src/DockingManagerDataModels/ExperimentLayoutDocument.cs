@@ -70,9 +70,6 @@ namespace WelreDor.DockingManagerDataModels
 		private SPRiExperimentDataModel experimentDataModel = new();
 		public ExperimentLayoutDocument()
 		{
-			if (ExperimentDataModel != null)
-				ExperimentDataModel.Id = ContentId;
-
 			DataGridControl dataGridControl = new();
 			Content = dataGridControl;
 			// The grid binds to this document and reaches the experiment through its
@@ -94,6 +91,9 @@ namespace WelreDor.DockingManagerDataModels
             if (reader.MoveToAttribute("FileURL"))
                 FileURL = reader.Value;
             base.ReadXml(reader);
+            // ContentId is known only now, so the experiment takes it here.
+            if (ExperimentDataModel != null)
+                ExperimentDataModel.Id = ContentId;
         }
         [RelayCommand]
 		void ReloadExperiment()

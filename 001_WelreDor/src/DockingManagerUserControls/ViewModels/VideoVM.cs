@@ -85,7 +85,7 @@ public partial class VideoVM : ObservableObject
             if (value.Count() == 0)
             {
                 sampleSpotsObservable.Clear();
-                sampleSpots = new SampleSpotDisplayModel[0, 0];
+                this.sampleSpots = new SampleSpotDisplayModel[0, 0];
                 return;
             }
             // The grid is sized from the largest indices, so spots at (0,0) and (2,3) give a 3×4
@@ -215,7 +215,7 @@ public partial class VideoVM : ObservableObject
                 var nullMat = accessor?.LowQualityReferenceImage;
                 // The raw view scales the frame back and adds the reference image, so a pixel of
                 // 200 becomes 18 plus the reference pixel.
-                OpenCvSharp.Mat unSubtractedImg = (img - 128.0) / 4 + nullMat;
+                OpenCvSharp.Mat unSubtractedImg = (img - OpenCvSharp.Scalar.All(128.0)) / 4 + nullMat;
                 DisplayImage = BitmapSource.Create(unSubtractedImg.Width, unSubtractedImg.Height, 96, 96,
                     System.Windows.Media.PixelFormats.Gray8, BitmapPalettes.Gray256, unSubtractedImg.Data,
                     unSubtractedImg.Width * unSubtractedImg.Height, unSubtractedImg.Width);
