@@ -68,7 +68,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         }
         foreach (var spot in spots)
         {
-            // Both noise flags are off here, and the values come in FixedPlateau units.
+            // Denoising and drift correction are off, and the values come in FixedPlateau units.
             var (c, i, r) = accessor[spot, false, false, UnitMode.FixedPlateau];
             int Yindex = yy(spot.Row, spot.Col);
             // Brightness is the mean of the TStart samples that begin at T0; Take counts samples
@@ -304,7 +304,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
             foreach (var row in GetSampleSpots())
             {
                 sb.Append($"{row.RowPlusOne}\t{row.ColPlusOne}\t{row.RatioRadius * 14000d}");
-                // ComputeNoiseDeNoise fills the computeNoise slot, denoising is always requested,
+                // ComputeNoiseDeNoise fills the denoise slot, drift correction is always requested,
                 // and values come in FixedTick units.
                 var (c, i, r) = accessor[row, ComputeNoiseDeNoise, true, UnitMode.FixedTick];
                 foreach (var assay in SampleFlowPhases)
