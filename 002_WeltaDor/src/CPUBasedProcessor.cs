@@ -924,11 +924,12 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
     }
 
     /// <summary>
-    /// Returns spot, satellite and their difference for one spot. The optional steps run in order:
+    /// Returns spot, spot minus satellite (the stored "s" curve) and satellite (their difference)
+    /// for one spot. The optional steps run in order:
     /// denoise, drift subtraction scaled by the spot's DriftFactors entry, then unit conversion.
-    /// The satellite curve is recomputed as spot minus difference only when units are converted.
+    /// Spot minus satellite is recomputed from the converted curves only when units are converted.
     /// </summary>
-    public (double[] OriginalReadOuts, double[] BackgroundReadOuts, double[] SubtractedReads) this[SampleSpot sp, bool denoise = true, bool correctDrift = true, UnitMode unitCorrection = UnitMode.Default]
+    public (double[] OriginalReadOuts, double[] SubtractedReads, double[] BackgroundReadOuts) this[SampleSpot sp, bool denoise = true, bool correctDrift = true, UnitMode unitCorrection = UnitMode.Default]
     {
         get
         {

@@ -195,8 +195,8 @@ namespace WeltaDor
             {
                 return unitCalibrationMode;
             }
-            // During XML deserialization DataAccessor is still null, so only the field is set and
-            // no value reaches the accessor.
+            // During XML deserialization DataAccessor is still null, so only the field is set;
+            // ReadData hands it on once the accessor is attached.
             set
             {
                 unitCalibrationMode = value;
@@ -312,6 +312,8 @@ namespace WeltaDor
                                     re.SpriFileSize = new FileInfo(url).Length;
                                 }
                             }
+                            // Hands the stored unit mode and drift reference to the new accessor.
+                            if (re?.DataAccessor != null) { re.UnitCalibrationMode = re.unitCalibrationMode; re.DriftProfileReference = re.driftProfileReference; }
                             return re;
                         }
                     }
