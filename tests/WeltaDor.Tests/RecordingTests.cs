@@ -26,8 +26,9 @@ public class RecordingTests : IDisposable
         Directory.Delete(dir, true);
     }
 
+    /// <summary>The MariaDB test database that .ci/run creates, unless RALMERA_TEST_DB names another.</summary>
     private static string Db => Environment.GetEnvironmentVariable("RALMERA_TEST_DB")
-        ?? throw new InvalidOperationException("RALMERA_TEST_DB is not set: the recording tests need the MariaDB test database");
+        ?? "server=localhost;uid=ralmera_test;pwd=ralmera_test;database=ralmera";
 
     /// <summary>The table keys rows only by spot and batch, so rows of an earlier run would join this one.</summary>
     private static void ClearRows() => 曲线动态处理器.ExecuteNonQuery(
