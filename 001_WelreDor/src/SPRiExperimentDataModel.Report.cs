@@ -36,9 +36,9 @@ public partial class SPRiExperimentDataModel : ObservableObject
                 var vm = wind.DataContext as DockingManagerWindows.ViewModels.WdSelectSpotByPercentageVM;
                 if (vm != null)
                 {
-                    // The dialog's phase list entries are name plus concentration, so the chosen
+                    // The dialog's phase list entries are name, a space and concentration, so the chosen
                     // phase is found by rebuilding that same string.
-                    selectedPhase = phases.Where(it => it.Name + it.ConcentrationAnyType == vm.PhaseNames[vm.SelectIndex]).First();
+                    selectedPhase = phases.Where(it => it.Name + " " + it.ConcentrationAnyType == vm.PhaseNames[vm.SelectIndex]).First();
                     percentage = vm.Percentage;
                 }
             }
