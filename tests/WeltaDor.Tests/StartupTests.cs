@@ -5,6 +5,7 @@ using Xunit;
 namespace WeltaDor.Tests;
 
 /// <summary>The core code the program's start runs: the process interlock and the activation gate.</summary>
+[Collection("AppData")]
 public class StartupTests
 {
     [Fact]

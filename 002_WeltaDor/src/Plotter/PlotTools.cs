@@ -142,10 +142,9 @@ namespace WeltaDor.Plotter
                             {
                                 for (int i = 0; i < ydats.Length; i++)
                                 {
-                                    // Fitted y values are placed at absolute frame st + i. They
-                                    // are assigned rather than summed, so a later spot's segment
-                                    // replaces an earlier one at the same frames.
-                                    avgFittedCurveY[st + i] = ydats[i];
+                                    // Fitted y values are summed at absolute frame st + i, like
+                                    // the curves, and become the group mean below.
+                                    avgFittedCurveY[st + i] += ydats[i];
                                 }
                             }
                         }
