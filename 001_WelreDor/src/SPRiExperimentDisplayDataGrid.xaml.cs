@@ -724,6 +724,73 @@ namespace WelreDor
 
         }
 
+        private void CurveFittingExport_Click(object sender, RoutedEventArgs e) => DataContextTyped?.CurveFittingExport();
+
+        /// <summary>
+        /// Histogram of the selected cells' values, read as the cells show them, in WdHistogram.
+        /// </summary>
+        private void Histogram_Click(object sender, RoutedEventArgs e)
+        {
+            var values = SelectedCells.Select(c => c.Column.Header is FittingResultGroup fg
+                    ? ExperimentDataGridIndexer.RetriveValue(c.Item as IGrouping<string, SampleSpotDisplayModel>, fg, CellValueMode)
+                    : ExperimentDataGridIndexer.RetriveValue(c.Item as IGrouping<string, SampleSpotDisplayModel>, c.Column.Header as SampleFlowPhase, CellValueMode, DataContextTyped))
+                .Where(v => v.HasValue && !double.IsNaN(v.Value)).Select(v => v.Value).ToList();
+            if (values.Count == 0)
+                return;
+            var hist = ScottPlot.Statistics.Histogram.WithBinCount(20, values.Min(), values.Max() + (values.Max() - values.Min()) / 20 + 1e-9);
+            hist.AddRange(values);
+            Plot plt = new Plot();
+            plt.Add.Histogram(hist);
+            new DockingManagerWindows.WdHistogram(new System.Drawing.Bitmap(new System.IO.MemoryStream(plt.GetImageBytes(600, 400, ScottPlot.ImageFormat.Png)))).Show();
+        }
+
+        /// <summary>
+        /// Curve overview (ShowCurved) of the spot group and phase picked in WdExportSelect,
+        /// which starts on the current cell's row and column.
+        /// </summary>
+        private void ShowCurved_Click(object sender, RoutedEventArgs e)
+        {
+            var phases = DataContextTyped?.SampleFlowPhases?.ToList();
+            if (phases == null)
+                return;
+            var wd = new DockingManagerWindows.WdExportSelect(DataContextTyped.SampleSpotGroups.Select(s => s.Key).ToList(), phases.Select(s => s.ToString()).ToList());
+            var vm = (DockingManagerWindows.ViewModels.WdExportSelectVM)wd.DataContext;
+            vm.SpotsSelectItem = (CurrentItem as SpotGroup)?.Key;
+            vm.PhaseSelectItem = (CurrentColumn?.Header as SampleFlowPhase)?.ToString();
+            if (wd.ShowDialog() != true)
+                return;
+            var plot = DataContextTyped.ShowCurved(DataContextTyped.SampleSpotGroups.Where(s => s.Key == vm.SpotsSelectItem).SelectMany(s => s), phases.ElementAtOrDefault(vm.PhaseData.IndexOf(vm.PhaseSelectItem)));
+            if (plot != null)
+                new[] { plot.Plot }.ShowPlots(vm.SpotsSelectItem);
+        }
+
+        /// <summary>
+        /// WdSetDataGridColor sets MaxValue, the value at which the cell shading is full.
+        /// </summary>
+        private void ColorScale_Click(object sender, RoutedEventArgs e)
+        {
+            var wd = new DockingManagerWindows.WdSetDataGridColor(MaxValue);
+            ((DockingManagerWindows.ViewModels.WdSetDataGridColorVM)wd.DataContext).UpdateCellColor += (s, a) => MaxValue = a.Max;
+            wd.ShowDialog();
+        }
+
+        /// <summary>
+        /// WdSetHeaderName renames the column's phase or fit group (the menu item's DataContext).
+        /// </summary>
+        private void RenameHeader_Click(object sender, RoutedEventArgs e)
+        {
+            var header = (sender as FrameworkElement)?.DataContext;
+            var wd = new DockingManagerWindows.WdSetHeaderName((header as SampleFlowPhase)?.Name ?? (header as FittingResultGroup)?.Key ?? "");
+            if (wd.ShowDialog() != true)
+                return;
+            var name = ((DockingManagerWindows.ViewModels.WdSetHeaderNameVM)wd.DataContext).HeaderName;
+            if (header is SampleFlowPhase phase)
+                phase.Name = name;
+            else if (header is FittingResultGroup group)
+                group.Key = name;
+            DataContextTyped?.RefreshData();
+        }
+
         /// <summary>
         /// Compares rows by a numeric value in descending order, or by name ascending when
         /// IsRowName is set. The default functions return 0 and "", so a comparer given no function
