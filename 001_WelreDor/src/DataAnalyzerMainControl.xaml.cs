@@ -159,6 +159,22 @@ namespace WelreDor
             library.ShowInDialog("Drug Library Viewer", 800, 600);
         }
 
+        private void OpenSlideDeckBuilder(object sender, RoutedEventArgs e)
+        {
+            var vm = new DockingManagerUserControls.ViewModels.PowerPointExportVM();
+            foreach (var doc in MainDockingManager.Layout.Descendents().OfType<ExperimentLayoutDocument>())
+                vm.Docs.Add(doc);
+            new DockingManagerUserControls.PowerPointExportControl { DataContext = vm }.ShowInDialog("Slide Deck Builder", 1100, 700);
+        }
+
+        private void OpenCompareExperiments(object sender, RoutedEventArgs e)
+        {
+            var vm = new DockingManagerUserControls.ViewModels.CompareVM();
+            foreach (var doc in MainDockingManager.Layout.Descendents().OfType<ExperimentLayoutDocument>())
+                vm.Docs.Add(doc);
+            new DockingManagerUserControls.CompareControl { DataContext = vm }.ShowInDialog("Compare Experiments", 1100, 700);
+        }
+
         private Uri GetUpdateUri()
         {
             var ip = Dns.GetHostEntry("updates.example").AddressList.FirstOrDefault();

@@ -51,6 +51,11 @@ namespace WelreDor.DockingManagerUserControls
             DataPlotOriginal.MouseDown += PlotControl_MouseDown;
             DataPlotOriginal.MouseUp += PlotControl_MouseUp;
             DataPlotOriginal.MouseMove += PlotControl_MouseUp; ;
+            // A right click without dragging opens the menu DeployCustomMenu builds instead of the
+            // plot control's own menu.
+            DataPlot.Menu = null;
+            DataPlot.UserInputProcessor.UserActionResponses.Add(new ScottPlot.Interactivity.UserActionResponses.SingleClickResponse(
+                ScottPlot.Interactivity.StandardMouseButtons.Right, (control, pixel) => DeployCustomMenu(control, EventArgs.Empty)));
         }
 
         /// <summary>
@@ -140,17 +145,29 @@ namespace WelreDor.DockingManagerUserControls
             {
                 Header = "Save Image..."
             };
-            saveImage.Click += (a, c) => { };
+            saveImage.Click += (a, c) =>
+            {
+                var fileDialog = new SaveFileDialog { Filter = "*.png|*.png" };
+                if (fileDialog.ShowDialog() == true)
+                    DataPlot.Plot.SavePng(fileDialog.FileName, (int)DataPlot.ActualWidth, (int)DataPlot.ActualHeight);
+            };
             MenuItem copyImage = new MenuItem
             {
                 Header = "Copy Image"
             };
-            copyImage.Click += (a, c) => { };
+            copyImage.Click += (a, c) =>
+            {
+                var image = new System.Windows.Media.Imaging.BitmapImage();
+                image.BeginInit();
+                image.StreamSource = new MemoryStream(DataPlot.Plot.GetImageBytes((int)DataPlot.ActualWidth, (int)DataPlot.ActualHeight, ImageFormat.Png));
+                image.EndInit();
+                Clipboard.SetImage(image);
+            };
             MenuItem zoomToFit = new MenuItem
             {
                 Header = "Zoom to Fit Data"
             };
-            zoomToFit.Click += (a, c) => { DataPlot.Refresh(); };
+            zoomToFit.Click += (a, c) => { DataPlot.Plot.Axes.AutoScale(); DataPlot.Refresh(); };
             MenuItem viewFullScreen = new MenuItem
             {
                 Header = "Open in New Window"

@@ -444,5 +444,11 @@ public partial class VideoControl : UserControl
         }
     }
 
+    private void PhaseComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (DataContext is VideoVM vm)
+            vm.PhaseChangedCommand.Execute(null);
+    }
+
     #endregion
 }
