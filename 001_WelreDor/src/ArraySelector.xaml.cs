@@ -17,6 +17,9 @@ namespace WelreDor
         public ArraySelector()
         {
             InitializeComponent();
+            DataContext = new ArraySelectorDataModel();
+            // A rename raises UpdateDataGrid so the spot table shows the new names.
+            DataModel.UpdateDataGrid = (s, e) => SpotsGrid.Items.Refresh();
         }
 
         #region Dependency Property        

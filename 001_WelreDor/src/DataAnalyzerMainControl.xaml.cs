@@ -159,6 +159,46 @@ namespace WelreDor
             library.ShowInDialog("Drug Library Viewer", 800, 600);
         }
 
+        /// <summary>
+        /// Setups of the experiment last made current; its archive is opened read-only, so only
+        /// the entries editable while analysing can change, and only in memory (reports read them).
+        /// </summary>
+        private void ExperimentSetupsClick(object sender, RoutedEventArgs e)
+        {
+            LocalCache.CurrentDataAccessor?.ExperimentSetups.EditInDialog(false, true);
+        }
+
+        private void ExperimentParameterEditorClick(object sender, RoutedEventArgs e)
+        {
+            new GeneralPurposedControls.ExperimentParameterEditor().ShowInDialog("Experiment Parameters");
+        }
+
+        private void KineticsSettingsClick(object sender, RoutedEventArgs e)
+        {
+            new KineticsSettings { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        private void MultiExposureAnalysisClick(object sender, RoutedEventArgs e)
+        {
+            new MultiExposureAnalysis { DataContext = new MultiExposureAnalysisDataModel() }.ShowInDialog("Multi-Exposure Analysis");
+        }
+
+        private void ScanCalibratorClick(object sender, RoutedEventArgs e)
+        {
+            var dlg = new OpenFileDialog { Filter = "*sprscanraw.mov|*sprscanraw.mov" };
+            if (dlg.ShowDialog() == true)
+            {
+                try
+                {
+                    SPRScan.ScanCalibrator.LoadVideo(dlg.FileName).ShowDialog();
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
+            }
+        }
+
         private Uri GetUpdateUri()
         {
             var ip = Dns.GetHostEntry("updates.example").AddressList.FirstOrDefault();

@@ -70,6 +70,8 @@ namespace WelreDor.ArraySelection
             // DraggingRectInit must run after ThickLineThicknessBinding is built because it
             // applies that binding.
             InitializeComponent();
+            // The control makes its own model; DataContextChanged then subscribes the canvas to it.
+            DataContext = new ArraySelectorAutoDataModel();
             // init binding
             this.ThinLineThicknessBinding = new Binding("ScaleX")
             {

@@ -606,7 +606,7 @@ namespace WelreDor.DockingManagerDataModels
         [RelayCommand]
         public void AnalyzeVideos()
         {
-            var content = new Reanalysis();
+            var content = new Reanalysis() { DataContext = new ReanalysisDataModel() };
             content.ShowInDialog("Reanalyze Video", 800, 600);
         }
 
