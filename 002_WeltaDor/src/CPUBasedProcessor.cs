@@ -51,7 +51,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
 
     /// <summary>
     /// fileURL is the base path without an extension, used for the .zip and .mov files. dirURL is
-    /// the recording directory and always ends in a backslash.
+    /// the recording directory and always ends in a directory separator (a backslash on Windows).
     /// </summary>
     private string dirURL, fileURL;
 
@@ -119,11 +119,11 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
     public CPUBasedProcessor(string url, int[,,] indPt, int[,,] indSat, float eps, int fps = 1, Size? size = null)
     {
         // Removes trailing '/' characters and then trailing '\\' characters, so dirURL gets a
-        // single appended backslash.
+        // single appended directory separator.
         url = url.TrimEnd('/');
         url = url.TrimEnd('\\');
         fileURL = url;
-        dirURL = url + "\\";
+        dirURL = url + Path.DirectorySeparatorChar;
         // The grid size comes from the first two dimensions of the point-index array. The third
         // dimension holds each spot's pixel list.
         NRow = indPt.GetLength(0);           
@@ -297,7 +297,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
         url = url.TrimEnd('/');
         url = url.TrimEnd('\\');
         fileURL = url;
-        dirURL = url + "\\";
+        dirURL = url + Path.DirectorySeparatorChar;
 
         FileDescription = url;
         FPS = fps;
@@ -924,11 +924,12 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
     }
 
     /// <summary>
-    /// Returns spot, satellite and their difference for one spot. The optional steps run in order:
+    /// Returns spot, spot minus satellite (the stored "s" curve) and satellite (their difference)
+    /// for one spot. The optional steps run in order:
     /// denoise, drift subtraction scaled by the spot's DriftFactors entry, then unit conversion.
-    /// The satellite curve is recomputed as spot minus difference only when units are converted.
+    /// Spot minus satellite is recomputed from the converted curves only when units are converted.
     /// </summary>
-    public (double[] OriginalReadOuts, double[] BackgroundReadOuts, double[] SubtractedReads) this[SampleSpot sp, bool denoise = true, bool correctDrift = true, UnitMode unitCorrection = UnitMode.Default]
+    public (double[] OriginalReadOuts, double[] SubtractedReads, double[] BackgroundReadOuts) this[SampleSpot sp, bool denoise = true, bool correctDrift = true, UnitMode unitCorrection = UnitMode.Default]
     {
         get
         {
