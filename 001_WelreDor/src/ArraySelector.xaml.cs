@@ -1,8 +1,10 @@
 /*
- * Hosts a scroll viewer above a Close button and publishes three dependency properties for callers
- * to set or bind: two boolean flags that start true and one untyped settings object. The close
- * button and the typed data context are exposed as read-only properties, so an owner can attach
- * its own close handling and reach the model.
+ * Hosts the image in a zoomable scroll viewer, with the control panel, the settings object and the
+ * spot table beside it, above a Close button, and makes its own ArraySelectorDataModel. It
+ * publishes three dependency properties for callers to set or bind: two boolean flags that start
+ * true (editor panel and Close button shown) and one untyped settings object. The close button
+ * and the typed data context are exposed as read-only properties, so an owner can attach its own
+ * close handling and reach the model.
  */
 using System.Windows;
 using System.Windows.Controls;

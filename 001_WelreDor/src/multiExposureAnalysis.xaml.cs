@@ -1,5 +1,5 @@
 /*
- * User control for multi-exposure analysis that only loads its markup, which is an empty grid.
+ * User control for multi-exposure analysis: a button bound to its model's LoadImagesCommand.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Windows;
