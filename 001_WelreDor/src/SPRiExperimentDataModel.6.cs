@@ -257,6 +257,8 @@ namespace WelreDor
                     // Spots with no readouts, or whose first 40 original readouts are all zero,
                     // are skipped without advancing progress.
                     if (originalData == null || !originalData.Take(40).Any(s => s != 0)) return;
+                    // The spot's curve is read once and shared by its groups' fits.
+                    var curve = getCurve(spot);
 
                     // Each group is fitted in parallel and writes only its own grid slot for this
                     // spot, so no two iterations share a target. The success flag from FitCurve is
@@ -264,7 +266,7 @@ namespace WelreDor
                     Parallel.For(0, fittingPhaseGroupTodo.Count, i =>
                     {
                         var phases = phaseData[i];
-                        var kinetics = fitter.FitCurve(getCurve(spot), null, phases);
+                        var kinetics = fitter.FitCurve(curve, null, phases);
                         fittingPhaseGroupTodo[i].FittingResults[spot.Row][spot.Col] = kinetics;
                     });
 
