@@ -42,8 +42,7 @@ namespace WelreDor
 
             Func<SampleSpot, double[]> getCurve = spot => dataAccessor[spot, true, true, default(UnitMode)].Item2;
 
-            // The total is set inside the task, so the count passed here is only its starting
-            // value.
+            // The total is set inside the task; until then it keeps its starting value of 1.
             var progress = ProgressBarManager.InitProgress(nameof(AnalyzeKinetics));
 
             Task.Run(() =>
