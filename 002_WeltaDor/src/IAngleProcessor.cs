@@ -1,17 +1,10 @@
 /*
  * Brightness computations over a set of frames of type T; AngleProcessorPlain implements it for
- * byte[,] frames.
+ * byte[,] frames. Nothing calls through the interface, so it declares no members.
  */
-using System.Drawing;
-
 namespace WeltaDor
 {
     public interface IAngleProcessor<T>
     {
-        float ComputeSingleImage(T image, Point? leftTop = null, Point? rightBot = null);
-
-        float[] ComputeCurve(Point? leftTop = null, Point? rightBot = null);
-
-        float[,] ComputeHistogram(int threshold, int estimationLower, int estimationUpper);
     }
 }

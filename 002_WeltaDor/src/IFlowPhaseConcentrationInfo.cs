@@ -1,13 +1,10 @@
 /*
- * The concentration of a flow phase in its several forms. SampleFlowPhase implements it.
+ * The concentration of a flow phase in its several forms. SampleFlowPhase implements it; nothing
+ * calls through the interface, so it declares no members.
  */
 namespace WeltaDor
 {
     public interface IFlowPhaseConcentrationInfo
     {
-        float Concentration { get; set; }
-        float ConcentrationMgMl { get; set; }
-        float ConcentrationMicroMolar { get; set; }
-        string ConcentrationWithUnit { get; set; }
     }
 }

@@ -1,12 +1,10 @@
 /*
- * The band and ratio limits of the spot filter of a flow phase. SampleFlowPhase implements it.
+ * The band and ratio limits of the spot filter of a flow phase. SampleFlowPhase implements it;
+ * nothing calls through the interface, so it declares no members.
  */
 namespace WeltaDor
 {
     public interface IFlowPhaseFilterRules
     {
-        float LowCut { get; set; }
-        float HighCut { get; set; }
-        float EndCut { get; set; }
     }
 }

@@ -1,12 +1,10 @@
 /*
- * Holder of the image-subtraction views kept with a recording.
+ * Holder of the image-subtraction views kept with a recording. CPUBasedProcessor implements it;
+ * nothing calls through the interface, so it declares no members.
  */
-using System.Collections.ObjectModel;
-
 namespace WeltaDor
 {
     public interface IImgSubList
     {
-        ObservableCollection<ImageSubstractionView> ImgSubList { get; }
     }
 }

@@ -1,6 +1,6 @@
 /*
  * A curve source that keeps named metadata entries beside its curves. CPUBasedProcessor
- * implements it over its zip archive.
+ * implements it over its zip archive; WriteFlowphaseMeta writes through it.
  */
 using System;
 using System.IO;
@@ -11,7 +11,5 @@ namespace WeltaDor
     public interface IIntergratedProcessor
     {
         void WriteMeta(string entryURL, Action<Stream> writer, CompressionLevel compression = CompressionLevel.Optimal);
-
-        void ReadMeta(string entryURL, Action<Stream> reader);
     }
 }

@@ -1,17 +1,10 @@
 /*
- * A grid of spot centres looked up by row and column. SpotMatrixLookupable implements it.
+ * A grid of spot centres looked up by row and column. SpotMatrixLookupable implements it; nothing
+ * calls through the interface, so it declares no members.
  */
-using OpenCvSharp;
-
 namespace WeltaDor
 {
     public interface ISpotMatrix
     {
-        int NRow { get; }
-        int NCol { get; }
-        Point this[int id0, int id1] { get; }
-
-        int GetLength(int dimension);
-        (int, int)? LookUp(Point target, int L1Tolerance = 16);
     }
 }

@@ -1,18 +1,10 @@
 /*
- * One statistic over a set of readouts: its name, mean and spread, and how many values passed or
- * were abnormal. StatisticBase implements it.
+ * One statistic over a set of readouts. StatisticBase implements it; nothing calls through the
+ * interface, so it declares no members.
  */
-using System;
-
 namespace WeltaDor
 {
     public interface IStatisticPice
     {
-        String ValueName { get; }
-        float Mean { get; }
-        float StanderDeviation { get; }
-        Int32 TotalCount { get; }
-        Int32 AbnormalCount { get; }
-        Int32 PassedCount { get; }
     }
 }

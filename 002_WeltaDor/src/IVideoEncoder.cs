@@ -1,18 +1,10 @@
 /*
- * Frame-by-frame video encoder; FfmpegVideoEncoder implements it for FFmpeg frames.
+ * Frame-by-frame video encoder; FfmpegVideoEncoder implements it for FFmpeg frames. Nothing calls
+ * through the interface, so it declares no members.
  */
-using System;
-
 namespace WeltaDor
 {
-    public interface IVideoEncoder<T> : IDisposable
+    public interface IVideoEncoder<T>
     {
-        long FrameCounter { get; }
-
-        void Init();
-
-        long EncodeFrame(ref T frame);
-
-        T EmptyFrame();
     }
 }
