@@ -134,8 +134,7 @@ namespace WeltaDor
         /// <summary>
         /// Names of the visibility levels from the fewest shown entries to the most.
         /// </summary>
-        public static IReadOnlyList<string> VisibilitySortedNames { get; } =
-            Enum.GetValues(typeof(VisibilityType)).Cast<VisibilityType>().OrderBy(s => (int)s).Select(s => s.ToString()).ToArray();
+        public static IReadOnlyList<string> VisibilitySortedNames { get; } = Enum.GetNames(typeof(VisibilityType));
 
         /// <summary>
         /// The catalogue entry with this code name. A code name the catalogue does not know (for
@@ -155,8 +154,6 @@ namespace WeltaDor
         public override bool Equals(object obj) => Equals(obj as ExperimentSetupEntry);
 
         public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(CodeName);
-
-        public override string ToString() => CodeName;
     }
 
     public static class ExperimentSetupEntryExtensions

@@ -54,7 +54,7 @@ namespace WeltaDor
             var filtered = phases.FirstOrDefault(s => s.AssosiatedFilterResults != null)?.AssosiatedFilterResults;
             var group = filtered == null
                 ? new FittingResultGroup()
-                : new FittingResultGroup(filtered.Length, filtered.Max(s => s?.Length ?? 0));
+                : new FittingResultGroup(filtered.Length, filtered[0].Length);
             group.FittingPhases = phases;
             group.Key = phases.FirstOrDefault()?.Name ?? "";
             return group;

@@ -10,18 +10,14 @@ namespace com.epam.indigo
 {
     public class Indigo
     {
-        internal readonly Dictionary<string, object> options = new();
-
-        public Indigo()
-        {
-        }
+        private readonly Dictionary<string, bool> options = new();
 
         public void setOption(string name, bool value)
         {
             options[name] = value;
         }
 
-        internal bool GetBoolOption(string name) => options.TryGetValue(name, out var value) && value is bool b && b;
+        internal bool GetBoolOption(string name) => options.TryGetValue(name, out var value) && value;
 
         /// <summary>
         /// The molecules of an SDF file in file order, one per record ended by a "$$$$" line; the

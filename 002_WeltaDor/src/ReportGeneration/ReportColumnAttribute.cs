@@ -21,7 +21,7 @@ namespace WeltaDor.ReportGeneration
         public ReportColumnAttribute(int columnSort, string customName = "", bool flag = false)
         {
             ColumnSort = columnSort;
-            CustomName = customName ?? "";
+            CustomName = customName;
         }
     }
 }
