@@ -10,8 +10,8 @@ using Xunit;
 namespace WeltaDor.Tests;
 
 /// <summary>
-/// Extract, screen, fit, report and import (jobs 31–51) through the core code the experiment
-/// document's commands run.
+/// Extract, screen, report and import (jobs 31–51) through the core code the experiment
+/// document's commands run; the kinetic fits are in ToolsTests.
 /// </summary>
 public class AnalysisTests : IDisposable
 {
@@ -91,56 +91,6 @@ public class AnalysisTests : IDisposable
         Assert.Equal(0.2, groupMean.AssosiationReadOut, 4);
         Assert.Equal(0.1, groupSd.AssosiationReadOut, 4);
         accessor.Dispose();
-    }
-
-    [Fact]
-    public void KineticFitFindsTheRatesTheCurveWasMadeWith()
-    {
-        // Three injections of one analyte, each 2000 frames apart at 8 fps, made from the core's own
-        // one-site model curve with kon 3e5 /M/s, koff 0.02 /s and RMax 2 on a baseline of 5.
-        var truth = new SampleSpotKinetics(2f, 0, -(float)Math.Log10(3e5), -(float)Math.Log10(0.02));
-        var concentrations = new[] { 2e-8f, 5e-8f, 1.5e-7f };
-        var phases = concentrations.Select((c, i) => new SampleFlowPhase(2000 * i, 2000 * i + 200, 2000 * i + 1400, 2000 * i + 1900, 2000 * i + 1950, 2000 * i + 1990, c, float.NaN, "Analyte")).ToList();
-        var curve = Enumerable.Repeat(5.0, 6000).ToArray();
-        foreach (var phase in phases)
-        {
-            var model = truth.ComputeFittingCurve(phase, 8);
-            for (int i = 0; i < model.Length; i++) curve[phase.T0 + i] += model[i];
-        }
-
-        var fit = Kinetics.一元拟合(curve, phases);
-
-        Assert.True(fit.IsFittingSuccessful);
-        Assert.Equal(Math.Log10(0.02), -fit.PKOff1, 1);
-        Assert.Equal(Math.Log10(3e5), -fit.PKOn1, 1);
-        Assert.Equal(2.0, fit.RMax, 1);
-        Assert.Equal(Math.Log10(0.02 / 3e5), -fit.PKD, 1);
-
-        // Fit quality against the curve: the model itself fits perfectly, a halved one does not.
-        truth.PlottingData = phases.Select(p => (p.T0, p.T0 + p.TEnd, 5f, truth.ComputeFittingCurve(p, 8).Select(v => (float)v).ToArray())).ToList();
-        truth.ComputeFitQuality(curve);
-        Assert.Equal(1.0, truth.QualityRSq, 4);
-        truth.PlottingData = truth.PlottingData.Select(x => (x.xStart, x.xEnd, x.startLevel, x.data.Select(v => v / 2).ToArray())).ToList();
-        truth.ComputeFitQuality(curve);
-        Assert.True(truth.QualityRSq < 0.9);
-        var residuals = truth.PlottingData.SelectMany(x => x.data.Select((v, i) => v + x.startLevel - curve[x.xStart + i])).ToArray();
-        Assert.Equal(Math.Sqrt(residuals.Average(r => r * r)), truth.QualityChi, 3);
-    }
-
-    [Fact]
-    public void EquilibriumFitFindsKdAndRmax()
-    {
-        // Plateaus Rmax·C/(C + KD) with KD 1e-7 and RMax 3, reached at once after TStart.
-        var concentrations = new[] { 3e-8f, 1e-7f, 3e-7f };
-        var phases = concentrations.Select((c, i) => new SampleFlowPhase(1000 * i, 1000 * i + 100, 1000 * i + 600, 1000 * i + 800, 1000 * i + 900, 1000 * i + 950, c, float.NaN, "Analyte")).ToList();
-        var curve = new double[3000];
-        foreach (var phase in phases)
-            for (int f = phase.T0 + phase.TStart; f < phase.T0 + phase.TPeak; f++) curve[f] = 3 * phase.Concentration / (phase.Concentration + 1e-7);
-
-        var fit = EquilibriumBasedKinetics.BuildFromRaw(curve, phases);
-
-        Assert.Equal(7, fit.PKD, 3);
-        Assert.Equal(3, fit.RMax, 3);
     }
 
     [Fact]
