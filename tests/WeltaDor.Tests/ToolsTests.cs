@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using ScottPlot;
 using WeltaDor;
 using WeltaDor.Chemistry;
@@ -60,34 +59,17 @@ public class ToolsTests : IDisposable
         Assert.Equal(new[] { ("Infection", 1.0), ("Pain", 3.0) }, indications.Slices.Select(s => (s.Label, s.Value)).ToArray());
     }
 
-    /// <summary>
-    /// A recorded archive of a 2 × 2 grid: each given cell has its spot ("p") and satellite ("s")
-    /// curve, and the general meta gives FPS 1 and the frame count.
-    /// </summary>
-    private string WriteArchive(int frames, params (int row, int col, Func<int, float> spot, Func<int, float> sat)[] cells)
-    {
-        var path = Path.Combine(dir, "run.zip");
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        foreach (var (row, col, spot, sat) in cells)
-        {
-            foreach (var (kind, curve) in new[] { ("p", spot), ("s", sat) })
-            {
-                using var writer = new BinaryWriter(zip.CreateEntry($"{row}-{col}-{kind}.curve").Open());
-                for (int i = 0; i < frames; i++) writer.Write(curve(i));
-            }
-        }
-        using var meta = new StreamWriter(zip.CreateEntry("generalMeta").Open());
-        meta.Write($"1\n2\n2\n{frames}");
-        return path;
-    }
-
     [Fact]
     public void PlotExportRowsAreBaselineShiftedMeansPerSpotName()
     {
-        var path = WriteArchive(60,
-            (0, 0, i => 10 + i, i => 2),
-            (0, 1, i => 20 + i, i => 4),
-            (1, 0, i => 5, i => i < 30 ? 1 : 2));
+        // A 2 × 2 archive at 1 fps; (1, 1) repeats (1, 0) and is not plotted.
+        float[] Curve(Func<int, float> f) => Enumerable.Range(0, 60).Select(f).ToArray();
+        var path = TestArchive.Write(Path.Combine(dir, "run.zip"), 2, 2, (r, c) => (r, c) switch
+        {
+            (0, 0) => (Curve(i => 10 + i), Curve(i => 2)),
+            (0, 1) => (Curve(i => 20 + i), Curve(i => 4)),
+            _ => (Curve(i => 5), Curve(i => i < 30 ? 1 : 2)),
+        });
         using var processor = new CPUBasedProcessor(path, readOnly: true);
         var spots = new List<SampleSpotDisplayModel>
         {
