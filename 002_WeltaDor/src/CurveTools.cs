@@ -13,12 +13,12 @@ namespace WeltaDor
     public static class CurveTools
     {
         /// <summary>
-        /// Subtracts from every point the mean of the span points starting at index at, and returns
-        /// that mean. For example, [2, 4, 6, 8] torn at 1 with span 2 has mean 5 and becomes
-        /// [-3, -1, 1, 3]. A window reaching past the curve throws IndexOutOfRangeException and
-        /// leaves the curve as it was; a span of 0 gives a NaN mean.
+        /// Subtracts from every point the mean of the span points starting at index at. For example,
+        /// [2, 4, 6, 8] torn at 1 with span 2 has mean 5 and becomes [-3, -1, 1, 3]. A window
+        /// reaching past the curve throws IndexOutOfRangeException and leaves the curve as it was;
+        /// a span of 0 gives a NaN mean.
         /// </summary>
-        public static double Tear(this double[] curve, int at, int span)
+        public static void Tear(this double[] curve, int at, int span)
         {
             double sum = 0;
             for (int i = 0; i < span; i++)
@@ -30,11 +30,10 @@ namespace WeltaDor
             {
                 curve[i] -= tear;
             }
-            return tear;
         }
 
         /// <inheritdoc cref="Tear(double[], int, int)"/>
-        public static float Tear(this float[] curve, int at, int span)
+        public static void Tear(this float[] curve, int at, int span)
         {
             double sum = 0;
             for (int i = 0; i < span; i++)
@@ -46,19 +45,17 @@ namespace WeltaDor
             {
                 curve[i] -= tear;
             }
-            return tear;
         }
 
         /// <summary>
         /// Reads 4-byte little-endian floats, as BinaryWriter writes them, from the stream into the
-        /// array until it is full or the stream ends, and returns how many were read. A stream that
-        /// ends early leaves the rest of the array as it was.
+        /// array until it is full or the stream ends. A stream that ends early leaves the rest of the
+        /// array as it was.
         /// </summary>
-        public static int ReadToFloatArray(this Stream stream, float[] destination)
+        public static void ReadToFloatArray(this Stream stream, float[] destination)
         {
             var bytes = MemoryMarshal.AsBytes(destination.AsSpan());
-            var read = stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
-            return read / sizeof(float);
+            stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
         }
     }
 }
