@@ -74,7 +74,6 @@ namespace AvalonDock
                     tab.Content = content.Content;
                     break;
                 case nameof(LayoutContent.IsSelected) when content.IsSelected:
-                case nameof(LayoutContent.IsActive) when content.IsActive:
                     Select(content);
                     break;
             }

@@ -9,8 +9,8 @@ namespace AvalonDock.Layout
 {
     /// <summary>
     /// A document or anchorable: a title and a piece of content shown as one tab. IsSelected is
-    /// the tab shown in its pane; IsActive is the one content of the whole layout that has the
-    /// focus (LayoutRoot.ActiveContent). Only the descriptive fields go to XML; Content does not.
+    /// the tab shown in its pane; the one content of the whole layout that has the focus is
+    /// LayoutRoot.ActiveContent. Only the descriptive fields go to XML; Content does not.
     /// </summary>
     public abstract class LayoutContent : LayoutElement, IXmlSerializable
     {
@@ -19,7 +19,6 @@ namespace AvalonDock.Layout
         private object _content;
         private string _contentId;
         private bool _isSelected;
-        private bool _isActive;
         private bool _canClose = true;
         private string _description;
         private DateTime? _lastActivationTimeStamp;
@@ -85,36 +84,6 @@ namespace AvalonDock.Layout
                     }
                 }
                 RaisePropertyChanged(nameof(IsSelected));
-            }
-        }
-
-        /// <summary>
-        /// Activating a content selects it, stamps the time and makes it the ActiveContent of its
-        /// root; the root in turn deactivates the content that was active before.
-        /// </summary>
-        public bool IsActive
-        {
-            get => _isActive;
-            set
-            {
-                if (_isActive == value)
-                    return;
-                RaisePropertyChanging(nameof(IsActive));
-                _isActive = value;
-                if (value)
-                {
-                    IsSelected = true;
-                    LastActivationTimeStamp = DateTime.Now;
-                }
-                RaisePropertyChanged(nameof(IsActive));
-                var root = Root;
-                if (root != null)
-                {
-                    if (value)
-                        root.ActiveContent = this;
-                    else if (root.ActiveContent == this)
-                        root.ActiveContent = null;
-                }
             }
         }
 

@@ -32,7 +32,7 @@ namespace AvalonDock.Layout
                 var newRoot = Root;
                 if (oldRoot != newRoot)
                 {
-                    oldRoot?.OnElementRemoved(this);
+                    oldRoot?.OnElementRemoved();
                     newRoot?.OnElementAdded(this);
                 }
                 else

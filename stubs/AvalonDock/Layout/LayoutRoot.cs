@@ -3,19 +3,16 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Xml;
 using System.Xml.Schema;
-using System.Xml.Serialization;
 
 namespace AvalonDock.Layout
 {
     /// <summary>
     /// Top of the layout tree: the root panel, the four anchor sides, the floating windows and the
     /// hidden anchorables, plus which content is active. A new root holds a panel with one empty
-    /// document pane. Every node that joins or leaves the tree is reported through ElementAdded
-    /// and ElementRemoved.
+    /// document pane. Every node that joins the tree is reported through ElementAdded.
     /// </summary>
-    public class LayoutRoot : LayoutElement, ILayoutContainer, IXmlSerializable
+    public class LayoutRoot : LayoutElement, ILayoutContainer
     {
         private LayoutPanel _rootPanel;
         private LayoutAnchorSide _topSide;
@@ -28,8 +25,6 @@ namespace AvalonDock.Layout
         private LayoutContent _lastFocusedDocument;
 
         public event EventHandler<LayoutElementEventArgs> ElementAdded;
-
-        public event EventHandler<LayoutElementEventArgs> ElementRemoved;
 
         /// <summary>Raised after any change of the tree's shape; the DockingManager redraws on it.</summary>
         internal event EventHandler Updated;
@@ -83,8 +78,9 @@ namespace AvalonDock.Layout
         public ObservableCollection<LayoutAnchorable> Hidden => _hidden;
 
         /// <summary>
-        /// The content that has the focus. Setting it deactivates the previous one and activates
-        /// the new one; a document that becomes active is also remembered as LastFocusedDocument.
+        /// The content that has the focus. Setting it selects the new one in its pane and stamps
+        /// its activation time; a document that becomes active is also remembered as
+        /// LastFocusedDocument.
         /// </summary>
         public LayoutContent ActiveContent
         {
@@ -94,12 +90,12 @@ namespace AvalonDock.Layout
                 if (_activeContent == value)
                     return;
                 RaisePropertyChanging(nameof(ActiveContent));
-                var old = _activeContent;
                 _activeContent = value;
-                if (old != null)
-                    old.IsActive = false;
                 if (value != null)
-                    value.IsActive = true;
+                {
+                    value.IsSelected = true;
+                    value.LastActivationTimeStamp = DateTime.Now;
+                }
                 if (value is LayoutDocument)
                     LastFocusedDocument = value;
                 RaisePropertyChanged(nameof(ActiveContent));
@@ -170,99 +166,17 @@ namespace AvalonDock.Layout
         /// A content that left the tree (closed, or inside a removed pane) stops being the active
         /// or last focused one.
         /// </summary>
-        internal void OnElementRemoved(LayoutElement element)
+        internal void OnElementRemoved()
         {
             if (_activeContent != null && _activeContent.Root != this)
                 ActiveContent = null;
             if (_lastFocusedDocument != null && _lastFocusedDocument.Root != this)
                 LastFocusedDocument = null;
-            ElementRemoved?.Invoke(this, new LayoutElementEventArgs(element));
             OnLayoutUpdated();
         }
 
         internal void OnLayoutUpdated() => Updated?.Invoke(this, EventArgs.Empty);
 
         public XmlSchema GetSchema() => null;
-
-        /// <summary>
-        /// Writes RootPanel, TopSide, RightSide, LeftSide, BottomSide, FloatingWindows and Hidden
-        /// as child elements, in that order.
-        /// </summary>
-        public void WriteXml(XmlWriter writer)
-        {
-            writer.WriteStartElement(nameof(RootPanel));
-            RootPanel?.WriteXml(writer);
-            writer.WriteEndElement();
-            foreach (var (name, side) in new[] { (nameof(TopSide), TopSide), (nameof(RightSide), RightSide), (nameof(LeftSide), LeftSide), (nameof(BottomSide), BottomSide) })
-            {
-                writer.WriteStartElement(name);
-                side?.WriteXml(writer);
-                writer.WriteEndElement();
-            }
-            writer.WriteStartElement(nameof(FloatingWindows));
-            foreach (var floatingWindow in _floatingWindows)
-                LayoutXml.WriteElement(writer, floatingWindow);
-            writer.WriteEndElement();
-            writer.WriteStartElement(nameof(Hidden));
-            foreach (var anchorable in _hidden)
-                LayoutXml.WriteElement(writer, anchorable);
-            writer.WriteEndElement();
-        }
-
-        /// <summary>Reads what WriteXml writes; parts missing from the XML stay as they are.</summary>
-        public void ReadXml(XmlReader reader)
-        {
-            reader.MoveToContent();
-            if (reader.IsEmptyElement)
-            {
-                reader.Read();
-                return;
-            }
-            reader.ReadStartElement();
-            while (reader.MoveToContent() == XmlNodeType.Element)
-            {
-                switch (reader.LocalName)
-                {
-                    case nameof(RootPanel):
-                        var panel = new LayoutPanel();
-                        panel.ReadXml(reader);
-                        RootPanel = panel;
-                        break;
-                    case nameof(TopSide):
-                        TopSide = ReadSide(reader);
-                        break;
-                    case nameof(RightSide):
-                        RightSide = ReadSide(reader);
-                        break;
-                    case nameof(LeftSide):
-                        LeftSide = ReadSide(reader);
-                        break;
-                    case nameof(BottomSide):
-                        BottomSide = ReadSide(reader);
-                        break;
-                    case nameof(FloatingWindows):
-                        _floatingWindows.Clear();
-                        foreach (var item in LayoutXml.ReadChildElements(reader))
-                            _floatingWindows.Add((LayoutFloatingWindow)item);
-                        break;
-                    case nameof(Hidden):
-                        _hidden.Clear();
-                        foreach (var item in LayoutXml.ReadChildElements(reader))
-                            _hidden.Add((LayoutAnchorable)item);
-                        break;
-                    default:
-                        reader.Skip();
-                        break;
-                }
-            }
-            reader.ReadEndElement();
-        }
-
-        private static LayoutAnchorSide ReadSide(XmlReader reader)
-        {
-            var side = new LayoutAnchorSide();
-            side.ReadXml(reader);
-            return side;
-        }
     }
 }
