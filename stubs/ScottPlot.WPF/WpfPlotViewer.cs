@@ -11,12 +11,10 @@ namespace ScottPlot.WPF
             Width = width;
             Height = height;
             Title = title;
-            WpfPlot = new WpfPlot();
-            WpfPlot.Reset(plot);
-            Content = WpfPlot;
+            var wpfPlot = new WpfPlot();
+            wpfPlot.Reset(plot);
+            Content = wpfPlot;
         }
-
-        public WpfPlot WpfPlot { get; }
 
         /// <summary>Opens a window showing the plot and returns it.</summary>
         public static WpfPlotViewer Launch(Plot plot, string title = "", int width = 600, int height = 400)
