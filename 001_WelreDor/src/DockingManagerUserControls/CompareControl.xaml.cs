@@ -1,7 +1,7 @@
 /*
  * View of CompareVM: the experiments, spot groups and phases to check, and the bar chart that
  * Generate builds. Generate assigns a new Plot before it adds the bars, so the plot control takes
- * the new Plot at once and draws it again once the command has finished.
+ * the new Plot at once and draws it once the command has finished.
  */
 using System;
 using System.Windows;
@@ -21,7 +21,6 @@ namespace WelreDor.DockingManagerUserControls
             if (sender is ScottPlot.WPF.WpfPlot wpfPlot && e.NewValue is ScottPlot.Plot plot)
             {
                 wpfPlot.Reset(plot);
-                wpfPlot.Refresh();
                 Dispatcher.BeginInvoke(new Action(wpfPlot.Refresh));
             }
         }
