@@ -177,6 +177,9 @@ namespace AvalonDock.Layout
 
         internal void OnLayoutUpdated() => Updated?.Invoke(this, EventArgs.Empty);
 
+        /// <summary>
+        /// The schema part of IXmlSerializable for a derived root that reads and writes itself.
+        /// </summary>
         public XmlSchema GetSchema() => null;
     }
 }
