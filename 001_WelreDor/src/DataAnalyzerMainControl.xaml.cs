@@ -184,6 +184,11 @@ namespace WelreDor
             LocalCache.CurrentDataAccessor?.ExperimentSetups.EditInDialog(false, true);
         }
 
+        private void ExperimentParameterEditorClick(object sender, RoutedEventArgs e)
+        {
+            new GeneralPurposedControls.ExperimentParameterEditor().ShowInDialog("Experiment Parameters");
+        }
+
         private void KineticsSettingsClick(object sender, RoutedEventArgs e)
         {
             new KineticsSettings { Owner = Window.GetWindow(this) }.ShowDialog();
