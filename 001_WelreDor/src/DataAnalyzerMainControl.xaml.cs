@@ -152,6 +152,11 @@ namespace WelreDor
             }
         }
 
+        private void SaveAllClick(object sender, RoutedEventArgs e)
+        {
+            (MainDockingManager.Layout as AnalyzerMasterLayoutRoot)?.AutoSave();
+        }
+
         private void DrugLibrary(object sender, RoutedEventArgs e)
         {
             LibraryViewer library = new();
