@@ -726,6 +726,10 @@ namespace WelreDor
 
         private void CurveFittingExport_Click(object sender, RoutedEventArgs e) => DataContextTyped?.CurveFittingExport();
 
+        private void AnalyzeKinetics_Click(object sender, RoutedEventArgs e) => DataContextTyped?.AnalyzeKinetics(DataContextTyped.SampleSpotGroups.SelectMany(g => g).ToList(), false);
+
+        private void FitCurves_Click(object sender, RoutedEventArgs e) => DataContextTyped?.FitCurves(false);
+
         /// <summary>
         /// Histogram of the selected cells' values, read as the cells show them, in WdHistogram.
         /// </summary>
