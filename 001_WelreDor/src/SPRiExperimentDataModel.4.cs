@@ -195,6 +195,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
             double beta2 = SimpleRegression.FitThroughOrigin(reference, curve2);
             ret[((SampleSpot)region).Row][((SampleSpot)region).Col] = (beta1, beta2);
         }
+        dataAccessor.DriftFactors = ret;
     }
     [RelayCommand]
     private void PerSpotDriftReferenceGlobal()
@@ -247,6 +248,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
             double beta2 = SimpleRegression.FitThroughOrigin(reference, curve2);
             ret[((SampleSpot)region).Row][((SampleSpot)region).Col] = (beta1, beta2);
         }
+        dataAccessor.DriftFactors = ret;
     }
 
     [RelayCommand]
