@@ -20,7 +20,7 @@ namespace WelreDor
     {
         /// <summary>
         /// Returns at once, because the work runs on a thread-pool task; callers see results only
-        /// through the groups' spot slots and the progress reports.
+        /// through the groups' spot slots in FittedKinetics and the progress reports.
         /// </summary>
         public void AnalyzeKinetics(List<SampleSpotDisplayModel> fittingSpots, bool forceFitting)
         {
@@ -37,6 +37,7 @@ namespace WelreDor
                     FittingModelName = CurveFittingModelName,
                     ScreeningSNR = ScreeningSNR
                 }).ToList();
+            foreach (var gp in fittingPhaseGroupTodo) FittedKinetics.Add(gp);
 
             CPUBasedProcessor dataAccessor = GetDataAccessor() as CPUBasedProcessor;
 
