@@ -187,7 +187,7 @@ namespace WelreDor
 
             // Each run from GetPhaseGroups becomes its own result group, so choosing two samples
             // or a repeated concentration produces several groups fitted side by side.
-            var fittingPhaseGroupTodo = GetPhaseGroups(fittingPhases).Select(FittingResultGroup.Create).ToList(); //split the concentrations continuously chosed by user
+            var fittingPhaseGroupTodo = GetPhaseGroups(fittingPhases).Select(s => FittingResultGroup.Create(s, dataAccessor.NRow, dataAccessor.NCol)).ToList(); //split the concentrations continuously chosed by user
             for (int i = 0; i < fittingPhaseGroupTodo.Count; i++)
             {
                 // The index steps back after each RemoveAt so the element that slid into the freed

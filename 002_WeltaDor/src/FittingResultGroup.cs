@@ -45,16 +45,13 @@ namespace WeltaDor
         }
 
         /// <summary>
-        /// A group for these phases, keyed by the first phase's name. The result grid takes the
-        /// size of the first phase's filter results; with no phase filtered yet it stays null.
-        /// The list itself becomes FittingPhases, so removing a phase from it changes the group.
+        /// A group for these phases, keyed by the first phase's name, with an empty result grid of
+        /// nRow rows of nCol spots. The list itself becomes FittingPhases, so removing a phase from
+        /// it changes the group.
         /// </summary>
-        public static FittingResultGroup Create(List<SampleFlowPhase> phases)
+        public static FittingResultGroup Create(List<SampleFlowPhase> phases, int nRow, int nCol)
         {
-            var filtered = phases.FirstOrDefault(s => s.AssosiatedFilterResults != null)?.AssosiatedFilterResults;
-            var group = filtered == null
-                ? new FittingResultGroup()
-                : new FittingResultGroup(filtered.Length, filtered[0].Length);
+            var group = new FittingResultGroup(nRow, nCol);
             group.FittingPhases = phases;
             group.Key = phases.FirstOrDefault()?.Name ?? "";
             return group;
