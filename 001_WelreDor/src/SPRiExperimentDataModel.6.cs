@@ -167,10 +167,10 @@ namespace WelreDor
                 }
                 else if(fittingRange is IList<DataGridCellInfo> cells)
                 {
-                    // For a grid selection, each cell's column header is taken as a phase and each
-                    // row item as a spot group, so fitting covers every spot in the touched rows
-                    // across every touched column, with duplicates removed.
-                    var concentrations = cells.Select(s => (SampleFlowPhase)s.Column.Header).Distinct().ToList();
+                    // For a grid selection, each cell's column header is taken as a phase (a fit
+                    // group's as its phases) and each row item as a spot group, so fitting covers
+                    // every spot in touched rows across every touched column, duplicates removed.
+                    var concentrations = cells.SelectMany(s => (s.Column.Header as FittingResultGroup)?.FittingPhases ?? new List<SampleFlowPhase> { (SampleFlowPhase)s.Column.Header }).Distinct().ToList();
                     var spots = cells.Select(s => s.Item).Distinct().SelectMany(s => (IGrouping<string, SampleSpotDisplayModel>)s).Distinct().ToList();
                     fittingSpots.AddRange(spots);
                     fittingPhases.AddRange(concentrations);
