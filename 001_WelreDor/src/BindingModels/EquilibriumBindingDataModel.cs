@@ -32,9 +32,9 @@ namespace WelreDor.BindingModels
                 // With no derivative given, the Jacobian is estimated by finite differences of
                 // order 2; the null weight makes the fit unweighted.
                 var model = ObjectiveFunction.NonlinearModel(EquilibriumResponse, concentrations, responses, null, 2);
-                new LevenbergMarquardtMinimizer(0.001, 1e-15, 1e-15, 1e-15, -1).FindMinimum(model, initialGuess, lowerBound, upperBound);
-
-                return default;
+                var p = new LevenbergMarquardtMinimizer(0.001, 1e-15, 1e-15, 1e-15, -1).FindMinimum(model, initialGuess, lowerBound, upperBound).MinimizingPoint;
+                // KD = 10^p[0] is carried as PKOff1 - PKOn1 = -p[0]; RMax is the amplitude p[1].
+                return new SampleSpotKinetics((float)p[1], float.NaN, 0, -(float)p[0]);
             }
             finally
             {
