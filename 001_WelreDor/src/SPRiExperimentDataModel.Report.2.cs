@@ -34,8 +34,9 @@ namespace WelreDor
     public partial class SPRiExperimentDataModel
     {
         /// <summary>
-        /// The mode "Percentage" keeps the largest spot groups by average radius, and "Select"
-        /// keeps groups whose radius fit succeeded. Any other value keeps every valid group.
+        /// The mode "Percentage" keeps the spot groups with the largest average regeneration ratio
+        /// in selectedPhase, and "Select" keeps the groups named in spotsNames. Any other value
+        /// keeps every valid group.
         /// </summary>
         public void GenerateReport(string savePath, string mode, bool advanced = true)
         {
@@ -85,14 +86,13 @@ namespace WelreDor
                 // The count is truncated, and one is added unless percentage is exactly 1. For
                 // example, 10 groups at 0.25 gives 2.5, truncated to 2, plus one, so 3 groups are
                 // kept.
-                spots = spots.OrderByDescending(s => s.Average(s => s.UserMarkRadius))
+                spots = spots.OrderByDescending(new ReportPlotContext { owner = this }.AverageRegenerationRatio)
                     .Take(percentage == 1 ? (int)(spots.Count * percentage) : (int)(spots.Count * percentage) + 1).ToList();
             }
             else if (mode == "Select")
             {
-                // A group stays only if its average radius is nonzero and every spot in it has
-                // UserMarkRadiusFit set.
-                spots = spots.Where(s => s.Average(s => s.UserMarkRadius) != 0 && s.All(s => s.UserMarkRadiusFit)).ToList();
+                // A group stays only if its name was ticked in the dialog.
+                spots = spots.Where(new ReportPlotContext { owner = this }.IsListedSpotGroup).ToList();
             }
 
             //  Summaries
