@@ -254,9 +254,9 @@ namespace WelreDor
                     setupAnalyte.InsertBeforeSelf(new ParagraphStyled("", "Normal"));
 
                     var resultTable = setupAnalyte.InsertBeforeSelf(TableStyled.CreateWithHeader(["Name", "M.W.", "Count", "Descriptions"]));
-                    // The argument is treated as seconds and shown as hh:mm:ss. For example, 3725
-                    // gives 01:02:05.
-                    Func<long, string> toTimes = s => $"{(s / 60 / 60):D2}:{(s / 60 % 60):D2}:{(s % 60):D2}";
+                    // The argument is a frame count, turned into seconds with fps and shown as
+                    // hh:mm:ss. For example, 29800 frames at 8 fps give 01:02:05.
+                    Func<long, string> toTimes = f => $"{(f / fps / 60 / 60):D2}:{(f / fps / 60 % 60):D2}:{(f / fps % 60):D2}";
 
                     foreach (var phase in phasesSorted)
                     {
