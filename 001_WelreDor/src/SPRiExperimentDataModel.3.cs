@@ -303,6 +303,7 @@ namespace WelreDor
                             }
                         }
                     }
+                    RefreshData();
                 }
             }
             catch (Exception e)
