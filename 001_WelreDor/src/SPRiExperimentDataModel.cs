@@ -301,13 +301,17 @@ namespace WelreDor
                         }
                     }
 
-                    SampleSpotGroups.Clear();
                     // Only spots the user left marked valid are grouped. The list is cleared first
-                    // so a reload does not duplicate groups.
-                    foreach (var group in experimentData.SampleSpots.Where(s => s.UserMarkValid).GroupBy(s => s.Name))
+                    // so a reload does not duplicate groups, on the dispatcher because the grid's
+                    // view of the list only accepts changes from the UI thread.
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
-                        SampleSpotGroups.Add(new(group));
-                    }
+                        SampleSpotGroups.Clear();
+                        foreach (var group in experimentData.SampleSpots.Where(s => s.UserMarkValid).GroupBy(s => s.Name))
+                        {
+                            SampleSpotGroups.Add(new(group));
+                        }
+                    });
                     // The unit calibration properties are raised by hand because they depend on
                     // the newly loaded experiment.
                     OnPropertyChanged(nameof(UnitCalibrationMode));
