@@ -34,8 +34,9 @@ namespace WelreDor
     public partial class SPRiExperimentDataModel
     {
         /// <summary>
-        /// The mode "Percentage" keeps the largest spot groups by average radius, and "Select"
-        /// keeps groups whose radius fit succeeded. Any other value keeps every valid group.
+        /// The mode "Percentage" keeps the spot groups with the largest average regeneration ratio
+        /// in selectedPhase, and "Select" keeps the groups named in spotsNames. Any other value
+        /// keeps every valid group.
         /// </summary>
         public void GenerateReport(string savePath, string mode, bool advanced = true)
         {
@@ -85,14 +86,13 @@ namespace WelreDor
                 // The count is truncated, and one is added unless percentage is exactly 1. For
                 // example, 10 groups at 0.25 gives 2.5, truncated to 2, plus one, so 3 groups are
                 // kept.
-                spots = spots.OrderByDescending(s => s.Average(s => s.UserMarkRadius))
+                spots = spots.OrderByDescending(new ReportPlotContext { owner = this }.AverageRegenerationRatio)
                     .Take(percentage == 1 ? (int)(spots.Count * percentage) : (int)(spots.Count * percentage) + 1).ToList();
             }
             else if (mode == "Select")
             {
-                // A group stays only if its average radius is nonzero and every spot in it has
-                // UserMarkRadiusFit set.
-                spots = spots.Where(s => s.Average(s => s.UserMarkRadius) != 0 && s.All(s => s.UserMarkRadiusFit)).ToList();
+                // A group stays only if its name was ticked in the dialog.
+                spots = spots.Where(new ReportPlotContext { owner = this }.IsListedSpotGroup).ToList();
             }
 
             //  Summaries
@@ -254,9 +254,9 @@ namespace WelreDor
                     setupAnalyte.InsertBeforeSelf(new ParagraphStyled("", "Normal"));
 
                     var resultTable = setupAnalyte.InsertBeforeSelf(TableStyled.CreateWithHeader(["Name", "M.W.", "Count", "Descriptions"]));
-                    // The argument is treated as seconds and shown as hh:mm:ss. For example, 3725
-                    // gives 01:02:05.
-                    Func<long, string> toTimes = s => $"{(s / 60 / 60):D2}:{(s / 60 % 60):D2}:{(s % 60):D2}";
+                    // The argument is a frame count, turned into seconds with fps and shown as
+                    // hh:mm:ss. For example, 29800 frames at 8 fps give 01:02:05.
+                    Func<long, string> toTimes = f => $"{(f / fps / 60 / 60):D2}:{(f / fps / 60 % 60):D2}:{(f / fps % 60):D2}";
 
                     foreach (var phase in phasesSorted)
                     {
