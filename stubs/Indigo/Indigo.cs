@@ -55,11 +55,12 @@ namespace com.epam.indigo
         }
 
         /// <summary>
-        /// A molecule from a SMILES string; it is checked when first handed to Open Babel.
+        /// A molecule from a SMILES string; it is checked when first handed to Open Babel. An R-group
+        /// "[R]" (an attachment point) is read as the dummy atom "*", which Open Babel knows.
         /// </summary>
         public IndigoObject loadMolecule(string smiles)
         {
-            return new IndigoObject(IndigoObject.Kind.Molecule) { text = smiles.Trim(), format = "smi", title = "" };
+            return new IndigoObject(IndigoObject.Kind.Molecule) { text = smiles.Trim().Replace("[R]", "*"), format = "smi", title = "" };
         }
 
         public IndigoObject loadSmarts(string smarts)

@@ -30,7 +30,7 @@ namespace com.epam.indigo
                 if (!indigo.GetBoolOption("render-coloring"))
                     arguments.Add("-xu");
                 var (code, _) = ObabelProcess.Run("obabel", arguments, obj.text);
-                if (code != 0 || !File.Exists(file))
+                if (code != 0 || !File.Exists(file) || new FileInfo(file).Length == 0)
                     throw new InvalidOperationException("Open Babel could not draw the molecule");
                 return File.ReadAllBytes(file);
             }
