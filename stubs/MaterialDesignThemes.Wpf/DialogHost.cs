@@ -10,9 +10,9 @@ namespace MaterialDesignThemes.Wpf
     public static class DialogHost
     {
         /// <summary>
-        /// Closes the window that holds the command's source (the XAML here passes no parameter).
-        /// Every Window handles it; a window already closed, for example by a Click handler on the
-        /// same button that ran first, is left alone.
+        /// Closes an open DialogHost's dialog; this repo opens none, and outside one the command
+        /// closes no window. Every Window handles it as executable and does nothing, so a button
+        /// bound to it stays enabled and its Click handlers decide whether the window closes.
         /// </summary>
         public static readonly RoutedCommand CloseDialogCommand = new(nameof(CloseDialogCommand), typeof(DialogHost));
 
@@ -23,8 +23,6 @@ namespace MaterialDesignThemes.Wpf
 
         private static void OnCloseDialog(object sender, ExecutedRoutedEventArgs e)
         {
-            if (sender is Window window && window.IsVisible)
-                window.Close();
             e.Handled = true;
         }
 
