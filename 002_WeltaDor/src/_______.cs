@@ -84,6 +84,11 @@ namespace WeltaDor
         /// </summary>
         private int UploadPackageSize = 480;
 
+        /// <summary>
+        /// The batch uploads started so far; freezing waits for them before reading the history.
+        /// </summary>
+        private List<Task> uploadTasks = new List<Task>();
+
         public ILog logger = LogManager.GetLogger(typeof(曲线动态处理器));
         /// <summary>
         /// Trailing backslashes are trimmed; file paths are later built by joining SaveDir and a
@@ -322,10 +327,10 @@ namespace WeltaDor
                 {
                     int dataIndex = CurrentDataIndex;
                     int frameIndex = currentFrameIndex;
-                    Task.Run(() =>
+                    uploadTasks.Add(Task.Run(() =>
                     {
                         UploadSQL(dataIndex, frameIndex);
-                    });
+                    }));
 
                     CurrentDataIndex = 1 - CurrentDataIndex;
                 }
@@ -405,10 +410,10 @@ namespace WeltaDor
                     int dataIndex = CurrentDataIndex;
                     int frameIndex = currentFrameIndex;
 
-                    Task.Run(() =>
+                    uploadTasks.Add(Task.Run(() =>
                     {
                         UploadSQL(dataIndex, frameIndex);
-                    });
+                    }));
 
                     CurrentDataIndex = 1 - CurrentDataIndex;
                 }
@@ -611,6 +616,9 @@ namespace WeltaDor
             }
 
             冻结已开始 = true;
+            // A batch upload still in flight would be missing from the history read below.
+            lock (this)
+                SpinWait.SpinUntil(() => uploadTasks.All(t => t.IsCompleted));
 
             if (!Directory.Exists(SaveDir))
             {

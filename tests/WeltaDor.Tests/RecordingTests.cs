@@ -171,6 +171,27 @@ public class RecordingTests : IDisposable
         Assert.Equal(Expected(1, 1, 521, true), archive[1, 1, true, false]);
     }
 
+    [Fact]
+    public void FreezingJustAfterABatchUploadKeepsThatBatch()
+    {
+        UseTestDatabase();
+        var url = Path.Combine(dir, "edge");
+        var processor = new CPUBasedProcessor(url, Spots(), 1, new Size(Side, Side));
+        Record(processor, 0, 960);
+        // Frame 960 starts the upload of frames 480–959 (saveIndex 2); another session's table
+        // lock holds it back until a second into the freeze that follows at once.
+        using var other = new MySqlConnection(Db + ";Pooling=false");
+        other.Open();
+        new MySqlCommand("LOCK TABLES ralmera.cruvedata READ", other).ExecuteNonQuery();
+        Record(processor, 960, 961);
+        _ = Task.Delay(1000).ContinueWith(_ => other.Close());
+        processor.FreezeStream();
+        processor.Dispose();
+        using var archive = new CPUBasedProcessor(url + ".zip", true);
+        foreach (var s in Spots())
+            Assert.Equal(Expected(s.Row, s.Col, 961, true), archive[s.Row, s.Col, true, false]);
+    }
+
     private static void Ffmpeg(string args)
     {
         using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-y -loglevel error " + args) { RedirectStandardError = true });
