@@ -2,7 +2,7 @@
  * Unit in which spot curves are read out and plotted. Default means "use the experiment's own
  * setting" (CPUBasedProcessor.DefaultUnitCalibrationMode, then AU). AU leaves the readings as they
  * were recorded; every other mode applies the spot's unit-correction polynomial, and RU scales
- * its result by 100.
+ * its result by 100. delta_AU and delta_mRIU, the plot viewer's names, are AU and dmRIU.
  */
 namespace WeltaDor
 {
@@ -18,11 +18,11 @@ namespace WeltaDor
         RawData,
         RefinedSignal,
         ResponseUnit,
-        delta_AU,
-        delta_mRIU,
         FixedPlateau,
         FixedTick,
         CorrectionsByPanel,
         CorrectionsByPeakHeightsScaled100,
+        delta_AU = AU,
+        delta_mRIU = dmRIU,
     }
 }
