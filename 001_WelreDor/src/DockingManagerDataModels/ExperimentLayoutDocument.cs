@@ -66,7 +66,7 @@ namespace WelreDor.DockingManagerDataModels
 				}
 			}
 		}
-        public string DisplayName { get; set; } = string.Empty;
+        public string DisplayName => ExperimentDataModel?.DisplayName ?? string.Empty;
 		private SPRiExperimentDataModel experimentDataModel = new();
 		public ExperimentLayoutDocument()
 		{
