@@ -196,7 +196,14 @@ namespace WelreDor
 
         private void KineticsSettingsClick(object sender, RoutedEventArgs e)
         {
-            new KineticsSettings { Owner = Window.GetWindow(this) }.ShowDialog();
+            var dialog = new KineticsSettings { Owner = Window.GetWindow(this) };
+            var experiment = (MainDockingManager.Layout.LastFocusedDocument as ExperimentLayoutDocument)?.ExperimentDataModel;
+            // Minimal Dissociation has no threshold in the experiment and stays unread.
+            if (dialog.ShowDialog() == true && experiment != null && dialog.DataContext is KineticsSettingsViewModel vm)
+            {
+                experiment.ScreeningSNR = vm.SignalNoiseRatio;
+                experiment.ScreeningRegenResidual = vm.MinimalRegeneration;
+            }
         }
 
         private void MultiExposureAnalysisClick(object sender, RoutedEventArgs e)
