@@ -189,11 +189,6 @@ namespace WelreDor
             LocalCache.CurrentDataAccessor?.ExperimentSetups.EditInDialog(false, true);
         }
 
-        private void ExperimentParameterEditorClick(object sender, RoutedEventArgs e)
-        {
-            new GeneralPurposedControls.ExperimentParameterEditor().ShowInDialog("Experiment Parameters");
-        }
-
         private void KineticsSettingsClick(object sender, RoutedEventArgs e)
         {
             var dialog = new KineticsSettings { Owner = Window.GetWindow(this) };
