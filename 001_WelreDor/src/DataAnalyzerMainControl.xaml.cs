@@ -333,6 +333,7 @@ namespace WelreDor
                     };
 
                     using var response = await client.GetAsync(zipApi, HttpCompletionOption.ResponseHeadersRead);
+                    response.EnsureSuccessStatusCode();
                     var totalLen = response.Content.Headers.ContentLength ?? -1L;
 
                     using var fs = File.Create(filePath + zipPath);
@@ -361,7 +362,7 @@ namespace WelreDor
                         progressBar.vm.Message = "Fail to download files.";
                     });
                     isUpdating = false;
-                    progressBar.Close();
+                    Dispatcher.Invoke(() => progressBar.Close());
                     return;
                 }
 
