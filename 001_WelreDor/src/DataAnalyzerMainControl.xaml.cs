@@ -189,14 +189,16 @@ namespace WelreDor
             LocalCache.CurrentDataAccessor?.ExperimentSetups.EditInDialog(false, true);
         }
 
-        private void ExperimentParameterEditorClick(object sender, RoutedEventArgs e)
-        {
-            new GeneralPurposedControls.ExperimentParameterEditor().ShowInDialog("Experiment Parameters");
-        }
-
         private void KineticsSettingsClick(object sender, RoutedEventArgs e)
         {
-            new KineticsSettings { Owner = Window.GetWindow(this) }.ShowDialog();
+            var dialog = new KineticsSettings { Owner = Window.GetWindow(this) };
+            var experiment = (MainDockingManager.Layout.LastFocusedDocument as ExperimentLayoutDocument)?.ExperimentDataModel;
+            // Minimal Dissociation has no threshold in the experiment and stays unread.
+            if (dialog.ShowDialog() == true && experiment != null && dialog.DataContext is KineticsSettingsViewModel vm)
+            {
+                experiment.ScreeningSNR = vm.SignalNoiseRatio;
+                experiment.ScreeningRegenResidual = vm.MinimalRegeneration;
+            }
         }
 
         private void MultiExposureAnalysisClick(object sender, RoutedEventArgs e)
@@ -331,6 +333,7 @@ namespace WelreDor
                     };
 
                     using var response = await client.GetAsync(zipApi, HttpCompletionOption.ResponseHeadersRead);
+                    response.EnsureSuccessStatusCode();
                     var totalLen = response.Content.Headers.ContentLength ?? -1L;
 
                     using var fs = File.Create(filePath + zipPath);
@@ -359,7 +362,7 @@ namespace WelreDor
                         progressBar.vm.Message = "Fail to download files.";
                     });
                     isUpdating = false;
-                    progressBar.Close();
+                    Dispatcher.Invoke(() => progressBar.Close());
                     return;
                 }
 
