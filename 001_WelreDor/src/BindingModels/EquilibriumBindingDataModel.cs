@@ -52,7 +52,7 @@ namespace WelreDor.BindingModels
 
 
         /// <summary>
-        /// Computes p[1]*n/(x+n) with n = 10^p[0]. For p = [-8, 2], x = 0 gives 2 and x = 1e-8
+        /// Computes p[1]*x/(x+n) with n = 10^p[0]. For p = [-8, 2], x = 0 gives 0 and x = 1e-8
         /// gives 1.
         /// </summary>
         private static MathNet.Numerics.LinearAlgebra.Vector<double> EquilibriumResponse(MathNet.Numerics.LinearAlgebra.Vector<double> p, MathNet.Numerics.LinearAlgebra.Vector<double> x)
@@ -61,7 +61,7 @@ namespace WelreDor.BindingModels
             var n = Math.Pow(10, p[0]);
             for(var i = 0; i < x.Count; i++)
             {
-                c[i] = p[1] * n /(x[i] + n);
+                c[i] = p[1] * x[i] /(x[i] + n);
             }
             return c;
 
