@@ -373,11 +373,9 @@ namespace WelreDor.ArraySelection
                             AddLine(item);
                         break;
                     case NotifyCollectionChangedAction.Reset:
-                        foreach (LineRC item in e.OldItems)
-                        {
-                            MarkerCanvas.Children.Remove(item.LinkedDisplayObject as UIElement);
-                            item.LinkedDisplayObject = null;
-                        }
+                        for (int i = MarkerCanvas.Children.Count - 1; i >= 0; i--)
+                            if (MarkerCanvas.Children[i] is Line)
+                                MarkerCanvas.Children.RemoveAt(i);
                         break;
                 }
             }
@@ -417,11 +415,9 @@ namespace WelreDor.ArraySelection
                             AddCircle(item);
                         break;
                     case NotifyCollectionChangedAction.Reset:
-                        foreach (Circle item in e.OldItems)
-                        {
-                            MarkerCanvas.Children.Remove(item.LinkedDisplayObject as UIElement);
-                            item.LinkedDisplayObject = null;
-                        }
+                        for (int i = MarkerCanvas.Children.Count - 1; i >= 0; i--)
+                            if (MarkerCanvas.Children[i] is Path path && path.Data is EllipseGeometry)
+                                MarkerCanvas.Children.RemoveAt(i);
                         break;
                 }
             }
@@ -442,6 +438,16 @@ namespace WelreDor.ArraySelection
             {
                 oldValue.RCs.CollectionChanged -= RCCollectionChanged;
                 oldValue.Spots.CollectionChanged -= SpotsCollectionChanged;
+                foreach (LineRC item in oldValue.RCs)
+                {
+                    MarkerCanvas.Children.Remove(item.LinkedDisplayObject as UIElement);
+                    item.LinkedDisplayObject = null;
+                }
+                foreach (Circle item in oldValue.Spots)
+                {
+                    MarkerCanvas.Children.Remove(item.LinkedDisplayObject as UIElement);
+                    item.LinkedDisplayObject = null;
+                }
             }
             var newValue = e.NewValue as ArraySelectorAutoDataModel;
             if (newValue is not null)
