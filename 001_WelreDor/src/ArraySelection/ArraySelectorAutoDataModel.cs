@@ -423,6 +423,7 @@ namespace WelreDor.ArraySelection
             {
                 try
                 {
+                    if (MousePos.X < 0 || MousePos.Y < 0 || MousePos.X >= OriginalMonoMat.Width || MousePos.Y >= OriginalMonoMat.Height) return double.NaN;
                     return OriginalMonoMat.DataPointer[(int)MousePos.X + OriginalMonoMat.Width * (int)MousePos.Y];
                 }
                 catch
@@ -1850,6 +1851,7 @@ namespace WelreDor.ArraySelection
             cols.Sort();
             rows = RCs.Where(s => s.IsRow).Select(s => s.Value).ToList();
             rows.Sort();
+            if (rows.Count == 0 || cols.Count == 0) return sampleSpots;
 
             List<(Circle, int rowIndex,int colIndex,double delta)> sortedSpots = new();
             foreach(var ball in Spots)
