@@ -527,15 +527,20 @@ namespace WelreDor
                         }
 
                         {
-                            // The full pixel block, for example 2448 * 2448 * 24 / 8 = 17,978,112
-                            // bytes.
-                            long sourceBytes = RenderWidth * RenderHeight * imageSourceFormat.BitsPerPixel / 8;
-                            Buffer.MemoryCopy(contrastedImage.DataStart.ToPointer(), (void*)ImageSource.BackBuffer, sourceBytes, sourceBytes);
+                            // One pixel row at a time, for example 2448 * 24 / 8 = 7,344 bytes,
+                            // since back buffer rows may be padded to the stride.
+                            long sourceBytes = (long)RenderWidth * imageSourceFormat.BitsPerPixel / 8;
+                            for (int y = 0; y < RenderHeight; y++)
+                            {
+                                Buffer.MemoryCopy((void*)contrastedImage.Ptr(y), (byte*)ImageSource.BackBuffer + (long)y * ImageSource.BackBufferStride, sourceBytes, sourceBytes);
+                            }
                         }
 
                         // Draws through a GDI+ bitmap that wraps the locked back buffer, so the
                         // overlays land directly on the image.
-                        var g = ImageBufferGetGraphics();
+                        using var gBitmap = new System.Drawing.Bitmap(ImageSource.PixelWidth, ImageSource.PixelHeight, ImageSource.BackBufferStride,
+                            System.Drawing.Imaging.PixelFormat.Format24bppRgb, ImageSource.BackBuffer);
+                        using var g = System.Drawing.Graphics.FromImage(gBitmap);
                         HashSet<SampleSpot> painted = new HashSet<SampleSpot>();
                         if (IsDrawNotationsEnabled)
                         {
@@ -750,7 +755,7 @@ namespace WelreDor
         void RenameSpots(string renameType = "")
         {
             string? ret = null;
-            switch (renameType.ToLower())
+            switch ((renameType ?? "").ToLower())
             {
                 case "prefix":
                     ret = TextDialog.Ask("Add Prefix To Selected Spot Names:");
@@ -862,9 +867,9 @@ namespace WelreDor
                 {
                     LoadArrayInfo(SpriArray.Load(ofd.FileName));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    MessageBox.Show(ex.Message);
                 }
             }
 
@@ -1188,6 +1193,7 @@ namespace WelreDor
                     var t = OperationGrid[i];
                     OperationGrid[i] = new OpenCvSharp.Point(t.X + mx, t.Y + my);
                 }
+                MovingSpotsDelta = new Point2d(0, 0);
             }
             else
             {
@@ -1264,9 +1270,13 @@ namespace WelreDor
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    if (!PartialGrids.Contains(gridOperating))
+                    {
+                        PartialGrids.Add(gridOperating);
+                    }
+                    MessageBox.Show(ex.Message);
                 }
             }
         }
