@@ -363,11 +363,14 @@ namespace WelreDor
 
         private void Image_MouseLeave(object sender, MouseEventArgs e)
         {
-            // Clears the spot-move flag and the selection rectangle drawn in the model.
+            // Ends any drag: clears the spot-move flag, the start point, and the selection
+            // rectangle and move delta in the model.
             isMovingSpots = false;
+            draggingStartPoint = new Point2d();
             if (DataModel is not null)
             {
                 DataModel.DraggingRect = new();
+                DataModel.MovingSpotsDelta = new();
             }
         }
     }
