@@ -415,7 +415,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                     }
                 }
             }
-            catch { }
+            catch { throw; }
 
             // Signal is drift minus baseline, and RMax is the fitted scale. PlottingData zips each
             // phase's key with its fitted curve, converted to float.
@@ -498,11 +498,12 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                     int offset = qq * xs.Count;
                     for (int i = 0; i < onXs; i++)
                     {
-                        // Association rises as Rmax(1 - exp(-(kon*C + koff) t)) and tends to Rmax
-                        // at every concentration. Example: kon 1000, C 1e-6 and koff 0.001 give a
-                        // rate of 0.002, so at t = 500 the value is 1 - e^-1 ≈ 0.632 of Rmax.
+                        // Association rises as Rmax*kon*C/(kon*C + koff)*(1 - exp(-(kon*C + koff) t))
+                        // and tends to Rmax*C/(KD + C). Example: kon 1000, C 1e-6 and koff 0.001 give a
+                        // rate of 0.002 and a plateau of half Rmax, so at t = 500 the value is
+                        // 0.5(1 - e^-1) ≈ 0.316 of Rmax.
                         double r = -xs[i] * ks;
-                        result[offset + i] = (1 - Math.Exp(r)) * parammeters[2];
+                        result[offset + i] = (1 - Math.Exp(r)) * parammeters[2] * kon * concs[qq] / ks;
                     }
 
                     // Dissociation decays at rate koff from the last association value, with time
@@ -621,7 +622,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                         for (int i = 0; i < onXs; i++)
                         {
                             double c = -xs[i] * ks;
-                            result[offset + i] = (1 - Math.Exp(c)) * rmax;
+                            result[offset + i] = (1 - Math.Exp(c)) * rmax * kon * concs[qq] / ks;
                         }
 
                         for (int i = onXs; i < xs.Count; i++)
@@ -683,7 +684,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                 for (int i = 0; i < onXs; i++)
                 {
                     double c = -xs[i] * ks;
-                    target[qq * onXs + i] = 1 - Math.Exp(c);
+                    target[qq * onXs + i] = (1 - Math.Exp(c)) * kon * concs[qq] / ks;
                 }
             }
 
@@ -715,7 +716,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
             for (int i = 0; i < onXs; i++)
             {
                 double c = -xs[i] * ks;
-                target[qq * onXs + i] = 1 - Math.Exp(c);
+                target[qq * onXs + i] = (1 - Math.Exp(c)) * kon2 * concs[qq] / ks;
             }
         }
 
@@ -727,7 +728,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
             for (int i = 0; i < onXs; i++)
             {
                 double c = -xs[i] * ks;
-                ys_fit[offset + i] = (1 - Math.Exp(c)) * alpha2;
+                ys_fit[offset + i] = (1 - Math.Exp(c)) * kon2 * concs[q] / ks * alpha2;
             }
 
             // Dissociation points are copied from the input, so only association is modelled in
@@ -832,9 +833,9 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
             // dilution factor by the next point, holds, falls back to 0 and stays there.
             double[] originXs =
             [
-                0, BaslineDuration, BaslineDuration + RiseTime, BaslineDuration + AssociationDuration,
-                BaslineDuration + AssociationDuration + DropTime,
-                BaslineDuration + AssociationDuration + DissociationDuration
+                0, BaslineDuration, BaslineDuration + RiseTime, BaslineDuration + RiseTime + AssociationDuration,
+                BaslineDuration + RiseTime + AssociationDuration + DropTime,
+                BaslineDuration + RiseTime + AssociationDuration + DropTime + DissociationDuration
             ];
             // Reset on each read; it accumulates the milliseconds spent in ComputeSignalRatio
             // across all dilutions.
