@@ -40,9 +40,10 @@ namespace WelreDor.BindingModels
             var generationxs = new List<(List<double>, List<double>, List<double>)>();
             var signals = new List<double>();
 
-            // Sample index within a phase where the ramp-down begins. It is reassigned for every
-            // phase, and the value left after the loop is the one the model uses for all phases.
+            // Sample index within a phase where the ramp-down begins. It is recorded for every
+            // phase, and the model uses each phase's own value.
             int dissociationStart = -1;
+            var dissociationStarts = new List<int>();
             for (int i = 0; i < phases.Count; i++)
             {
                 var phase = phases[i];
@@ -75,6 +76,7 @@ namespace WelreDor.BindingModels
                     conversionRates.Add(1);
                 }
                 dissociationStart = generation.Count;
+                dissociationStarts.Add(dissociationStart);
                 // Linear ramp back to zero. At t=TPeak conv is 1, and it approaches 0 as t nears
                 // T3.
                 for (int t = phase.TPeak; t < phase.T3; t += downSample)
@@ -107,8 +109,10 @@ namespace WelreDor.BindingModels
             (double logkon, double logkoff, double baselineShift, double riJump) result = FindMinimum.OfFunction((double logkon, double logkoff, double baselineShift, double rijump) =>
             {
                 var compiled = new List<double>(signalArr.Length);
+                var phaseIndex = 0;
                 foreach (var generationx in generationxs)
                 {
+                    var phaseDissociationStart = dissociationStarts[phaseIndex++];
                     // Rates are searched in log10 space and turned back into linear values for the
                     // model.
                     var x = ComputeSignalRatio(generationx.Item1, generationx.Item2, Math.Pow(10, logkon), Math.Pow(10, logkoff));
@@ -121,11 +125,11 @@ namespace WelreDor.BindingModels
                     // Drift grows linearly from 0 to baselineShift before dissociationStart and
                     // stays constant after it. For example, with dissociationStart=100, index 50
                     // gets half the shift.
-                    for (int i = 0; i < dissociationStart; i++)
+                    for (int i = 0; i < phaseDissociationStart; i++)
                     {
-                        x[i] += baselineShift * i / dissociationStart;
+                        x[i] += baselineShift * i / phaseDissociationStart;
                     }
-                    for (int i = dissociationStart; i < x.Length; i++)
+                    for (int i = phaseDissociationStart; i < x.Length; i++)
                     {
                         x[i] += baselineShift;
                     }
@@ -155,18 +159,18 @@ namespace WelreDor.BindingModels
             }, logkonInit, logkoffInit, baselineShiftInit, riJumpInit);
             // Rebuilds the model at the best parameters and scales it by that amplitude. The
             // result is one array for each phase, in phase order.
-            plottingData = [.. generationxs.Select(s =>
+            plottingData = [.. generationxs.Select((s, phaseIdx) =>
             {
                 var bindingCurve = ComputeSignalRatio(s.Item1, s.Item2, Math.Pow(10, result.logkon), Math.Pow(10, result.logkoff));
                 for (int i = 0; i < bindingCurve.Length; i++)
                 {
                     bindingCurve[i] += result.riJump * s.Item3[i];
                 }
-                for (int i = 0; i < dissociationStart; i++)
+                for (int i = 0; i < dissociationStarts[phaseIdx]; i++)
                 {
-                    bindingCurve[i] += result.baselineShift * i / dissociationStart;
+                    bindingCurve[i] += result.baselineShift * i / dissociationStarts[phaseIdx];
                 }
-                for (int i = dissociationStart; i < bindingCurve.Length; i++)
+                for (int i = dissociationStarts[phaseIdx]; i < bindingCurve.Length; i++)
                 {
                     bindingCurve[i] += result.baselineShift;
                 }
