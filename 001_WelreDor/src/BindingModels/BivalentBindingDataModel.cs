@@ -70,7 +70,7 @@ public partial class BivalentBindingDataModel : BasicBindingDataModel
     {
         var a = conc; // conc
         var c = (2 * conc + kd1) * kd2;
-        var d = kd1 * kd2 * rmax;
+        var d = -kd1 * kd2 * rmax;
         var RU_LIGAND = (-c + Math.Sqrt(c * c - 4 * a * d)) / (2 * a);
         // Returned X is this value and returned Y is whatever capacity remains after it and the
         // root. The root itself is not returned.
@@ -142,7 +142,7 @@ public partial class BivalentBindingDataModel : BasicBindingDataModel
         if (isCapNegativeOriginal && isLigandNegativeOriginal)
             uncalibratedNextResult = new Vector2(0.0f, 0.0f);
         else if (isCapNegativeOriginal && isExceedSaturating)
-            uncalibratedNextResult = new Vector2(0.0f, rmax);
+            uncalibratedNextResult = new Vector2(rmax, 0.0f);
         else if (isLigandNegativeOriginal && isExceedSaturating)
             uncalibratedNextResult = new Vector2(0.0f, rmax);
         else if (isCapNegativeOriginal)
