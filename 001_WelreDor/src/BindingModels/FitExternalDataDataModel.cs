@@ -316,6 +316,11 @@ namespace WelreDor.BindingModels
                             }
                             line = stream.ReadLine();
                         }
+                        if (reference.Any(r => r.Count != xs.Count))
+                        {
+                            reference.Clear();
+                            MessageBox.Show("File Read Error");
+                        }
                         RefreshPlot();
                     }
                 }
