@@ -40,7 +40,7 @@ public class KineticTitrationBaselineDriftDataModel : KineticTitrationDataModel
     {
         {
             // generate concentration curve
-            phases.ToList().Sort((x, y) => x.T0 - y.T0);
+            phases = phases.OrderBy(x => x.T0).ToList();
             var FrameIndexList = new List<int>();
             var ConcentrationList = new List<double>();
             for (var phaseIndex = 0; phaseIndex < phases.Count; phaseIndex++)
@@ -174,7 +174,7 @@ public class KineticTitrationBaselineDriftDataModel : KineticTitrationDataModel
         // 1. fit 1:1 model
         // - first, using down sampled curve, no sample content during washing after the ktData
         var (e0_combined, l0, b0, ns0) = FitCurve(3, -3, rawCurve, phases, 32, out var curveTeared_combined, out var fittedCurve_combined,
-            out var tearedValue);
+            out var tearedValue, frameLength);
         // negative b0 value, fall back to the KT model fit
         if(b0 < 0)
         {
