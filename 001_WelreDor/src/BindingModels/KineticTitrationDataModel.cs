@@ -113,7 +113,7 @@ public class KineticTitrationDataModel : BasicBindingDataModel
     {
         {
             // generate concentration curve
-            phases.ToList().Sort((x, y) => x.T0 - y.T0);
+            phases = phases.OrderBy(p => p.T0).ToList();
             var FrameIndexList = new List<int>();
             var ConcentrationList = new List<double>();
             for (var phaseIndex = 0; phaseIndex < phases.Count; phaseIndex++)
@@ -234,7 +234,7 @@ public class KineticTitrationDataModel : BasicBindingDataModel
             // 1. fit 1:1 model
             // - first, using down sampled curve, no sample content during washing after the ktData
             var (e0, l0, b0) = FitCurve(3.5, -3.5, rawCurve, phases, 32, out var curveTeared_combined, out var fittedCurve_combined,
-                out var tearedValue);
+                out var tearedValue, frameLength);
             // - second, using full curve
             var (e, l, b) = FitCurve(e0, l0, rawCurve, phases, 1, out var curveTeared,
                 out var fittedCurve,
