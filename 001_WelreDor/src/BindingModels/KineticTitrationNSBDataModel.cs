@@ -78,7 +78,7 @@ namespace WelreDor.BindingModels
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(Plot))]
-        [NotifyPropertyChangedFor(nameof(Log10Kon))]
+        [NotifyPropertyChangedFor(nameof(Log10NSVKon))]
         [NotifyPropertyChangedFor(nameof(KD))]
         private double nSBkon = 1000;
 
@@ -104,7 +104,7 @@ namespace WelreDor.BindingModels
         /// </summary>
         private static (double konPKInit, double koffPKInit, double Rmax, double relRmax, double konNSBInit) FitCurve(double logkonInit, double logkoffInit, double logkonnsbInit, double[] rawCurve, IReadOnlyList<SampleFlowPhase> phases, int downSample, out double[] tearedCurve, out double[] fittedCurve, out double tearValue, double frameLength = 0.125)
         {
-            phases.ToList().Sort((x, y) => x.T0 - y.T0);
+            phases = phases.OrderBy(p => p.T0).ToList();
 
             List<int> xs = new();
 
@@ -240,7 +240,7 @@ namespace WelreDor.BindingModels
             MaxWorker.Wait();
             try
             {
-                (double konPKInit, double koffPKInit, double konNSBInit, _, _) = FitCurve(3.5, -3.5, 0, rawCurve, phases, 32, out _, out _, out _, 0.125);
+                (double konPKInit, double koffPKInit, double konNSBInit, _, _) = FitCurve(3.5, -3.5, 0, rawCurve, phases, 32, out _, out _, out _, frameLength);
                 (double konPKFine, double koffPKFine, double konNSBFine, double argBmin, double argNSBmin) = FitCurve(konPKInit, koffPKInit, konNSBInit, rawCurve, phases, 1, out _, out double[] fittedCurve, out double tear, frameLength);
                 // Log10 rates are negated into p values; a log10 kon of 5 is stored as -5.
                 SampleSpotKinetics skn = new()

@@ -70,7 +70,7 @@ namespace WelreDor.BindingModels
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(Plot))]
-        [NotifyPropertyChangedFor(nameof(Log10Kon))]
+        [NotifyPropertyChangedFor(nameof(Log10NSVKon))]
         [NotifyPropertyChangedFor(nameof(KD))]
         private double nSBkon = 1000;
 
