@@ -123,7 +123,7 @@ namespace WelreDor.BindingModels
             {
                 // The coarse pass starts from logs 3, -3, -3, -3 and uses every 32nd frame to cut
                 // cost before the full pass.
-                var (mprime, kminus, kplus2, kminus2, _) = FitCurve(3, -3, -3, -3, rawCurve, phases, 32, out var auc, out _, out _, 0.125);
+                var (mprime, kminus, kplus2, kminus2, _) = FitCurve(3, -3, -3, -3, rawCurve, phases, 32, out var auc, out _, out _, frameLength);
                 var (kon2, koff2, d3, d4, rmax) = FitCurve(mprime, kminus, kplus2, kminus2, rawCurve, phases, 1, out var tearedCurve, out var fittedCurve, out var tear, frameLength);
                 // Stored as negated logs: a fitted log10 kon of 5 gives PKOn1 = -5.
                 var ret = new SampleSpotKinetics { PKOn1 = (float)-kon2, PKOff1 = (float)-koff2, PKOn2 = (float)-d3, PKOff2 = (float)-d4, RMax = (float)rmax };
