@@ -50,11 +50,21 @@ namespace WelreDor.Chemistry
                     return null;
 
                 // Rendered from the molecule on every read; a null selection gives no image.
-                var bmp = SelectedMolecule.Bitmap;
-
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bmp.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                using var bmp = SelectedMolecule.Bitmap;
+                var hbmp = bmp.GetHbitmap();
+                try
+                {
+                    return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hbmp, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    DeleteObject(hbmp);
+                }
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         Library? selectedLibrary = null;
         public Library? SelectedLibrary
@@ -73,8 +83,11 @@ namespace WelreDor.Chemistry
                     // the filter has to be attached again every time and then applied with a
                     // refresh; attaching it before Source would put it on the old view.
                     SelectedLibraryViewSource.Source = SelectedLibrary;
-                    SelectedLibraryViewSource.View.Filter = StructureFilterHandler;
-                    SelectedLibraryViewSource.View.Refresh();
+                    if (SelectedLibraryViewSource.View != null)
+                    {
+                        SelectedLibraryViewSource.View.Filter = StructureFilterHandler;
+                        SelectedLibraryViewSource.View.Refresh();
+                    }
 
                     OnPropertyChanged("SelectedLibrary");
                 }
@@ -193,7 +206,7 @@ namespace WelreDor.Chemistry
                     // back as is, so the output keeps one line per input line in the same order.
                     foreach (Molecule mol in SelectedLibrary)
                     {
-                        if (mol.DisplayName.Contains(IUPAC_Name) || mol.CAS.Contains(IUPAC_Name) || mol.Cat.Contains(IUPAC_Name))
+                        if (IUPAC_Name.Length != 0 && (mol.DisplayName.Contains(IUPAC_Name) || mol.CAS.Contains(IUPAC_Name) || mol.Cat.Contains(IUPAC_Name)))
                         {
                             builder.AppendLine(mol.DisplayName);
                             found = true;
@@ -228,7 +241,7 @@ namespace WelreDor.Chemistry
                     bool found = false;
                     foreach (Molecule mol in SelectedLibrary)
                     {
-                        if (mol.DisplayName.Contains(IUPAC_Name) || mol.CAS.Contains(IUPAC_Name) || mol.Cat.Contains(IUPAC_Name))
+                        if (IUPAC_Name.Length != 0 && (mol.DisplayName.Contains(IUPAC_Name) || mol.CAS.Contains(IUPAC_Name) || mol.Cat.Contains(IUPAC_Name)))
                         {
                             builder.AppendLine(mol.Cat);
                             found = true;
@@ -255,6 +268,8 @@ namespace WelreDor.Chemistry
                 foreach (string PossMol in PossMols)
                 {
                     string IUPAC_Name = PossMol.Trim();
+                    if (IUPAC_Name.Length == 0)
+                        continue;
                     bool found = false;
                     foreach (Molecule mol in SelectedLibrary)
                     {
@@ -321,12 +336,24 @@ namespace WelreDor.Chemistry
                 foreach (IndigoObject q in Queriers)
                     q.Dispose();
                 Queriers.Clear();
-                foreach (var q in QSplit)
+                try
                 {
+                    foreach (var q in QSplit)
+                    {
+                        if (q.Trim().Length == 0)
+                            continue;
 
-                    // Each trimmed line is parsed as SMARTS and kept in line order.
-                    var Q = WeltaDor.Chemistry.Chemistry.Indigo.loadSmarts(q.Trim());
-                    Queriers.Add(Q);
+                        // Each trimmed line is parsed as SMARTS and kept in line order.
+                        var Q = WeltaDor.Chemistry.Chemistry.Indigo.loadSmarts(q.Trim());
+                        Queriers.Add(Q);
+                    }
+                }
+                catch
+                {
+                    foreach (IndigoObject q in Queriers)
+                        q.Dispose();
+                    Queriers.Clear();
+                    MessageBox.Show("Error");
                 }
             }
 
