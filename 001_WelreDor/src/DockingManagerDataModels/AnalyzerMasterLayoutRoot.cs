@@ -530,9 +530,10 @@ namespace WelreDor.DockingManagerDataModels
                             maxcol = Math.Max(maxcol, int.Parse(splited[1]));
                         }
 
-                        // minSize runs over every file in the folder, curve or not, counting whole
+                        // minSize runs over the curve files only, counting whole
                         // floats: a smallest file of 40000 bytes gives 10000.
-                        minSize = Math.Min(file.Length / sizeof(float), minSize);
+                        if (splited.Last().EndsWith(".curve"))
+                            minSize = Math.Min(file.Length / sizeof(float), minSize);
                     }
 
                     var name = d.FullName + "\\generalMeta";
