@@ -156,10 +156,10 @@ namespace WelreDor.DockingManagerDataModels
                             .Where(x => x is not null);
 
                         // The counts compare each signal's string form with the integer codes of
-                        // SignalLevels. When nothing matches, c is 0 and the good test 0 >= 0
-                        // passes. Integer division makes c = 5 need only 2 good signals.
+                        // SignalLevels. When nothing matches, c is 0 and the good test fails.
+                        // Integer division makes c = 5 need only 2 good signals.
                         int c = sig.Count(x => x == ((int)SignalLevels.Bad).ToString() || x == ((int)SignalLevels.Good).ToString());
-                        var isThereGoodSignal = sig.Count(x => x == ((int)SignalLevels.Good).ToString()) >= c / 2;
+                        var isThereGoodSignal = c > 0 && sig.Count(x => x == ((int)SignalLevels.Good).ToString()) >= c / 2;
 
                         int goodOrLowSignal = 0;
                         int badKinetics = 0;
