@@ -217,7 +217,7 @@ namespace WelreDor.DockingManagerDataModels
             var kineticsData = new List<(string, string,double[], double[], double[], double[])>();
 
             int colorOffset = 0;
-            var groupedPlots = plotData.GroupBy(s => s.Item4);
+            var groupedPlots = plotData.GroupBy(s => s.Item4).ToList();
 
             var isfirst = true;
             foreach (var group in groupedPlots)
@@ -229,11 +229,11 @@ namespace WelreDor.DockingManagerDataModels
                 var plottingPhases = group.First().Item4.ToList();
 
                 
-                // mint is the earliest phase start and maxt the smallest phase end (T0 + TReBase).
+                // mint is the earliest phase start and maxt the largest phase end (T0 + TReBase).
                 // With phases (T0 10, TReBase 50) and (T0 20, TReBase 40), mint is 10 and maxt is
                 // 60.
                 int mint=plottingPhases.Min(s => s.T0);
-                int maxt = plottingPhases.Min(s => s.T0 + s.TReBase);
+                int maxt = plottingPhases.Max(s => s.T0 + s.TReBase);
                 // Picks the first fitted kinetics whose fitting phases start no later than mint
                 // and end no earlier than maxt; fittingGroup stays null when none covers that
                 // span.
@@ -395,7 +395,7 @@ namespace WelreDor.DockingManagerDataModels
             }
             catch
             {
-
+                MessageBox.Show("Export Failed");
             }
         }
 
@@ -492,7 +492,7 @@ namespace WelreDor.DockingManagerDataModels
                 }
                 catch
                 {
-
+                    MessageBox.Show("Export Failed");
                 }
             }
         }
@@ -549,9 +549,10 @@ namespace WelreDor.DockingManagerDataModels
                         plot.Axes.SetLimits(limits.Left - plotWidth * 0.1, limits.Right + plotWidth * 0.1, limits.Bottom - plotHeight * 0.05, limits.Top + plotHeight * 0.1);
 
 
+                        ScottPlot.Image mie = null;
                         if (entry.Molecule != null)
                         {
-                            var mie = new ScottPlot.Image(entry.Molecule.SavePNGBytes);
+                            mie = new ScottPlot.Image(entry.Molecule.SavePNGBytes);
                             // Scales the structure image so its longer side becomes 300.
                             var factor = (float)300 / Math.Max(mie.Width, mie.Height);
                             // The structure is anchored a quarter of the way in from the left and
@@ -566,6 +567,7 @@ namespace WelreDor.DockingManagerDataModels
 
                         // Every image is saved at a fixed 960 by 720 pixels.
                         plot.SavePng(filePath, 960, 720);
+                        mie?.Dispose();
 
                     }
                 }
