@@ -73,10 +73,10 @@ namespace WelreDor.DockingManagerDataModels
                         {
                             // The name and comma are written before the lookup, so every row is
                             // name,value whichever branch supplies the value.
-                            file.Write(sample.Name +",");
+                            file.Write(CsvField(sample.Name) +",");
                             if (ExportNameLookupTable.TryGetValue(sample.Name, out string value))
                             {
-                                file.WriteLine(value);
+                                file.WriteLine(CsvField(value));
                             }
                             else
                             {
@@ -95,7 +95,7 @@ namespace WelreDor.DockingManagerDataModels
                                     // is 2 and the row reads Not Found.
                                     if (numberSearch.Count() == 1)
                                     {
-                                        file.WriteLine(numberSearch.First().Value);
+                                        file.WriteLine(CsvField(numberSearch.First().Value));
                                     }
                                     else
                                     {
@@ -112,7 +112,7 @@ namespace WelreDor.DockingManagerDataModels
                                     });
                                     if (numberSearch.Count() == 1)
                                     {
-                                        file.WriteLine(numberSearch.First().Value);
+                                        file.WriteLine(CsvField(numberSearch.First().Value));
                                     }
                                     else if (numberSearch.Count() > 1)
                                     {
@@ -170,6 +170,12 @@ namespace WelreDor.DockingManagerDataModels
                 });
 
             }
+        }
+
+        private static string CsvField(string s)
+        {
+            if (string.IsNullOrEmpty(s) || s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
     }
