@@ -224,9 +224,9 @@ namespace WelreDor.DockingManagerDataModels
 							                                                                  it.Item1.SignalMedian.ToString()
 						                                                                  ) )
 						                                                                  .ToList();
-						// This branch sorts only by the chosen median text, with no regrouping by
+						// This branch sorts only by the chosen median value, with no regrouping by
 						// structure.
-						var sorted = SortByKd ? samples.OrderBy( it => it.Item3 ).ToList() : samples.OrderBy( it => it.Item4 ).ToList();
+						var sorted = SortByKd ? samples.OrderBy( it => double.Parse( it.Item3 ) ).ToList() : samples.OrderBy( it => double.Parse( it.Item4 ) ).ToList();
 						Utilities.DataImportExport.ExportCherryPickList(
 							dialog.FileName ,
 							CompareParams.Reference_Sequence ,
