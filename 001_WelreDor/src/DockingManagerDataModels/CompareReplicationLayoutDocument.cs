@@ -92,10 +92,10 @@ namespace WelreDor.DockingManagerDataModels
                             prop.SetValue(CompareParams, reader.Value);
                             break;
                         case "Int32":
-                            prop.SetValue(CompareParams, int.Parse(reader.Value));
+                            prop.SetValue(CompareParams, XmlConvert.ToInt32(reader.Value));
                             break;
                         case "Double":
-                            prop.SetValue(CompareParams, double.Parse(reader.Value));
+                            prop.SetValue(CompareParams, XmlConvert.ToDouble(reader.Value));
                             break;
                         case "Boolean":
                             prop.SetValue(CompareParams, bool.Parse(reader.Value));
