@@ -54,7 +54,7 @@ namespace WelreDor.DockingManagerDataModels
 				SaveFileDialog saveFileDialog = new()
 				{
 					Filter = "*.sprianalysis|*.sprianalysis",
-					InitialDirectory = FileName,
+					InitialDirectory = new FileInfo(_fileURL).DirectoryName,
 					FileName = FileName
 				};
 				if (saveFileDialog.ShowDialog() == true)
