@@ -22,6 +22,7 @@ using System.Windows.Interop;
 using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
+using System.Runtime.InteropServices;
 using WelreDor.DockingManagerUserControls;
 using CommunityToolkit.Mvvm.Input;
 using WeltaDor;
@@ -45,6 +46,10 @@ namespace WelreDor.DockingManagerDataModels
         /// Pattern that PerformQuery passes unchanged to MatchSubstructure.
         /// </summary>
         public string QueryText { get; set; } = "SS";
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public SampleInfoLayoutDocument() : base()
         {
             Title = "Molecule";
@@ -89,7 +94,15 @@ namespace WelreDor.DockingManagerDataModels
                     // Converts the molecule's GDI bitmap to a WPF image; any exception while
                     // rendering yields null, so the binding gets no picture instead of an
                     // exception.
-                    return Imaging.CreateBitmapSourceFromHBitmap(DisplayMolecule.Bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    var hbmp = DisplayMolecule.Bitmap.GetHbitmap();
+                    try
+                    {
+                        return Imaging.CreateBitmapSourceFromHBitmap(hbmp, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                    }
+                    finally
+                    {
+                        DeleteObject(hbmp);
+                    }
                 }
                 catch
                 {
@@ -129,7 +142,14 @@ namespace WelreDor.DockingManagerDataModels
                         // Bracketed tokens of digits followed by an asterisk are replaced before
                         // rendering, so "C[3*]O" becomes "C[R]O".
                         var bmp = Molecule.RenderSMILE(Regex.Replace(v, "(\\[\\d+\\*\\])", "[R]")).GetHbitmap();
-                        fragnames.Add(Imaging.CreateBitmapSourceFromHBitmap(bmp, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()));
+                        try
+                        {
+                            fragnames.Add(Imaging.CreateBitmapSourceFromHBitmap(bmp, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()));
+                        }
+                        finally
+                        {
+                            DeleteObject(bmp);
+                        }
                     }
                 }
                 return fragnames;
