@@ -11,6 +11,7 @@
 using WeltaDor;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -397,11 +398,11 @@ namespace WelreDor
                                         exportStream.Write(',');
                                         // Original, satellite and subtracted readouts are written
                                         // with four fixed decimals.
-                                        exportStream.Write(ret.AssosiationOriginalReadOut.ToString("F4"));
+                                        exportStream.Write(ret.AssosiationOriginalReadOut.ToString("F4", CultureInfo.InvariantCulture));
                                         exportStream.Write(',');
-                                        exportStream.Write(ret.AssosiationSatelliteReadOut.ToString("F4"));
+                                        exportStream.Write(ret.AssosiationSatelliteReadOut.ToString("F4", CultureInfo.InvariantCulture));
                                         exportStream.Write(',');
-                                        exportStream.Write(ret.AssosiationReadOut.ToString("F4"));
+                                        exportStream.Write(ret.AssosiationReadOut.ToString("F4", CultureInfo.InvariantCulture));
                                     }
                                 }
                             }

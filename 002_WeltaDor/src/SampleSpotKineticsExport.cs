@@ -6,6 +6,7 @@
  * segments.
  */
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -24,21 +25,21 @@ namespace WeltaDor
             writer.WriteLine("k_on,k_off,K_D,half_life,R_max");
             if (kinetics is SampleSpotKinetics rates)
             {
-                writer.WriteLine($"{rates.KOn1},{rates.KOff1},{rates.KD},{Math.Log(2) / rates.KOff1 / 3600},{rates.RMax}");
+                writer.WriteLine(FormattableString.Invariant($"{rates.KOn1},{rates.KOff1},{rates.KD},{Math.Log(2) / rates.KOff1 / 3600},{rates.RMax}"));
             }
             else
             {
-                writer.WriteLine($",,{kinetics.KD},,{kinetics.RMax}");
+                writer.WriteLine(FormattableString.Invariant($",,{kinetics.KD},,{kinetics.RMax}"));
             }
-            writer.WriteLine($"chi,{kinetics.QualityChi}");
-            writer.WriteLine($"r_squared,{kinetics.QualityRSq}");
+            writer.WriteLine(FormattableString.Invariant($"chi,{kinetics.QualityChi}"));
+            writer.WriteLine(FormattableString.Invariant($"r_squared,{kinetics.QualityRSq}"));
             writer.WriteLine($"comment,{kinetics.Comment}");
 
             writer.WriteLine("Phases");
             writer.WriteLine("name,concentration,t0,t_start,t_peak,t_end");
             foreach (var phase in experiment.SampleFlowPhases.Where(s => !s.ExcludeFromAnalysis))
             {
-                writer.WriteLine($"{phase.Name},{phase.ConcentrationAnyType},{phase.T0},{phase.TStart},{phase.TPeak},{phase.TEnd}");
+                writer.WriteLine(FormattableString.Invariant($"{phase.Name},{phase.ConcentrationAnyType},{phase.T0},{phase.TStart},{phase.TPeak},{phase.TEnd}"));
             }
 
             // Each segment is one line: its first and end frame, its start level, then the fitted
@@ -47,7 +48,7 @@ namespace WeltaDor
             writer.WriteLine("x_start,x_end,start_level,values");
             foreach (var (xStart, xEnd, startLevel, data) in kinetics.PlottingData)
             {
-                writer.WriteLine($"{xStart},{xEnd},{startLevel},{string.Join(",", data)}");
+                writer.WriteLine(FormattableString.Invariant($"{xStart},{xEnd},{startLevel},{string.Join(",", data.Select(v => v.ToString(CultureInfo.InvariantCulture)))}"));
             }
         }
     }

@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -47,10 +48,10 @@ namespace WelreDor.DockingManagerUserControls
             DataContext = plotVm;
            DataPlot.MouseDown += PlotControl_MouseDown;
             DataPlot.MouseUp += PlotControl_MouseUp;
-            DataPlot.MouseMove += PlotControl_MouseUp; ;
+            DataPlot.MouseMove += PlotControl_MouseMove; ;
             DataPlotOriginal.MouseDown += PlotControl_MouseDown;
             DataPlotOriginal.MouseUp += PlotControl_MouseUp;
-            DataPlotOriginal.MouseMove += PlotControl_MouseUp; ;
+            DataPlotOriginal.MouseMove += PlotControl_MouseMove; ;
             // A right click without dragging opens the menu DeployCustomMenu builds instead of the
             // plot control's own menu.
             DataPlot.Menu = null;
@@ -128,8 +129,8 @@ namespace WelreDor.DockingManagerUserControls
         /// </summary>
         private readonly List<(string, string, double[], double[], double[], double[])> plotData = new List<(string, string, double[], double[], double[], double[])>();
         /// <summary>
-        /// Backing list for SpotsForPlotting. RefreshPlot casts its spot argument to List and
-        /// stores it in LoadedSpots, so LoadedSpots can end up holding this same instance.
+        /// Backing list for SpotsForPlotting. RefreshPlot never stores this instance in
+        /// LoadedSpots, so LoadedSpots keeps the full spot list.
         /// </summary>
         private readonly List<SampleSpotDisplayModel> spotsForPlotting = new List<SampleSpotDisplayModel>();
 
@@ -336,18 +337,18 @@ namespace WelreDor.DockingManagerUserControls
                         {
                             for (var j = 0; j < plotData.Count; ++j)
                             {
-                                // Values are formatted to three decimals with the current culture,
+                                // Values are formatted to three decimals with the invariant culture,
                                 // and each cell is followed by a comma, so every line ends with a
                                 // trailing separator.
-                                if (i < plotData[j].Item3.Length) sw.Write(plotData[j].Item3[i].ToString("F3"));
+                                if (i < plotData[j].Item3.Length) sw.Write(plotData[j].Item3[i].ToString("F3", CultureInfo.InvariantCulture));
                                 sw.Write(',');
-                                if (i < plotData[j].Item4.Length) sw.Write(plotData[j].Item4[i].ToString("F3"));
+                                if (i < plotData[j].Item4.Length) sw.Write(plotData[j].Item4[i].ToString("F3", CultureInfo.InvariantCulture));
                                 sw.Write(',');
-                                if (i < plotData[j].Item5.Length) sw.Write(plotData[j].Item5[i].ToString("F3"));
+                                if (i < plotData[j].Item5.Length) sw.Write(plotData[j].Item5[i].ToString("F3", CultureInfo.InvariantCulture));
                                 sw.Write(',');
                                 if (isKinetics[j])
                                 {
-                                    if (i < plotData[j].Item6.Length) sw.Write(plotData[j].Item6[i].ToString("F3"));
+                                    if (i < plotData[j].Item6.Length) sw.Write(plotData[j].Item6[i].ToString("F3", CultureInfo.InvariantCulture));
                                     sw.Write(',');
                                 }
                             }
@@ -417,7 +418,7 @@ namespace WelreDor.DockingManagerUserControls
             }
             // Stored so the parameterless refresh handlers can replot the same input later.
             // Callers must pass List instances, because of these casts.
-            LoadedSpots = (List<SampleSpotDisplayModel>)spotsToPlot;
+            if (!ReferenceEquals(spotsToPlot, spotsForPlotting)) LoadedSpots = (List<SampleSpotDisplayModel>)spotsToPlot;
             PhasesToPlot = (List<SampleFlowPhase>)phasesToPlot;
             Kinetics = kinetics;
 
@@ -634,7 +635,7 @@ namespace WelreDor.DockingManagerUserControls
                 AxisSpanUnderMouse axisSpanUnderMouse = GetSpanUnderMouse((float)position2.X, (float)position2.Y, DataPlot);
                 if (axisSpanUnderMouse == null)
                 {
-                    base.Cursor = System.Windows.Input.Cursors.None;
+                    base.Cursor = System.Windows.Input.Cursors.Arrow;
                     return;
                 }
                 if (axisSpanUnderMouse.IsResizingHorizontally)
@@ -666,7 +667,7 @@ namespace WelreDor.DockingManagerUserControls
                 AxisSpanUnderMouse axisSpanUnderMouse = GetSpanUnderMouse((float)position2.X, (float)position2.Y, DataPlotOriginal);
                 if (axisSpanUnderMouse == null)
                 {
-                    base.Cursor = System.Windows.Input.Cursors.None;
+                    base.Cursor = System.Windows.Input.Cursors.Arrow;
                     return;
                 }
                 if (axisSpanUnderMouse.IsResizingHorizontally)
