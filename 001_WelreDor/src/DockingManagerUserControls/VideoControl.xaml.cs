@@ -116,6 +116,7 @@ public partial class VideoControl : UserControl
     {
         if (allSpotExp != LocalCache.CurrentDataModel && LocalCache.CurrentDataModel != null)
         {
+            allSpotExp = LocalCache.CurrentDataModel;
             if (DataContext is VideoVM vm)
             {
                 vm.SampleSpotsEnumerable = LocalCache.CurrentDataModel.SampleSpots;
@@ -305,7 +306,7 @@ public partial class VideoControl : UserControl
         CanvasZoomer.CenterY = mousePos.Y;
 
         var diff = mousePos - new Point(VideoScrollViewer.ActualWidth / 2, VideoScrollViewer.ActualHeight / 2);
-        VideoScrollViewer.ScrollToHorizontalOffset(VideoScrollViewer.HorizontalOffset * .8 + diff.X);
+        VideoScrollViewer.ScrollToHorizontalOffset(VideoScrollViewer.HorizontalOffset + diff.X);
         VideoScrollViewer.ScrollToVerticalOffset(VideoScrollViewer.VerticalOffset + diff.Y);
 
         // Marking the event handled keeps the ScrollViewer from also scrolling on the same wheel
@@ -319,7 +320,10 @@ public partial class VideoControl : UserControl
         // Canvas_MouseMove uses for DraggingRect.
         var start = e.GetPosition(sender as UIElement);
         if (e.LeftButton == MouseButtonState.Pressed)
+        {
             DraggingVisibility = Visibility.Hidden;
+            DraggingRect = Rect.Empty;
+        }
         DraggingStartPoint = start;
     }
 
