@@ -196,9 +196,10 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
             }
             set
             {
-                // The setter ignores the incoming value: any write, true or false, selects the
-                // none level. The other four marker setters behave the same way.
-                TimePointMarkerLevel = PlottingOptions.MarkerLevel.none;
+                // Only a true write selects the none level, so a button being unchecked leaves
+                // the level alone. The other four marker setters behave the same way.
+                if (value)
+                    TimePointMarkerLevel = PlottingOptions.MarkerLevel.none;
             }
         }
         public bool MarkerLevelInjection
@@ -209,7 +210,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
             }
             set
             {
-                TimePointMarkerLevel = PlottingOptions.MarkerLevel.injection;
+                if (value)
+                    TimePointMarkerLevel = PlottingOptions.MarkerLevel.injection;
             }
         }
         public bool MarkerLevelInjectionAndPeak
@@ -220,7 +222,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
             }
             set
             {
-                TimePointMarkerLevel = PlottingOptions.MarkerLevel.injectionAndPeak;
+                if (value)
+                    TimePointMarkerLevel = PlottingOptions.MarkerLevel.injectionAndPeak;
             }
         }
         public bool MarkerLevelAllTimePoints
@@ -231,7 +234,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
             }
             set
             {
-                TimePointMarkerLevel = PlottingOptions.MarkerLevel.allTimepoints;
+                if (value)
+                    TimePointMarkerLevel = PlottingOptions.MarkerLevel.allTimepoints;
             }
         }
         public bool MarkerLevelAll
@@ -242,7 +246,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
             }
             set
             {
-                TimePointMarkerLevel = PlottingOptions.MarkerLevel.all;
+                if (value)
+                    TimePointMarkerLevel = PlottingOptions.MarkerLevel.all;
             }
         }
         public bool IsUnitAU
@@ -372,6 +377,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
         {
             // Sets the flag on the selected spot only; the flags of other spots are left as they
             // are.
+            if (SpotListViewSelectedItem == null)
+                return;
             SpotListViewSelectedItem.UseForDriftCorrection = true;
         }
 
@@ -380,6 +387,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
         [RelayCommand]
         private void RenameSpots(string renameType = "")
         {
+            if (SpotListViewSelectedItem == null)
+                return;
             string renameResult = null;
             ICollectionView view = System.Windows.Data.CollectionViewSource.GetDefaultView(SpotsListViewItems);
 
@@ -396,7 +405,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
                     {
                         // For example, the name A1 with the answer x_ becomes x_A1.
                         SpotListViewSelectedItem.Name = renameResult + SpotListViewSelectedItem.Name;
-                        SpotsListViewItems.Remove(SpotListViewSelectedItem);
+                        view.Refresh();
                     }
                     break;
                 case "postfix":
@@ -405,7 +414,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
                     {
                         // For example, A1 with the answer _r becomes A1_r.
                         SpotListViewSelectedItem.Name += renameResult;
-                        SpotsListViewItems.Remove(SpotListViewSelectedItem);
+                        view.Refresh();
                     }
                     break;
                 default:
@@ -414,7 +423,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
                     {
                         // Replaces the whole name with the dialog's answer.
                         SpotListViewSelectedItem.Name = renameResult;
-                        SpotsListViewItems.Remove(SpotListViewSelectedItem);
+                        view.Refresh();
                     }
                     break;
             }
