@@ -59,5 +59,6 @@ public partial class PowerPointExportModel: ObservableObject
     {
         OnPropertyChanged(nameof(ToolTipMessage));
         OnPropertyChanged(nameof(Componets));
+        OnPropertyChanged(nameof(FilesMode));
     }
 }
