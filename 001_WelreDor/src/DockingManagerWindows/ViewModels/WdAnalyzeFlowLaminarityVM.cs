@@ -75,7 +75,7 @@ namespace WelreDor.DockingManagerWindows.ViewModels
                             {
                                 while (true)
                                 {
-                                    Mat _frame = new Mat();
+                                    using Mat _frame = new Mat();
                                     cap.Read(_frame);
                                     
                                     if (_frame.Empty())
@@ -109,7 +109,7 @@ namespace WelreDor.DockingManagerWindows.ViewModels
                                         {
                                             results[j][results[j].Count - 1] += ptr[(i + _frame.Height / 2) * _frame.Width + j];
                                         }
-                                        results[j][results[j].Count - 1]/=16;
+                                        results[j][results[j].Count - 1]/=15;
                                     }
                                     
                                     // Assumes 480 frames per file, so with two files frame 480
@@ -138,14 +138,25 @@ namespace WelreDor.DockingManagerWindows.ViewModels
                         }
 
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        injectionDelays.Clear();
+                        relativeFlowrates.Clear();
+                        Application.Current.Dispatcher.Invoke(() => MessageBox.Show(ex.Message));
+                    }
                     finally
                     {
-                        // Runs even when processing threw, since errors are swallowed, so the
-                        // lists may be partial; bound properties are set through the dispatcher
+                        // Runs even when processing threw, in which case the lists were emptied
+                        // and nothing is plotted; bound properties are set through the dispatcher
                         // because this code runs on a pool thread.
                         Application.Current.Dispatcher.Invoke(() =>
                         {
+                            if (relativeFlowrates.Count == 0)
+                            {
+                                this.Avaliable = true;
+                                this.Progress = 100;
+                                return;
+                            }
                             Plot temp= new Plot();
                             
                             // Plots delay against column index with unit spacing.
