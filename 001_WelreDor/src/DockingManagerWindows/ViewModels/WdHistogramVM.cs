@@ -41,6 +41,7 @@ namespace WelreDor.DockingManagerWindows.ViewModels
             MemoryStream stream = new MemoryStream();
             // PNG keeps the bitmap's pixels lossless through the conversion.
             bitmap.Save(stream, ImageFormat.Png);
+            stream.Position = 0;
 
             BitmapImage bitmapImage = new BitmapImage();
             bitmapImage.BeginInit();
