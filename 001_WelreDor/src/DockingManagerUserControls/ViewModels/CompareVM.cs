@@ -24,6 +24,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
     {
         public CollectionViewSource SpotGroupViewSource { get; private set; } = new CollectionViewSource();
         public CollectionViewSource PhaseViewSource { get; private set; } = new CollectionViewSource();
+        private FilterEventHandler spotFilterHandler, phaseFilterHandler;
 
         [ObservableProperty]
         Plot plot = new Plot();
@@ -192,7 +193,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
         {
             // The handler captures this call's text; null or empty text accepts every group,
             // otherwise a group stays when it contains the text, case-sensitively.
-            SpotGroupViewSource.Filter += ((s, e) =>
+            SpotGroupViewSource.Filter -= spotFilterHandler;
+            spotFilterHandler = ((s, e) =>
             {
                 string item = e.Item as String;
                 if (text == null || text == String.Empty)
@@ -203,6 +205,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
 
                 e.Accepted = item.Contains(text);
             });
+            SpotGroupViewSource.Filter += spotFilterHandler;
 
 
             Spots.Clear();
@@ -213,7 +216,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
         [RelayCommand]
         private void SearchPhases(string? text)
         {
-            PhaseViewSource.Filter += ((s, e) =>
+            PhaseViewSource.Filter -= phaseFilterHandler;
+            phaseFilterHandler = ((s, e) =>
             {
                 Tuple<string, string> item = e.Item as Tuple<string, string>;
                 if (text == null || text == String.Empty)
@@ -226,6 +230,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels
                 // Generate uses.
                 e.Accepted = (item.Item1+item.Item2).Contains(text);
             });
+            PhaseViewSource.Filter += phaseFilterHandler;
 
 
             Phases.Clear();

@@ -44,6 +44,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 		/// View so that the phase search filter takes effect.
 		/// </summary>
 		public CollectionViewSource PhaseViewSource { get; private set; } = new();
+		private FilterEventHandler spotFilterHandler, phaseFilterHandler;
 
 		/// <summary>
 		/// Documents the user can add data from to the pages
@@ -181,7 +182,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 		private void SearchSpots(string text) {
 			// The filter accepts everything for null or empty text, otherwise it keeps spot keys
 			// that contain the text, case-sensitively.
-			SpotGroupViewSource.Filter += (s, e) => {
+			SpotGroupViewSource.Filter -= spotFilterHandler;
+			spotFilterHandler = (s, e) => {
 				var x = e.Item as string;
 				if (text == null || text == string.Empty) {
 					e.Accepted = true;
@@ -189,6 +191,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 					e.Accepted = x.Contains(text);
 				}
 			};
+			SpotGroupViewSource.Filter += spotFilterHandler;
 			// Spots is cleared and refilled from the filtered View, so the bound list shows only
 			// the matches.
 			Spots.Clear();
@@ -205,7 +208,8 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 		private void SearchPhases(string text) {
 			// A phase matches when its name and concentration, joined with nothing between them,
 			// contain the text. For example, ("Flow","10") becomes "Flow10", which matches "w1".
-			PhaseViewSource.Filter += (s, e) => {
+			PhaseViewSource.Filter -= phaseFilterHandler;
+			phaseFilterHandler = (s, e) => {
 				var x = e.Item as Tuple<string, string>;
 				if (text == null || text == string.Empty) {
 					e.Accepted = true;
@@ -213,6 +217,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 					e.Accepted = (x.Item1 + x.Item2).Contains(text);
 				}
 			};
+			PhaseViewSource.Filter += phaseFilterHandler;
 			Phases.Clear();
 			foreach (var item in PhaseViewSource.View) {
 				Phases.Add((item as Tuple<string, string>));

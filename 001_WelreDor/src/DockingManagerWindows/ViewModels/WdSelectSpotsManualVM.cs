@@ -23,15 +23,21 @@ namespace WelreDor.DockingManagerWindows.ViewModels
         [ObservableProperty]
         public ObservableCollection<object> spotsCheckedItems = new ObservableCollection<object>();
 
+        private FilterEventHandler spotFilterHandler;
+
         public WdSelectSpotsManualVM() { }
 
         [RelayCommand]
         private void SearchPhases(string text) 
         {
-            // Each search attaches another filter handler to the view source; an empty or null
+            // Each search replaces the filter handler on the view source; an empty or null
             // text accepts every item, otherwise an item must contain the text, matched
             // case-sensitively.
-            SpotGroupViewSource.Filter += (s, e) =>
+            if (spotFilterHandler != null)
+            {
+                SpotGroupViewSource.Filter -= spotFilterHandler;
+            }
+            spotFilterHandler = (s, e) =>
             {
                 var spotItem = e.Item as string;
                 if (string.IsNullOrEmpty(text) == true)
@@ -43,6 +49,7 @@ namespace WelreDor.DockingManagerWindows.ViewModels
                     e.Accepted = spotItem.Contains(text);
                 }
             };
+            SpotGroupViewSource.Filter += spotFilterHandler;
 
             // Spots is emptied and refilled from the items the view lets through.
             Spots.Clear();
