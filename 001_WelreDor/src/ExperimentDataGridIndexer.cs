@@ -225,7 +225,7 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
         double maxValue = 1;
         foreach (var value in values)
         {
-            var type = value.GetType();
+            var type = value?.GetType();
             // Types are matched exactly here, then by cast for the model types.
             if (type == typeof(DataGridCell))
             {
@@ -319,8 +319,8 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
         switch (targetType.Name)
         {
             case "Brush":
-                // A fixed red System.Drawing brush, whatever the computed value.
-                return new System.Drawing.SolidBrush(System.Drawing.Color.Red);
+                // A fixed red brush, whatever the computed value.
+                return new SolidColorBrush(Colors.Red);
             case "String":
                 string d = average.ToString("F2");
                 // A NaN result shows as an empty cell instead of the NaN text.
