@@ -368,7 +368,7 @@ namespace WelreDor
                 menu.Items.Clear();
                 if (IsReadOnly)
                     menu.Items.Add(new MenuItem() { Header = "Entry not editable", IsEnabled = false });
-                if (SelectedEntry.Editability == ExperimentSetupEntry.EditabilityType.Editable
+                else if (SelectedEntry.Editability == ExperimentSetupEntry.EditabilityType.Editable
                     || (SelectedEntry.Editability == ExperimentSetupEntry.EditabilityType.ReadOnlyNonPersistence && IsAnalyzingData == false)
                     || (SelectedEntry.Editability == ExperimentSetupEntry.EditabilityType.ReadOnlyPersistence && IsAnalyzingData == false)
                     )
