@@ -54,7 +54,11 @@ public partial class CheckableDatagrid : DataGrid
                     ToogleSelection(e.Row.Item);
             }
         };
-        this.UnloadingRow += (s, e) => { boxes.Remove(e.Row.Item); };
+        this.UnloadingRow += (s, e) =>
+        {
+            if (boxes.TryGetValue(e.Row.Item, out var owned) && ReferenceEquals(e.Row.Header, owned))
+                boxes.Remove(e.Row.Item);
+        };
     }
     private void CheckBoxCheckedHandle(object sender, RoutedEventArgs e)
     {
@@ -69,9 +73,16 @@ public partial class CheckableDatagrid : DataGrid
                 // and C; A is skipped because its box is already checked.
                 foreach (var item in this.SelectedItems)
                 {
-                    if (boxes[item].IsChecked != true)
+                    // A selected item whose row is unloaded has no box; it is added here and its
+                    // box is ticked when its row loads again.
+                    if (!boxes.TryGetValue(item, out var box))
                     {
-                        boxes[item].IsChecked = true;
+                        if (!CheckedItems.Contains(item))
+                            CheckedItems.Add(item);
+                    }
+                    else if (box.IsChecked != true)
+                    {
+                        box.IsChecked = true;
                         CheckedItems.Add(item);
                     }
                 }
@@ -81,9 +92,11 @@ public partial class CheckableDatagrid : DataGrid
                 CheckedItems.Remove(cBox.DataContext);
                 foreach (var item in this.SelectedItems)
                 {
-                    if (boxes[item].IsChecked == true)
+                    if (!boxes.TryGetValue(item, out var box))
+                        CheckedItems.Remove(item);
+                    else if (box.IsChecked == true)
                     {
-                        boxes[item].IsChecked = false;
+                        box.IsChecked = false;
                         CheckedItems.Remove(item);
                     }
                 }
@@ -98,9 +111,10 @@ public partial class CheckableDatagrid : DataGrid
     [RelayCommand]
     public void ToogleSelection(object item)
     {
-        if (boxes.TryGetValue(item, out var cBox))
+        Dispatcher.Invoke(() =>
         {
-            Dispatcher.Invoke(() => { cBox.IsChecked = !cBox.IsChecked; });
-        }
+            if (boxes.TryGetValue(item, out var cBox))
+                cBox.IsChecked = !cBox.IsChecked;
+        });
     }
 }
