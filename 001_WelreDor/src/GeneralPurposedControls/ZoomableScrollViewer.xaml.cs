@@ -43,6 +43,7 @@ public partial class ZoomableScrollViewer : ScrollViewer
                 var yRatio = curentElementMousePos.Y / prevoiusActualHeigh;
                 frameworkElement.Width = newWidth;
                 frameworkElement.Height = newHeight;
+                UpdateLayout();
                 // The cursor's ratio within the content, times the new size, minus its spot in the
                 // viewport gives the offset that keeps that point under the cursor: ratio 0.5, new
                 // width 920 and viewport X 200 give 260.
