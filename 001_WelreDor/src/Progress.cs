@@ -61,16 +61,19 @@ namespace WelreDor
                             //clear all binded references so that they do not keep the heap alive and get gc'ed
                             if (s.manager != null)
                             {
-                                // The handler is removed before the reference is cleared, so the
-                                // finished Progress no longer raises events through the manager.
-                                if (s.manager.CurrentProgress != null)
+                                lock (s.manager)
                                 {
-                                    s.manager.CurrentProgress.PropertyChanged -= s.manager.PropertyChangedPassOn;
+                                    // The handler is removed before the reference is cleared, so the
+                                    // finished Progress no longer raises events through the manager.
+                                    if (s.manager.CurrentProgress == s)
+                                    {
+                                        s.manager.CurrentProgress.PropertyChanged -= s.manager.PropertyChangedPassOn;
+                                        //also resets progressMgr
+                                        s.manager.AllPropertiesChanged();
+                                        //finally getting released with previous properties
+                                        s.manager.CurrentProgress = null;
+                                    }
                                 }
-                                //also resets progressMgr
-                                s.manager.AllPropertiesChanged();
-                                //finally getting released with previous properties
-                                s.manager.CurrentProgress = null;
                             }
                         };
 
