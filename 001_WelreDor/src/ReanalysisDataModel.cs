@@ -226,7 +226,7 @@ namespace WelreDor
                     // provider is registered, so registration must come before GetEncoding.
                     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                     var allEncodings = Encoding.GetEncodings();
-                    var stream = new StreamReader(dlg.FileName,Encoding.GetEncoding("GB2312"));
+                    using var stream = new StreamReader(dlg.FileName,Encoding.GetEncoding("GB2312"));
                     while(!stream.EndOfStream)
                     {
                         var content = stream.ReadLine();
@@ -314,8 +314,9 @@ namespace WelreDor
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                MessageBox.Show("Error:\n" + e.Message);
                 
             }
         }
@@ -343,7 +344,7 @@ namespace WelreDor
                 ofd.Filter = "*.zip|*.zip";
                 if (ofd.ShowDialog() == true)
                 {
-                    var zip = ZipFile.OpenRead(ofd.FileName);
+                    using var zip = ZipFile.OpenRead(ofd.FileName);
                     var entry = zip.GetEntry("FlowDefinitions.xml");
                     if(entry != null)
                     {
@@ -381,9 +382,7 @@ namespace WelreDor
         [RelayCommand(CanExecute = nameof(ProcessingVacent), AllowConcurrentExecutions = true, IncludeCancelCommand = true)]
         Task StartAnalysis(CancellationToken ct)
         {
-            // Both values are set before any validation, so the early returns below leave them at
-            // false and 0.
-            ProcessingVacent = false;
+            // The progress is set before any validation, so the early returns below leave it at 0.
             ProcessingProgress = 0;
 
             if (VideoUrls.Count == 0)
@@ -483,7 +482,7 @@ namespace WelreDor
                     if(fi.Exists)
                     {
                         sw.WriteLine(fi.FullName);
-                        sw.Write(fi.Length);
+                        sw.WriteLine(fi.Length);
                     }
                 }
             }
@@ -502,6 +501,7 @@ namespace WelreDor
                 serializer2.Serialize(fs, selectedFlowPhase);
             }
 
+            ProcessingVacent = false;
             // Each entry pairs a reader task with the frame queue it fills. The relay task drains
             // the entries in order, which keeps frames from different videos in sequence.
             ConcurrentQueue<(Task taskInstance, ConcurrentQueue<Mat> results)> capQueue = new ConcurrentQueue<(Task taskInstance, ConcurrentQueue<Mat> results)>();
@@ -861,10 +861,16 @@ namespace WelreDor
                     ZipFile.CreateFromDirectory(targetZipDir, targetZip, CompressionLevel.Optimal, false);
                     Directory.Delete(targetZipDir, true);
                     ProcessingProgress = 100;
-                    TimeInformation = "Finished";
+                    TimeInformation = t.IsFaulted ? "Failed" : "Finished";
+                    Application.Current.Dispatcher.Invoke(() => ProcessingVacent = true);
+                    if (t.Exception != null)
+                        MessageBox.Show("Error:\n" + t.Exception.InnerException?.Message);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    TimeInformation = "Failed";
+                    Application.Current.Dispatcher.Invoke(() => ProcessingVacent = true);
+                    MessageBox.Show("Error:\n" + e.Message);
                     
                 }
             });
