@@ -208,7 +208,10 @@ public class ScanCalibratorModel : INotifyPropertyChanged
             }
             tw.WriteLine("EndOfTracker");
         }
-        catch (Exception ex){}
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message);
+        }
     }
     private double _Contrast = 1d;
 
@@ -289,19 +292,19 @@ public class ScanCalibratorModel : INotifyPropertyChanged
     public double RatioPerMmY => RatioPerGapY / VerticalGapPerSpot;
 
     /// <summary>
-    /// Each anchor is weighted by the distance from its own column to the middle gap. With the
+    /// Each anchor is weighted by the distance from the other anchor's column to the middle gap. With the
     /// defaults both weights are 23.5 of 47, giving the plain mean (0.85 + 0.15)/2 = 0.5.
     /// </summary>
     public double MatrixCentX =>
-        (TopAnchor.CurrentRatioXCent * (TopAnchorC - NHGap / 2d) +
-         BotAnchor.CurrentRatioXCent * (NHGap / 2d - BotAnchorC)) / (TopAnchorC - BotAnchorC);
+        (TopAnchor.CurrentRatioXCent * (NHGap / 2d - BotAnchorC) +
+         BotAnchor.CurrentRatioXCent * (TopAnchorC - NHGap / 2d)) / (TopAnchorC - BotAnchorC);
 
     /// <summary>
     /// Same scheme for rows, with weights of 17.5 out of 35 under the defaults.
     /// </summary>
     public double MatrixCentY =>
-        (TopAnchor.CurrentRatioYCent * (NVGap / 2d - TopAnchorR) +
-         BotAnchor.CurrentRatioYCent * (BotAnchorR - NVGap / 2d)) / (BotAnchorR - TopAnchorR);
+        (TopAnchor.CurrentRatioYCent * (BotAnchorR - NVGap / 2d) +
+         BotAnchor.CurrentRatioYCent * (NVGap / 2d - TopAnchorR)) / (BotAnchorR - TopAnchorR);
 
     /// <summary>
     /// Half the detection size as a frame fraction: 14.2 × 0.05136 / 2 ≈ 0.365 of the width with
@@ -349,8 +352,12 @@ public class ScanCalibratorModel : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SprAngleDegree)));
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SprAngleArch)));
         // Frames not yet decoded are skipped, and the previous image stays on screen.
-        if (_CurrentFrameID < ImageSmall.Count)
-            ExchangeImg(ImageSmall[_CurrentFrameID]);
+        Mat frame = null;
+        lock (ImageSmall)
+            if (_CurrentFrameID < ImageSmall.Count)
+                frame = ImageSmall[_CurrentFrameID];
+        if (frame != null)
+            ExchangeImg(frame);
     }
 
     /// <summary>
@@ -459,14 +466,18 @@ public class ScanCalibratorModel : INotifyPropertyChanged
                     var bufSmall = new Mat();
                     // A fresh Mat per frame, because buf is reused by the next Read.
                     buf.CopyTo(bufSmall);
-                    imageSmall.Add(bufSmall);
+                    lock (imageSmall)
+                        imageSmall.Add(bufSmall);
                 }
-
-                vid.Dispose();
                 
             }
             catch (Exception ex)
             {
+                Application.Current?.Dispatcher.Invoke(() => MessageBox.Show(ex.Message));
+            }
+            finally
+            {
+                vid.Dispose();
             }
         });
     }
