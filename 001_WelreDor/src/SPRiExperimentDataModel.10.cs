@@ -86,6 +86,12 @@ namespace WelreDor
                                 }
                             }
 
+                            if (!spFilterPassed && !forceFitting && i.UserMarkRating <= 0)
+                            {
+                                progress.Invoke(s => s.ProcessedValue++, true);
+                                continue;
+                            }
+
                             // Each fit runs as its own task, so fits for different spots and
                             // groups can run at the same time.
                             taskList.Add(Task.Run(() =>
