@@ -173,11 +173,11 @@ namespace WelreDor
                 // every spot.
                 if (phasesList.Count <= 10)
                 {
-                    palette = new ScottPlot.Palettes.Category20();
+                    palette = new ScottPlot.Palettes.Category10();
                 }
                 else
                 {
-                    palette = new ScottPlot.Palettes.Category10();
+                    palette = new ScottPlot.Palettes.Category20();
                 }
                 // All spots share the same phases, so legend entries come from the first spot
                 // only.
@@ -192,7 +192,7 @@ namespace WelreDor
                     {
                         plt.Title("Subtracted Signal" + "\n" +
                                   "Analyte: " + analyte.phases.Key + "  Spot: " + spGp.Key + "\n"
-                                  + $"totally {spGp.Count()} spots, {spGp.Count() - spotIndex} skipped");
+                                  + $"totally {spGp.Count()} spots, {spGp.Count() - (spotIndex - 1)} skipped");
                         break;
                     }
                     // Item2 of the accessor's tuple is the spot's sample array, which must cover
@@ -343,11 +343,11 @@ namespace WelreDor
                 IPalette palette;
                 if (phases.Count <= 10)
                 {
-                    palette = new ScottPlot.Palettes.Category20();
+                    palette = new ScottPlot.Palettes.Category10();
                 }
                 else
                 {
-                    palette = new ScottPlot.Palettes.Category10();
+                    palette = new ScottPlot.Palettes.Category20();
                 }
                 bool labelsSet = false;
                 foreach (var spot in spGp)
@@ -439,16 +439,16 @@ namespace WelreDor
 
             internal float? AverageKD(IGrouping<string, SampleSpotDisplayModel> it)
             {
-                // The nullable average skips nulls, but GetKD returns 0 for unfitted spots, so a
-                // KD of 2 and one unfitted spot average to 1.
+                // The nullable average skips nulls, and GetKD returns null for unfitted spots, so a
+                // KD of 2 and one unfitted spot average to 2.
                 return it.Select(kdSelector ?? (kdSelector = GetKD)).Average();
             }
 
             internal float? GetKD(SampleSpotDisplayModel s)
             {
-                // The 0f branch covers both a null results array and a null entry, because ?.
+                // The null branch covers both a null results array and a null entry, because ?.
                 // turns a missing array into null.
-                return this.group.FittingResults?[s.Row][s.Col] == null ? 0f : this.group.FittingResults?[s.Row][s.Col].KD;
+                return this.group.FittingResults?[s.Row][s.Col] == null ? (float?)null : this.group.FittingResults?[s.Row][s.Col].KD;
             }
         }
 
