@@ -237,7 +237,7 @@ namespace WelreDor
                     // once: "ABC123" with length 3 becomes "123".
                     foreach (var d in dg.Select(s => s.Item).Distinct().SelectMany(s => (IGrouping<string, SampleSpot>)s).Distinct().ToList())
                     {
-                        d.Name = d.Name.Substring(l);
+                        d.Name = d.Name.Substring(Math.Min(l, d.Name.Length));
                     }
                     RefreshData();
                 }
@@ -253,7 +253,7 @@ namespace WelreDor
                     foreach (var d in dg.Select(s => s.Item).Distinct().SelectMany(s => (IGrouping<string, SampleSpot>)s).Distinct().ToList())
                     {
                         // Cuts the last l characters: "ABC123" with length 3 becomes "ABC".
-                        d.Name = d.Name.Substring(0, d.Name.Length - l);
+                        d.Name = d.Name.Substring(0, Math.Max(0, d.Name.Length - l));
                     }
                     RefreshData();
                 }
@@ -297,7 +297,7 @@ namespace WelreDor
             // set only grows the loop ends.
             if (obj is IGrouping<string, SampleSpot> spotGroup)
             {
-                var toRemove = new Hashset<SampleSpot>();
+                var toRemove = new HashSet<SampleSpot>();
                 int lastCount = -1;
                 while (toRemove.Count != lastCount)
                 {
@@ -367,6 +367,8 @@ namespace WelreDor
             // Only non-titration phases still in analysis are taken, ordered by start time. At
             // least one is needed, since First throws on an empty list.
             var selectedPhases = SampleFlowPhases.Where(s => !s.IsKineticTitration && !s.ExcludeFromAnalysis).OrderBy(s => s.T0).ToList();
+            if (selectedPhases.Count == 0)
+                return;
             foreach (var ph in selectedPhases)
             {
                 // The originals leave analysis, so only the new series is analysed. A second run
@@ -436,7 +438,7 @@ namespace WelreDor
                     // requested.
                     Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                     Encoding.GetEncodings();
-                    var sr = new StreamReader(dialog.FileName, Encoding.GetEncoding("GB2312"));
+                    using var sr = new StreamReader(dialog.FileName, Encoding.GetEncoding("GB2312"));
                     while (!sr.EndOfStream)
                     {
                         var line = sr.ReadLine();
