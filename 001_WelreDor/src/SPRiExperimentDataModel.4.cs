@@ -109,7 +109,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         var (referenceMean, referenceDeviation) = reference.MeanStandardDeviation();
         for (int i = 0; i < reference.Length; i++)
         {
-            reference[i] += (reference[i]-referenceMean) / referenceDeviation;
+            reference[i] = (reference[i]-referenceMean) / referenceDeviation;
         }
 
         // The PerSpotDriftReference commands read this stored profile through experimentData.
