@@ -619,7 +619,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
                         // The regeneration residual passed is 1.5 when TFin − TEnd is under 160,
                         // and ScreeningRegenResidual otherwise. For example, TEnd 300 and TFin 420
                         // give 120, so 1.5 is used.
-                        aReadout.ApplyFilter(suspFilter, (suspFilter.TFin - suspFilter.TEnd) < 160 ? 1.5f : (float)ScreeningRegenResidual);
+                        aReadout?.ApplyFilter(suspFilter, (suspFilter.TFin - suspFilter.TEnd) < 160 ? 1.5f : (float)ScreeningRegenResidual);
                     }
                 }
             }
