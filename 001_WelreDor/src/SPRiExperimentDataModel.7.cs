@@ -326,7 +326,8 @@ namespace WelreDor
             }
             catch (Exception e)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached)
+                    Debugger.Break();
                 MessageBox.Show(e.Message);
             }
 
@@ -400,8 +401,9 @@ namespace WelreDor
                         {
                             GeneratePowerPoint(dlg.FileName);
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            MessageBox.Show(e.Message);
 
                         }
 
@@ -449,10 +451,11 @@ namespace WelreDor
                 // bright enough; if none is, the factor-32 image is kept.
                 for (var x = 4; x < 64; x *= 2)
                 {
+                    MatImage.Dispose();
                     MatImage = ContrastiveView.Compute(DissosiationImage0, AssosiationImage0, x, double.NaN);
                     // Each image is stamped with its factor, e.g. "x8", so the slide shows which
                     // contrast was chosen.
-                    OpenCvSharp.Cv2.PutText(MatImage, "x" + x.ToString(), new OpenCvSharp.Point(0, MatImage.Width), HersheyFonts.HersheySimplex, 1, Scalar.White);
+                    OpenCvSharp.Cv2.PutText(MatImage, "x" + x.ToString(), new OpenCvSharp.Point(0, MatImage.Height), HersheyFonts.HersheySimplex, 1, Scalar.White);
                     AssosiationPicture = new byte[MatImage.Total() * 3];
                     OpenCvSharp.Cv2.ImEncode(".png", MatImage, out AssosiationPicture);
                     Bitmap bmp;
@@ -461,12 +464,14 @@ namespace WelreDor
                     {
                         // The outer Bitmap copy lets bmp stay usable after the stream is disposed
                         // at the end of the using block.
-                        bmp = new Bitmap(new Bitmap(MStream));
+                        using (var innerBmp = new Bitmap(MStream))
+                            bmp = new Bitmap(innerBmp);
                         //实现，用户自己主动关闭文件流MStream，之后Image对象不能使用，将会抛出异常
                     }
 
                     // 获取一幅图片的 RGB 直方图
                     getHistogramRGB(bmp, out int[] hR, out int[] hG, out int[] hB);
+                    bmp.Dispose();
                     // Stops once more than 0.5% of the blue or green pixels have values 200 to
                     // 255; with 100,000 pixels that means over 500 bright pixels.
                     if (1.0 * hB.Skip(200).Sum() / hB.Sum() > 0.005 || 1.0 * hG.Skip(200).Sum() / hG.Sum() > 0.005)
@@ -476,6 +481,7 @@ namespace WelreDor
                 // The chosen image's size sets the sensorgram size so both line up on a slide.
                 width = MatImage.Width;
                 height = MatImage.Height;
+                MatImage.Dispose();
             }
             var temp = new ScottPlot.Plot();
             // All spot groups are flattened into one list and plotted for this single phase only.
