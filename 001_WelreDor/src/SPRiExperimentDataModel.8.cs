@@ -66,8 +66,8 @@ namespace WelreDor
             int inlibraryCount = allSamples.Where(s => s.StartsWith("PX-")).Count();
             int alertantCount = allSamples.Where(s => !s.StartsWith("PX-")).Count();
 
-            // The second figure is the count of distinct names that do not start with "PX-".
-            MessageBox.Show($"{allSamples.Count()} In Total\n{alertantCount} In Library");
+            // The second figure is the count of distinct names that start with "PX-".
+            MessageBox.Show($"{allSamples.Count()} In Total\n{inlibraryCount} In Library");
         }
 
 
