@@ -602,9 +602,9 @@ namespace WelreDor
                         LastResultViewModel.ExperimentRound.HintBaseLineRepairs(LastResultViewModel.MainPlot.Model.Series.Skip(1), RepairTimeHintStart, RepairTimeHintEnd);
                     }
 
-                    // HasDriftReference is bound to the UI, so it is set through a synchronous
-                    // dispatcher call from this pool thread.
-                    Application.Current.Dispatcher.Invoke(() => LastResultViewModel.HasDriftReference = true);
+                    // HasDriftReference is bound to the UI, so it is posted to the dispatcher from
+                    // this pool thread.
+                    Application.Current.Dispatcher.BeginInvoke(new Action(() => LastResultViewModel.HasDriftReference = true));
                 }
             }).Wait();
             AddStatusLog("Ended.");
@@ -1420,6 +1420,7 @@ namespace WelreDor
             // Spots are plotted in parallel. CreateDirectory does not fail when the folder already
             // exists, so concurrent calls are harmless, and spots that share a RawTimeline write
             // to the same PNG name.
+            var saveLock = new object();
             Parallel.ForEach<SPRiSpot>(spots.ToArray(), (spot) =>
             {
                 var pngPath = $@"{dialog.SelectedPath}\{experimentLabel}\{spot.RawTimeline}.png";
@@ -1433,7 +1434,10 @@ namespace WelreDor
                 var image = new ScottPlot.Plot();
                 image.AxisScaleLock(true);
                 image.AddScatter(spot.AssosiatingTimings, (from value in spot.Injection select value.Y).ToArray());
-                image.SaveFig(pngPath);
+                lock (saveLock)
+                {
+                    image.SaveFig(pngPath);
+                }
             });
         }
 
@@ -1592,7 +1596,7 @@ namespace WelreDor
                         // The new styled paragraph becomes the first body element.
                         _ = documentPart.Document.Body.InsertAt(_paragraph, 0);
 
-                        _run = baseStyle.StyleRunProperties.CloneNode(true) as DocumentFormat.OpenXml.Wordprocessing.StyleRunProperties;
+                        _run = baseStyle.StyleRunProperties;
 
                         fontSize = _run?.FontSize;
                         if (fontSize is null)
@@ -1751,8 +1755,9 @@ namespace WelreDor
         private void IdentifySpotsNotInClipboard()
         {
             AddStatusLog("Computing intersections between clipboard and the experiment..");
-            // Each spot is keyed as round ID, name, X and Y, joined by a comma and a space.
-            var challenger = (from _spot in LastResultViewModel.ExperimentRound.IterateSpots() select $"{_spot.ExperimentRoundID}, {_spot.Name}, {_spot.Location.X}, {_spot.Location.Y}" ).ToArray();
+            // Each spot is keyed as round ID, name, X and Y, joined by a comma and a space, then
+            // collapsed the same way as the clipboard lines.
+            var challenger = (from _spot in LastResultViewModel.ExperimentRound.IterateSpots() select $"{_spot.ExperimentRoundID}, {_spot.Name}, {_spot.Location.X}, {_spot.Location.Y}".Replace(", ", ",") ).ToArray();
             var source = new List<string>();
             using (var sr = new StringReader(System.Windows.Clipboard.GetText()))
             {
@@ -1831,7 +1836,7 @@ namespace WelreDor
             }
 
             // Compute difference between keys as set.
-            var unknowns = (from spot in LastResultViewModel.ExperimentRound.IterateSpots() where keys.Contains(SpotCondition(spot)) == false select SpotCondition(spot)).ToArray();
+            var unknowns = (from spot in LastResultViewModel.ExperimentRound.IterateSpots() where keys.Contains(SpotCondition(spot).Replace(", ", ",").Trim()) == false select SpotCondition(spot)).ToArray();
             // Reports spots of the experiment whose key is not on the clipboard, the opposite
             // direction to the previous command. Keys come from SpotCondition and include the
             // Drug_IDs annotation.
