@@ -331,7 +331,7 @@ namespace WelreDor
                     Task.CompletedTask.ContinueWith(t =>
                     {
                         ValueModeMajor = "Subtracted";
-                        SaveData();
+                        SaveData(FileName);
                         RefreshData();
                     });
                 }
@@ -434,6 +434,10 @@ namespace WelreDor
         private void SampleSpotFilter(object sender, System.Windows.Data.FilterEventArgs e)
         {
             var spotGroup = e.Item as IGrouping<string, SampleSpotDisplayModel>;
+            if (!e.Accepted)
+            {
+                return;
+            }
             if (string.IsNullOrEmpty(resultFilterText))
             {
                 e.Accepted = true;
