@@ -581,9 +581,9 @@ namespace WelreDor
                 var masterLayout = (dataAnalyzer?.MainDockingManager?.Layout as WelreDor.DockingManagerDataModels.AnalyzerMasterLayoutRoot);
                 if (masterLayout != null)
                 {
-                    masterLayout.LastDocID = DataContextTyped?.Id;
                     if (masterLayout.LastDocID != DataContextTyped?.Id)
                         masterLayout.UpdateSelectedVideoPhase(null);
+                    masterLayout.LastDocID = DataContextTyped?.Id;
                     // Distinct non-null molecules of the selected spots. The plot receives the
                     // first selected kinetic group, or null when only flow phases are selected.
                     molecules = allSpots.Select(s => s.Molecule).Where(s => s != null).Distinct().ToList();
@@ -671,10 +671,10 @@ namespace WelreDor
                     // Finds the row for this group and series by rebuilding its key with the
                     // separator.
                     var curVal = Collection.Where(it => it.Key == headers[i] + sepertor + bodies[j]).FirstOrDefault();
-                    if (curVal != null)
+                    if (curVal != null && thisHeader != null)
                     {
 
-                        mean = ExperimentDataGridIndexer.RetriveValue(curVal, thisHeader, CellValueMode, null).Value;
+                        mean = ExperimentDataGridIndexer.RetriveValue(curVal, thisHeader, CellValueMode, null) ?? 0;
                         stdev = ExperimentDataGridIndexer.RetriveSTDEVValue(curVal, thisHeader, CellValueMode);
                     }
                     else
@@ -695,9 +695,9 @@ namespace WelreDor
                         Error = stdev
                     });
                 }
-                // Group label at i*(n+1) + (n+1)/2 with integer division; for n = 3 series that is
+                // Group label at i*(n+1) + (n+1)/2; for n = 3 series that is
                 // slot 2 of bars 1 to 3, their centre.
-                ticks.Add(new Tick(i * (bodies.Count + 1) + (bodies.Count + 1) / 2, headers[i]));
+                ticks.Add(new Tick(i * (bodies.Count + 1) + (bodies.Count + 1) / 2.0, headers[i]));
 
             }
             plt.Add.Bars(bars);
