@@ -42,9 +42,9 @@ namespace WelreDor
             {
                 if (re.Target is SpotGroup @this)
                 {
-                    if (e.PropertyName == nameof(this.UserMarkRating))
+                    if (e.PropertyName == nameof(@this.UserMarkRating))
                     {
-                        OnPropertyChanged(nameof(this.UserMarkRating));
+                        @this.OnPropertyChanged(nameof(@this.UserMarkRating));
                     }
                 }
             };
