@@ -47,6 +47,7 @@ namespace WelreDor
                 if (!Regex.IsMatch(UserInputBox.Text, ValidationRegex))
                 {
                     MessageBox.Show("Input Does Not Match Validation");
+                    return;
                 }
             }
             // Setting DialogResult on a modal window ends ShowDialog, which is what lets Ask read
