@@ -48,7 +48,7 @@ namespace WeltaDor
             // Any existing file at url is removed first, and a new archive is created there only
             // when url is non-empty.
             if (File.Exists(url)) { File.Delete(url); }
-            if (url != "") { ZipFile.Open(url, ZipArchiveMode.Create); }
+            if (url != "") { ZipFile.Open(url, ZipArchiveMode.Create).Dispose(); }
 
             // Decay factor of the running sums: each new sample enters with weight 1 and older
             // ones shrink by 0.8 per frame, so the total weight tends towards 1/(1-0.8) = 5.
@@ -117,19 +117,23 @@ namespace WeltaDor
                     return dat.image;
                 });
 
-            // When the pipeline finishes, the last stored entry is dropped and every remaining
-            // frame is divided per pixel by valMax (scale 1, type kept by -1). The entries are
+            // When the pipeline finishes, the last stored entry is dropped and, when valMax holds
+            // data, every remaining frame is divided per pixel by it (scale 1, type kept by -1). The entries are
             // then sorted by averaged stage X, and the callback receives positions and frames as
             // two index-aligned arrays.
             pout.OnShutDownCompleted += () =>
             {
-                xs.RemoveAt(xs.Count - 1);
+                if (xs.Count > 0) xs.RemoveAt(xs.Count - 1);
+                if (!valMax.Empty())
                 Parallel.ForEach(xs, (x) =>
                 {
                     // Each parallel iteration writes only to its own frame.
                     Cv2.Divide(x.image, valMax, x.image, 1, -1);
                 });
                 valMax.Dispose();
+                valMin.Dispose();
+                sumY.Dispose();
+                sumXY.Dispose();
                 xs.Sort((x, y) => x.spr.CompareTo(y.spr));
 
                 数据回调(xs.Select(s => s.spr).ToArray(), xs.Select(s => s.image).ToArray());
@@ -348,14 +352,14 @@ namespace WeltaDor
             // start for the next frame.
             for (int i = 0; i < images.Count; i++)
             {
-                while (searchMap[i, c_t1] < searchMap[i, c_t1 - 1])
+                while (c_t1 > 0 && searchMap[i, c_t1] < searchMap[i, c_t1 - 1])
                     c_t1--;
-                while (searchMap[i, c_t1] < searchMap[i, c_t1 + 1])
+                while (c_t1 < searchMap.GetLength(1) - 1 && searchMap[i, c_t1] < searchMap[i, c_t1 + 1])
                     c_t1++;
                 tops[i] = c_t1;
-                while (searchMap[i, c_t2] < searchMap[i, c_t2 - 1])
+                while (c_t2 > 0 && searchMap[i, c_t2] < searchMap[i, c_t2 - 1])
                     c_t2--;
-                while (searchMap[i, c_t2] < searchMap[i, c_t2 + 1])
+                while (c_t2 < searchMap.GetLength(1) - 1 && searchMap[i, c_t2] < searchMap[i, c_t2 + 1])
                     c_t2++;
                 bots[i] = c_t2;
             }
