@@ -24,7 +24,7 @@ namespace WeltaDor
             leftTop ??= new Point(0, 0);
             // The default far corner is the array size minus leftTop; image[j, i] puts X on the
             // second dimension.
-            rightBot ??= new Point(image.GetLength(0) - leftTop.Value.X, image.GetLength(1) - leftTop.Value.Y);
+            rightBot ??= new Point(image.GetLength(1) - leftTop.Value.X, image.GetLength(0) - leftTop.Value.Y);
             var avg = 0f;
             for (int i = leftTop.Value.X; i < rightBot.Value.X; i++)
             {
@@ -69,22 +69,22 @@ namespace WeltaDor
                 Parallel.For(0, images[0].GetLength(1), j =>
                 {
                     // Pixels darker than threshold in either bound frame are marked -1.
-                    if (images[estimationLower][j, i] < threshold || images[estimationUpper][j, i] < threshold)
+                    if (images[estimationLower][i, j] < threshold || images[estimationUpper][i, j] < threshold)
                     {
                         result[i, j] = -1;
                     }
                     else
                     {
-                        var d_suppressed = 0;
+                        var d_suppressed = estimationLower;
                         // Walks the frames between the bounds. d_suppressed keeps the latest frame
                         // where brightness fell, and the first rise returns the integer midpoint
                         // of that frame and the frame before the rise; e.g. falls at 3 and 4, then
                         // a rise at 6, give (4 + 5)/2 = 4.
                         for (int k = estimationLower + 1; k < estimationUpper; k++)
                         {
-                            if (images[k][j, i] < images[k - 1][j, i])
+                            if (images[k][i, j] < images[k - 1][i, j])
                                 d_suppressed = k; // Continuously record the first rise of relative illumination intensity
-                            if (images[k][j, i] > images[k - 1][j, i])
+                            if (images[k][i, j] > images[k - 1][i, j])
                             {
                                 result[i, j] = (d_suppressed + k - 1) / 2; // Obtain a position near SPRangle 
                                 return;
