@@ -50,7 +50,8 @@ namespace WeltaDor
             // Any path not ending in csv or CSV gets null.
             if (!Regex.IsMatch(url, ".CSV$") && !Regex.IsMatch(url, ".csv$")) return null;
             List<List<string>> lines = new List<List<string>>();
-            StreamReader fs = new StreamReader(url, Encoding.UTF8);
+            using (StreamReader fs = new StreamReader(url, Encoding.UTF8))
+            {
             var line = fs.ReadLine();
             while (line != null)
             {
@@ -60,6 +61,7 @@ namespace WeltaDor
                     words_list.Add(word);
                 lines.Add(words_list);
                 line = fs.ReadLine();
+            }
             }
             return lines;
         }
