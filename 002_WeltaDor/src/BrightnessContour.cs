@@ -21,18 +21,23 @@ namespace WeltaDor
             int min = 32;
             int max = 32;
             using var tInp = new Mat();
-            Cv2.GaussianBlur(source.ExtractChannel(0), tInp, new Size(3, 3), 1, 0.75, BorderTypes.Replicate);
+            using var channel = source.ExtractChannel(0);
+            Cv2.GaussianBlur(channel, tInp, new Size(3, 3), 1, 0.75, BorderTypes.Replicate);
             using var tmp = new Mat();
             // sll is a minimum contour length; e.g. a 640x480 source with the default 64 gives
             // (480 + 640)/64 = 17 points.
             var sll = (source.Rows + source.Cols) / smallestCloseLine;
+            var rangeLock = new object();
             tInp.ForEachAsByte((p, _) =>
             {
-                if (*p < min)
-                    min = *p;
-                else
-                if (*p > max)
-                    max = *p;
+                lock (rangeLock)
+                {
+                    if (*p < min)
+                        min = *p;
+                    else
+                    if (*p > max)
+                        max = *p;
+                }
             });
             List<Mat> ps = new();
             for (int i = min; i < max; i += step)
