@@ -185,9 +185,9 @@ namespace WeltaDor
                     case 0://没有点，返回默认值  
                         return (0,0,0);
                     case 1://一个点，t = 0时斜率恒斜率为0
-                        // One distinct x yields the first point's y rather than the average, and
-                        // it enumerates pts a second time.
-                        return (0, 0, pts.First().y);
+                        // One distinct x yields the averaged y of its points.
+                        var single = avgData.First().Value;
+                        return (0, 0, single.ysum / single.num);
                     case 2://两个点，二次项系数为0
                         // Two distinct x values give the line through their averaged y: (0,1) and
                         // (2,5) give slope (1−5)/(0−2) = 2 and intercept 1, so the result is (0,
