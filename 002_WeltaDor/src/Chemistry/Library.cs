@@ -9,6 +9,7 @@
 using com.epam.indigo;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -150,7 +151,7 @@ namespace WeltaDor.Chemistry
                     // count matches the header. For example, with a 5-name header, a 3-cell line
                     // gets the next line appended without its newline. At end of file the short
                     // row is kept as it is.
-                    while (cols.Count != attrs.Count && !sr.EndOfStream)
+                    while (cols.Count < attrs.Count && !sr.EndOfStream)
                     {
                         cur += sr.ReadLine();
                         cols = ParseCsvLine(cur);
@@ -171,7 +172,7 @@ namespace WeltaDor.Chemistry
                                 mole.PathWays = cols[i];
                                 break;
                             case "M.w.":
-                                var succ = double.TryParse(cols[i], out double res);
+                                var succ = double.TryParse(cols[i], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double res);
                                 mole.MolWeight = succ ? res : double.NaN;
                                 break;
                             case "CAS Number":
@@ -227,11 +228,14 @@ namespace WeltaDor.Chemistry
             {
                 if (line[i] == '\"')
                 {
-                    isQuote = !isQuote;
-                    if (i + 1 < line.Length && line[i + 1] == '\"')
+                    if (isQuote && i + 1 < line.Length && line[i + 1] == '\"')
                     {
                         cur += "\"";
                         ++i;
+                    }
+                    else
+                    {
+                        isQuote = !isQuote;
                     }
                 }
                 else if (line[i] == ',' && !isQuote)

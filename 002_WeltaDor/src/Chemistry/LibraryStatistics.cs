@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -133,26 +134,26 @@ namespace WeltaDor.Chemistry
                     double _val = 0;
 
                     // Keys are matched exactly and unknown keys are ignored. Numeric values that
-                    // fail to parse with the current culture are dropped. Text values are kept
+                    // fail to parse with the invariant culture are dropped. Text values are kept
                     // with duplicates, because the pie charts count how often each one occurs.
                     foreach (var info in mol.ExtraInfo)
                     {
                         switch (info.key)
                         {
                             case "ALogP":
-                                if (double.TryParse(info.value, out _val))
+                                if (double.TryParse(info.value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _val))
                                     ALogPs.Add(_val);
                                 break;
                             case "HBA_Count":
-                                if (double.TryParse(info.value, out _val))
+                                if (double.TryParse(info.value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _val))
                                     Hbas.Add(_val);
                                 break;
                             case "HBD_Count":
-                                if (double.TryParse(info.value, out _val))
+                                if (double.TryParse(info.value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _val))
                                     Hbds.Add(_val);
                                 break;
                             case "RotatableBond":
-                                if (double.TryParse(info.value, out _val))
+                                if (double.TryParse(info.value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _val))
                                     RotatableBounds.Add(_val);
                                 break;
                             case "Pathway":
