@@ -261,7 +261,7 @@ namespace WeltaDor.Chemistry
                 }
                 // Both limits are shifted by half a bin width, using the same trimmed range as the
                 // continuous histograms.
-                plt.Axes.SetLimitsX(xMin - 0.5, xMax - 0.5);
+                plt.Axes.SetLimitsX(xMin - 0.5, xMax + 0.5);
 
                 plt.XLabel("Hydrogen Bound Acceptor");
                 Hba = plt;
@@ -289,7 +289,7 @@ namespace WeltaDor.Chemistry
                         xMin = hist.Bins[i];
                     }
                 }
-                plt.Axes.SetLimitsX(xMin - 0.5, xMax - 0.5);
+                plt.Axes.SetLimitsX(xMin - 0.5, xMax + 0.5);
 
                 plt.XLabel("Hydrogen Bound Donner");
                 Hbd = plt;
@@ -317,7 +317,7 @@ namespace WeltaDor.Chemistry
                         xMin = hist.Bins[i];
                     }
                 }
-                plt.Axes.SetLimitsX(xMin - 0.5, xMax - 0.5);
+                plt.Axes.SetLimitsX(xMin - 0.5, xMax + 0.5);
 
                 plt.XLabel("Rotatable Bound");
                 RotatableBound = plt;
