@@ -4,6 +4,7 @@
  * links the two values. The text form prefers molar when it is set and positive, then mg/ml, else
  * "nan". Conversions to float and double yield the molar value.
  */
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -155,7 +156,7 @@ public struct ConcentrationTextExpression
 					{
 						continue;
 					}
-					float number = float.Parse(match.Groups["number"].ToString());
+					float number = float.Parse(match.Groups["number"].ToString(), CultureInfo.InvariantCulture);
 					float multiplier = GetMultiplier(match.Groups["multiplier"].ToString());
 					if (!(number > 0f))
 					{
