@@ -49,7 +49,7 @@ namespace WeltaDor
             Cv2.Subtract(iSub, iMin, fRed);
             Cv2.Subtract(iMin, iSub, fBlue);
             // A zero plane of the same size and type pads the merge to three channels.
-            var fBlack = new Mat(fRed.Size(), fRed.Type(), Scalar.Black);
+            using var fBlack = new Mat(fRed.Size(), fRed.Type(), Scalar.Black);
             Cv2.Merge(new Mat[] { fRed, fBlue, fBlack }, resultContainer);
             // With level 4, a difference of 20 becomes 80; 8-bit output saturates at 255.
             resultContainer.ConvertTo(resultContainer, pType, level);
