@@ -103,7 +103,7 @@ namespace WeltaDor
             return true;
         }
         /// <summary>
-        /// Readings use a 16-frame window and are handed back through readOuts. For example, a
+        /// Readings use a span-frame window and are handed back through readOuts. For example, a
         /// first difference of 200 with LowCut 100 and HighCut 1000, and a second difference of 50
         /// with EndCut 0.5, give a ratio of 0.25 and pass.
         /// </summary>
@@ -111,7 +111,7 @@ namespace WeltaDor
         {
             var ret = new bool[nRow, nCol];
 
-            readOuts = this[sampleDefi, 16];
+            readOuts = this[sampleDefi, span];
             for (int i = 0; i < nRow; i++) {
                 for (int j = 0; j < nCol; j++) {
                     // All bounds are strict, so a first difference of 0 fails the band unless
