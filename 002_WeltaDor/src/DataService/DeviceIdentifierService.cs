@@ -13,8 +13,8 @@ namespace WeltaDor.DataService
 		{
 			try
 			{
-				var mc = new ManagementClass("Win32_Processor");
-				var instances = mc.GetInstances();
+				using (var mc = new ManagementClass("Win32_Processor"))
+				using (var instances = mc.GetInstances())
 				foreach (var mo in instances)
 				{
 					return mo.Properties["ProcessorId"].Value.ToString();
