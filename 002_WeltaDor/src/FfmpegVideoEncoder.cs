@@ -120,7 +120,8 @@ namespace WeltaDor
                 fixed (AVFrame* pFrame = &frame)
                 {
                     // set picture data to pFrame
-                    ffmpeg.avcodec_send_frame(pCodecContext, pFrame);
+                    var sendResult = ffmpeg.avcodec_send_frame(pCodecContext, pFrame);
+                    if (sendResult < 0) throw new InvalidOperationException("avcodec_send_frame failed: " + sendResult);
                 }
 
                 // Clean up temp data buffer 
@@ -147,11 +148,28 @@ namespace WeltaDor
 
                 // Interleaved writing lets the muxer buffer packets and order them by timestamp
                 // before they reach the output.
-                ffmpeg.av_interleaved_write_frame(pFormatContext, pPacket);//outputs to resultant pIOContext. this parameter was set in init
+                var writeResult = ffmpeg.av_interleaved_write_frame(pFormatContext, pPacket);//outputs to resultant pIOContext. this parameter was set in init
+                if (writeResult < 0) throw new InvalidOperationException("av_interleaved_write_frame failed: " + writeResult);
+
+                // Write any further packets the encoder has ready.
+                while (ffmpeg.avcodec_receive_packet(pCodecContext, pPacket) == 0)
+                {
+                    // Only the last pts is returned, so each earlier one is reported here.
+                    OnPacketWritten(currentPts);
+                    currentPts = pPacket->pts;
+                    pPacket->duration = 1;
+                    writeResult = ffmpeg.av_interleaved_write_frame(pFormatContext, pPacket);
+                    if (writeResult < 0) throw new InvalidOperationException("av_interleaved_write_frame failed: " + writeResult);
+                }
 
                 return currentPts;
             }
         }
+
+        /// <summary>
+        /// Called by EncodeFrame for each written packet whose pts it does not return.
+        /// </summary>
+        protected virtual void OnPacketWritten(long pts) { }
 
         /// <summary>
         /// Dumping a Empty Frame for Video Encoding. EXCLUDING ACTUAL AVFRAME POINTLESS MAKING FRAMES OUTSIDE ENCODING FUNCTION
@@ -173,7 +191,7 @@ namespace WeltaDor
                     width = FrameSize.Width,
                     height = FrameSize.Height,
                     time_base = timeBase,
-                    pict_type = AVPictureType.AV_PICTURE_TYPE_B,//Predefind Picture Type
+                    pict_type = AVPictureType.AV_PICTURE_TYPE_NONE,//Predefind Picture Type
                     format = (int)pix_fmt,
                     data = { [0] = pDummyData, [1] = pDummyData, [2] = pDummyData, [3] = pDummyData, [4] = pDummyData, [5] = pDummyData, [6] = pDummyData, [7] = pDummyData }
                 };
@@ -208,6 +226,13 @@ namespace WeltaDor
                 {
                     pStream->duration = frameCounter - 100; //some dummy number
                     pFormatContext->duration = pStream->duration;
+                    // Flush frames the encoder still holds and write their packets.
+                    ffmpeg.avcodec_send_frame(pCodecContext, null);
+                    while (ffmpeg.avcodec_receive_packet(pCodecContext, pPacket) == 0)
+                    {
+                        pPacket->duration = 1;
+                        ffmpeg.av_interleaved_write_frame(pFormatContext, pPacket);
+                    }
                     fixed (AVPacket** ppPacket = &pPacket)
                     {
                         ffmpeg.av_packet_free(ppPacket);

@@ -77,6 +77,11 @@ namespace WeltaDor
             return rtval;
         }
 
+        protected override void OnPacketWritten(long pts)
+        {
+            uNCollectedFrames.Remove(pts);
+        }
+
         /// <summary>
         /// Encode a frame with custom Picture type (intentioned to be set enforce IFrame periodically)
         /// </summary>
