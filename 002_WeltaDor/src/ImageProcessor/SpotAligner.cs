@@ -167,7 +167,7 @@ namespace WeltaDor.ImageProcessor
 
 		/// <summary>
 		/// Cell (x, y) spans xStep by yStep pixels from xStart+x*xStep, and its center is the
-		/// candidate. Returns that cell, the lower radius of the winning bin and of the next bin,
+		/// candidate. Returns that cell, the lower and upper radius of the range the winning bin covers,
 		/// and r2, the damped winning vote count divided by the cell area.
 		/// </summary>
 		public static (Rect roughBoudingBox, int find, int maxRadius, double r2) 
@@ -232,8 +232,8 @@ namespace WeltaDor.ImageProcessor
 			}
 			return (new OpenCvSharp.Rect(
 				xStart + maxPasition.x * xStep, yStart + maxPasition.y * yStep, xStep, yStep),
-				maxPasition.radiusStep * radiusStep + minRadius,
-				(maxPasition.radiusStep + 1) * radiusStep + minRadius,
+				maxPasition.radiusStep * radiusStep + minRadius - radiusStep / 2,
+				maxPasition.radiusStep * radiusStep + minRadius + (radiusStep + 1) / 2,
 				maxFilled / (xStep * yStep));
 		}
 		/// <summary>
@@ -307,7 +307,7 @@ namespace WeltaDor.ImageProcessor
 		public static (Point center, int radius, double r2) HoughDivision(CommunityToolkit.HighPerformance.Span2D<byte> data, Rect expectedCenter, int expectedRadius)
 		{
 			var minRadius = expectedRadius - expectedRadius/8;
-			var maxRadius = expectedRadius + expectedRadius / 16;
+			var maxRadius = Math.Max(expectedRadius + expectedRadius / 16, minRadius + 1);
 			var r2 = double.NaN;
 			var step = 16;
 			while (expectedCenter.Width > 1 || expectedCenter.Height > 1 || maxRadius - minRadius > 1)
