@@ -64,8 +64,11 @@ namespace WeltaDor
         {
             get
             {
-                Cv2.ImEncode(".png", Render(), out byte[] data);
-                return data;
+                using (Mat rendered = Render())
+                {
+                    Cv2.ImEncode(".png", rendered, out byte[] data);
+                    return data;
+                }
             }
         }
 
