@@ -123,7 +123,7 @@ namespace WeltaDor.Mathematics
 				{
 					return left.ConstantValue * right.ConstantValue;
 				}
-				if (left.ConstantValue == Complex.Zero || right.ConstantValue == Complex.Zero)
+				if ((left.Type == Expression.ExpressionType.Constant && left.ConstantValue == Complex.Zero) || (right.Type == Expression.ExpressionType.Constant && right.ConstantValue == Complex.Zero))
 				{
 					return 0.0;
 				}
