@@ -131,8 +131,8 @@ namespace WeltaDor
 
         /// <summary>
         /// Starts one extraction task per file so they run concurrently, then waits in file order,
-        /// so phases arrive grouped by file. Each phase's T0 is shifted by CoverageDict[i], the
-        /// cumulative count through video i. A faulted task rethrows from Wait, leaving phases of
+        /// so phases arrive grouped by file. Each phase's T0 is shifted by CoverageDict[i - 1], the
+        /// cumulative count before video i (0 for the first). A faulted task rethrows from Wait, leaving phases of
         /// earlier files already added.
         /// </summary>
         public void GetSampleDefinitions(ICollection<SampleFlowPhase> dumpContainer)
@@ -147,7 +147,7 @@ namespace WeltaDor
                 tasks[i].Wait();
                 foreach (var sfp in tasks[i].Result)
                 {
-                    sfp.T0 += CoverageDict[i];
+                    sfp.T0 += i > 0 ? CoverageDict[i - 1] : 0;
                     dumpContainer.Add(sfp);
                 }
             }
