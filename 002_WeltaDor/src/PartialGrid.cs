@@ -79,7 +79,11 @@ namespace WeltaDor {
 		/// </summary>
 		public int[] AnchorAttribute {
 			get => anchors.ToArray<int>();
-			set => anchors = new(value, new(2, 2, 2));
+			set {
+				anchors = new(value, new(2, 2, 2));
+				RefreshBuffer();
+				anchorChangedEvent?.Invoke(this);
+			}
 		}
 		/// <summary>
 		/// Counts of zero or less are ignored, yet both notifications still fire, so bindings
@@ -416,7 +420,8 @@ namespace WeltaDor {
 		#region Events
 		private event Action<PartialGrid>? anchorChangedEvent;
 		/// <summary>
-		/// Raised by the anchor indexer setter whenever one of the four anchors is assigned.
+		/// Raised by the anchor indexer setter whenever one of the four anchors is assigned, and
+		/// by AnchorAttribute when all four are replaced.
 		/// </summary>
 		public event Action<PartialGrid> AnchorChangedEvent {
 			add => anchorChangedEvent += value;
@@ -453,8 +458,8 @@ namespace WeltaDor {
 					default:
 						throw new ArgumentOutOfRangeException("Index Ranging Out");
 				}
-				anchorChangedEvent?.Invoke(this);
                 RefreshBuffer();
+				anchorChangedEvent?.Invoke(this);
             }
 		}
 		/// <summary>
