@@ -405,7 +405,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
             }
             catch (System.Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
             }
 
             // Without generalMeta, the grid is rebuilt from entry names of the form row-col-x with

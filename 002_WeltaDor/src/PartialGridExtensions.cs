@@ -59,16 +59,17 @@ namespace WeltaDor
                     url += ".arrays.xml";
                 }
 
-                var st = new StreamWriter(url);
-                serializer.Serialize(st, (ptArray.ToList(), sizeInfo));
-                st.Dispose();
+                using (var st = new StreamWriter(url))
+                {
+                    serializer.Serialize(st, (ptArray.ToList(), sizeInfo));
+                }
                 return true;
             }
             catch (Exception)
             {
                 // Any failure, such as an unwritable path, ends in false after breaking into an
                 // attached debugger.
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
                 return false;
             }
         }
@@ -87,7 +88,7 @@ namespace WeltaDor
             }
             catch (Exception)
             {
-                Debugger.Break();
+                if (Debugger.IsAttached) Debugger.Break();
                 return false;
             }
         }
@@ -231,7 +232,7 @@ namespace WeltaDor
                         }
                         catch (Exception)
                         {
-                            Debugger.Break();
+                            if (Debugger.IsAttached) Debugger.Break();
                             return false;
                         }
                     }

@@ -211,15 +211,15 @@ namespace WeltaDor
                     }
 
                     // Each downstream part receives the output under the same id. An exception
-                    // from one consumer is caught after Debugger.Break, so the remaining consumers
-                    // are still fed.
+                    // from one consumer is caught, after a break into an attached debugger, so the
+                    // remaining consumers are still fed.
                     foreach (var subsequentPipe in SubsequentProcesses)
                     {
                         try
                         {
                             subsequentPipe.Feed(outDat, idCheck);
                         }
-                        catch { System.Diagnostics.Debugger.Break(); }
+                        catch { if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break(); }
                     }
                     return outDat;
 

@@ -197,7 +197,7 @@ namespace WeltaDor
                 weightSum += weight;
                 meanAngle += angleArray[i] * weight;
                 meanAngleSQR += angleArray[i] * angleArray[i] * weight;
-                if (double.IsNaN(meanAngle))
+                if (double.IsNaN(meanAngle) && System.Diagnostics.Debugger.IsAttached)
                 {
                     System.Diagnostics.Debugger.Break();
                 }

@@ -74,7 +74,7 @@ namespace WeltaDor.DataService
 			}
 			catch (Exception)
 			{
-				Debugger.Break();
+				if (Debugger.IsAttached) Debugger.Break();
 			}
 			lock (this)
 			{
@@ -85,7 +85,7 @@ namespace WeltaDor.DataService
 				}
 				catch (Exception)
 				{
-					Debugger.Break();
+					if (Debugger.IsAttached) Debugger.Break();
 				}
 			}
 		}
