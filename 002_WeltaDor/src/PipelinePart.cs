@@ -147,12 +147,17 @@ namespace WeltaDor
             // step finds it next in line.
             long excpectedID = idCheck - 1;
             //overriding Receive Counter
-            if (Interlocked.CompareExchange(ref receiveCounter, idCheck, excpectedID) != excpectedID)
+            bool parked = false;
+            lock (pendingList)
             {
-                lock (pendingList)
+                if (Interlocked.CompareExchange(ref receiveCounter, idCheck, excpectedID) != excpectedID)
                 {
                     pendingList.Add(idCheck, data);
+                    parked = true;
                 }
+            }
+            if (parked)
+            {
                 semaphore.Release();
                 return;
             }
@@ -188,26 +193,41 @@ namespace WeltaDor
                 {
                     // Blocks this step until this item's own worker is done. Workers for later ids
                     // may already have finished, but their steps queue behind this one.
-                    Tout outDat = workerTask.Result;
-                    // If ShutDown named this id as the last one, completion is started before the
-                    // counter moves on.
+                    Tout outDat;
+                    try
+                    {
+                        outDat = workerTask.Result;
+                    }
+                    catch (AggregateException)
+                    {
+                        outDat = default!;
+                    }
+                    Interlocked.Increment(ref completedCounter);
+                    // If ShutDown named this id as the last one, completion is started once the
+                    // counter has moved on.
                     if (Interlocked.Read(ref stopID) == idCheck)
                     {
                         CompletedAction();
                     }
-                    Interlocked.Increment(ref completedCounter);
                         //Dequeue Pending list
+                    long toRun;
+                    bool found;
+                    Tin pendingData;
                         lock (pendingList)
                     {
                         // Accepted ids are consecutive, so receiveCounter + 1 is the only pending
                         // id that can be fed next. Feed is re-entered here and takes a worker slot
                         // like any other caller.
-                        long toRun = Interlocked.Read(ref receiveCounter) + 1;
-                        if (pendingList.TryGetValue(toRun, out Tin pendingData))
+                        toRun = Interlocked.Read(ref receiveCounter) + 1;
+                        found = pendingList.TryGetValue(toRun, out pendingData);
+                        if (found)
                         {
                             pendingList.Remove(toRun);
-                            Feed(pendingData, toRun);
                         }
+                    }
+                    if (found)
+                    {
+                        Feed(pendingData, toRun);
                     }
 
                     // Each downstream part receives the output under the same id. An exception
@@ -248,7 +268,7 @@ namespace WeltaDor
             // same last id, and only then sets releaseOnComplete.
             await Task.Run(()=>
             {
-                if (completExcutedOnce++==0)
+                if (Interlocked.CompareExchange(ref completExcutedOnce, 1, 0) == 0)
                 {
                     try
                     {
@@ -287,7 +307,7 @@ namespace WeltaDor
             // If the last output step ran before the stop id was set, no later step will see the
             // stop id, so completion starts here. Example: with completedCounter at 9, ShutDown(9)
             // completes now, while ShutDown(12) waits for the step for id 12.
-            if (stopid == Interlocked.Read(ref completedCounter))
+            if (Interlocked.Read(ref stopID) == Interlocked.Read(ref completedCounter))
             {//all jobs are completed
                 CompletedAction();
             }
