@@ -46,12 +46,12 @@ public static class DocumentGraphicTools
         if(canvas == null)
         {
             // With no canvas given, a 2840 x 2840 single-channel 8-bit image is used.
-            canvas = new Mat(2840,2840, MatType.CV_8UC1);
+            canvas = new Mat(2840,2840, MatType.CV_8UC1, Scalar.All(0));
         }
 
-        for (int i = 0; i < positionInfo.GetLength(0) - 2; i++)
+        for (int i = 0; i < positionInfo.GetLength(0) - 1; i++)
         {
-            for (int j = 0; j < positionInfo.GetLength(1) - 2; j++)
+            for (int j = 0; j < positionInfo.GetLength(1) - 1; j++)
             {
                 // The fill value is the integer mean of the four corner backgrounds, so corners
                 // 10, 20, 30 and 41 give 101 / 4 = 25. backgrounds must be at least as large as
