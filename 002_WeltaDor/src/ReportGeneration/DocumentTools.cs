@@ -21,6 +21,7 @@ using System.Drawing.Imaging;
 namespace WeltaDor.ReportGeneration;
 public static class DocumentTools
 {
+    private static int drawingId;
     /// <summary>
     /// Anchor points inside the same document. When no tooltip is given, the anchor text is shown
     /// instead.
@@ -94,7 +95,8 @@ public static class DocumentTools
     public static ImagePart AddImagePart(this MainDocumentPart doc, ScottPlot.Plot plot, int width = 800, int height = 800)
     {
         // The plot is rendered at width by height pixels, 800 x 800 unless given.
-        var imgBytes = plot.GetImage(width, height).GetImageBytes();
+        using var plotImage = plot.GetImage(width, height);
+        var imgBytes = plotImage.GetImageBytes();
 
         MemoryStream module = new MemoryStream();
         try
@@ -102,7 +104,8 @@ public static class DocumentTools
             module = new MemoryStream(imgBytes);
             // A Bitmap read from a stream keeps depending on that stream, so a copy is made before
             // the stream is closed in finally.
-            var img = new System.Drawing.Bitmap(new System.Drawing.Bitmap(module));
+            using var decoded = new System.Drawing.Bitmap(module);
+            using var img = new System.Drawing.Bitmap(decoded);
             return doc.AddImagePart(img);
         }
         catch (ArgumentNullException noModule)
@@ -137,7 +140,7 @@ public static class DocumentTools
         // the image to exactly that box whatever its pixel aspect.
         return new Drawing(new W.Inline(new W.Extent() { Cx = xL, Cy = yL },
                     new W.EffectExtent() { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
-                    new W.DocProperties() { Id = (UInt32Value)1U, Name = "Picture 1" },
+                    new W.DocProperties() { Id = (UInt32Value)(uint)System.Threading.Interlocked.Increment(ref drawingId), Name = "Picture 1" },
                     new W.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks() { NoChangeAspect = true }),
                     new A.Graphic(
                         new A.GraphicData(
