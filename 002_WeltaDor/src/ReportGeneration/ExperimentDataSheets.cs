@@ -286,8 +286,8 @@ public class ExperimentDataSheets : IDisposable
                         cell.DataType = new EnumValue<CellValues>(CellValues.Number);
                         break;
                     case TypeCode.Int64:
-                        // Int64 values are cast to int before being stored.
-                        cell.CellValue = new CellValue((int)(Int64)obj);
+                        // Int64 values are stored through decimal so no digits are lost.
+                        cell.CellValue = new CellValue((decimal)(Int64)obj);
                         cell.DataType = new EnumValue<CellValues>(CellValues.Number);
                         break;
                     case TypeCode.Single:
