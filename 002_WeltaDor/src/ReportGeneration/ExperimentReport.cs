@@ -79,8 +79,8 @@ namespace WeltaDor.ReportGeneration
 
                 // Blank documents take their style definitions from a resource embedded in this
                 // assembly rather than from a template.
-                var styleStream = System.Reflection.Assembly.GetAssembly(typeof(ExperimentReport)).GetManifestResourceStream("WeltaDor.ReportGeneration.Styles.xml");
-                Document.MainDocumentPart.AddNewPart<StyleDefinitionsPart>().FeedData(styleStream);
+                using (var styleStream = System.Reflection.Assembly.GetAssembly(typeof(ExperimentReport)).GetManifestResourceStream("WeltaDor.ReportGeneration.Styles.xml"))
+                    Document.MainDocumentPart.AddNewPart<StyleDefinitionsPart>().FeedData(styleStream);
 
                 Document.MainDocumentPart.Document = new Document();
                 Document.MainDocumentPart.Document.Body = new Body();
@@ -89,12 +89,20 @@ namespace WeltaDor.ReportGeneration
             {
                 // The template is opened read-only and cloned into the output stream; only the
                 // clone is kept, and the using block closes the template package.
-                using (var template = WordprocessingDocument.CreateFromTemplate(templatePath, false))
+                try
                 {
-                    Document = (WordprocessingDocument)template.Clone(DocumentFileStream);
-                    // A page break is appended after the template's existing content, so anything
-                    // added later starts on a new page.
-                    MDP.Document.Body.AppendChild(new ParagraphPageBreak());
+                    using (var template = WordprocessingDocument.CreateFromTemplate(templatePath, false))
+                    {
+                        Document = (WordprocessingDocument)template.Clone(DocumentFileStream);
+                        // A page break is appended after the template's existing content, so anything
+                        // added later starts on a new page.
+                        MDP.Document.Body.AppendChild(new ParagraphPageBreak());
+                    }
+                }
+                catch
+                {
+                    DocumentFileStream.Dispose();
+                    throw;
                 }
             }
 
