@@ -35,7 +35,7 @@ namespace WeltaDor
             }
             else if (file.Extension == ".zip")
             {
-                var archive = new System.IO.Compression.ZipArchive(System.IO.File.OpenRead(file.FullName));
+                using (var archive = new System.IO.Compression.ZipArchive(System.IO.File.OpenRead(file.FullName)))
                 using (var stream = archive.GetEntry("UnitCalibration.xml").Open())
                 {
                     return DeSerialize(stream);
@@ -55,7 +55,7 @@ namespace WeltaDor
 
         public void Serialize(string url)
         {
-            using (var fs = System.IO.File.OpenWrite(url))
+            using (var fs = System.IO.File.Create(url))
             {
                 Serialize(fs);
             }

@@ -492,7 +492,7 @@ namespace WeltaDor
         /// </summary>
         public void Save(string saveFile)
         {
-            using (var f = System.IO.File.OpenWrite(saveFile))
+            using (var f = System.IO.File.Create(saveFile))
             {
                 byte[] writeBuffer = new byte[24];
                 unsafe

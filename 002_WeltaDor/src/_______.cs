@@ -632,9 +632,9 @@ namespace WeltaDor
                 {
                     try
                     {
-                        using (BinaryWriter pointBw = new BinaryWriter(File.OpenWrite(Path.Combine(SaveDir, string.Format("{0}-{1}-p.curve", i, j)))))
+                        using (BinaryWriter pointBw = new BinaryWriter(File.Create(Path.Combine(SaveDir, string.Format("{0}-{1}-p.curve", i, j)))))
                         {
-                            using (BinaryWriter satBw = new BinaryWriter(File.OpenWrite(Path.Combine(SaveDir, string.Format("{0}-{1}-s.curve", i, j)))))
+                            using (BinaryWriter satBw = new BinaryWriter(File.Create(Path.Combine(SaveDir, string.Format("{0}-{1}-s.curve", i, j)))))
                             {
                                 //从数据库中取历史数据
                                 var logStr = string.Format("SELECT saveIndex , sat,plain FROM ralmera.cruvedata where ncol = {0} and nrow = {1} order by saveIndex; ", j, i);
@@ -681,7 +681,7 @@ namespace WeltaDor
             logger.Info($"结束打包点位数据，开始打包FinishingMeta文件");
 
             // Layout: nRow as int32, nCol as int32, then a float 0.
-            using (BinaryWriter bw = new BinaryWriter(File.OpenWrite(Path.Combine(SaveDir, "FinishingMeta"))))
+            using (BinaryWriter bw = new BinaryWriter(File.Create(Path.Combine(SaveDir, "FinishingMeta"))))
             {
                 bw.Write(nRow);
                 bw.Write(nCol);
