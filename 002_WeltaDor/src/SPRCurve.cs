@@ -92,7 +92,7 @@ namespace WeltaDor
                     while (true)
                     {
                         double d1 = this[start, SPRIndexingType.DegreeAngle];
-                        if (double.IsNaN(minK_dTheta)) { minK_dTheta = d0 - d1; }
+                        if (double.IsNaN(minK_dTheta)) { minK_dTheta = d0 - d1; d0 = d1; }
                         else
                         {
                             minK_dTheta = Math.Min(minK_dTheta, d0 - d1);
@@ -158,7 +158,7 @@ namespace WeltaDor
                             // 250.
                             var a = (int)(ind * 10);
                             var b = a + 1;
-                            var theta = (Thetas[a] * (b - (ind * 10)) + Thetas[b] * ((ind * 10) - a)) / 10;
+                            var theta = Thetas[a] * (b - (ind * 10)) + Thetas[b] * ((ind * 10) - a);
                             return CVTools.多项式求值(Coeff, Math.Cos(theta * Math.PI / 180));
                         }
                     default: throw new ArgumentOutOfRangeException(nameof(indexType));
