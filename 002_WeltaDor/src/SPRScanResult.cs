@@ -191,7 +191,7 @@ namespace WeltaDor
             for (int i = 0; i < reflectArray.Length; i++)
             {
                 if (double.IsNaN(reflectArray[i])) continue;
-                if (angleArray[i] >= 50 || angleArray[i] <= 40)
+                if (double.IsNaN(angleArray[i]) || angleArray[i] >= 50 || angleArray[i] <= 40)
                     continue;
                 var weight = 1 - reflectArray[i];
                 weightSum += weight;
@@ -265,9 +265,9 @@ namespace WeltaDor
         {
             double xMin = Math.Min(CompressionRatioReference[0], CompressionRatioReference[ScanEndPos]);
             double xMax = Math.Max(CompressionRatioReference[0], CompressionRatioReference[ScanEndPos]);
-            thickness = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1);
+            thickness = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1, new Scalar(double.NaN));
             double* thicknessPtr = (double*)thickness.DataStart;
-            angleThickness = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1);
+            angleThickness = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1, new Scalar(double.NaN));
             double* angleThicknessPtr = (double*)angleThickness.DataStart;
             minReflect = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1);
             double* minReflectPtr = (double*)minReflect.DataStart;
@@ -349,7 +349,7 @@ namespace WeltaDor
                             angPtr[j] = angPtr[j - 1] * angles[i];
                     angPtr += 次数 + 1;
                 }
-                var curveIntensityMax = new Mat();
+                using var curveIntensityMax = new Mat();
                 foreach (var val in vals)
                 {
                     if (curveIntensityMax.Empty())
@@ -402,7 +402,7 @@ namespace WeltaDor
                         x = CompressionRatioReference[intPart + 1] * (x - intPart) + CompressionRatioReference[intPart] * (intPart + 1 - x);
                         goto case SPRIndexingType.AngleCompressionRatio;
                     case SPRIndexingType.AngleCompressionRatio:
-                        Mat result = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1);
+                        Mat result = new Mat(CoefMats[0].Rows, CoefMats[0].Cols, MatType.CV_64FC1, new Scalar(0));
                         // fac runs through 1, x, x², …, so each pixel gets coef0 + coef1·x +
                         // coef2·x² + ….
                         double fac = 1;
