@@ -759,6 +759,7 @@ namespace WeltaDor
                 // Mirrors the Concentration setter: with a known weight the molar value is
                 // recomputed, and that raises the Concentration notifications.
                 this._ConcentrationMgMl = value;
+                NotifyPropertyChanged("ConcentrationMgMl");
                 if (!float.IsNaN(this.MolecularWeightKgMole) && !float.IsNaN(value))
                 {
                     UpdateConcentration();
@@ -779,8 +780,9 @@ namespace WeltaDor
             set
             {
                 // If exactly one concentration is known, the other is derived from the new weight:
-                // 1e-5 M with NaN mg/ml and weight 150 gives 1.5 mg/ml. If both or neither are
-                // known, both are set to NaN through their setters, which skip conversion for NaN.
+                // 1e-5 M with NaN mg/ml and weight 150 gives 1.5 mg/ml. If both are known they are
+                // kept; if neither is known, both are set to NaN through their setters, which skip
+                // conversion for NaN.
                 this._MolecularWeightKgMole = value;
                 NotifyPropertyChanged("MolecularWeightKgMole");
                 if (float.IsNaN(this.ConcentrationMgMl) ^ float.IsNaN(Concentration))
@@ -794,7 +796,7 @@ namespace WeltaDor
                         UpdateConcentration();
                     }
                 }
-                else
+                else if (float.IsNaN(this.ConcentrationMgMl))
                 {
                     ConcentrationMgMl = float.NaN;
                     Concentration = float.NaN;
