@@ -93,6 +93,7 @@ namespace WeltaDor
                 // The new base is stored first, because ApplyUpdatedBaseTime reads TBase back
                 // through the getter to shift every line and span.
                 referencePhase.TBase = value;
+                lTBase.X = value;
                 ApplyUpdatedBaseTime();
                 ApplyDragingRanges();
             }
@@ -501,7 +502,7 @@ namespace WeltaDor
             canvas.Add.VerticalLine(lTFin.X, 1, Color.FromColor(System.Drawing.Color.Blue), LinePattern.Dotted);
             canvas.Add.HorizontalSpan(t1t2.X1, t1t2.X2, Color.FromColor(System.Drawing.Color.FromArgb(16, System.Drawing.Color.Yellow)));
             canvas.Add.HorizontalSpan(t3t4.X1, t3t4.X2, Color.FromColor(System.Drawing.Color.FromArgb(16, System.Drawing.Color.Blue)));
-            additionalRefreshes += refreshFuncs;
+            refreshFuncs += additionalRefreshes;
         }
         /// <summary>
         /// Initializes a new instance of SampleFlowPhasePlotControl.
