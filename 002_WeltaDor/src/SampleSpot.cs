@@ -177,6 +177,7 @@ namespace WeltaDor
                 // RowPlusOne is computed from Row and has no field of its own, so bound views of
                 // it need their own notice.
                 NotifyPropertyChanged(nameof(RowPlusOne));
+                NotifyPropertyChanged(nameof(Name));
             }
         }
 
@@ -189,7 +190,7 @@ namespace WeltaDor
             set
             {
                 // Writes through Row so the stored value and its notices stay in step. For
-                // example, RowPlusOne = 3 sets Row to 2 and raises Row, RowPlusOne, and then
+                // example, RowPlusOne = 3 sets Row to 2 and raises Row, RowPlusOne, Name, and then
                 // RowPlusOne again.
                 Row = value - 1;
                 NotifyPropertyChanged();
@@ -208,6 +209,7 @@ namespace WeltaDor
                 NotifyPropertyChanged();
                 // ColPlusOne is derived from Col, so it gets its own notice.
                 NotifyPropertyChanged(nameof(ColPlusOne));
+                NotifyPropertyChanged(nameof(Name));
             }
         }
 
