@@ -164,6 +164,7 @@ namespace WeltaDor
                     return;
                 _isSelected = value;
                 NotifyPropertyChanged(nameof(IsSelected));
+                IsSelectedChanged?.Invoke(this, value);
             }
         }
 
