@@ -113,12 +113,14 @@ namespace WeltaDor
                 endingFrame = Interlocked.Read(ref frameCounter);
             }
             // Each padding frame is an I-frame copy of dumpEndding. The loop ends once every
-            // tracked index has come back as a packet and been removed.
-            while (uNCollectedFrames.Count > 0)
+            // tracked index has come back as a packet and been removed. With no stored frame it
+            // does not run, and the base dispose flushes what the codec still holds.
+            while (uNCollectedFrames.Count > 0 && !dumpEndding.Empty())
             {//frontend encoding
                 var toAppend = EncodeFrame(dumpEndding, true, false);
             }
             base.Dispose();
+            dumpEndding.Dispose();
         }
 
         /// <summary>
