@@ -306,17 +306,16 @@ namespace WeltaDor
 
                 // slide check
                 NDArray slideCheckX = np.arange(-spotSize.Width, spotSize.Width + 1, 1)[np.newaxis, Slice.All];
-                // Row offsets span -Width..Width like the columns but are scaled by the integer
-                // Width / Height. With spotSize (4, 2) they become -8..8, and only rows within ±2
-                // pass the test below, giving an ellipse with radius 4 across and 2 down.
-                NDArray slideCheckY = np.arange(-spotSize.Width, spotSize.Width + 1, 1)[Slice.All, np.newaxis] * (spotSize.Width / spotSize.Height);
+                // Row offsets span -Height..Height and are scaled by Width / Height. With spotSize
+                // (4, 2) they become -4..4, giving an ellipse with radius 4 across and 2 down.
+                NDArray slideCheckY = np.arange(-spotSize.Height, spotSize.Height + 1, 1)[Slice.All, np.newaxis] * ((float)spotSize.Width / spotSize.Height);
 
                 // A value of zero or less marks an offset inside the ellipse x² + (scaled y)² ≤
                 // Width².
                 NDArray slideCheckResult = np.power(slideCheckX, 2) + np.power(slideCheckY, 2) - spotSize.Width * spotSize.Width;
                 // The flat offset dx + dy * imageWidth uses the unscaled row, so it points at the
                 // real pixel.
-                NDArray slideCheckIndex = np.arange(-spotSize.Width, spotSize.Width + 1, 1)[np.newaxis, Slice.All] + np.arange(-spotSize.Width, spotSize.Width + 1, 1)[Slice.All, np.newaxis] * imageSize.Width;
+                NDArray slideCheckIndex = np.arange(-spotSize.Width, spotSize.Width + 1, 1)[np.newaxis, Slice.All] + np.arange(-spotSize.Height, spotSize.Height + 1, 1)[Slice.All, np.newaxis] * imageSize.Width;
 
                 List<int> convertToDirectIndexSlideOffset = new List<int>();
                 // Offsets are kept in row-major order. For spotSize (2, 2) this keeps 13 of the

@@ -120,12 +120,12 @@ namespace WeltaDor
         public unsafe bool GetReadIndex(Size imageSize, Size spotSize, Size satShift, Size satSize, out int[,,] ptByteID, out int[,,] satByteID, Mat previewImg = null)
         {
             // The spot area is a filled ellipse around the centre. x runs from -w to w, y runs
-            // from -w to w scaled by w/h, and a cell is kept when x² + (scaled y)² - w² <= 0; a 2
+            // from -h to h scaled by w/h, and a cell is kept when x² + (scaled y)² - w² <= 0; a 2
             // by 2 spot keeps 13 cells. Each kept cell becomes the flat offset x + y × imageWidth
             // into a row-major single-channel image.
             NDArray m = np.arange(0 - spotSize.Width, spotSize.Width + 1, 1);
-            NDArray xSc = (np.power(m, 2)[Slice.NewAxis, Slice.All] + np.power(np.arange(0 - spotSize.Width, spotSize.Width + 1, 1) * ((float)spotSize.Width / spotSize.Height), 2)[Slice.All, Slice.NewAxis] - spotSize.Width * spotSize.Width);
-            NDArray xScIndex = np.arange(0 - spotSize.Width, spotSize.Width + 1, 1)[Slice.NewAxis, Slice.All] + np.arange(0 - spotSize.Width, spotSize.Width + 1, 1)[Slice.All, Slice.NewAxis] * imageSize.Width;
+            NDArray xSc = (np.power(m, 2)[Slice.NewAxis, Slice.All] + np.power(np.arange(0 - spotSize.Height, spotSize.Height + 1, 1) * ((float)spotSize.Width / spotSize.Height), 2)[Slice.All, Slice.NewAxis] - spotSize.Width * spotSize.Width);
+            NDArray xScIndex = np.arange(0 - spotSize.Width, spotSize.Width + 1, 1)[Slice.NewAxis, Slice.All] + np.arange(0 - spotSize.Height, spotSize.Height + 1, 1)[Slice.All, Slice.NewAxis] * imageSize.Width;
 
             List<int> roiIndexOffset = new List<int>();
             for (int i = 0; i < xSc.shape[0]; i++)
@@ -162,19 +162,23 @@ namespace WeltaDor
 
             #region Pnly For UI
             // When a preview image is given, a grey copy has every ROI and satellite pixel set to
-            // 255 and is shown in a window. The indices are written through a raw pointer, so they
-            // must lie inside the image.
+            // 255 and is shown in a window. The indices are written through a raw pointer, and any
+            // that fall outside the image are skipped.
             if (previewImg != null)
             {
                 var debug = previewImg.CvtColor(ColorConversionCodes.BGR2GRAY);
                 byte* img = (byte*)debug.DataStart.ToPointer();
+                long total = debug.Total();
                 for (int i = 0; i < ptByteID.GetLength(0); i++)
                 {
                     for (int j = 0; j < ptByteID.GetLength(1); j++)
                     {
                         for (int k = 0; k < ptByteID.GetLength(2); k++)
                         {
-                            img[ptByteID[i, j, k]] = 255;
+                            if (ptByteID[i, j, k] >= 0 && ptByteID[i, j, k] < total)
+                            {
+                                img[ptByteID[i, j, k]] = 255;
+                            }
                         }
                     }
                 }
@@ -185,11 +189,15 @@ namespace WeltaDor
                     {
                         for (int k = 0; k < satByteID.GetLength(2); k++)
                         {
-                            img[satByteID[i, j, k]] = 255;
+                            if (satByteID[i, j, k] >= 0 && satByteID[i, j, k] < total)
+                            {
+                                img[satByteID[i, j, k]] = 255;
+                            }
                         }
                     }
                 }
                 Cv2.ImShow("Preview", debug);
+                debug.Dispose();
             } 
             #endregion
             return true;
