@@ -61,7 +61,7 @@ namespace WeltaDor.SprModeling
             // and weightRight 0.25.
             for (int i = 0; i < WorkingAngles.Length - 1; i++)
             {
-                if (WorkingAngles[i] < placement && WorkingAngles[i + 1] >= placement)
+                if ((i == 0 || WorkingAngles[i] < placement) && (i == WorkingAngles.Length - 2 || WorkingAngles[i + 1] >= placement))
                 {
                     leftIndex = i;
                     var totalWeight = WorkingAngles[i + 1] - WorkingAngles[i];
@@ -100,7 +100,7 @@ namespace WeltaDor.SprModeling
             {
                 // When i reaches or passes the current sample, the pointer advances to the first
                 // later sample whose brightness is at least i, so samples p-1 and p bracket i.
-                if (i >= simulatedBright16Bit[simulatedPointer])
+                if (simulatedPointer >= simulatedBright16Bit.Length || i >= simulatedBright16Bit[simulatedPointer])
                 {
                     // Raise the left end by one, if the reflective brightness is not in the known range given
                     while (!(simulatedPointer >= simulatedBright16Bit.Length || i <= simulatedBright16Bit[simulatedPointer])) { simulatedPointer++; }
@@ -310,7 +310,7 @@ namespace WeltaDor.SprModeling
         /// </summary>
         public static void SaveGlobalDict()
         {
-            using (var st = File.OpenWrite(Environment.GetEnvironmentVariable("AppData") + "\\PlexArrayHT\\SPRCurveCorrectionFactor"))
+            using (var st = File.Create(Environment.GetEnvironmentVariable("AppData") + "\\PlexArrayHT\\SPRCurveCorrectionFactor"))
             {
                 SaveGlobalDict(st);
             }
