@@ -102,24 +102,25 @@ namespace WeltaDor.SprModeling
             // thickness is one.
             var m = Enumerable.Range(0, multilayer.Length).Select(s => (2 * Complex.ImaginaryOne * valueK[s] * multilayer[s].Item2).exp()).ToArray();
 
-            // Folds interfaces from the glass outward: each step combines the stack so far with
-            // the next interface delayed by the intervening film's phase, r = (r + m·h)/(1 +
-            // r·m·h). With one film the loop does not run.
-            torch.Tensor r = torch.tensor(h[0]);
-
-            for (int i = 0; i < m.Length - 1; i++)
-            {
-                torch.Tensor tmp = m[i] * h[i + 1];
-                r = (r + tmp) / (1 + r * tmp);
-            }
-
             // Closing interface between the last film and the sample, in the same p-polarised
-            // form, then combined through the last film's phase.
+            // form.
             torch.Tensor ma = ri * ri * valueK[valueK.Length - 1];
             torch.Tensor mb = (multilayer[multilayer.Length - 1].Item1 * multilayer[multilayer.Length - 1].Item1) * k;
             var h_last = (ma - mb) / (ma + mb);
+
+            // Folds interfaces from the sample inward: each step combines the next interface
+            // toward the glass with the stack below it, delayed by the intervening film's phase,
+            // r = (h + m·r)/(1 + h·m·r). With one film the loop does not run.
+            torch.Tensor r = h_last;
+
+            for (int i = m.Length - 1; i > 0; i--)
+            {
+                torch.Tensor tmp = m[i] * r;
+                r = (tmp + h[i]) / (1 + tmp * h[i]);
+            }
+
             // Returns the magnitude of the amplitude coefficient, not its square.
-            var r_out = ((r + h_last * m[m.Length - 1]) / (1 + r * h_last * m[m.Length - 1])).abs();
+            var r_out = ((r * m[0] + h[0]) / (1 + r * m[0] * h[0])).abs();
 
             return r_out;
         }
@@ -164,19 +165,20 @@ namespace WeltaDor.SprModeling
 
             var m = Enumerable.Range(0, multilayer.Length).Select(s => (2 * Complex.ImaginaryOne * valueK[s] * multilayer[s].Item2).exp()).ToArray();
 
-            // h[0] is already a tensor here, so no wrapping is needed.
-            torch.Tensor r = h[0];
-
-            for (int i = 0; i < m.Length - 1; i++)
-            {
-                torch.Tensor tmp = m[i] * h[i + 1];
-                r = (r + tmp) / (1 + r * tmp);
-            }
-
             torch.Tensor ma = ri * ri * valueK[valueK.Length - 1];
             torch.Tensor mb = (multilayer[multilayer.Length - 1].Item1 * multilayer[multilayer.Length - 1].Item1) * k;
             var h_last = (ma - mb) / (ma + mb);
-            var r_out = ((r + h_last * m[m.Length - 1]) / (1 + r * h_last * m[m.Length - 1])).abs();
+
+            // h_last is already a tensor here, so no wrapping is needed.
+            torch.Tensor r = h_last;
+
+            for (int i = m.Length - 1; i > 0; i--)
+            {
+                torch.Tensor tmp = m[i] * r;
+                r = (h[i] + tmp) / (1 + h[i] * tmp);
+            }
+
+            var r_out = ((h[0] + r * m[0]) / (1 + h[0] * r * m[0])).abs();
 
             return r_out;
         }
@@ -221,18 +223,19 @@ namespace WeltaDor.SprModeling
 
             var m = Enumerable.Range(0, multilayer.Length).Select(s => Complex.Exp(2 * Complex.ImaginaryOne * valueK[s] * multilayer[s].Item2)).ToArray();
 
-            var r = h[0];
-
-            for (int i = 0; i < m.Length - 1; i++)
-            {
-                var tmp = m[i] * h[i + 1];
-                r = (r + tmp) / (1 + r * tmp);
-            }
-
             var ma = (Complex) (ri * ri) * valueK[valueK.Length - 1];
             var mb = multilayer[multilayer.Length - 1].Item1 * multilayer[multilayer.Length - 1].Item1 * k;
             var h_last = (ma - mb) / (ma + mb);
-            Complex r2 = (r + h_last * m[m.Length - 1]) / (1 + r * h_last * m[m.Length - 1]);
+
+            var r = h_last;
+
+            for (int i = m.Length - 1; i > 0; i--)
+            {
+                var tmp = m[i] * r;
+                r = (h[i] + tmp) / (1 + h[i] * tmp);
+            }
+
+            Complex r2 = (h[0] + r * m[0]) / (1 + h[0] * r * m[0]);
 
             // Magnitude of the amplitude coefficient, as in the tensor overloads.
             return Complex.Abs(r2);
