@@ -39,8 +39,7 @@ namespace WeltaDor.SprModeling
         {
             MaterialIn = inbound;
             MaterialOut = outbound;
-            // Films is stored as given and may be null, which only LightPass tolerates;
-            // FrenselReflection needs at least one film.
+            // Films is stored as given and may be null, which means no films.
             Films = films;
         }
 
@@ -83,7 +82,7 @@ namespace WeltaDor.SprModeling
             var k0 = 2 * Math.PI * nin / lambda * System.Numerics.Complex.Cos(theta);
 
             List<System.Numerics.Complex> k = new List<System.Numerics.Complex>();
-            foreach (var s in Films)
+            foreach (var s in Films ?? new List<OpticalFilm>())
             {
                 // Normal wavevector component in each film, 2π·sqrt(n²/λ² − f1).
                 k.Add(2 * Math.PI * System.Numerics.Complex.Sqrt(s.Material[waveLength] * s.Material[waveLength] / lambda2 - f1));
@@ -93,7 +92,15 @@ namespace WeltaDor.SprModeling
 
             System.Numerics.Complex rou = System.Numerics.Complex.Zero;
 
-            // Throws when Films is null or empty.
+            // With no films, the incident medium meets the sample at a single interface.
+            if (Films == null || Films.Count == 0)
+            {
+                var mIn = MaterialOut[waveLength] * MaterialOut[waveLength] * k0;
+                var mOut = nin * nin * kout;
+                rou = (mIn - mOut) / (mIn + mOut);
+                return rou.Magnitude * rou.Magnitude;
+            }
+
             var nfilm0 = Films[0].Material[waveLength];
 
             {
@@ -103,8 +110,9 @@ namespace WeltaDor.SprModeling
                 {
                     var m2 = nin * nin * k[0];
                     rou = (m1 - m2) / (m1 + m2);
-                    // Adds each inner film interface, joined to the result so far through the
-                    // preceding film's k and thickness; with one film the loop is skipped.
+                    var rs = new List<System.Numerics.Complex> { rou };
+                    // Collects each inner film interface coefficient; they are joined from the
+                    // sample side once all are known; with one film the loop is skipped.
                     for (int i = 1; i < k.Count; ++i)
                     {
                         var nl = Films[i].Material[waveLength];
@@ -114,7 +122,7 @@ namespace WeltaDor.SprModeling
                         var mk12 = nr * nr * k[i];
 
                         var rouconn = (mk11 - mk12) / (mk11 + mk12);
-                        rou = RouConnect(rou, rouconn, k[i - 1], Films[i - 1].Thickness / 1e-9);
+                        rs.Add(rouconn);
                     }
 
                     {
@@ -122,12 +130,14 @@ namespace WeltaDor.SprModeling
                         var noutfinal = MaterialOut[waveLength];
                         var nfilm = Films[i].Material[waveLength];
                         {
-                            // Closing interface from the last film into the sample, joined through
-                            // the last film.
+                            // Closing interface from the last film into the sample; then each film,
+                            // last to first, joins its front interface to the result so far.
                             var inesc = noutfinal * noutfinal * k[i];
                             var latter = nfilm * nfilm * kout;
                             var rouLast = (inesc - latter) / (inesc + latter);
-                            rou = RouConnect(rou, rouLast, k[i], Films[i].Thickness / 1e-9);
+                            rou = rouLast;
+                            for (int j = i; j >= 0; --j)
+                                rou = RouConnect(rs[j], rou, k[j], Films[j].Thickness * 1e-9);
                             // Returns reflectance, the squared magnitude, unlike the static tools,
                             // which return the magnitude.
                             return rou.Magnitude * rou.Magnitude;
