@@ -111,12 +111,12 @@ namespace WeltaDor.SprModeling
         {
             Complex d = delta(wavelength, theta, referenceMaterial);
             TransportMatrix tm = new TransportMatrix();
-            // Diagonal entries cos(d) and off-diagonal entries sin(d)·n and sin(d)/n; the float
+            // Diagonal entries cos(d) and off-diagonal entries i·sin(d)·n and i·sin(d)/n; the float
             // angle is widened to Complex for delta.
             tm.lt = Complex.Cos(d);
             tm.rb = Complex.Cos(d);
-            tm.rt = Complex.Sin(d) * Complex.One * Material[wavelength];
-            tm.lb = Complex.Sin(d) * Complex.One / Material[wavelength];
+            tm.rt = Complex.Sin(d) * Complex.ImaginaryOne * Material[wavelength];
+            tm.lb = Complex.Sin(d) * Complex.ImaginaryOne / Material[wavelength];
             return tm;
         }
     }
