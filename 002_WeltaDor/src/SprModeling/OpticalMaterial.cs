@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 using System.Reflection;
@@ -101,10 +102,10 @@ namespace WeltaDor.SprModeling
                 var match = indexLine.Match(s);
                 if (match.Success)
                 {
-                    var wavelength = float.Parse(match.Groups["wl"].Value);
-                    var rel = float.Parse(match.Groups["rl"].Value);
+                    var wavelength = float.Parse(match.Groups["wl"].Value, CultureInfo.InvariantCulture);
+                    var rel = float.Parse(match.Groups["rl"].Value, CultureInfo.InvariantCulture);
                     float img = 0.0f;
-                    if (float.TryParse(match.Groups["im"].Value, out float im))
+                    if (float.TryParse(match.Groups["im"].Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out float im))
                     {
                         img = im;
                     }
