@@ -430,7 +430,7 @@ public class PrismModeling
 
         public Plotter(int pixPerMM, int edgePix, int centerY)
         {
-            plot = new Mat(edgePix, edgePix, MatType.CV_8UC3);
+            plot = new Mat(edgePix, edgePix, MatType.CV_8UC3, Scalar.All(0));
             PixPerMM = pixPerMM;
             CentY = centerY;
             CentX = edgePix / 2;
