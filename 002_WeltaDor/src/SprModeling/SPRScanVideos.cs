@@ -159,13 +159,20 @@ namespace WeltaDor.SprModeling
                 var buffer = v.Min_dI;
                 var upperBound = buffer.GetUpperBound(0);
                 var upperBound2 = buffer.GetUpperBound(1);
-                // Counts every grid cell of every video that passes the test, which sizes the
+                // Counts every spot cell of every video that passes the test, which sizes the
                 // resolver's Data.
                 for (var lowerBound = buffer.GetLowerBound(0); lowerBound <= upperBound; lowerBound++)
                 {
                     for (var lowerBound2 = buffer.GetLowerBound(1); lowerBound2 <= upperBound2; lowerBound2++)
                     {
                         var bl = buffer[lowerBound, lowerBound2];
+                        var row = lowerBound;
+                        var col = lowerBound2;
+                        if (!v.SampleSpots.Any(sp => sp.Row == row && sp.Col == col))
+                        {
+                            continue;
+                        }
+
                         if (bl >= upper || bl <= lower)
                         {
                             continue;
@@ -189,7 +196,7 @@ namespace WeltaDor.SprModeling
                 v.DataMapper = new int[nRow, nCol, 2];
                 foreach (var s in v.SampleSpots)
                 {
-                    if (v.Min_dI[s.Row, s.Col] > lower && v.Min_dI[s.Row, s.Col] < upper)
+                    if (v.Min_dI != null && v.Min_dI[s.Row, s.Col] > lower && v.Min_dI[s.Row, s.Col] < upper)
                     {
                         var dt = v.Data[s.Row, s.Col, 0];
 
