@@ -14,7 +14,7 @@ namespace WeltaDor.SprModeling;
 
 public class SprStructureKretschmann : IList<OpticalFilm>
 {
-    public OpticalFilm this[int index] { get => ((IList<OpticalFilm>)SPRFilms)[index]; set => ((IList<OpticalFilm>)SPRFilms)[index] = value; }
+    public OpticalFilm this[int index] { get => ((IList<OpticalFilm>)SPRFilms)[index]; set { SPRFilms[index].ThicknessChanged -= OpticalFilmThicknessChange; value.ThicknessChanged += OpticalFilmThicknessChange; ((IList<OpticalFilm>)SPRFilms)[index] = value; } }
 
     public string PrismMaterialName
     {
