@@ -161,14 +161,14 @@ namespace WeltaDor
                     {
                         if (double.IsNaN(Ass[i]))
                         {
-                            Xs[i] = 0;
+                            Ass[i] = 0;
                         }
                     }
                     for (int i = 0; i < Rgs.Length; i++)
                     {
                         if (double.IsNaN(Rgs[i]))
                         {
-                            Xs[i] = 0;
+                            Rgs[i] = 0;
                         }
                     }
                     var phaseStatistics = canvas.Add.Scatter(Xs, Ass);
