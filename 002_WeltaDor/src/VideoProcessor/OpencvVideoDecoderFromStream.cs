@@ -84,7 +84,10 @@ namespace WeltaDor.VideoProcessor
                     }
                     else
                     {
-                        cap.Read(mat);
+                        if (!cap.Read(mat))
+                        {
+                            throw new InvalidOperationException("Failed in Reading Frame");
+                        }
                     }
                 }
             }
