@@ -33,7 +33,7 @@ public static class 哈尔工具
 			{
 				smoothed[j] = (source[j] + source[j - step]) / 2f;
 			}
-			float threshold = 标准差 / (float)level;
+			float threshold = 标准差 / (float)(level + 1);
 			for (int k = step; k < 原始数据.Length; k++)
 			{
 				float detail = source[k] - smoothed[k];
