@@ -54,7 +54,8 @@ internal class Program
 			if (!isNewInstance) //Program is already running. Search it and bring to front
 			{
 				string executable = Path.GetFileNameWithoutExtension(thisExecutableName);
-				Process runningInstance = Process.GetProcessesByName(executable).FirstOrDefault();
+				int currentId = Process.GetCurrentProcess().Id;
+				Process runningInstance = Process.GetProcessesByName(executable).FirstOrDefault(p => p.Id != currentId);
 				if (runningInstance != null)
 				{
 					ShowWindow(runningInstance.MainWindowHandle, 1);
