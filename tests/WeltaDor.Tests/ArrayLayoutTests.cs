@@ -48,6 +48,30 @@ public class ArrayLayoutTests : IDisposable
     }
 
     [Fact]
+    public void SpotAlignerAlsoMovesSpotsOfARadiusBelowEightPixels()
+    {
+        // Two discs of radius 6 on a grey 200 × 150 chip image; the layout puts each 2 pixels off.
+        using var image = new Mat(150, 200, MatType.CV_8UC3, new Scalar(60, 60, 60));
+        var centres = new[] { new Point(60, 50), new Point(140, 100) };
+        foreach (var c in centres)
+            Cv2.Circle(image, c, 6, new Scalar(200, 200, 200), -1);
+        var spots = centres.Select((c, i) => new SampleSpot(0, i)
+        {
+            RatioPositionX = (c.X + 2) / 200.0,
+            RatioPositionY = (c.Y - 2) / 150.0,
+            RatioRadius = 6 / 200.0,
+        }).ToList();
+
+        Assert.Equal(2, SpotAligner.AlignSpots(image, spots));
+        for (int i = 0; i < centres.Length; i++)
+        {
+            Assert.InRange(spots[i].RatioPositionX * 200, centres[i].X - 1, centres[i].X + 1);
+            Assert.InRange(spots[i].RatioPositionY * 150, centres[i].Y - 1, centres[i].Y + 1);
+            Assert.InRange(spots[i].RatioRadius * 200, 5, 7);
+        }
+    }
+
+    [Fact]
     public void GalLayoutBecomesGridsThatSurviveSavingTheArray()
     {
         // Two blocks of 2 rows × 3 columns, 300 units apart, side by side; each spot line gives
