@@ -60,6 +60,29 @@ public class ToolsTests : IDisposable
     }
 
     [Fact]
+    public void DrugTableRowsWithATrailingCommaOrQuotedQuotesEachGiveTheirMolecule()
+    {
+        var file = Path.Combine(dir, "quoted.drugs.csv");
+        File.WriteAllLines(file, new[]
+        {
+            "Name,CAS,SMILES,M.w.,Target",
+            // A trailing comma gives one cell more than the header.
+            "Ethanol,64-17-5,CCO,46.07,Enzyme,",
+            // Doubled quotes stand for one quote inside a quoted cell; "" alone is an empty cell.
+            "\"Aspirin \"\"ASA, acetylsalicylic acid\"\"\",\"\",CC(=O)Oc1ccccc1C(=O)O,180.16,COX",
+            "Phenol,108-95-2,c1ccccc1O,94.11,Enzyme",
+        });
+        var library = new Library();
+        library.LoadFile(file);
+
+        var mols = library.OrderBy(m => m.DisplayName).ToList();
+        Assert.Equal(new[] { "Aspirin \"ASA, acetylsalicylic acid\"", "Ethanol", "Phenol" }, mols.Select(m => m.DisplayName).ToArray());
+        Assert.Equal(new[] { "", "64-17-5", "108-95-2" }, mols.Select(m => m.CAS).ToArray());
+        Assert.Equal(new[] { "COX", "Enzyme", "Enzyme" }, mols.Select(m => m.DrugTargets).ToArray());
+        Assert.Equal(new[] { 180.16, 46.07, 94.11 }, mols.Select(m => m.MolWeight).ToArray());
+    }
+
+    [Fact]
     public void PlotExportRowsAreBaselineShiftedMeansPerSpotName()
     {
         // A 2 × 2 archive at 1 fps; (1, 1) repeats (1, 0) and is not plotted.
