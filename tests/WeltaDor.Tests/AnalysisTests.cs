@@ -144,6 +144,23 @@ public class AnalysisTests : IDisposable
     }
 
     [Fact]
+    public void EachPictureOfAWordReportHasItsOwnDrawingId()
+    {
+        var path = Path.Combine(dir, "pictures.docx");
+        var report = new ExperimentReport(path, "");
+        using (var spotMap = new Mat(40, 40, MatType.CV_8UC3, Scalar.White))
+        {
+            report.Body.AppendChild(report.MDP.AddImagePart(spotMap).ToParagraph());
+            report.Body.AppendChild(report.MDP.AddImagePart(spotMap).ToParagraph());
+        }
+        report.Dispose();
+
+        using var doc = WordprocessingDocument.Open(path, false);
+        var ids = doc.MainDocumentPart.Document.Body.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(p => p.Id.Value).ToArray();
+        Assert.Equal(2, ids.Distinct().Count());
+    }
+
+    [Fact]
     public void DataSheetsWorkbookHasItsSheetsHeadersAndValues()
     {
         var path = Path.Combine(dir, "data.xlsx");
