@@ -257,6 +257,21 @@ public class ArrayLayoutTests : IDisposable
         // The resonance dip moves to larger angles as the sample index rises.
         Assert.True(Dip(1.343) > Dip(water));
     }
+
+    [Fact]
+    public void FilmStackReflectanceCarriesThePhaseOfEveryFilmAbove()
+    {
+        const double glass = 1.51, water = 1.333, lambda = 660e-9;
+        var gold = new Complex(0.16, 3.6);
+        // A 47 nm gold film laid down in two or three parts reflects as the single film does, as
+        // light reaching a deeper interface has crossed every film above it.
+        foreach (var theta in new[] { 0.3, 1.15, 1.2 })
+        {
+            var whole = OpticalCalculationTools.ReflectiveIndexToSPRIntensity(water, new[] { (gold, 47e-9) }, glass, theta, lambda);
+            Assert.Equal(whole, OpticalCalculationTools.ReflectiveIndexToSPRIntensity(water, new[] { (gold, 20e-9), (gold, 27e-9) }, glass, theta, lambda), 9);
+            Assert.Equal(whole, OpticalCalculationTools.ReflectiveIndexToSPRIntensity(water, new[] { (gold, 20e-9), (gold, 12e-9), (gold, 15e-9) }, glass, theta, lambda), 9);
+        }
+    }
 }
 
 /// <summary>
