@@ -381,7 +381,7 @@ namespace WelreDor
             get {
                 if (renderSize.IsEmpty)
                 {
-                    renderSize = new System.Windows.Size((double)ImageSource.PixelWidth, (double)ImageSource.PixelHeight);
+                    renderSize = new System.Windows.Size(ImageSource.PixelWidth, ImageSource.PixelHeight);
                 }
                 return renderSize;
             }

@@ -133,7 +133,7 @@ namespace WelreDor
             // otherwise the event is left for normal wheel handling.
             if (Keyboard.Modifiers == ModifierKeys.Control &&
                 DataModel is not null &&
-                DataModel.SelectedSpotsChangeSizeCommand.CanExecute((double)e.Delta))
+                DataModel.SelectedSpotsChangeSizeCommand.CanExecute(e.Delta))
             {
                 var mousePos = Mouse.GetPosition(this);
                 if (IsMouseCloseToSpot(mousePos, true) is null)

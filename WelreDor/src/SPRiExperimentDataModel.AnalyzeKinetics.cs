@@ -39,7 +39,7 @@ namespace WelreDor
                 }).ToList();
             foreach (var gp in fittingPhaseGroupTodo) FittedKinetics.Add(gp);
 
-            CPUBasedProcessor dataAccessor = GetDataAccessor() as CPUBasedProcessor;
+            CPUBasedProcessor dataAccessor = GetDataAccessor();
 
             Func<SampleSpot, double[]> getCurve = spot => dataAccessor[spot, true, true, default(UnitMode)].Item2;
 

@@ -34,7 +34,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
         {
             if (spot.UseForDriftCorrection)
             {
-                var (t, s1, s2) = dataAccessor[(SampleSpot)spot, false, correctDrift: false, UnitMode.RIU];
+                var (t, s1, s2) = dataAccessor[spot, false, correctDrift: false, UnitMode.RIU];
                 // Frames are summed in bins of 80, and any tail past the last full bin is dropped.
                 // For example, 1000 frames give 12 bins covering 960 frames, and the last 40
                 // frames are ignored.
@@ -89,7 +89,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
 
         foreach (SampleSpotDisplayModel spot in SampleSpotGroups.SelectMany(s=>s).Where(s=>s.UseForDriftCorrection))
         {
-            var (t, s1, s2) = dataAccessor[(SampleSpot)spot, true, correctDrift: false, UnitMode.RIU];
+            var (t, s1, s2) = dataAccessor[spot, true, correctDrift: false, UnitMode.RIU];
             double[] c = new double[dataAccessor.FrameCount];
             for (int i = 0; i < c.Length; i++)
             {
@@ -161,7 +161,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
 
         foreach (var region in regions)
         {
-            var curves = dataAccessor[(SampleSpot)region, true, correctDrift: false, UnitMode.DRU];
+            var curves = dataAccessor[region, true, correctDrift: false, UnitMode.DRU];
 
             double[] curve1 = ranges.SelectMany(s =>
             {
@@ -193,7 +193,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
             // need equal lengths, which holds when both are cut from the same windows.
             double beta1 = SimpleRegression.FitThroughOrigin(reference, curve1);
             double beta2 = SimpleRegression.FitThroughOrigin(reference, curve2);
-            ret[((SampleSpot)region).Row][((SampleSpot)region).Col] = (beta1, beta2);
+            ret[region.Row][region.Col] = (beta1, beta2);
         }
         dataAccessor.DriftFactors = ret;
     }
@@ -226,7 +226,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
 
         foreach (var region in regions)
         {
-            var curves = dataAccessor[(SampleSpot)region, true, correctDrift: false, UnitMode.DRU];
+            var curves = dataAccessor[region, true, correctDrift: false, UnitMode.DRU];
 
             // The spot curves are cut from the same windows as the reference, so all three arrays
             // have the same length.
@@ -246,7 +246,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
             
             double beta1 = SimpleRegression.FitThroughOrigin(reference, curve1);
             double beta2 = SimpleRegression.FitThroughOrigin(reference, curve2);
-            ret[((SampleSpot)region).Row][((SampleSpot)region).Col] = (beta1, beta2);
+            ret[region.Row][region.Col] = (beta1, beta2);
         }
         dataAccessor.DriftFactors = ret;
     }
@@ -275,10 +275,10 @@ public partial class SPRiExperimentDataModel : ObservableObject
         {
             foreach (var spot in grp)
             {
-                var curves = dataAccessor[(SampleSpot)spot, denoise: true, correctDrift: false, UnitMode.DRU];
+                var curves = dataAccessor[spot, denoise: true, correctDrift: false, UnitMode.DRU];
                 // The slope pair is looked up by the spot's grid position; Item1 scales the
                 // reference for set 1 and Item2 for set 2.
-                var driftFactor = dataAccessor.DriftFactors[((SampleSpot)spot).Row][((SampleSpot)spot).Col];
+                var driftFactor = dataAccessor.DriftFactors[spot.Row][spot.Col];
                 
                 //set 1
                 

@@ -96,7 +96,7 @@ namespace WelreDor
                         // also covers screening-only base results, so signal, SNR and regeneration
                         // can be written without a fit.
                         var fr = expKin?.FittingResults?[i.Row]?[i.Col] as SampleSpotKinetics;
-                        var frB = expKin?.FittingResults?[i.Row]?[i.Col] as SampleSpotKineticsBase;
+                        var frB = expKin?.FittingResults?[i.Row]?[i.Col];
 
 
                         {

@@ -448,7 +448,7 @@ namespace WelreDor
             {
                 // The null branch covers both a null results array and a null entry, because ?.
                 // turns a missing array into null.
-                return this.group.FittingResults?[s.Row][s.Col] == null ? (float?)null : this.group.FittingResults?[s.Row][s.Col].KD;
+                return this.group.FittingResults?[s.Row][s.Col] == null ? null : this.group.FittingResults?[s.Row][s.Col].KD;
             }
         }
 

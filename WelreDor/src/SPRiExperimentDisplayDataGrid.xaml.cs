@@ -383,7 +383,7 @@ namespace WelreDor
 
                 }
                 // Row key as the first cell; a row that is not a spot group gives null content.
-                e.ClipboardRowContent.Insert(0, new DataGridClipboardCellContent(row?.Key, null as DataGridColumn, row?.Key));
+                e.ClipboardRowContent.Insert(0, new DataGridClipboardCellContent(row?.Key, null, row?.Key));
 
             }
         }

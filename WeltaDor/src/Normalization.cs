@@ -41,7 +41,7 @@ public static class Normalization
 			sum += value;
 			sumSquares += value * value;
 		}
-		return (float)Math.Sqrt(sumSquares / (float)glycerolResponse.Length - sum * sum / ((float)glycerolResponse.Length * (float)glycerolResponse.Length));
+		return (float)Math.Sqrt(sumSquares / glycerolResponse.Length - sum * sum / (glycerolResponse.Length * (float)glycerolResponse.Length));
 	}
 
 	/// <summary>
@@ -62,6 +62,6 @@ public static class Normalization
 			sumSquares += curve[i] * curve[i];
 		}
 		long count = end - start;
-		return Math.Sqrt(sumSquares / (double)count - sum * sum / ((double)count * (double)count));
+		return Math.Sqrt(sumSquares / count - sum * sum / (count * (double)count));
 	}
 }

@@ -121,10 +121,10 @@ namespace WeltaDor
                     // Converts arm positions 0.0 to 24.9 in 0.1 steps with
                     // PositionTransformFilmAngle and scales them by 180/π. The list is built on
                     // first read and reused afterwards.
-                    thetas = Enumerable.Range(0, ScanEndPos).Select((Func<int, double>)((int s) =>
+                    thetas = Enumerable.Range(0, ScanEndPos).Select((int s) =>
                     {
                         return ArmPositionToLightAngle.PositionTransformFilmAngle(s / 10.0, 0.0);
-                    })).Select(s =>s * 180 / Math.PI).ToList();
+                    }).Select(s =>s * 180 / Math.PI).ToList();
                 }
                 return thetas;
             }

@@ -111,7 +111,7 @@ namespace WeltaDor
             {
                 for (var i = 0; i < phaseList.Count; i++)
                 {
-                    phaseList[i].T0Add((int)additiveNegAdj);
+                    phaseList[i].T0Add(additiveNegAdj);
                 }
             }
 
@@ -131,7 +131,7 @@ namespace WeltaDor
             {
                 for (var i = 0; i < phaseList.Count - 1; i++)
                 {
-                    phaseList[i].TReBase += (int)additivePosAdj;
+                    phaseList[i].TReBase += additivePosAdj;
                 }
             }
 

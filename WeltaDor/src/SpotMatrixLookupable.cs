@@ -138,7 +138,7 @@ namespace WeltaDor
                     }
                 }
             }
-            var roiIndexOffset0 = np.array((IEnumerable<int>)roiIndexOffset)[Slice.NewAxis, Slice.NewAxis, Slice.All];
+            var roiIndexOffset0 = np.array(roiIndexOffset)[Slice.NewAxis, Slice.NewAxis, Slice.All];
             // Satellite offsets run from the shift to shift + size - 1 on each axis and are
             // mirrored to the negative side. Pairing every X with every Y gives four blocks, one
             // in each diagonal quadrant around the centre.

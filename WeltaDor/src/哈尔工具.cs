@@ -33,7 +33,7 @@ public static class 哈尔工具
 			{
 				smoothed[j] = (source[j] + source[j - step]) / 2f;
 			}
-			float threshold = 标准差 / (float)(level + 1);
+			float threshold = 标准差 / (level + 1);
 			for (int k = step; k < 原始数据.Length; k++)
 			{
 				float detail = source[k] - smoothed[k];
@@ -56,7 +56,7 @@ public static class 哈尔工具
 		float[] smoothed = new float[返回数据.Length];
 		int step = 1;
 		int level = 0;
-		while ((float)step <= 8f * FPS)
+		while (step <= 8f * FPS)
 		{
 			if (step > 返回数据.Length)
 			{
@@ -77,7 +77,7 @@ public static class 哈尔工具
 			}
 			// Each level divides the threshold by a further 2^(2/3), so level 3 uses a quarter of
 			// the standard deviation.
-			double threshold = 标准差 / Math.Pow(2.0, 2.0 * (double)level / 3.0);
+			double threshold = 标准差 / Math.Pow(2.0, 2.0 * level / 3.0);
 			for (int m = step; m < 返回数据.Length; m++)
 			{
 				float detail = source[m] - smoothed[m];
@@ -101,7 +101,7 @@ public static class 哈尔工具
 		double[] smoothed = new double[返回数据.Length];
 		int step = 1;
 		int level = 0;
-		while ((float)step <= 8f * FPS)
+		while (step <= 8f * FPS)
 		{
 			if (step > 返回数据.Length)
 			{
@@ -120,7 +120,7 @@ public static class 哈尔工具
 			{
 				smoothed[l] = source[l];
 			}
-			double threshold = 标准差 / Math.Pow(2.0, 2.0 * (double)level / 3.0);
+			double threshold = 标准差 / Math.Pow(2.0, 2.0 * level / 3.0);
 			for (int m = step; m < 返回数据.Length; m++)
 			{
 				double detail = source[m] - smoothed[m];

@@ -182,7 +182,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                               phase.Concentration * (j - phase.TPeak) / (phase.T3 - phase.TPeak));
                 }
 
-                for (int j = (int)phase.T3; j < (int)phase.T4; j += downSample)
+                for (int j = phase.T3; j < phase.T4; j += downSample)
                 {
                     ids.Add(phase.T0 + j);
                     concs.Add(0);
@@ -301,7 +301,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                               phase.Concentration * (j - phase.TPeak) / (phase.T3 - phase.TPeak));
                 }
 
-                for (int j = (int)phase.T3; j < (int)phase.T4; j += downSample)
+                for (int j = phase.T3; j < phase.T4; j += downSample)
                 {
                     ids.Add(phase.T0 + j);
                     concs.Add(0);

@@ -1192,10 +1192,10 @@ namespace WelreDor.DockingManagerDataModels
                             // and 1333333 wide and is moved right by 1133333.
                             var byteArray = hit.Molecule?.SavePNGBytes ?? [];
                             var MolSize = hit.Molecule?.Bitmap.Size ?? new System.Drawing.Size(100, 100);
-                            var hight = (long)(3600000 * ((double)MolSize.Height / (double)MolSize.Width));
+                            var hight = (long)(3600000 * (MolSize.Height / (double)MolSize.Width));
                             if (hight > 2000000)
                             {
-                                var wight = (long)(2000000 * ((double)MolSize.Width / (double)MolSize.Height));
+                                var wight = (long)(2000000 * (MolSize.Width / (double)MolSize.Height));
                                 PowerPointTools.AddImage(HitInfo, byteArray, 1400000 + ((3600000 - wight) / 2), 3600000, wight, 2000000);
                             }
                             else

@@ -19,7 +19,7 @@ namespace WelreDor.DockingManagerDataModels
 		{
             // Frames become hours, minutes and seconds at 8 frames per second, so frame 29300
             // gives 1h1'2''.
-            string getTimeStr(long frame) => (string)$"{(frame / 28800L)}h{((frame % 28800L) / 480L)}'{(frame % 480L) / 8L}''";
+            string getTimeStr(long frame) => $"{(frame / 28800L)}h{((frame % 28800L) / 480L)}'{(frame % 480L) / 8L}''";
             if (phases.Count() == 0) return string.Empty;
 			var start = phases.First();
 			var end = phases.Last();

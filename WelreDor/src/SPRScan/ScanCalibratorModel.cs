@@ -607,7 +607,7 @@ public class ScanCalibratorModel : INotifyPropertyChanged
                 var tmp = new List<(float, float)>(TrackPointsY.Count);
                 foreach (var k in TrackPointsY)
                 {
-                    tmp.Add(((float)k.Key, (float)k.Value));
+                    tmp.Add((k.Key, (float)k.Value));
                 }
                 var res = CVTools.二次最小二乘(tmp);
                 EquationY = (res.Item1,res.Item2, res.Item3);
@@ -640,7 +640,7 @@ public class ScanCalibratorModel : INotifyPropertyChanged
                 var tmp = new List<(float, float)>(TrackPointsX.Count);
                 foreach (var k in TrackPointsX)
                 {
-                    tmp.Add(((float)k.Key, (float)k.Value));
+                    tmp.Add((k.Key, (float)k.Value));
                 }
                 var res = CVTools.二次最小二乘(tmp);
                 EquationX = (res.Item1,res.Item2, res.Item3);

@@ -360,9 +360,9 @@ namespace WeltaDor.ImageProcessor
 				foreach (var spot in spots)
 				{
 					// Exrract Rectangle
-					double diameter = (double)gray.Width * spot.RatioRadiusOrDefault * 2;
-					double cx = (double)gray.Width * spot.RatioPositionX;
-					double cy = (double)gray.Height * spot.RatioPositionY;
+					double diameter = gray.Width * spot.RatioRadiusOrDefault * 2;
+					double cx = gray.Width * spot.RatioPositionX;
+					double cy = gray.Height * spot.RatioPositionY;
 					Rect crop = default(Rect);
 					Mat mat;
 					double average, deviation;

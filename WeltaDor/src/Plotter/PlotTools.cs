@@ -582,7 +582,7 @@ namespace WeltaDor.Plotter
                         // after injection. Half their difference replaces PeakHeight when it is
                         // larger, and the larger value carries on to later phases.
                         var Ymax = processedData.Select(it => it.Value.YsMean.Skip(phase.T0 + phase.TStart - firstPhaseID).Take((int)(canvas.Axes.GetDataLimits().Right / 18)).Max()).Max();
-                        var Ymin = processedData.Select(it => it.Value.YsMean.Skip(phase.T0 + phase.TStart - firstPhaseID).Take((int)50).Max()).Max();
+                        var Ymin = processedData.Select(it => it.Value.YsMean.Skip(phase.T0 + phase.TStart - firstPhaseID).Take(50).Max()).Max();
                         if (PeakHeight < (Ymax - Ymin) / 2)
                         {
                             PeakHeight = (Ymax - Ymin) / 2;

@@ -31,17 +31,17 @@ namespace WeltaDor.Plotter
 
 		private Tick[] GenerateTicks(CoordinateRange range, Edge edge, PixelLength axisLength, PixelLength maxLabelLength, Paint paint, LabelStyle labelStyle, int depth = 0)
 		{
-			int tickCount = (int)(axisLength.Length / Math.Max(maxLabelLength.Length, (float)this.MinTickPixelLength));
+			int tickCount = (int)(axisLength.Length / Math.Max(maxLabelLength.Length, MinTickPixelLength));
 			tickCount = Math.Max(1, Math.Min(this.MaxTickCount, tickCount));
 			double minFramesPerTick = range.Span / tickCount;
 			// Example: 800 px gives 20 ticks, and a span of 4800 frames then needs more than 240
 			// frames per tick; at FPS 8 the first cut point whose frame count exceeds 240 is 60,
 			// so ticks fall every 480 frames.
 			double tickFrameInterval = (from s in this.tickFrameCutPoints
-			where s * (double)this.FPS > minFramesPerTick
-			select s).DefaultIfEmpty(this.tickFrameCutPoints.Max()).Min() * (double)this.FPS;
+			where s * FPS > minFramesPerTick
+			select s).DefaultIfEmpty(this.tickFrameCutPoints.Max()).Min() * FPS;
 			double[] tickPositions = (from s in Enumerable.Range((int)(range.Min / tickFrameInterval), (int)(range.Span / tickFrameInterval) + 1)
-			select (double)s * tickFrameInterval).ToArray<double>();
+			select s * tickFrameInterval).ToArray<double>();
 			string[] majorTickLabels = new string[tickPositions.Length];
 			for (int i = 0; i < tickPositions.Length; i++)
 			{

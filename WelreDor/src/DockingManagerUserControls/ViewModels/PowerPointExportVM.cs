@@ -271,7 +271,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 							powerPointExport.ModelType = count;
 							foreach (var doc in docs.Skip(k * count).Take(count)) {
 								powerPointExport.Docs.Add(doc);
-								var sampleData = ((doc as ExperimentLayoutDocument).Content as DataGridControl).ExperimentDataModel;
+								var sampleData = (doc.Content as DataGridControl).ExperimentDataModel;
 								// A document without a data model ends the whole command. Pages
 								// inserted before that point remain.
 								if (sampleData == null) { return; }
@@ -289,7 +289,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 								// The document's DisplayName, or FileName when that is null, keys
 								// this page's Videos and Plots. Its position in Names decides its
 								// section on the slide.
-								string name = (doc as ExperimentLayoutDocument).DisplayName == null ? (doc as ExperimentLayoutDocument).FileName : (doc as ExperimentLayoutDocument).DisplayName;
+								string name = doc.DisplayName == null ? doc.FileName : doc.DisplayName;
 								powerPointExport.Videos.Add(name, returnedTuple.Item1);
 								powerPointExport.Plots.Add(name, returnedTuple.Item2);
 								powerPointExport.Names.Add(name);
@@ -308,7 +308,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 					// Per document, the checked phases it contains are split into pages of up to
 					// count sections, keyed by the name from Item3.
 					for (int j = 0; j < docs.Count; j++) {
-						var sampleData = ((docs[j] as ExperimentLayoutDocument).Content as DataGridControl).ExperimentDataModel;
+						var sampleData = (docs[j].Content as DataGridControl).ExperimentDataModel;
 						if (sampleData == null) { return; }
 						// Phases are matched by comparing concatenated name and concentration
 						// strings.
@@ -334,7 +334,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 			} else {
 				// Single-document case. The document's phases are chunked into pages, and the
 				// slide title later comes from the document name.
-				var sampleData = ((docs[0] as ExperimentLayoutDocument).Content as DataGridControl).ExperimentDataModel;
+				var sampleData = (docs[0].Content as DataGridControl).ExperimentDataModel;
 				if (sampleData == null) { return; }
 				var phaseIsSelected = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
 				var selectedSpots = sampleData.SampleSpotGroups.Where(s => SpotsCheckedItems.Select(it => it.ToString()).Contains(s.Key)).ToList();
