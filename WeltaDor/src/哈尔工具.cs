@@ -19,7 +19,7 @@ public static class 哈尔工具
 		float[] smoothed = new float[原始数据.Length];
 		int step = 1;
 		int level = 0;
-		while (step <= 8 * FPS)
+		while (step <= TimeFacotr * FPS)
 		{
 			if (step > 原始数据.Length)
 			{
@@ -56,7 +56,7 @@ public static class 哈尔工具
 		float[] smoothed = new float[返回数据.Length];
 		int step = 1;
 		int level = 0;
-		while (step <= 8f * FPS)
+		while (step <= TimeFacotr * FPS)
 		{
 			if (step > 返回数据.Length)
 			{
@@ -101,7 +101,7 @@ public static class 哈尔工具
 		double[] smoothed = new double[返回数据.Length];
 		int step = 1;
 		int level = 0;
-		while (step <= 8f * FPS)
+		while (step <= TimeFacotr * FPS)
 		{
 			if (step > 返回数据.Length)
 			{
