@@ -391,8 +391,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
                         imgEncoded.Add((byte)y);
                     }
 
-                    var img = imgEncoded.ToArray();
-                    LowQualityReferenceImage = Cv2.ImDecode(img, ImreadModes.Grayscale);
+                    LowQualityReferenceImage = Cv2.ImDecode(imgEncoded.ToArray(), ImreadModes.Grayscale);
                 }
             });
 
@@ -1093,7 +1092,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
             // Minimises the sum of squared differences between the model change, from baseline to
             // end level, and Concentration*103.7, starting from (-1, 1, 1, 1). The four results
             // become CalibrationParam.
-            var results = MathNet.Numerics.FindMinimum.OfFunction((P11, P21, P31, P4) =>
+            CalibrationParam = MathNet.Numerics.FindMinimum.OfFunction((P11, P21, P31, P4) =>
             {
                 return queueRU.Select((s, ind) =>
                 {
@@ -1102,8 +1101,6 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
                     return way22 * way22;
                 }).Sum();
             }, -1, 1, 1, 1);
-
-            CalibrationParam = results;
         }
     }
 

@@ -250,8 +250,7 @@ namespace WeltaDor
         public bool ValidateFile(){
             // Allows a size drift of under 100 bytes. For example, a stored 5000 against an actual
             // 5080 matches, but 5100 does not.
-            var match = File.Exists(SpriFileName) && (Math.Abs(new FileInfo(SpriFileName).Length - SpriFileSize) < 100);
-            return match;
+            return File.Exists(SpriFileName) && (Math.Abs(new FileInfo(SpriFileName).Length - SpriFileSize) < 100);
         }
 
         /// <summary>

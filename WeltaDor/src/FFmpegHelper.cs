@@ -41,8 +41,7 @@ namespace WeltaDor
             var bufferSize = 1024;
             var buffer = stackalloc byte[bufferSize];
             ffmpeg.av_strerror(error, buffer, (ulong)bufferSize);
-            var message = Marshal.PtrToStringAnsi((IntPtr)buffer);
-            return message;
+            return Marshal.PtrToStringAnsi((IntPtr)buffer);
         }
 
         /// <summary>

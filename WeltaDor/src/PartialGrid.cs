@@ -648,8 +648,7 @@ namespace WeltaDor {
 		/// </summary>
 		public void DrawFrame(Mat canvas, Scalar? color = null, int weight = 1) {
 			color ??= Scalar.AliceBlue;
-			var frame = Frame;
-			foreach (var path in frame)
+			foreach (var path in Frame)
 			Cv2.Line(canvas, path.origin, path.target, (Scalar)color, weight, LineTypes.Link4);
 		}
 		public void DrawOutterFrame(Mat canvas, Scalar? color = null, int weight = 1,int fontWeight = 1, float xRatioCorrection = 1f, float yRatioCorrection = 1f) {

@@ -105,8 +105,7 @@ namespace WeltaDor.Chemistry
                                     mole.KeyWords += synonyms + ",";
                                     break;
                                 case "Target":
-                                    string target = sp.getProperty(key).Trim();
-                                    mole.DrugTargets = target;
+                                    mole.DrugTargets = sp.getProperty(key).Trim();
                                     break;
                                 case "Cat":
                                     mole.KeyWords += sp.getProperty(key) + ",";
@@ -186,8 +185,7 @@ namespace WeltaDor.Chemistry
                                 // rest is split on commas, and spaces and single quotes are
                                 // trimmed from each part. For example, "{'C1', 'O'}" gives C1 and
                                 // O.
-                                List<string> strss = cols[i].Substring(1, cols[i].Length - 2).Split(',').ToList().Select(s => s.Trim(' ').Trim('\'')).ToList();
-                                mole.Fragments = strss;
+                                mole.Fragments = cols[i].Substring(1, cols[i].Length - 2).Split(',').ToList().Select(s => s.Trim(' ').Trim('\'')).ToList();
                                 break;
                             case "SMILES":
                                 mole.SMILES = cols[i];

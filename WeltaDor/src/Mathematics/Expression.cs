@@ -276,8 +276,7 @@ namespace WeltaDor.Mathematics
 		{
 			int hashCode = ((unchecked(1607242846 * -1521134295) + this.Type.GetHashCode()) * -1521134295 + EqualityComparer<Expression>.Default.GetHashCode(this.Left)) * -1521134295 + EqualityComparer<Expression>.Default.GetHashCode(this.Right);
 			Complex constantValue = this.ConstantValue;
-			int hashCode2 = ((hashCode * -1521134295 + constantValue.GetHashCode()) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(this.Name)) * -1521134295 + this.NDerivative.GetHashCode();
-			return hashCode2;
+			return ((hashCode * -1521134295 + constantValue.GetHashCode()) * -1521134295 + EqualityComparer<string>.Default.GetHashCode(this.Name)) * -1521134295 + this.NDerivative.GetHashCode();
 		}
 
 		public static bool operator ==(Expression left, Expression right)
