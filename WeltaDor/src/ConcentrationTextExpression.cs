@@ -20,7 +20,7 @@ public struct ConcentrationTextExpression
 
 	private static char[] unitTexts = new char[4] { 'm', 'u', 'n', 'p' };
 
-	private float _expression;
+	private float _concentration;
 
 	private float _concentrationMgMl;
 
@@ -28,11 +28,11 @@ public struct ConcentrationTextExpression
 	{
 		readonly get
 		{
-			return _expression;
+			return _concentration;
 		}
 		set
 		{
-			_expression = value;
+			_concentration = value;
 		}
 	}
 
@@ -209,7 +209,7 @@ public struct ConcentrationTextExpression
 
 	public ConcentrationTextExpression(float concentration = float.NaN)
 	{
-		_expression = float.NaN;
+		_concentration = float.NaN;
 		_concentrationMgMl = float.NaN;
 		Concentration = concentration;
 	}
