@@ -52,7 +52,7 @@ namespace WeltaDor
 
             // Decay factor of the running sums: each new sample enters with weight 1 and older
             // ones shrink by 0.8 per frame, so the total weight tends towards 1/(1-0.8) = 5.
-            var divisionFactor = 0.8f;
+            var decayFactor = 0.8f;
             var cumulativeWeight = 0f;
             var sumX = 0f;
             var sumXSq = 0f;
@@ -68,9 +68,9 @@ namespace WeltaDor
 
                     // After three frames the weight is 0.64 + 0.8 + 1 = 2.44, and dividing sumX by
                     // it gives a weighted mean of the recent stage X values.
-                    cumulativeWeight = cumulativeWeight * divisionFactor + 1;
-                    sumX = sumX * divisionFactor + dat.stageX;
-                    sumXSq = sumXSq * divisionFactor + dat.stageX * dat.stageX;
+                    cumulativeWeight = cumulativeWeight * decayFactor + 1;
+                    sumX = sumX * decayFactor + dat.stageX;
+                    sumXSq = sumXSq * decayFactor + dat.stageX * dat.stageX;
 
 
 
@@ -79,7 +79,7 @@ namespace WeltaDor
                     if (sumY.Empty())
                         dat.image.CopyTo(sumY);
                     else
-                        Cv2.AddWeighted(sumY, divisionFactor, dat.image, 1, 0, sumY);
+                        Cv2.AddWeighted(sumY, decayFactor, dat.image, 1, 0, sumY);
 
 
                     // Accumulates each frame scaled by its stage X, with the same seeding and the
@@ -87,7 +87,7 @@ namespace WeltaDor
                     if (sumXY.Empty())
                         dat.image.ConvertTo(sumXY, dat.image.Type(), dat.stageX);
                     else
-                        Cv2.AddWeighted(sumXY, divisionFactor, dat.image, dat.stageX, 0, sumXY);
+                        Cv2.AddWeighted(sumXY, decayFactor, dat.image, dat.stageX, 0, sumXY);
 
                     //计算响应度
                     var ret = new Mat();
