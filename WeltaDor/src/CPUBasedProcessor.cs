@@ -417,21 +417,21 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
                 int maxRow = 0, maxCol = 0;
                 foreach (var entry in this.compressedCurves.Entries)
                 {
-                    int _tempInt_1, _tempInt_2, _tempInt_3 = 0;
-                    if (entry.Name[1] == '-') _tempInt_1 = 1;
-                    else if (entry.Name[2] == '-') _tempInt_1 = 2;
-                    else if (entry.Name[3] == '-') _tempInt_1 = 3;
+                    int rowDigits, parsedIndex, colDigits = 0;
+                    if (entry.Name[1] == '-') rowDigits = 1;
+                    else if (entry.Name[2] == '-') rowDigits = 2;
+                    else if (entry.Name[3] == '-') rowDigits = 3;
                     else continue;
 
-                    _tempInt_2 = int.Parse(entry.Name.Substring(0, _tempInt_1));
-                    maxRow = Math.Max(maxRow, _tempInt_2);
+                    parsedIndex = int.Parse(entry.Name.Substring(0, rowDigits));
+                    maxRow = Math.Max(maxRow, parsedIndex);
 
-                    if (entry.Name[_tempInt_1 + 2] == '-') _tempInt_3 = 1;
-                    else if (entry.Name[_tempInt_1 + 3] == '-') _tempInt_3 = 2;
-                    else if (entry.Name[_tempInt_1 + 4] == '-') _tempInt_3 = 3;
+                    if (entry.Name[rowDigits + 2] == '-') colDigits = 1;
+                    else if (entry.Name[rowDigits + 3] == '-') colDigits = 2;
+                    else if (entry.Name[rowDigits + 4] == '-') colDigits = 3;
 
-                    _tempInt_2 = int.Parse(entry.Name.Substring(_tempInt_1 + 1, _tempInt_3));
-                    maxCol = Math.Max(maxCol, _tempInt_2);
+                    parsedIndex = int.Parse(entry.Name.Substring(rowDigits + 1, colDigits));
+                    maxCol = Math.Max(maxCol, parsedIndex);
                 }
 
                 this.NRow = maxRow + 1;
