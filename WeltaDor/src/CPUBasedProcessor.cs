@@ -1096,9 +1096,9 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
             {
                 return queueRU.Select((s, ind) =>
                 {
-                    var way = getValue(s, P11, P21, P31, P4);
-                    var way22 = getValue(queueRUChange[ind], P11, P21, P31, P4) - way - queuedmRIUChange[ind];
-                    return way22 * way22;
+                    var startValue = getValue(s, P11, P21, P31, P4);
+                    var residual = getValue(queueRUChange[ind], P11, P21, P31, P4) - startValue - queuedmRIUChange[ind];
+                    return residual * residual;
                 }).Sum();
             }, -1, 1, 1, 1);
         }
