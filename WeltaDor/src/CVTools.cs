@@ -174,11 +174,11 @@ namespace WeltaDor
                     avgData.Add(xy.x, (1, xy.y));
 
             using (var 范德蒙 = new Mat(avgData.Count, 3, MatType.CV_32FC1, Scalar.All(1.0)))
-            using (var _ = new Mat(avgData.Count, 1, MatType.CV_32FC1, Scalar.All(1.0)))
+            using (var 对应点值 = new Mat(avgData.Count, 1, MatType.CV_32FC1, Scalar.All(1.0)))
             using (var 返回系数 = new Mat())
             {
                 float* 范德蒙DatStart = (float*)范德蒙.DataStart;
-                float* _DatStart = (float*)_.DataStart;
+                float* 对应点值DatStart = (float*)对应点值.DataStart;
                 // The number of distinct x values, not the number of points, picks the case.
                 switch (avgData.Count)
                 {
@@ -201,16 +201,16 @@ namespace WeltaDor
                             范德蒙DatStart[0] = xy.Key * xy.Key;
                             范德蒙DatStart[1] = xy.Key;
                             范德蒙DatStart[2] = 1;
-                            _DatStart[0] = xy.Value.ysum/ xy.Value.num;
+                            对应点值DatStart[0] = xy.Value.ysum/ xy.Value.num;
                             范德蒙DatStart += 3;
-                            _DatStart++;
+                            对应点值DatStart++;
                         }
                         // Three points fix the parabola exactly, so LU solves the square system;
                         // more points use an SVD least-squares fit.
                         if (avgData.Count == 3)
-                            Cv2.Solve(范德蒙, _, 返回系数, DecompTypes.LU);
+                            Cv2.Solve(范德蒙, 对应点值, 返回系数, DecompTypes.LU);
                         else
-                            Cv2.Solve(范德蒙, _, 返回系数, DecompTypes.SVD);
+                            Cv2.Solve(范德蒙, 对应点值, 返回系数, DecompTypes.SVD);
                         var retStart = (float*)返回系数.DataStart;
                         return (retStart[0], retStart[1], retStart[2]);
                 }
