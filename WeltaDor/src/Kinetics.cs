@@ -108,7 +108,7 @@ namespace WeltaDor
                 double minResidualSum = double.MaxValue;
                 double argMinRmax = Double.NaN;
                 double argMinChiSquare = Double.NaN;
-                double pKinKOParam = MathNet.Numerics.FindMinimum.OfScalarFunction(pKonGuess =>
+                double pKOn = MathNet.Numerics.FindMinimum.OfScalarFunction(pKonGuess =>
                 {
                     double k = Math.Pow(10, -pKonGuess);
                     int index = 0;
@@ -146,7 +146,7 @@ namespace WeltaDor
                 }, -5, 1e-8, 1000);
                 // Passes the best amplitude, its mean squared residual and both fitted log-scale
                 // rates.
-                SampleSpotKinetics sampleLevelKinectics = new SampleSpotKinetics((float)argMinRmax, (float)argMinChiSquare, (float)pKinKOParam, (float)pKOut);
+                SampleSpotKinetics sampleLevelKinectics = new SampleSpotKinetics((float)argMinRmax, (float)argMinChiSquare, (float)pKOn, (float)pKOut);
 
 
                 /*
