@@ -152,8 +152,8 @@ namespace WeltaDor
                 /*
                  * 接近曲率作图检查
                  */
-                int FU = 时序组.First().T4 - 时序组.First().T3;
-                double[] subkon = Enumerable.Range(0, FU).Select(s => s * 帧长 * koffPredict).Select(s => Math.Exp(-s)).ToArray();
+                int dissociationLength = 时序组.First().T4 - 时序组.First().T3;
+                double[] koffDecay = Enumerable.Range(0, dissociationLength).Select(s => s * 帧长 * koffPredict).Select(s => Math.Exp(-s)).ToArray();
                 foreach (var flowPahse in 时序组)
                 {
                     float[] createdArray = new float[flowPahse.TPeak - flowPahse.TStart];
@@ -164,8 +164,8 @@ namespace WeltaDor
                         createdArray[i] = (float)(argMinRmax * coefficient * (1 - Math.Exp(-1f * altKoff * i * (帧长))));
                     }
                     double baseline = Enumerable.Range(0, 8).Select(s => 全长曲线[flowPahse.T0 + flowPahse.TStart - s]).Average();
-                    var nybaseline = Enumerable.Range(flowPahse.T0 + flowPahse.T3, FU).Select(s => 全长曲线[s] - baseline).ToArray();
-                    var 基线调整刨除数据RD = SimpleRegression.FitThroughOrigin(subkon, nybaseline);
+                    var nybaseline = Enumerable.Range(flowPahse.T0 + flowPahse.T3, dissociationLength).Select(s => 全长曲线[s] - baseline).ToArray();
+                    var 基线调整刨除数据RD = SimpleRegression.FitThroughOrigin(koffDecay, nybaseline);
                 }
 
                 return sampleLevelKinectics;
