@@ -106,9 +106,9 @@ namespace WeltaDor
                 }
 
 
-                XmlSerializer fs2 = new XmlSerializer(typeof(List<SampleFlowPhase>));
+                XmlSerializer ser = new XmlSerializer(typeof(List<SampleFlowPhase>));
                 using (StreamWriter streamWriter = new StreamWriter(videoUrl + ".flowdefi.xml"))
-                    fs2.Serialize(streamWriter, ret);
+                    ser.Serialize(streamWriter, ret);
 
                 return ret;
             }
