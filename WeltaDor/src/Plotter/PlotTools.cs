@@ -379,7 +379,7 @@ namespace WeltaDor.Plotter
             var processedData = new Dictionary<string, (double[] YsMean, double[] YsStdev, double[] YsFitted)>();
             var plotBaseID = 0;
             var plotEnd = 0;
-            var bla = 0d;
+            var baseline = 0d;
             /* compute xjusted data base */
             if (overlapPhase)
             {
@@ -419,9 +419,9 @@ namespace WeltaDor.Plotter
                             filtered.Tear(tearLoc.Item1, tearLoc.Item2);
                         }
 
-                        // Same 24-sample baseline as in the export loop. bla is reassigned for
+                        // Same 24-sample baseline as in the export loop. baseline is reassigned for
                         // each spot and applied to that spot only.
-                        bla = _curvesat.Skip(phasesToPlot.Min(s => s.T0)).Take(24).Average();
+                        baseline = _curvesat.Skip(phasesToPlot.Min(s => s.T0)).Take(24).Average();
 
                         /* get y data for fitting */
                         var fittingData = kinetics?.FittingResults[_spot.Row][_spot.Col] as SampleSpotKinetics;
@@ -448,8 +448,8 @@ namespace WeltaDor.Plotter
                         // from a single pass.
                         for (int i = 0; i < plotEnd - plotBaseID; i++)
                         {
-                            allPointsFiltered[i] += _curvesat[plotBaseID + i] - bla;
-                            allPointsNoFilteredSat[i] += Math.Pow(_curvesat[plotBaseID + i] - bla, 2);
+                            allPointsFiltered[i] += _curvesat[plotBaseID + i] - baseline;
+                            allPointsNoFilteredSat[i] += Math.Pow(_curvesat[plotBaseID + i] - baseline, 2);
                         }
 
                         speliCount++;
