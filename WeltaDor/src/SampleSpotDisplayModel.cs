@@ -39,8 +39,7 @@ namespace WeltaDor
                         new System.Xml.Serialization.XmlSerializer(typeof(List<SampleSpotDisplayModel>));
                     // Members marked XmlIgnore, such as the filter readout and kinetics, are not
                     // read from the XML and keep their initial values.
-                    var spotsZipLoaded = (xmlSerializer.Deserialize(fileInZip) as List<SampleSpotDisplayModel>);
-                    return spotsZipLoaded;
+                    return xmlSerializer.Deserialize(fileInZip) as List<SampleSpotDisplayModel>;
                 }
             }
             catch (Exception) { return null; }

@@ -117,7 +117,7 @@ namespace WeltaDor
             // does not run, and the base dispose flushes what the codec still holds.
             while (uNCollectedFrames.Count > 0 && !dumpEndding.Empty())
             {//frontend encoding
-                var toAppend = EncodeFrame(dumpEndding, true, false);
+                EncodeFrame(dumpEndding, true, false);
             }
             base.Dispose();
             dumpEndding.Dispose();
@@ -181,8 +181,7 @@ namespace WeltaDor
                 // alpha 255 maps onto 0 to 255.
                 frame.ConvertTo(temp, MatType.CV_8UC1, alpha, beta);
 
-                var r = EncodeFrame(temp, enforceIFrame, isEnding);
-                return r;
+                return EncodeFrame(temp, enforceIFrame, isEnding);
             }
             finally
             {

@@ -166,9 +166,8 @@ public class ExperimentDataSheets : IDisposable
 
             Cell cellObj = ObjToCell(cell);
             cellObj.CellReference = $"A{LatestRowID}";
-            var sheetData = SheetData;
 
-            return sheetData.AppendChild(new Row(cellObj) { RowIndex = LatestRowID++ });
+            return SheetData.AppendChild(new Row(cellObj) { RowIndex = LatestRowID++ });
         }
         public Row AppendMultiMergedCells(params (object, int)[] cells)
         {

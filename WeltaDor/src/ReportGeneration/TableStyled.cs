@@ -43,20 +43,17 @@ public class TableStyled : Table
             else if (type.IsEquivalentTo(typeof(Run)))
             {
                 //table cell with run
-                var tc = new TableCell(new Paragraph((Run)value));
-                row.Append(tc);
+                row.Append(new TableCell(new Paragraph((Run)value)));
             }
             else if (type.IsEquivalentTo(typeof(Hyperlink)))
             {
                 //table cell with hyperlink
-                var tc = new TableCell(new Paragraph((Hyperlink)value));
-                row.Append(tc);
+                row.Append(new TableCell(new Paragraph((Hyperlink)value)));
             }
             else if (type.IsEquivalentTo(typeof(Paragraph)))
             {
                 //table cell with paragraph
-                var tc = new TableCell((Paragraph)value);
-                row.Append(tc);
+                row.Append(new TableCell((Paragraph)value));
             }
             else
             {
