@@ -35,8 +35,7 @@ namespace WeltaDor.SprModeling
 
             x /= 2 * (noutwsquare + myhsquare);
 
-            var r = Math.Sqrt(notwsquare - (x * x)) / x;
-            return Math.Atan(r);
+            return Math.Atan(Math.Sqrt(notwsquare - (x * x)) / x);
         }
 
         public static double PositionTransformFilmAngle(double armPos, double installAngle= 0)

@@ -120,9 +120,7 @@ namespace WeltaDor.SprModeling
             }
 
             // Returns the magnitude of the amplitude coefficient, not its square.
-            var r_out = ((r * m[0] + h[0]) / (1 + r * m[0] * h[0])).abs();
-
-            return r_out;
+            return ((r * m[0] + h[0]) / (1 + r * m[0] * h[0])).abs();
         }
 
         /// <summary>
@@ -178,9 +176,7 @@ namespace WeltaDor.SprModeling
                 r = (h[i] + tmp) / (1 + h[i] * tmp);
             }
 
-            var r_out = ((h[0] + r * m[0]) / (1 + h[0] * r * m[0])).abs();
-
-            return r_out;
+            return ((h[0] + r * m[0]) / (1 + h[0] * r * m[0])).abs();
         }
 
         /// <summary>

@@ -134,8 +134,7 @@ namespace WeltaDor.SprModeling
                             // last to first, joins its front interface to the result so far.
                             var inesc = noutfinal * noutfinal * k[i];
                             var latter = nfilm * nfilm * kout;
-                            var rouLast = (inesc - latter) / (inesc + latter);
-                            rou = rouLast;
+                            rou = (inesc - latter) / (inesc + latter);
                             for (int j = i; j >= 0; --j)
                                 rou = RouConnect(rs[j], rou, k[j], Films[j].Thickness * 1e-9);
                             // Returns reflectance, the squared magnitude, unlike the static tools,

@@ -75,7 +75,7 @@ namespace WeltaDor.SprModeling
             // off-diagonal entries are zero, so the film only shifts phase.
             var exponentPositive = (Complex.ImaginaryOne * 2 * Math.PI * n * cosTheta / wavelength) * Thickness;
 
-            var tm = new TransportMatrix()
+            return new TransportMatrix()
             {
 
                 lt = Complex.Exp(exponentPositive),
@@ -83,7 +83,6 @@ namespace WeltaDor.SprModeling
                 lb = 0,
                 rt = 0,
             };
-            return tm;
         }
         /// <summary>
         /// 计算角度
@@ -98,8 +97,7 @@ namespace WeltaDor.SprModeling
             // matching cosine, and the phase is π·n·d·cos/λ.
             var rs = Complex.Sin(theta) * referenceMaterial[wavelength] / Material[wavelength];
             var rt = Complex.Sqrt(1 - rs * rs);
-            Complex d = ComplexPi * Material[wavelength] * Thickness * rt / wavelength;
-            return d;
+            return ComplexPi * Material[wavelength] * Thickness * rt / wavelength;
         }
         /// <summary>
         /// 本膜对波长的传输矩阵

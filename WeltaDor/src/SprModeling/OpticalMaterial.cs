@@ -47,8 +47,7 @@ namespace WeltaDor.SprModeling
                             using (var stream = assembly.GetManifestResourceStream(filename))
                             using (var sr = new StreamReader(stream))
                             {
-                                var nm = new OpticalMaterial(sr, material);
-                                supportedMaterials.Add(material, nm);
+                                supportedMaterials.Add(material, new OpticalMaterial(sr, material));
                             }
                         }
                     }

@@ -759,8 +759,7 @@ namespace WeltaDor.SprModeling
                         var lowerBound2 = array.GetLowerBound(1);
                         while (lowerBound2 <= upperBound2)
                         {
-                            double item = array[lowerBound, lowerBound2];
-                            yield return item;
+                            yield return array[lowerBound, lowerBound2];
                             ++lowerBound2;
                         }
 
