@@ -106,7 +106,7 @@ namespace WeltaDor
         /// </summary>
         private void computeSkew()
         {
-            using (Mat maxValue = new Mat())
+            using (Mat minDelta = new Mat())
             {
                 Mat lastIter = new Mat();
                 for (double i = MeanAngle; i > MeanAngle - 2; i -= 0.1)
@@ -125,22 +125,22 @@ namespace WeltaDor
                         // Higher-angle value minus the value 0.1 degree lower.
                         Cv2.Subtract(lastIter, thisIter, delt);
                         // The first difference seeds the running minimum.
-                        if (maxValue.Empty()) delt.CopyTo(maxValue);
-                        else Cv2.Min(delt, maxValue, maxValue);
+                        if (minDelta.Empty()) delt.CopyTo(minDelta);
+                        else Cv2.Min(delt, minDelta, minDelta);
                     }
                     lastIter.Dispose();
                     lastIter = thisIter;
                 }
                 lastIter.Dispose();
                 using (Mat avgMat = new Mat())
-                using (Mat skewMat = new Mat())
+                using (Mat stdevMat = new Mat())
                 {
-                    maxValue.MeanStdDev(avgMat, skewMat);
+                    minDelta.MeanStdDev(avgMat, stdevMat);
                     avgMat.GetArray(out double[] avg);
-                    skewMat.GetArray(out double[] stdev);
+                    stdevMat.GetArray(out double[] stdev);
                     skew = avg[0] * 100;
                     skewStdev = stdev[0] * 100;
-                    minAvgSkew = maxValue * 100;
+                    minAvgSkew = minDelta * 100;
                 }
             }
         }
