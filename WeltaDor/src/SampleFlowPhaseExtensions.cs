@@ -42,13 +42,13 @@ namespace WeltaDor
         /// </summary>
         public static bool CheckTimeConsistancy(this IEnumerable<SampleFlowPhase> phases, int tolerance = 32)
         {
-            var t2s = phases.Select(s => s.T2 - s.T1).ToList();
+            var spans = phases.Select(s => s.T2 - s.T1).ToList();
             var maxDiff = 0;
-            foreach (var t2 in t2s)
+            foreach (var span in spans)
             {
-                foreach (var t2_ in t2s)
+                foreach (var otherSpan in spans)
                 {
-                    maxDiff = Math.Max(maxDiff, t2 - t2_);
+                    maxDiff = Math.Max(maxDiff, span - otherSpan);
                 }
             }
             return maxDiff < tolerance;
