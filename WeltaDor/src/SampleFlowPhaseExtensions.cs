@@ -91,7 +91,7 @@ namespace WeltaDor
             var additiveNegAdj = phaseList[0].T0 / ratio * -4;
             var additivePosAdj = Int32.MaxValue;
 
-            var ratioSquare = ratio - 1;
+            var ratioMinusOne = ratio - 1;
 
             for (var i = 1; i < phaseList.Count; i++)
             {
@@ -102,7 +102,7 @@ namespace WeltaDor
                 // Example: a previous phase with T0 1000 and TFin 600 ends at 1600, and this phase
                 // starts at 3100 with T0 3000, giving 1280 + 620 - 3000 = -1100; the larger value,
                 // -800, wins.
-                var computedRequiredOffset = lastVolEjectPoint / ratio * ratioSquare + nowStart / ratio - phaseList[i].T0;
+                var computedRequiredOffset = lastVolEjectPoint / ratio * ratioMinusOne + nowStart / ratio - phaseList[i].T0;
                 additiveNegAdj = Math.Max(additiveNegAdj, computedRequiredOffset);
             }
 
@@ -121,8 +121,8 @@ namespace WeltaDor
                 // T0 is read again here, after the shift. The value is how far TReBase can grow
                 // before it reaches four fifths of the way from this phase's TFin to the next
                 // phase's start. The smallest room over all neighbouring pairs is used.
-                var nextStart = (phaseList[i + 1].T0 + phaseList[i + 1].TStart) / ratio * ratioSquare + lastVolEjectPoint / ratio - phaseList[i].T0 - phaseList[i].TReBase;
-                additivePosAdj = Math.Min(additivePosAdj, nextStart);
+                var reBaseRoom = (phaseList[i + 1].T0 + phaseList[i + 1].TStart) / ratio * ratioMinusOne + lastVolEjectPoint / ratio - phaseList[i].T0 - phaseList[i].TReBase;
+                additivePosAdj = Math.Min(additivePosAdj, reBaseRoom);
             }
 
             // With a single phase, additivePosAdj stays Int32.MaxValue, but the loop below skips
