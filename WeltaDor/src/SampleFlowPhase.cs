@@ -974,15 +974,15 @@ namespace WeltaDor
         public void PlotKeyTimes(Plot canvas, bool timeClip = false, IEnumerable<SampleFlowPhase> LinkList = null, bool partialEditable = true)
         {
             var tBaseLine = canvas.Add.VerticalLine(0, 2);
-            var tStartBaseLine = canvas.Add.VerticalLine(TStart, 2);
-            var tPeak = canvas.Add.VerticalLine(TPeak, 2);
+            var tStartLine = canvas.Add.VerticalLine(TStart, 2);
+            var tPeakLine = canvas.Add.VerticalLine(TPeak, 2);
             var tEndLine = canvas.Add.VerticalLine(TEnd, 2);
             var tFinLine = canvas.Add.VerticalLine(TFin, 2);
             if (!timeClip)
             {
                 tBaseLine.X += TBase;
-                tStartBaseLine.X += TBase;
-                tPeak.X += TBase;
+                tStartLine.X += TBase;
+                tPeakLine.X += TBase;
                 tEndLine.X += TBase;
                 tFinLine.X += TBase;
             }
