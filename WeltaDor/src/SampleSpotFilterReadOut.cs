@@ -184,23 +184,23 @@ namespace WeltaDor
         /// </summary>
         public static (SampleSpotFilterReadOut Mean, SampleSpotFilterReadOut Stdev) MeanStandardDeviation(System.Collections.Generic.IEnumerable<SampleSpotFilterReadOut> samples)
         {
-            var (meanCr, stdRead) = AutoStatistics.MeanStandardDeviation(samples.Select(s => s.Original));
-            var (meanSc, sdts) = AutoStatistics.MeanStandardDeviation(samples.Select(s => s.Subtracted));
-            var (meanSt, sdst) = AutoStatistics.MeanStandardDeviation(samples.Select(s => s.Satellite));
+            var (meanOriginal, stdevOriginal) = AutoStatistics.MeanStandardDeviation(samples.Select(s => s.Original));
+            var (meanSubtracted, stdevSubtracted) = AutoStatistics.MeanStandardDeviation(samples.Select(s => s.Subtracted));
+            var (meanSatellite, stdevSatellite) = AutoStatistics.MeanStandardDeviation(samples.Select(s => s.Satellite));
 
             var (meanSNR, stdSNR) = samples.Select(s => s.SNR).Where(s => !double.IsNaN(s)).MeanStandardDeviation();
 
             return (new SampleSpotFilterReadOut
             {
-                Original = meanCr,
-                Subtracted = meanSc,
-                Satellite = meanSt,
+                Original = meanOriginal,
+                Subtracted = meanSubtracted,
+                Satellite = meanSatellite,
                 SNR = meanSNR
             }, new SampleSpotFilterReadOut
             {
-                Original = stdRead,
-                Subtracted = sdts,
-                Satellite = sdst,
+                Original = stdevOriginal,
+                Subtracted = stdevSubtracted,
+                Satellite = stdevSatellite,
                 SNR = stdSNR
             });
         }
