@@ -28,19 +28,19 @@ namespace WeltaDor
             double[] T = new double[phaseToPlot.T2 - phaseToPlot.T1];
             double[] curve = new double[phaseToPlot.T2 - phaseToPlot.T1];
             int steping =fps;
-            double RTolerance = 0;
+            double RBaseline = 0;
             for (int i = 0; i < steping; i++)
             {
-                RTolerance += refData[phaseToPlot.T0 + phaseToPlot.TStart - i];
+                RBaseline += refData[phaseToPlot.T0 + phaseToPlot.TStart - i];
             }
-            RTolerance /= steping;
+            RBaseline /= steping;
             double R0 = 0;
             for (int i = 0; i < steping; i++)
             {
                 R0 += refData[phaseToPlot.T0 + phaseToPlot.T1 + steping / 2 - i];
             }
             R0 /= steping;
-            double InitR = R0 - RTolerance;
+            double InitR = R0 - RBaseline;
             double k1C = KOn1 * phaseToPlot.Concentration;
             double kBar = k1C + KOff1;
             // This is the equilibrium plateau. For example, KOn1 = 1e5, concentration 1e-7 and
@@ -50,8 +50,8 @@ namespace WeltaDor
             {
                 T[i] = phaseToPlot.T0 + phaseToPlot.T1 + i;
                 // i/fps is the elapsed time in seconds. At i = 0 the value equals R0, and it
-                // approaches RTolerance + Rt with time constant 1/kBar.
-                curve[i] = RTolerance + Rt * (1 - (1 - InitR / Rt) / Math.Exp(kBar * i / fps));
+                // approaches RBaseline + Rt with time constant 1/kBar.
+                curve[i] = RBaseline + Rt * (1 - (1 - InitR / Rt) / Math.Exp(kBar * i / fps));
             }
             return  (T, curve);
         }
