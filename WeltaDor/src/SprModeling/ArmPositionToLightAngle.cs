@@ -25,13 +25,13 @@ namespace WeltaDor.SprModeling
             double notwsquare = notw * notw;
             double noutwsquare = noutw * noutw;
             double myhsquare = myh * myh;
-            int mohouleg4 = mohouleg * mohouleg;
+            int mohoulegsquare = mohouleg * mohouleg;
 
-            double mow = notwsquare - noutwsquare - myhsquare + mohouleg4;
+            double mow = notwsquare - noutwsquare - myhsquare + mohoulegsquare;
             // Negative when the geometry has no solution, which makes Math.Sqrt and the result
             // NaN.
-            double fwsq = (4 * notwsquare * mohouleg4 - mow * mow) * myhsquare;
-            double x = Math.Sqrt(fwsq) + noutw * (notwsquare + noutwsquare + myhsquare - mohouleg4);
+            double fwsq = (4 * notwsquare * mohoulegsquare - mow * mow) * myhsquare;
+            double x = Math.Sqrt(fwsq) + noutw * (notwsquare + noutwsquare + myhsquare - mohoulegsquare);
 
             x /= 2 * (noutwsquare + myhsquare);
 
