@@ -396,7 +396,7 @@ namespace WeltaDor.SprModeling
             using (torch.NewDisposeScope())
             {
                 var dataTensor = torch.tensor(Data);
-                var cameraFocus = Data.GetLength(2);
+                var nColumn = Data.GetLength(2);
                 var nSample = Data.GetLength(0);
 
                 if (RIs == null)
@@ -485,9 +485,9 @@ namespace WeltaDor.SprModeling
                     };
                 }
                 var gaussSigma = new Parameter(torch.tensor(GaussSigma, realType), optimizeFactors);
-                var modiK = new Parameter(ModiK != null ? ModiK : torch.ones(cameraFocus, realType), optimizeFactors);
-                var modiB = new Parameter(ModiB != null ? ModiB : torch.zeros(cameraFocus, realType), optimizeFactors);
-                var modiPow2Factor = new Parameter(ModiFactor != null ? ModiFactor : torch.zeros(cameraFocus, realType), optimizeFactors);
+                var modiK = new Parameter(ModiK != null ? ModiK : torch.ones(nColumn, realType), optimizeFactors);
+                var modiB = new Parameter(ModiB != null ? ModiB : torch.zeros(nColumn, realType), optimizeFactors);
+                var modiPow2Factor = new Parameter(ModiFactor != null ? ModiFactor : torch.zeros(nColumn, realType), optimizeFactors);
 
 
                 if (optimizeFactors)
