@@ -186,13 +186,13 @@ public class PrismModeling
     public Line 空气入射棱镜(Line light)
     {
         //入射光交棱镜腰边的点
-        var lightDownSlidePoint = light * 棱镜腰边;
+        var lightBePrismPoint = light * 棱镜腰边;
         //入射光入射棱镜入射角
-        var lightSlideRefractAngle = (light.ElevationAngleLeft + PrismAngle - Math.PI / 2);
-        var lightDownSlideAngle = Math.Asin(Math.Sin(lightSlideRefractAngle) / PrismRI);
-        var lightDownSlideAngle1 = (Math.PI / 2 - PrismAngle + lightDownSlideAngle);
+        var lightDownInboundAngle = (light.ElevationAngleLeft + PrismAngle - Math.PI / 2);
+        var lightDownRefractAngle = Math.Asin(Math.Sin(lightDownInboundAngle) / PrismRI);
+        var lightPrismInboundAngle = (Math.PI / 2 - PrismAngle + lightDownRefractAngle);
         //入射光入射棱镜折射直线
-        return new Line(lightDownSlidePoint, -Math.Tan(lightDownSlideAngle1));
+        return new Line(lightBePrismPoint, -Math.Tan(lightPrismInboundAngle));
     }
     
     /// <summary>
