@@ -236,8 +236,8 @@ public class PrismModeling
         var majorVertex_PrismCenter = new Point2d(PrismWidth / 2, -PrismDown);
         var prismSideLine = new Line(majorVertex_PrismCenter, Math.Tan(PrismAngle));
 
-        var attenuateRingSecond = new Point2d(0, -PrismDown + SlideThickness);
-        var sprPlaneLine = new Line(attenuateRingSecond, -Math.Tan(Math.PI / 2 - SprAngle));
+        var slideTopPoint = new Point2d(0, -PrismDown + SlideThickness);
+        var sprPlaneLine = new Line(slideTopPoint, -Math.Tan(Math.PI / 2 - SprAngle));
 
         var refractToSlideThickness = sprPlaneLine.IntersectX(-PrismDown);
         // Snell's law from slide to prism: with the defaults, sin 69°·1.51/1.72 ≈ 0.82, about 55°.
@@ -280,7 +280,7 @@ public class PrismModeling
         Planner.Line(majorVertex_PrismCenter, new Point2d(0, -PrismDown), Scalar.Blue, Scalar.Blue, thickness);
         Planner.Line(new Point2d(0, -PrismDown + SlideThickness),
             new Point2d(PrismWidth / 2, -PrismDown + SlideThickness), Scalar.Blue, Scalar.Blue, thickness);
-        Planner.Line(attenuateRingSecond, refractToSlideThickness, Scalar.Yellow,
+        Planner.Line(slideTopPoint, refractToSlideThickness, Scalar.Yellow,
             Scalar.AliceBlue, thickness);
         Planner.Line(refractToSlideThickness, prismRefractedToSlideLight, Scalar.Yellow, Scalar.AliceBlue, thickness);
 
@@ -306,8 +306,8 @@ public class PrismModeling
         var majorVertex_PrismCenter = new Point2d(PrismWidth / 2, -PrismDown);
         var prismSideLine = new Line(majorVertex_PrismCenter, Math.Tan(PrismAngle));
 
-        var attenuateRingSecond = new Point2d(0, -PrismDown + SlideThickness);
-        var sprPlaneLine = new Line(attenuateRingSecond, -Math.Tan(Math.PI / 2 - SprAngle));
+        var slideTopPoint = new Point2d(0, -PrismDown + SlideThickness);
+        var sprPlaneLine = new Line(slideTopPoint, -Math.Tan(Math.PI / 2 - SprAngle));
 
         var refractToSlideThickness = sprPlaneLine.IntersectX(-PrismDown);
         var sprRefractAngle = Math.Asin(Math.Sin(SprAngle) * SlideRI / PrismRI);
