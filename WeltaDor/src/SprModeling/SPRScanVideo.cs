@@ -614,28 +614,28 @@ namespace WeltaDor.SprModeling
                     {
                         for (var k = 0; k < result.GetLength(2); k++)
                         {
-                            var buffer3 = result[i, j, k];
-                            var newBuffer = new double[buffer3.Length];
+                            var curve = result[i, j, k];
+                            var newBuffer = new double[curve.Length];
 
-                            if (buffer3 != null)
+                            if (curve != null)
                             {
                                 // The end points are copied unchanged. Every interior point is
                                 // estimated from a straight line fitted to nearby samples.
-                                newBuffer[0] = buffer3[0];
-                                newBuffer[buffer3.Length - 1] = buffer3[buffer3.Length - 1];
+                                newBuffer[0] = curve[0];
+                                newBuffer[curve.Length - 1] = curve[curve.Length - 1];
                                 var indexStart = 1;
-                                for (var l = 1; l < buffer3.Length - 1; l++)
+                                for (var l = 1; l < curve.Length - 1; l++)
                                 {
-                                    var bufferxValues = l * increment + firstValue;
+                                    var targetAngle = l * increment + firstValue;
                                     // Because the target angle grows with l, the search moves
                                     // forward from the last match. It stops at the first m whose
                                     // range between the midpoints on either side of positions[m+1]
                                     // contains the target. If no m matches, the previous
                                     // indexStart is kept.
-                                    for (var m = indexStart; m < buffer3.Length - 1; m++)
+                                    for (var m = indexStart; m < curve.Length - 1; m++)
                                     {
-                                        if (bufferxValues < (positions[m] + positions[m + 1]) / 2 ||
-                                            bufferxValues > (positions[m + 2] + positions[m + 1]) / 2)
+                                        if (targetAngle < (positions[m] + positions[m + 1]) / 2 ||
+                                            targetAngle > (positions[m + 2] + positions[m + 1]) / 2)
                                         {
                                             continue;
                                         }
@@ -647,27 +647,27 @@ namespace WeltaDor.SprModeling
                                     // Collects up to seven samples, indexStart and up to three on
                                     // each side, dropping any that fall outside the array. At
                                     // indexStart 1, for example, it uses indices 0 to 4.
-                                    var buffer5 = new List<(double, double)>(10)
+                                    var nearbySamples = new List<(double, double)>(10)
                                     {
-                                        (positions[indexStart], buffer3[indexStart])
+                                        (positions[indexStart], curve[indexStart])
                                     };
                                     for (var kbuff = 1; kbuff < 4; kbuff++)
                                     {
-                                        if (kbuff + indexStart < buffer3.Length)
+                                        if (kbuff + indexStart < curve.Length)
                                         {
-                                            buffer5.Add((positions[kbuff + indexStart], buffer3[kbuff + indexStart]));
+                                            nearbySamples.Add((positions[kbuff + indexStart], curve[kbuff + indexStart]));
                                         }
                                         if (indexStart - kbuff >= 0)
                                         {
-                                            buffer5.Add((positions[indexStart - kbuff], buffer3[indexStart - kbuff]));
+                                            nearbySamples.Add((positions[indexStart - kbuff], curve[indexStart - kbuff]));
                                         }
                                     }
 
                                     // SimpleRegression.Fit returns an (intercept, slope) pair, and
                                     // the line is evaluated at the target angle.
-                                    var buffer4 = SimpleRegression.Fit(buffer5);
+                                    var line = SimpleRegression.Fit(nearbySamples);
 
-                                    newBuffer[l] = buffer4.Item1 + buffer4.Item2 *  bufferxValues;
+                                    newBuffer[l] = line.Item1 + line.Item2 *  targetAngle;
                                 }
 
                                 result[i, j, k] = newBuffer;
