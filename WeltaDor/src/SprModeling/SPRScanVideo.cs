@@ -817,12 +817,12 @@ namespace WeltaDor.SprModeling
                 ? double.NaN
                 : Resolver.RIs[DataMapper[sp.Row, sp.Col, 0]]);
 
-        public OpenCvSharp.Mat this[int frameCount]
+        public OpenCvSharp.Mat this[int frameIndex]
         {
             get
             {
                 // Only frames 0 to 249 are accepted.
-                if (frameCount >= 250 || frameCount < 0)
+                if (frameIndex >= 250 || frameIndex < 0)
                 {
                     throw new ArgumentException("index out of range");
                 }
@@ -833,9 +833,9 @@ namespace WeltaDor.SprModeling
                 {
                     lock (imgBuffer)
                     {
-                        if (imgBuffer.Count > frameCount)
+                        if (imgBuffer.Count > frameIndex)
                         {
-                            return OpenCvSharp.Cv2.ImDecode(imgBuffer[frameCount], OpenCvSharp.ImreadModes.Color);
+                            return OpenCvSharp.Cv2.ImDecode(imgBuffer[frameIndex], OpenCvSharp.ImreadModes.Color);
                         }
                     }
 
