@@ -22,7 +22,7 @@ namespace WeltaDor
         /// The first element is the normalized lowest in-range stationary value. The second is its
         /// abscissa, which the angle properties treat as a cosine.
         /// </summary>
-        public (double cos, double cosTheta) MinReflection_CosTheta { get; private set; }
+        public (double minReflection, double cosTheta) MinReflection_CosTheta { get; private set; }
 
         public double ArgMinReflectionArmPosition
         {
