@@ -66,19 +66,19 @@ namespace WeltaDor
                     {
                         var sp=canvas.Add.Scatter(pkOns.ToArray(), pkOffs.ToArray());
                         sp.LineStyle = ScottPlot.LineStyle.None;
-                        Text sep;
+                        Text label;
                         // The fit name is added to the label only when more than one fit is
                         // plotted. The label sits at the group's mean point and takes the
                         // scatter's colour.
                         if (kinetics.Count() > 1)
                         {
-                            sep = canvas.Add.Text($"{group.Key}\n{fit.Key}", pkOns.Average(), pkOffs.Average());
+                            label = canvas.Add.Text($"{group.Key}\n{fit.Key}", pkOns.Average(), pkOffs.Average());
                         }
                         else
                         {
-                            sep = canvas.Add.Text(group.Key ?? "", pkOns.Average(), pkOffs.Average());
+                            label = canvas.Add.Text(group.Key ?? "", pkOns.Average(), pkOffs.Average());
                         }
-                        sep.Color = sp.Color;
+                        label.Color = sp.Color;
                     }
                 }
             }
