@@ -25,13 +25,13 @@ namespace WeltaDor.Tools
         /// <summary>
         /// a directory where lock files are stored
         /// </summary>
-        private static string LockDir => _lockDir.Value + ".ProcessLock\\";
+        private static string LockDir => _appFolder.Value + ".ProcessLock\\";
 
         /// <summary>
         /// If a repeller exists in lock dir under this path, then a instance of Repeller process is running
         /// If anyanalzer is ran, the init procedure should force init
         /// </summary>
-        private static string RepellerURL => _lockDir.Value + ".RepellingAnalyzers";
+        private static string RepellerURL => _appFolder.Value + ".RepellingAnalyzers";
 
         /// <summary>
         /// Register Analyzer process so that (a) one process can only start a few process
@@ -221,7 +221,7 @@ namespace WeltaDor.Tools
         /// application folder with a trailing separator. Lazy's default mode runs this only once,
         /// even with concurrent first callers.
         /// </summary>
-        private static Lazy<string> _lockDir = new Lazy<string>(() =>
+        private static Lazy<string> _appFolder = new Lazy<string>(() =>
         {
             string appdat = Environment.GetEnvironmentVariable("AppData");
             if (!Directory.Exists(appdat + "\\PlexArrayHT"))
