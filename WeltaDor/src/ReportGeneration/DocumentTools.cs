@@ -134,8 +134,8 @@ public static class DocumentTools
     {
         // The part must already belong to a parent, or First throws. The id is valid only in that
         // first parent, so the drawing must be placed there.
-        var parts = imgPart.GetParentParts().First();
-        string rId = parts.GetIdOfPart(imgPart);
+        var parentPart = imgPart.GetParentParts().First();
+        string rId = parentPart.GetIdOfPart(imgPart);
         // Extent and the shape's Extents both use xL and yL, and Stretch with FillRectangle scales
         // the image to exactly that box whatever its pixel aspect.
         return new Drawing(new W.Inline(new W.Extent() { Cx = xL, Cy = yL },
