@@ -146,7 +146,7 @@ namespace WelreDor.DockingManagerDataModels
 
                         // The structure comes from the first spot that carries a molecule, and it
                         // is null when none does.
-                        var dig = ss
+                        var molecule = ss
                             .Select(x => x.spot.Molecule)
                             .Where(x => x is not null)
                             .FirstOrDefault();
@@ -192,11 +192,11 @@ namespace WelreDor.DockingManagerDataModels
                         }
                         else
                         {
-                            if (dig == null)
+                            if (molecule == null)
                             {
                                 kq = "No Structure/Error";
                             }
-                            else if (dig.MolWeight < CompareParams.MinMW || dig.MolWeight > CompareParams.MaxMW || double.IsNaN(dig.MolWeight))
+                            else if (molecule.MolWeight < CompareParams.MinMW || molecule.MolWeight > CompareParams.MaxMW || double.IsNaN(molecule.MolWeight))
                             {
                                 kq = "MW Rejected";
                             }
@@ -204,7 +204,7 @@ namespace WelreDor.DockingManagerDataModels
                             {
                                 // A null result from the query falls back to the same "No
                                 // Structure/Error" label as a missing molecule.
-                                kq = q?.Query(dig, CompareParams.MacrocycolicThreshold) ?? "No Structure/Error";
+                                kq = q?.Query(molecule, CompareParams.MacrocycolicThreshold) ?? "No Structure/Error";
                             }
                         }
                         // NaN values are dropped before the median, and a median of exactly 0 is
@@ -230,7 +230,7 @@ namespace WelreDor.DockingManagerDataModels
                         result.Add(new()
                         {
                             Name = name,
-                            Molecule = dig,
+                            Molecule = molecule,
                             HitCount = cnt_positive,
                             TotalCount = sampleCount,
                             SignalMedian = median_signal,
