@@ -178,33 +178,33 @@ namespace WelreDor.DockingManagerDataModels
                         // Integer halving means that 5 counted levels need at least 3 "Bad Regen"
                         // entries.
                         var isThereBadKinetics = badKinetics > (goodOrLowSignal / 2);
-                        string kq = "";
+                        string structureGroup = "";
                         // The branches run in order of priority. A good-signal result wins over
                         // bad regeneration, and only the remaining compounds are classified by
                         // structure and weight.
                         if (isThereGoodSignal)
                         {
-                            kq = "Abnoral Kinetics ";
+                            structureGroup = "Abnoral Kinetics ";
                         }
                         else if (isThereBadKinetics)
                         {
-                            kq = "Bad Regen";
+                            structureGroup = "Bad Regen";
                         }
                         else
                         {
                             if (molecule == null)
                             {
-                                kq = "No Structure/Error";
+                                structureGroup = "No Structure/Error";
                             }
                             else if (molecule.MolWeight < CompareParams.MinMW || molecule.MolWeight > CompareParams.MaxMW || double.IsNaN(molecule.MolWeight))
                             {
-                                kq = "MW Rejected";
+                                structureGroup = "MW Rejected";
                             }
                             else
                             {
                                 // A null result from the query falls back to the same "No
                                 // Structure/Error" label as a missing molecule.
-                                kq = q?.Query(molecule, CompareParams.MacrocycolicThreshold) ?? "No Structure/Error";
+                                structureGroup = q?.Query(molecule, CompareParams.MacrocycolicThreshold) ?? "No Structure/Error";
                             }
                         }
                         // NaN values are dropped before the median, and a median of exactly 0 is
@@ -240,7 +240,7 @@ namespace WelreDor.DockingManagerDataModels
                             RMaxMedian = (float)MathNet.Numerics.Statistics.Statistics.Median(ss.Select(x => x.spot.rMax).Where(x => !float.IsNaN(x))),
                             RegenResidual = (float)MathNet.Numerics.Statistics.Statistics.Median(ss.Select(x => x.spot.bulkEffect).Where(x => !float.IsNaN(x))),
                             Results = ss,
-                            StructureGroup = kq
+                            StructureGroup = structureGroup
                         });
                     }
                 }
