@@ -88,14 +88,14 @@ namespace WelreDor.BindingModels
         static AbstractBindingDataModel()
         {
             var abstractType = typeof(AbstractBindingDataModel);
-            var listupType = System.Reflection.Assembly.GetExecutingAssembly();
-            foreach (var t in listupType.GetTypes())
+            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            foreach (var t in assembly.GetTypes())
             {
                 if (t.IsSubclassOf(abstractType))
                 {
                     // Each subclass is built with no constructor arguments, and that single
                     // instance stands for the model in the selector list.
-                    if (t.FullName is not null && listupType.CreateInstance(t.FullName) is AbstractBindingDataModel instance)
+                    if (t.FullName is not null && assembly.CreateInstance(t.FullName) is AbstractBindingDataModel instance)
                     {
                         AvaliableModels.Add(instance);
                     }
