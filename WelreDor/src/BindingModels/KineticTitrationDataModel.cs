@@ -91,8 +91,7 @@ public class KineticTitrationDataModel : BasicBindingDataModel
             // axis with the simulated response, which is drawn in the same color.
             var sigPlot = plt.Add.SignalXY(x.ToArray(), y.Select(s => s / MaxConcentrationMolar).ToArray());
             sigPlot.LinePattern = ScottPlot.LinePattern.Dashed;
-            var Royal = ComputeSignalRatio(x, y, Kon, Koff);
-            plt.Add.SignalXY(x.ToArray(), Royal).Color = sigPlot.Color;
+            plt.Add.SignalXY(x.ToArray(), ComputeSignalRatio(x, y, Kon, Koff)).Color = sigPlot.Color;
             return plt;
         }
     }
