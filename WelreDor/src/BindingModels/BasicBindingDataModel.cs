@@ -518,8 +518,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                 return result;
             }, adPass, ys_toFit, null, 2);
         // MinimizingPoint holds the three parameters in the same order as initGuess.
-        var r = optimization.FindMinimum(obj, initGuess, lb, ub, null, isFixed);
-        return r;
+        return optimization.FindMinimum(obj, initGuess, lb, ub, null, isFixed);
     }
 
     /// <summary>
@@ -572,8 +571,7 @@ public partial class BasicBindingDataModel : AbstractBindingDataModel
                 return result;
             }, adPass, ys_toFit, null, 2);
         // new double[1] holds 0, so log10 koff is bounded to -6..0.
-        var r = optimization.FindMinimum(obj, [-3], [-6], new double[1], null, null);
-        return r;
+        return optimization.FindMinimum(obj, [-3], [-6], new double[1], null, null);
     }
 
     /// <summary>
