@@ -64,8 +64,7 @@ public partial class MainWindow : Window
             // The sender marshals lpData as an ANSI string, so reading the struct back with the
             // same layout yields the file path.
             COPYDATASTRUCT cds = (COPYDATASTRUCT)Marshal.PtrToStructure(IParam, typeof(COPYDATASTRUCT));
-            string data = cds.lpData;
-            mainControl.OpenExperimentAuto(data);
+            mainControl.OpenExperimentAuto(cds.lpData);
         }
         return hwnd;
 	}
