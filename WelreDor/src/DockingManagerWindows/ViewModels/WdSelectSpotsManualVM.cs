@@ -28,7 +28,7 @@ namespace WelreDor.DockingManagerWindows.ViewModels
         public WdSelectSpotsManualVM() { }
 
         [RelayCommand]
-        private void SearchPhases(string text) 
+        private void SearchSpots(string text) 
         {
             // Each search replaces the filter handler on the view source; an empty or null
             // text accepts every item, otherwise an item must contain the text, matched
