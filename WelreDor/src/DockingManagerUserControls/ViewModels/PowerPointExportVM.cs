@@ -138,17 +138,17 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 				if (models != null && models.Count() != 0) {
 					// Pairwise intersection of spot keys: {S1,S2,S3} and {S2,S3,S4} give {S2,S3},
 					// and a third document narrows the result further.
-					var spotCount = models.Select(k => k.SampleSpotGroups.Select(s1 => s1.Key)).Aggregate((s1, s2) => s1.Intersect(s2));
+					var commonSpots = models.Select(k => k.SampleSpotGroups.Select(s1 => s1.Key)).Aggregate((s1, s2) => s1.Intersect(s2));
 					// Setting Source and then enumerating View applies any filter already attached
 					// by SearchSpots.
-					SpotGroupViewSource.Source = spotCount;
+					SpotGroupViewSource.Source = commonSpots;
 					foreach (var item in SpotGroupViewSource.View) {
 						Spots.Add(item as string);
 					}
 					// Phases are compared as Tuple values of name and concentration, which compare
 					// by content, so the same phase in two documents intersects as one entry.
-					var phaseCount = models.Select(l => l.SampleFlowPhases.Select(s1 => Tuple.Create(s1.Name, s1.ConcentrationAnyType))).Aggregate((s1, s2) => s1.Intersect(s2));
-					PhaseViewSource.Source = phaseCount;
+					var commonPhases = models.Select(l => l.SampleFlowPhases.Select(s1 => Tuple.Create(s1.Name, s1.ConcentrationAnyType))).Aggregate((s1, s2) => s1.Intersect(s2));
+					PhaseViewSource.Source = commonPhases;
 					foreach (var item in PhaseViewSource.View) {
 						Phases.Add(item as Tuple<string, string>);
 					}
