@@ -278,14 +278,14 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 								// Picks the document's phase whose name and concentration equal
 								// the j-th checked tuple. The offered phases come from the
 								// intersection over all checked documents.
-								var phaseIsSelected = sampleData.SampleFlowPhases.Where(p => (PhasesCheckedItems[j] as Tuple<string, string>).Item1 == p.Name && (PhasesCheckedItems[j] as Tuple<string, string>).Item2 == p.ConcentrationAnyType).First();
+								var selectedPhase = sampleData.SampleFlowPhases.Where(p => (PhasesCheckedItems[j] as Tuple<string, string>).Item1 == p.Name && (PhasesCheckedItems[j] as Tuple<string, string>).Item2 == p.ConcentrationAnyType).First();
 								// Spots are matched by the string form of each checked item
 								// against the spot group keys.
 								var selectedSpots = sampleData.SampleSpotGroups.Where(s => SpotsCheckedItems.Select(it => it.ToString()).Contains(s.Key)).ToList();
 								// In the tuple, Item1 supplies the video and Item2 the plot, both
 								// keyed in the page by a name. Item3 is the name used in the
 								// per-document branches.
-								var returnedTuple = sampleData.GetPowerPointData(phaseIsSelected, selectedSpots, powerPointExport.ModelType);
+								var returnedTuple = sampleData.GetPowerPointData(selectedPhase, selectedSpots, powerPointExport.ModelType);
 								// The document's DisplayName, or FileName when that is null, keys
 								// this page's Videos and Plots. Its position in Names decides its
 								// section on the slide.
@@ -295,7 +295,7 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 								powerPointExport.Names.Add(name);
 								// Set for each document with the same value. It becomes the slide
 								// title for multi-document pages.
-								powerPointExport.PhaseName = phaseIsSelected.Name + phaseIsSelected.ConcentrationAnyType;
+								powerPointExport.PhaseName = selectedPhase.Name + selectedPhase.ConcentrationAnyType;
 							}
 							(Pages).Insert(powerPointExport.PageId, powerPointExport);
 							(Pages).ToList().ForEach(it => it.PageId = Pages.IndexOf(it) + 1);
@@ -312,14 +312,14 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 						if (sampleData == null) { return; }
 						// Phases are matched by comparing concatenated name and concentration
 						// strings.
-						var phaseIsSelected = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
+						var selectedPhases = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
 						var selectedSpots = sampleData.SampleSpotGroups.Where(s => SpotsCheckedItems.Select(it => it.ToString()).Contains(s.Key)).ToList();
-						for (int k = 0; k < phaseIsSelected.Count / count + (phaseIsSelected.Count % count != 0 ? 1 : 0); k++) {
+						for (int k = 0; k < selectedPhases.Count / count + (selectedPhases.Count % count != 0 ? 1 : 0); k++) {
 							PowerPointExportModel powerPointExport = new();
 							powerPointExport.PageId = i;
 							powerPointExport.ModelType = count;
 							powerPointExport.Docs.Add(docs[j]);
-							foreach (var phase in phaseIsSelected.Skip(k * count).Take(count)) {
+							foreach (var phase in selectedPhases.Skip(k * count).Take(count)) {
 								var returnedTuple = sampleData.GetPowerPointData(phase, selectedSpots, powerPointExport.ModelType);
 								powerPointExport.Videos.Add(returnedTuple.Item3, returnedTuple.Item1);
 								powerPointExport.Plots.Add(returnedTuple.Item3, returnedTuple.Item2);
@@ -336,16 +336,16 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 				// slide title later comes from the document name.
 				var sampleData = (docs[0].Content as DataGridControl).ExperimentDataModel;
 				if (sampleData == null) { return; }
-				var phaseIsSelected = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
+				var selectedPhases = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
 				var selectedSpots = sampleData.SampleSpotGroups.Where(s => SpotsCheckedItems.Select(it => it.ToString()).Contains(s.Key)).ToList();
-				for (int k = 0; k < phaseIsSelected.Count / count + (phaseIsSelected.Count % count != 0 ? 1 : 0); k++) {
+				for (int k = 0; k < selectedPhases.Count / count + (selectedPhases.Count % count != 0 ? 1 : 0); k++) {
 					PowerPointExportModel powerPointExport = new();
 					if (powerPointExport.Docs.Count < 1) {
 						powerPointExport.Docs.Add(docs[0]);
 					}
 					powerPointExport.PageId = i;
 					powerPointExport.ModelType = count;
-					foreach (var phase in phaseIsSelected.Skip(k * count).Take(count)) {
+					foreach (var phase in selectedPhases.Skip(k * count).Take(count)) {
 						var returnedTuple = sampleData.GetPowerPointData(phase, selectedSpots, powerPointExport.ModelType);
 						powerPointExport.Videos.Add(returnedTuple.Item3, returnedTuple.Item1);
 						powerPointExport.Plots.Add(returnedTuple.Item3, returnedTuple.Item2);
@@ -373,9 +373,9 @@ namespace WelreDor.DockingManagerUserControls.ViewModels {
 			// checked one.
 			var sampleData = ((selectedPage.Docs.First().Content as DataGridControl)).ExperimentDataModel;
 			if (sampleData == null) { return; }
-			var phaseIsSelected = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
+			var selectedPhases = sampleData.SampleFlowPhases.Where(p => PhasesCheckedItems.Select(it => (it as Tuple<string, string>).Item1 + (it as Tuple<string, string>).Item2).Contains(p.Name + p.ConcentrationAnyType)).ToList();
 			var selectedSpots = sampleData.SampleSpotGroups.Where(s => SpotsCheckedItems.Select(it => it.ToString()).Contains(s.Key)).ToList();
-			foreach (var phase in phaseIsSelected) {
+			foreach (var phase in selectedPhases) {
 				var returnedTuple = sampleData.GetPowerPointData(phase, selectedSpots, selectedPage.ModelType);
 				// Stops at the first phase already on the page. Phases added earlier in this loop
 				// stay on the page, and the tooltip is not refreshed on this path.
