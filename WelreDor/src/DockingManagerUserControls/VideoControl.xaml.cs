@@ -161,10 +161,10 @@ public partial class VideoControl : UserControl
         {
             // A spot with no matching circle is skipped; if two circles share a row and column,
             // only the first one is marked.
-            var firstOrDefault = circles.Where(it => it.Row == spot.Row && it.Column == spot.Col).FirstOrDefault();
+            var matchingCircle = circles.Where(it => it.Row == spot.Row && it.Column == spot.Col).FirstOrDefault();
 
-            if (firstOrDefault != null)
-                firstOrDefault.IsSelected = true;
+            if (matchingCircle != null)
+                matchingCircle.IsSelected = true;
         }
 
         // Called without the flag, so a refresh from outside does not raise VideoSpotsChanged.
