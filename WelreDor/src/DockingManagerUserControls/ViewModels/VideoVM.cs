@@ -212,10 +212,10 @@ public partial class VideoVM : ObservableObject
 
             if (OriginalVideoIsChecked)
             {
-                var nullMat = accessor?.LowQualityReferenceImage;
+                var referenceImage = accessor?.LowQualityReferenceImage;
                 // The raw view scales the frame back and adds the reference image, so a pixel of
                 // 200 becomes 18 plus the reference pixel.
-                OpenCvSharp.Mat unSubtractedImg = (img - OpenCvSharp.Scalar.All(128.0)) / 4 + nullMat;
+                OpenCvSharp.Mat unSubtractedImg = (img - OpenCvSharp.Scalar.All(128.0)) / 4 + referenceImage;
                 DisplayImage = BitmapSource.Create(unSubtractedImg.Width, unSubtractedImg.Height, 96, 96,
                     System.Windows.Media.PixelFormats.Gray8, BitmapPalettes.Gray256, unSubtractedImg.Data,
                     unSubtractedImg.Width * unSubtractedImg.Height, unSubtractedImg.Width);
