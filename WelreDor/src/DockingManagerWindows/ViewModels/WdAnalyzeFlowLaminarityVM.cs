@@ -209,8 +209,8 @@ namespace WelreDor.DockingManagerWindows.ViewModels
             int n2 = 20;
 
             double swl = 0;
-            var upper = 0.30 * maxAvg * n2;
-            var lower = 0.60 * maxAvg * n2;
+            var lowThreshold = 0.30 * maxAvg * n2;
+            var highThreshold = 0.60 * maxAvg * n2;
 
             var lowerL = curveData.Count;
             var upperR = 0;
@@ -220,11 +220,11 @@ namespace WelreDor.DockingManagerWindows.ViewModels
             }
             for (int i = n2; i < curveData.Count; i++)
             {
-                if (swl >= upper)
+                if (swl >= lowThreshold)
                 {
                     lowerL = Math.Min(lowerL, i - n2 / 2);
                 }
-                if (swl <= lower)
+                if (swl <= highThreshold)
                 {
                     upperR = Math.Max(upperR, i - n2 / 2);
                 }
