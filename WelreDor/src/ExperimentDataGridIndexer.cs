@@ -160,9 +160,9 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
                 stdev = allRefSpot.Count() > 1 ? allRefSpot.Select(s => phase.AssosiatedFilterResults?[s.Row][s.Col].AssosiationReadOut).StandardDeviation() : 0;
             }
 
-            // Despite its name, this is the group's own standard deviation. For a single-spot
-            // group it falls back to the reference deviation.
-            var spotGroupMean = spgp.Count() > 1 ? spgp.Select(s => phase.AssosiatedFilterResults?[s.Row][s.Col].AssosiationReadOut).StandardDeviation() : stdev; 
+            // The group's own standard deviation. For a single-spot group it falls back to the
+            // reference deviation.
+            var spotGroupStdev = spgp.Count() > 1 ? spgp.Select(s => phase.AssosiatedFilterResults?[s.Row][s.Col].AssosiationReadOut).StandardDeviation() : stdev; 
 
             var signalMean = spgp.Select(s => phase.AssosiatedFilterResults?[s.Row][s.Col].AssosiationReadOut).Mean();
             
@@ -174,7 +174,7 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
                 return Double.NaN;
             }
             //similar to Z prime
-            return Math.Max(1 - (stdev + spotGroupMean) * 3 / (signalMean - mean), 0);
+            return Math.Max(1 - (stdev + spotGroupStdev) * 3 / (signalMean - mean), 0);
         }
         #endregion
 
