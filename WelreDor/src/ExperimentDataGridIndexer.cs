@@ -34,8 +34,7 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
-        var values = new[] { value };
-        return Convert(values, targetType, parameter, culture);
+        return Convert(new[] { value }, targetType, parameter, culture);
     }
     /// <summary>
     /// Every spot in the group is looked up in the fitting grid by its Row and Col. Spots whose
