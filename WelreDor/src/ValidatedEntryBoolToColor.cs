@@ -17,9 +17,7 @@ namespace WelreDor
         {
             var c = (bool)value ? System.Drawing.Color.Transparent : System.Drawing.Color.LightPink;
 
-            Color colorFromPicker = Color.FromArgb(c.A, c.R, c.G, c.B);
-
-            return new SolidColorBrush(colorFromPicker);
+            return new SolidColorBrush(Color.FromArgb(c.A, c.R, c.G, c.B));
         }
 
         public object ConvertBack(object value, Type targetType,
