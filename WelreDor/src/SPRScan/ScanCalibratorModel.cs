@@ -383,11 +383,11 @@ public class ScanCalibratorModel : INotifyPropertyChanged
         using var imgCopy = new Mat();
         img.CopyTo(imgCopy);
         // 调整亮度与对比度
-        var diff = img.Mean().ToDouble();
+        var mean = img.Mean().ToDouble();
         // out = in × Contrast + (Bright − mean × Contrast) moves the mean to Bright. With mean
         // 100, Contrast 1.5 and Bright 128, pixel 100 becomes 128 and 120 becomes 158. Results are
         // saturated to the Mat's type and overwrite imgCopy.
-        img.ConvertTo(imgCopy, img.Type(), Contrast, Bright - diff * Contrast);
+        img.ConvertTo(imgCopy, img.Type(), Contrast, Bright - mean * Contrast);
         // 在图像中加入定位点与矩形框
         Cv2.Rectangle(imgCopy, DetectionAreaRect, Scalar.White, 1);
         TopAnchor.DrawAnchor(imgCopy);
