@@ -397,7 +397,7 @@ public class ScanCalibratorModel : INotifyPropertyChanged
         // Single-channel frames show as gray and others as BGR. The Mat's row step is passed as
         // the stride, so row padding is honoured.
         var pxfmt = imgCopy.Channels() == 1 ? PixelFormats.Gray8 : PixelFormats.Bgr24;
-        var bpSrc = BitmapSource.Create(imgCopy.Width, 
+        RefreshBitmapSource = BitmapSource.Create(imgCopy.Width, 
             imgCopy.Height,
             96,
             96,
@@ -406,7 +406,6 @@ public class ScanCalibratorModel : INotifyPropertyChanged
             imgCopy.Data,
             (int)(imgCopy.Step() * imgCopy.Height),
             (int)imgCopy.Step());
-        RefreshBitmapSource = bpSrc;
     }
     private BitmapSource _RefreshBitmapSource;
 
@@ -497,12 +496,10 @@ public class ScanCalibratorModel : INotifyPropertyChanged
         /// </summary>
         public void DrawAnchor(Mat img)
         {
-            var ares = CurrentAnchorRatioXCent; var rres = CurrentRatioXCent;
-            var aret = CurrentAnchorRatioYCent; var rret = CurrentRatioYCent;
-            int cX = (int)(img.Width * rres);
-            int cY = (int)(img.Height * rret);
-            int anch_cX = (int)(img.Width * ares);
-            int anch_cY = (int)(img.Height * aret);
+            int cX = (int)(img.Width * CurrentRatioXCent);
+            int cY = (int)(img.Height * CurrentRatioYCent);
+            int anch_cX = (int)(img.Width * CurrentAnchorRatioXCent);
+            int anch_cY = (int)(img.Height * CurrentAnchorRatioYCent);
             int dx = img.Width / 64;
             int dy = img.Height / 64;
             Cv2.Line(img, anch_cX, anch_cY - 8 * dy, anch_cX, anch_cY - dy / 2, Scalar.Red);
