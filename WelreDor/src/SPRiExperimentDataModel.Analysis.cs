@@ -416,8 +416,8 @@ public partial class SPRiExperimentDataModel : ObservableObject
     /// </summary>
     private Task? ExtractDataOnly()
     {
-        var filters = GetDataAccessor();
-        if (filters is null)
+        var accessor = GetDataAccessor();
+        if (accessor is null)
         {
             return Task.CompletedTask;
         }
@@ -435,15 +435,15 @@ public partial class SPRiExperimentDataModel : ObservableObject
                 {
                     try
                     {
-                        opt_progress.TotalValue = filters.NRow * filters.NCol;
+                        opt_progress.TotalValue = accessor.NRow * accessor.NCol;
                         foreach (var timeSetup in timeSetups)
                         {
                             // Every phase gets a fresh NRow × NCol table that replaces earlier
                             // results; cells without a sample spot stay null.
-                            timeSetup.assosiatedFilterResults = new SampleSpotFilterReadOut[filters.NRow][];
-                            for (int i = 0; i < filters.NRow; i++)
+                            timeSetup.assosiatedFilterResults = new SampleSpotFilterReadOut[accessor.NRow][];
+                            for (int i = 0; i < accessor.NRow; i++)
                             {
-                                timeSetup.assosiatedFilterResults[i] = new SampleSpotFilterReadOut[filters.NCol];
+                                timeSetup.assosiatedFilterResults[i] = new SampleSpotFilterReadOut[accessor.NCol];
                             }
                         }
                         foreach (var entry in GetSampleSpots())
@@ -452,7 +452,7 @@ public partial class SPRiExperimentDataModel : ObservableObject
                             // configured UnitCalibrationMode, and all phases share them. Each
                             // SampleSpotFilterReadOut receives the series together with its own
                             // phase.
-                            var (AU_Values, AU_DOUBLE_DERIVE, RU_Values) = filters[entry, correctDrift: false, denoise: true, unitCorrection: UnitCalibrationMode];
+                            var (AU_Values, AU_DOUBLE_DERIVE, RU_Values) = accessor[entry, correctDrift: false, denoise: true, unitCorrection: UnitCalibrationMode];
                             for (int i = 0; i < timeSetups.Count; i++)
                             {
                                 var result = new SampleSpotFilterReadOut((AU_Values, AU_DOUBLE_DERIVE, RU_Values), timeSetups[i]);
