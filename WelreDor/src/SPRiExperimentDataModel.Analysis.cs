@@ -510,9 +510,9 @@ public partial class SPRiExperimentDataModel : ObservableObject
     [RelayCommand]
     private void DataCleansing()
     {
-        foreach (var suspFilter1 in SampleSpotGroups.Where(s => s.Count() > 3 && !(s.UserMarkRating < 0)).ToList())
+        foreach (var spotGroup in SampleSpotGroups.Where(s => s.Count() > 3 && !(s.UserMarkRating < 0)).ToList())
         {
-            ExcludeOutliersFromAnalysis(suspFilter1);
+            ExcludeOutliersFromAnalysis(spotGroup);
         }
     }
 
@@ -608,18 +608,18 @@ public partial class SPRiExperimentDataModel : ObservableObject
     [RelayCommand]
     private void ScreenDataOnly()
     {
-        foreach (var suspFilter in SampleFlowPhases)
+        foreach (var phase in SampleFlowPhases)
         {
-            if (suspFilter.AssosiatedFilterResults is not null)
+            if (phase.AssosiatedFilterResults is not null)
             {
-                foreach (var readOut in suspFilter.AssosiatedFilterResults)
+                foreach (var readOut in phase.AssosiatedFilterResults)
                 {
                     foreach (var aReadout in readOut)
                     {
                         // The regeneration residual passed is 1.5 when TFin − TEnd is under 160,
                         // and ScreeningRegenResidual otherwise. For example, TEnd 300 and TFin 420
                         // give 120, so 1.5 is used.
-                        aReadout?.ApplyFilter(suspFilter, (suspFilter.TFin - suspFilter.TEnd) < 160 ? 1.5f : (float)ScreeningRegenResidual);
+                        aReadout?.ApplyFilter(phase, (phase.TFin - phase.TEnd) < 160 ? 1.5f : (float)ScreeningRegenResidual);
                     }
                 }
             }
