@@ -55,7 +55,7 @@ namespace WelreDor
                     // groups give 30 steps.
                     progress.TotalValue = fittingSpots.Count * fittingPhaseGroupTodo.Count;
 
-                    foreach (var i in fittingSpots)
+                    foreach (var spot in fittingSpots)
                     {
                         // Declared once per spot and captured by every group task for that spot,
                         // so the curve is loaded on first use rather than once per group.
@@ -65,16 +65,16 @@ namespace WelreDor
                             bool spFilterPassed = false;
                             float possibleMaxKd = phaseGp.FittingPhases.Select(s => s.Concentration).Max() * 10f;
 
-                            var maxMfreq = phaseGp.FittingPhases.Select(s => s.AssosiatedFilterResults[i.Row][i.Col].AssosiationReadOut).Max();
+                            var maxAssosiationReadOut = phaseGp.FittingPhases.Select(s => s.AssosiatedFilterResults[spot.Row][spot.Col].AssosiationReadOut).Max();
 
-                            var maxSNR = phaseGp.FittingPhases.Select(s => s.AssosiatedFilterResults[i.Row][i.Col].SNR).Max();
-                            var regenParams = phaseGp.FittingPhases.Select(s => Math.Min(s.AssosiatedFilterResults[i.Row][i.Col].RegenerationRatio, s.AssosiatedFilterResults[i.Row][i.Col].DissosiationRatio)).Where(s=> !double.IsNaN(s));
+                            var maxSNR = phaseGp.FittingPhases.Select(s => s.AssosiatedFilterResults[spot.Row][spot.Col].SNR).Max();
+                            var regenParams = phaseGp.FittingPhases.Select(s => Math.Min(s.AssosiatedFilterResults[spot.Row][spot.Col].RegenerationRatio, s.AssosiatedFilterResults[spot.Row][spot.Col].DissosiationRatio)).Where(s=> !double.IsNaN(s));
 
                             if (double.IsNaN(maxSNR))
                             {
-                                if (phaseGp.FittingPhases.Count == 1 && phaseGp.FittingPhases[0].AssosiatedFilterResults[i.Row][i.Col].IsFilterPassed)
+                                if (phaseGp.FittingPhases.Count == 1 && phaseGp.FittingPhases[0].AssosiatedFilterResults[spot.Row][spot.Col].IsFilterPassed)
                                     spFilterPassed = true;
-                                else if (phaseGp.FittingPhases.Count(s => s.AssosiatedFilterResults[i.Row][i.Col].IsFilterPassed) >= 2)
+                                else if (phaseGp.FittingPhases.Count(s => s.AssosiatedFilterResults[spot.Row][spot.Col].IsFilterPassed) >= 2)
                                     spFilterPassed = true;
                             }
                             else
@@ -86,7 +86,7 @@ namespace WelreDor
                                 }
                             }
 
-                            if (!spFilterPassed && !forceFitting && i.UserMarkRating <= 0)
+                            if (!spFilterPassed && !forceFitting && spot.UserMarkRating <= 0)
                             {
                                 progress.Invoke(s => s.ProcessedValue++, true);
                                 continue;
@@ -97,7 +97,7 @@ namespace WelreDor
                             taskList.Add(Task.Run(() =>
                             {
                                 if (curve is null)
-                                    curve = getCurve(i);
+                                    curve = getCurve(spot);
 
 
                                 // The model is found by its name; FitCurve returns a new
@@ -106,7 +106,7 @@ namespace WelreDor
 
                                 // The model fits the whole group of phases at 8 frames per
                                 // second and its result is stored in the spot's slot.
-                                phaseGp.FittingResults[i.Row][i.Col] = fitter.FitCurve(curve, null, phaseGp.FittingPhases, 1.0 / 8);
+                                phaseGp.FittingResults[spot.Row][spot.Col] = fitter.FitCurve(curve, null, phaseGp.FittingPhases, 1.0 / 8);
 
                                 // The counter is advanced only after a fit has been stored, so a
                                 // task that throws does not count toward the total.
