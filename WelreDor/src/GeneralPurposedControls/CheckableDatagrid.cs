@@ -14,7 +14,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace WelreDor.GeneralPurposedControls;
 public partial class CheckableDatagrid : DataGrid
 {
-    public static readonly DependencyProperty CheckItemProperty =
+    public static readonly DependencyProperty CheckedItemsProperty =
     DependencyProperty.Register(
     "CheckedItems",
     typeof(ObservableCollection<object>),
@@ -24,8 +24,8 @@ public partial class CheckableDatagrid : DataGrid
     [System.ComponentModel.Bindable(true)]
     public ObservableCollection<object> CheckedItems
     {
-        get { return (ObservableCollection<object>)GetValue(CheckItemProperty); }
-        set { SetValue(CheckItemProperty, value); }
+        get { return (ObservableCollection<object>)GetValue(CheckedItemsProperty); }
+        set { SetValue(CheckedItemsProperty, value); }
     }
     /// <summary>
     /// Holds only rows that currently exist, so items whose rows are unloaded have no entry.
