@@ -247,8 +247,8 @@ namespace WelreDor
                 // The input's drop-down is refilled with this entry's past values.
                 MainValueInput.Items.Clear();
 
-                foreach (var period in history)
-                    MainValueInput.Items.Add(new ComboBoxItem() { Content = period });
+                foreach (var pastValue in history)
+                    MainValueInput.Items.Add(new ComboBoxItem() { Content = pastValue });
 
                 // With IsReadOnly set, the panel is hidden and the date picker is left as it was.
                 if (IsReadOnly)
@@ -376,15 +376,15 @@ namespace WelreDor
                     // With no history, the menu shows only the disabled not-editable item.
                     if (history.Any())
                     {
-                    foreach (var period in history)
+                    foreach (var pastValue in history)
                     {
-                        var item = new MenuItem() { Header = period };
-                        // Each foreach pass has its own period, so each item applies its own
+                        var item = new MenuItem() { Header = pastValue };
+                        // Each foreach pass has its own pastValue, so each item applies its own
                         // value, through ChangeValueWithLogics and without the Accept button's
                         // validation check.
                         item.Click += (object s, RoutedEventArgs g) =>
                         {
-                            ChangeValueWithLogics(SelectedDataRow, period);
+                            ChangeValueWithLogics(SelectedDataRow, pastValue);
                             RefreshFilters();
                         };
 
