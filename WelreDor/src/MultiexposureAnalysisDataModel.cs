@@ -62,13 +62,13 @@ namespace WelreDor
         [RelayCommand]
         private void LoadImages()
         {
-            OpenFileDialog png = new OpenFileDialog { Multiselect = true };
-            png.Filter = "*.tif|*.tif";
+            OpenFileDialog dialog = new OpenFileDialog { Multiselect = true };
+            dialog.Filter = "*.tif|*.tif";
 
-            bool? result = png.ShowDialog();
+            bool? result = dialog.ShowDialog();
             if (result == true)
             {
-                foreach (var file in png.FileNames)
+                foreach (var file in dialog.FileNames)
                 {
                     LoadedImages.Add(new ScanData(file));
                 }
