@@ -412,9 +412,9 @@ namespace WelreDor
         /// <summary>
         /// The name list is read by SampleSpotFilter, so the view is refreshed to apply it.
         /// </summary>
-        public void SpotsNamesFilter(List<string> text)
+        public void SpotsNamesFilter(List<string> names)
         {
-            resultFilterTexts = text;
+            resultFilterTexts = names;
             SpotGroupViewSource.View.Refresh();
         }
 
