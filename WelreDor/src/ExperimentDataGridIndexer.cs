@@ -381,8 +381,8 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
 
         // Each prefix is joined with each measure name to form the same mode strings RetriveValue
         // and RetriveSTDEVValue switch on, such as "SubtractedDissosiation".
-        var subString = new string[] { "Subtracted", "Original", "Satellite" };
-        foreach (var str in subString)
+        var prefixes = new string[] { "Subtracted", "Original", "Satellite" };
+        foreach (var str in prefixes)
         {
             tooltipString += $"{str}:\n";
             var modes = new string[] { "SpotAssosiation", "Dissosiation", "Regeneration" };
