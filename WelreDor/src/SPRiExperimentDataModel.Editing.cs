@@ -450,12 +450,12 @@ namespace WelreDor
                         {
                             var header = line.Substring(0, 23);
                             List<(string, int, int, int, int, int, int)> lineItem = new List<(string, int, int, int, int, int, int)>();
-                            var noth = sr.ReadLine();
-                            while (noth != null && noth.StartsWith("Name:"))
+                            var nextLine = sr.ReadLine();
+                            while (nextLine != null && nextLine.StartsWith("Name:"))
                             {
-                                var tl = ReadTimeLine(noth);
+                                var tl = ReadTimeLine(nextLine);
                                 lineItem.Add(tl);
-                                noth = sr.ReadLine();
+                                nextLine = sr.ReadLine();
                             }
                             if (lineItem.Count != 0)
                             {
