@@ -642,7 +642,7 @@ namespace WelreDor
                         // Writing runs on a worker: the header lists each phase's timing markers
                         // with its concentration in E2 notation, then each spot gets three
                         // tab-separated lines.
-                        var sgds = GetSampleSpots().ToList();
+                        var spots = GetSampleSpots().ToList();
                         using (StreamWriter swWriter = new StreamWriter(url + ".txt", false, Encoding.UTF8))
                         {
                             swWriter.WriteLine("----------Experiment Data----------");
@@ -654,31 +654,31 @@ namespace WelreDor
                                 swWriter.WriteLine($"{phase.Name}\t{phase.Concentration:E2}\t{phase.T0}\t{phase.T1}\t{phase.T2}\t{phase.TPeak}\t{phase.T3}\t{phase.T4}\t{phase.TEnd}");
                             }
                             swWriter.WriteLine("----------Spots----------");
-                            foreach (var sgd in sgds)
+                            foreach (var spot in spots)
                             {
                                 // Spots without data, or any spot when no experiment data or
                                 // accessor is loaded, are skipped.
-                                var dataGet = experimentData?.DataAccessor?[sgd, true, true, UnitMode.RawData];
+                                var dataGet = experimentData?.DataAccessor?[spot, true, true, UnitMode.RawData];
                                 if (dataGet.HasValue)
                                 {
                                     // Each line repeats the name and one-based row and column,
                                     // then a label and the readouts to three decimals, each
                                     // followed by a tab.
-                                    swWriter.Write(sgd.Name + "\tRow:" + sgd.RowPlusOne.ToString() + "\tCol:" + sgd.ColPlusOne.ToString() + '\t');
+                                    swWriter.Write(spot.Name + "\tRow:" + spot.RowPlusOne.ToString() + "\tCol:" + spot.ColPlusOne.ToString() + '\t');
                                     swWriter.Write("Original\t");
                                     for (int i = 0; i < dataGet.Value.OriginalReadOuts.Length; i++)
                                     {
                                         swWriter.Write(dataGet.Value.OriginalReadOuts[i].ToString("F3") + '\t');
                                     }
                                     swWriter.Write('\n');
-                                    swWriter.Write(sgd.Name + "\tRow:" + sgd.RowPlusOne.ToString() + "\tCol:" + sgd.ColPlusOne.ToString() + '\t');
+                                    swWriter.Write(spot.Name + "\tRow:" + spot.RowPlusOne.ToString() + "\tCol:" + spot.ColPlusOne.ToString() + '\t');
                                     swWriter.Write("Satellite\t");
                                     for (int i = 0; i < dataGet.Value.BackgroundReadOuts.Length; i++)
                                     {
                                         swWriter.Write(dataGet.Value.BackgroundReadOuts[i].ToString("F3") + '\t');
                                     }
                                     swWriter.Write('\n');
-                                    swWriter.Write(sgd.Name + "\tRow:" + sgd.RowPlusOne.ToString() + "\tCol:" + sgd.ColPlusOne.ToString() + '\t');
+                                    swWriter.Write(spot.Name + "\tRow:" + spot.RowPlusOne.ToString() + "\tCol:" + spot.ColPlusOne.ToString() + '\t');
                                     swWriter.Write("Subtracted\t");
                                     for (int i = 0; i < dataGet.Value.SubtractedReads.Length; i++)
                                     {
