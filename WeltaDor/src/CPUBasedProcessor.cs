@@ -582,6 +582,7 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
 
                         var fs = new FileStream(fileURL + ".zip", FileMode.Open, FileAccess.ReadWrite);
                         compressedCurves = new ZipArchive(fs, ZipArchiveMode.Update);
+                        FileDescription = fileURL + ".zip";
                         if(metasToDump.Count != 0)
                         {
                             foreach (var item in metasToDump)

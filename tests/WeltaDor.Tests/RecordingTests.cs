@@ -108,6 +108,9 @@ public class RecordingTests : IDisposable
         processor.WriteMeta("FlowDefinitions.xml", st => new XmlSerializer(typeof(List<SampleFlowPhase>)).Serialize(st, phases));
         processor.FreezeStream();
         using (var late = Frame(frames)) Assert.False(processor.Process(late));
+        // Once the working folder has gone into the archive, the recording reads from the archive.
+        WaitFor(() => Directory.Exists(url), exists => !exists, "the recording was never compressed");
+        Assert.Equal(Expected(0, 1, frames, false), processor[0, 1, false, false]);
         processor.Dispose();
 
         Assert.True(File.Exists(url + ".zip"));
