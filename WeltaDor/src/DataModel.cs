@@ -240,12 +240,12 @@ namespace WeltaDor
                         // path.
                         SpriFileName = url;
                         s.Serialize(sw, this);
-                        // Read after Serialize has run, so this size is kept in memory only and is
-                        // not in the XML written here.
-                        SpriFileSize = new FileInfo(url).Length;
                     }
                 }
             }
+            // Read once the streams are closed, so this is the finished file's size. It is kept
+            // in memory only and is not in the XML written here.
+            SpriFileSize = new FileInfo(url).Length;
         }
         public bool ValidateFile(){
             // Allows a size drift of under 100 bytes. For example, a stored 5000 against an actual
@@ -406,7 +406,8 @@ namespace WeltaDor
                             RegenerationAverage = (float)regenerationAvg,
                             RegenerationSD = (float)regenerationSd,
                             PKDAverage = (float)pkdAvg,
-                            PKDSD = (float)pkdSd
+                            PKDSD = (float)pkdSd,
+                            PKDSpotCount = kineticResult?.Count() ?? 0
                         };
                     }
                 }
@@ -474,13 +475,14 @@ namespace WeltaDor
         public float Concentration { get { return RepresentativeConcentration.Concentration; } }
         public ConcentrationTextExpression RepresentativeConcentration { get; protected set; }
         /// <summary>
-        /// The SE values divide the SD by TotalSpotCount, e.g. SD 0.4 over 4 spots gives 0.1.
+        /// The SE values divide the SD by the square root of TotalSpotCount, e.g. SD 0.4 over 4 spots
+        /// gives 0.2; PKDSE uses the count of spots with a pKD.
         /// </summary>
         public float AssosiationSE
         {
             get
             {
-                return AssosiationSD / TotalSpotCount;
+                return AssosiationSD / MathF.Sqrt(TotalSpotCount);
             }
         }
         /// <summary>
@@ -506,7 +508,7 @@ namespace WeltaDor
         {
             get
             {
-                return DissosiationSD / TotalSpotCount;
+                return DissosiationSD / MathF.Sqrt(TotalSpotCount);
             }
         }
         public string RegenerationText
@@ -520,7 +522,7 @@ namespace WeltaDor
         {
             get
             {
-                return RegenerationSD / TotalSpotCount;
+                return RegenerationSD / MathF.Sqrt(TotalSpotCount);
             }
         }
         public float RegenerationAverage { get; protected set; } = float.NaN;
@@ -528,6 +530,7 @@ namespace WeltaDor
 
         public float PKDAverage { get; protected set; } = float.NaN;
         public float PKDSD { get; protected set; } = float.NaN;
+        public int PKDSpotCount { get; protected set; }
         public string PKDText
         {
             get
@@ -539,7 +542,7 @@ namespace WeltaDor
         {
             get
             {
-                return PKDSD / TotalSpotCount;
+                return PKDSD / MathF.Sqrt(PKDSpotCount);
             }
         }
     }

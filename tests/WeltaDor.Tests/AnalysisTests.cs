@@ -90,6 +90,18 @@ public class AnalysisTests : IDisposable
         var (groupMean, groupSd) = SampleSpotFilterReadOut.MeanStandardDeviation(phase.AssosiatedFilterResults[0]);
         Assert.Equal(0.2, groupMean.AssosiationReadOut, 4);
         Assert.Equal(0.1, groupSd.AssosiationReadOut, 4);
+
+        // The per-name summary: a standard error is the SD over the square root of the spots it
+        // covers, which for pKD are the spots with a fit.
+        var named = Enumerable.Range(0, 6).Select(i => new SampleSpot(i / 3, i % 3) { Name = i < 3 ? "Neg" : "Drug" }).ToList();
+        var fits = new SampleSpotKineticsBase[2, 3];
+        fits[1, 0] = new SampleSpotKinetics(1, 0, 5, 3);
+        fits[1, 1] = new SampleSpotKinetics(1, 0, 6, 3);
+        var drug = SummerizedResponseResult.GenerateSummary(named, new[] { phase }, new Dictionary<string, SampleSpotKineticsBase[,]> { [phase.Name] = fits })
+            .Single(s => s.SpotGroupName == "Drug");
+        Assert.Equal(drug.AssosiationSD / MathF.Sqrt(3), drug.AssosiationSE, 5);
+        Assert.Equal(drug.RegenerationSD / MathF.Sqrt(3), drug.RegenerationSE, 5);
+        Assert.Equal(MathF.Sqrt(0.5f) / MathF.Sqrt(2), drug.PKDSE, 5);
         accessor.Dispose();
     }
 

@@ -109,6 +109,8 @@ public class ExperimentArchiveTests : IDisposable
         fits.FittingResults[1][2] = new SampleSpotKinetics(2.5f, 0.01f, -5f, 2f);
         experiment.FittingResults.Add(fits);
         experiment.SaveData(analysis);
+        // The size kept for ValidateFile is that of the finished file.
+        Assert.Equal(new FileInfo(analysis).Length, experiment.SpriFileSize);
         experiment.DataAccessor.Dispose();
 
         // The pair is moved to another folder: the analysis finds its archive beside itself.
