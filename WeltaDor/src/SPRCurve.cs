@@ -193,13 +193,13 @@ namespace WeltaDor
                 (double min, double minX) minP = (double.MaxValue, double.NaN);
                 var max = CVTools.多项式求值(coef, polynomialIndexes[0]);
 
-                // SolvePoly returns each complex root as two doubles, so stepping by 2 reads only
-                // the real parts. Only roots strictly inside the grid's range are evaluated.
+                // SolvePoly returns each complex root as two doubles, real then imaginary part. Only
+                // real roots strictly inside the grid's range are evaluated.
                 var cCounter = dst.Rows * 2;
                 for (int i = 0; i < cCounter; i += 2)
                 {
                     {
-                        if (pDst[i] < polynomialIndexes[0] && pDst[i] > polynomialIndexes[ScanEndPos])
+                        if (pDst[i + 1] == 0 && pDst[i] < polynomialIndexes[0] && pDst[i] > polynomialIndexes[ScanEndPos])
                         {
                             var s = CVTools.多项式求值(coef, pDst[i]);
                             if (s < minP.min)

@@ -256,7 +256,7 @@ namespace WeltaDor
 
         /// <summary>
         /// For each pixel, takes the roots of the curve's derivative with Cv2.SolvePoly and
-        /// evaluates the curve at each root lying strictly between the values of reference entries
+        /// evaluates the curve at each real root lying strictly between the values of reference entries
         /// 0 and ScanEndPos. The lowest value below 1 goes to minReflect, its position to
         /// thickness, and acos of that position in degrees to angleThickness, so 0.7071 gives about
         /// 45. Pixels run in parallel, and each writes only its own index.
@@ -293,9 +293,9 @@ namespace WeltaDor
                         minReflectPtr[id] = 1;
                         for (int i = 0; i < dstMat.Rows; i++)
                         {
-                            // Roots come back as complex pairs; only the real part is read.
+                            // Roots come back as complex pairs; only real roots are taken.
                             double x = dst[i * 2];
-                            if (x > xMin && x < xMax)
+                            if (dst[i * 2 + 1] == 0 && x > xMin && x < xMax)
                             {
                                 double y = CVTools.多项式求值(coef, x);
                                 if (y < minReflectPtr[id])

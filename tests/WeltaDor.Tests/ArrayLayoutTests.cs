@@ -196,6 +196,34 @@ public class ArrayLayoutTests : IDisposable
     }
 
     [Fact]
+    public void ScanMinimaComeFromRealStationaryPointsOnly()
+    {
+        // Pixel 0: y' = (x − 0.7)((x − 0.3)² + 0.01), a minimum at 0.7 and complex stationary
+        // points over 0.3. Pixel 1: y' = (x − 0.9)((x − 0.5)² + 0.01), falling over the whole
+        // scan (0.2 to 0.8) with complex stationary points over 0.5.
+        static double Y(double x, double r, double a) =>
+            1 + 10 * (Math.Pow(x, 4) / 4 - (r + 2 * a) * Math.Pow(x, 3) / 3 + (2 * a * r + a * a + 0.01) * x * x / 2 - r * (a * a + 0.01) * x);
+        var angles = Enumerable.Range(0, 13).Select(i => 0.2 + 0.05 * i).ToList();
+        var vals = angles.Select(x =>
+        {
+            var mat = new Mat(1, 2, MatType.CV_32FC1);
+            mat.Set(0, 0, (float)Y(x, 0.7, 0.3));
+            mat.Set(0, 1, (float)Y(x, 0.9, 0.5));
+            return mat;
+        }).ToList();
+        var reference = Enumerable.Range(0, 251).Select(i => 0.8 - 0.6 * i / 250).ToList();
+        var scan = new SPRScanResult(vals, angles, reference, 4);
+
+        Assert.Equal(0.7, scan.Thickness.At<double>(0, 0), 3);
+        Assert.True(double.IsNaN(scan.Thickness.At<double>(0, 1)));
+        // The curve is scaled by its value at the scan's start (0.8), not at 0.3.
+        var curve = scan[new Rect2f(0, 0, 0.5f, 1)];
+        Assert.Equal(0.7, curve.MinReflection_CosTheta.cosTheta, 3);
+        Assert.Equal(Y(0.7, 0.7, 0.3) / Y(0.8, 0.7, 0.3), curve.MinReflection_CosTheta.minReflection, 4);
+        vals.ForEach(v => v.Dispose());
+    }
+
+    [Fact]
     public void PrismInstallPositionLeadsTheBeamToTheSprAngleAtTheCentre()
     {
         var prism = new PrismModeling { SprAngle = 66 * Math.PI / 180, PrismDown = 0.5 };
@@ -304,6 +332,14 @@ public class EntryHistoryTests
         Assert.Equal(new[] { "bob", "cat", "ann" }, EntryValueHistories.Histories["Username"]);
         Assert.Empty(EntryValueHistories.Histories["SlideID"]);
         Assert.Equal(new[] { "Username cat", "Username bob", "\bSlideID" }, File.ReadAllLines(log).Skip(4));
+
+        // On a first run the history's folder does not exist yet; it is made, and values are kept.
+        var firstLog = Path.Combine(Path.GetDirectoryName(appData), "new", "PlexArrayHT", "EditHistory.txt");
+        var firstRun = (EntryValueHistories)typeof(EntryValueHistories)
+            .GetConstructor(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, new[] { typeof(string) })
+            .Invoke(new object[] { firstLog });
+        Assert.True(firstRun.UpdateEntryRecord("Username", "ann"));
+        Assert.Equal(new[] { "Username ann" }, File.ReadAllLines(firstLog));
         Directory.Delete(Path.GetDirectoryName(appData), true);
     }
 }

@@ -40,6 +40,7 @@ namespace WeltaDor.DataService
 			{
 				if (!File.Exists(FileAppedURL))
 				{
+					Directory.CreateDirectory(Path.GetDirectoryName(FileAppedURL));
 					using (var fileStream = File.Create(FileAppedURL))
 					{
 					}
