@@ -56,7 +56,7 @@ namespace WeltaDor.SprModeling
                         // third of the width and height and is a third of each in size. For a
                         // 640×480 frame the rectangle starts at (213,160) and is 213×160, so only
                         // the central ninth of the frame counts toward the mean.
-                        using (var roiMask = new Mat(vid.FrameWidth, vid.FrameHeight, MatType.CV_8UC1, Scalar.Black))
+                        using (var roiMask = new Mat(vid.FrameHeight, vid.FrameWidth, MatType.CV_8UC1, Scalar.Black))
                         {
                             roiMask.Rectangle(new OpenCvSharp.Rect(vid.FrameWidth / 3, vid.FrameHeight / 3,
                                 vid.FrameWidth / 3, vid.FrameHeight / 3), Scalar.White, -1);
@@ -138,7 +138,7 @@ namespace WeltaDor.SprModeling
                                         // to share that size.
                                         if (roiMask == null)
                                         {
-                                            roiMask = new Mat(mat.Width, mat.Height, MatType.CV_8UC1, Scalar.Black);
+                                            roiMask = new Mat(mat.Height, mat.Width, MatType.CV_8UC1, Scalar.Black);
                                             roiMask.Rectangle(new OpenCvSharp.Rect(mat.Width / 3, mat.Height / 3,
                                                 mat.Width / 3, mat.Height / 3), Scalar.White, -1);
                                         }
@@ -192,7 +192,7 @@ namespace WeltaDor.SprModeling
                         {
                             if (roiMask == null)
                             {
-                                roiMask = new Mat(mat.Width, mat.Height, MatType.CV_8UC1, Scalar.Black);
+                                roiMask = new Mat(mat.Height, mat.Width, MatType.CV_8UC1, Scalar.Black);
                                 roiMask.Rectangle(new OpenCvSharp.Rect(mat.Width / 3, mat.Height / 3, mat.Width / 3,
                                     mat.Height / 3), Scalar.White, -1);
                             }
