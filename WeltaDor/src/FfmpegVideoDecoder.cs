@@ -48,15 +48,16 @@ namespace WeltaDor
         private void RetriveFrame()
         {
             // Each pass releases the previous packet and frame buffers before the structs are
-            // reused. The decoder may need several packets before it yields a frame. EAGAIN means
-            // it wants more input, so the loop reads again. Any other negative code throws,
-            // including end of file from av_read_frame.
+            // reused. Packets of other streams are skipped. The decoder may need several packets
+            // before it yields a frame. EAGAIN means it wants more input, so the loop reads again.
+            // Any other negative code throws, including end of file from av_read_frame.
             while (true)
             {
                 ffmpeg.av_packet_unref(pPacket);//Clean up temp data buffer 
                 ffmpeg.av_frame_unref(pFrame);
 
                 ffmpeg.av_read_frame(pFormatContext, pPacket).ThrowExceptionIfError();
+                if (pPacket->stream_index != VideoStreamIndex) continue;
                 ffmpeg.avcodec_send_packet(pCodecContext, pPacket).ThrowExceptionIfError();
 
                 var tempResult = ffmpeg.avcodec_receive_frame(pCodecContext, pFrame);
@@ -83,9 +84,10 @@ namespace WeltaDor
                 while (true)
                 {
                     // Frames come in increasing pts, so a current frame past the target means the
-                    // target was passed. The stream is then seeked back to timestamp 0 and decoded
-                    // forward again. Example: at pts 10 with pts 4 requested, it seeks, then calls
-                    // RetriveFrame until pts 4 comes up.
+                    // target was passed. The stream is then seeked back to timestamp 0, the
+                    // decoder's buffered frames are dropped, and it is decoded forward again.
+                    // Example: at pts 10 with pts 4 requested, it seeks, then calls RetriveFrame
+                    // until pts 4 comes up.
                     if (pFrame->pts >= targetPts)
                     {
                         if (pFrame->pts == targetPts)
@@ -95,6 +97,7 @@ namespace WeltaDor
                         else if (pFrame->pts > targetPts)
                         {
                             ffmpeg.av_seek_frame(pFormatContext, VideoStreamIndex, 0, 1).ThrowExceptionIfError();
+                            ffmpeg.avcodec_flush_buffers(pCodecContext);
                         }
                     }
                     RetriveFrame();
