@@ -153,7 +153,7 @@ public partial class VideoVM : ObservableObject
         // The baseline is set before SliderValue because setting the slider triggers a render that
         // uses it.
         SetImgSubstract(phase);
-        SliderValue = (phase.T0 + phase.TPeak) / SliderTickFrequency * 120;
+        SliderValue = (phase.T0 + phase.TPeak) / SliderTickFrequency * SliderTickFrequency;
         LimitSliderChanged();
     }
 
@@ -240,7 +240,7 @@ public partial class VideoVM : ObservableObject
         var accessor = LocalCache.CurrentDataAccessor;
         if (accessor?.LowQualityVideo is null) return;
         // With no phase, the slider starts at 0 and the baseline is frame 0.
-        SliderValue = phase is null ? 0 : (phase.T0 + phase.TPeak) / SliderTickFrequency * 120;
+        SliderValue = phase is null ? 0 : (phase.T0 + phase.TPeak) / SliderTickFrequency * SliderTickFrequency;
         LimitSliderChanged();
     }
 
@@ -285,8 +285,8 @@ public partial class VideoVM : ObservableObject
             .FirstOrDefault();
         if (phase is null) return;
         // The marked range runs from T0 to T0+TReBase, scaled the same way as the slider position.
-        SliderSelectionStart = phase.T0 / SliderTickFrequency * 120;
-        SliderSelectionEnd = (phase.T0 + phase.TReBase) / SliderTickFrequency * 120;
+        SliderSelectionStart = phase.T0 / SliderTickFrequency * SliderTickFrequency;
+        SliderSelectionEnd = (phase.T0 + phase.TReBase) / SliderTickFrequency * SliderTickFrequency;
     }
 
     public int SliderValue
