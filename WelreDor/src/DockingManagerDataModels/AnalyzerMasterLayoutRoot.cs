@@ -842,18 +842,24 @@ namespace WelreDor.DockingManagerDataModels
         /// <summary>
         /// Redraws the "Main" plot document; does nothing when it is not open. Without flowPhase
         /// only the spots are redrawn; with flowPhase the phases, kinetics, clearing flag and
-        /// experiment name are also passed on.
+        /// experiment name are also passed on. A given source is the experiment the spots belong
+        /// to.
         /// </summary>
-        public void RefreshPlotViewer(List<SampleSpotDisplayModel> spots, List<SampleFlowPhase> flowPhase = null, FittingResultGroup kinetics = null, bool isClearCanvas = true, string experimentName = "")
+        public void RefreshPlotViewer(List<SampleSpotDisplayModel> spots, List<SampleFlowPhase> flowPhase = null, FittingResultGroup kinetics = null, bool isClearCanvas = true, string experimentName = "", SPRiExperimentDataModel source = null)
         {
-            // The experiment comes from the last focused document, or, when that is not an
-            // experiment, from the document whose ContentId equals LastDocID.
+            // Without a source, the experiment comes from the last focused document, or, when
+            // that is not an experiment, from the document whose ContentId equals LastDocID.
             Func<ExperimentLayoutDocument, bool> match = it => it.ContentId == LastDocID;
             var experiment = LastFocusedDocument as ExperimentLayoutDocument;
 
             if (experiment == null) experiment = this.Descendents().OfType<ExperimentLayoutDocument>().Where(match).FirstOrDefault();
 
-            if (experiment != null) //反射前需要刷新静态量
+            if (source != null)
+            {
+                LocalCache.CurrentDataAccessor = source.GetDataAccessor();
+                LocalCache.CurrentDataModel = source.GetExperiment();
+            }
+            else if (experiment != null) //反射前需要刷新静态量
             {
                 LocalCache.CurrentDataAccessor = experiment.ExperimentDataModel?.GetDataAccessor();
                 LocalCache.CurrentDataModel = experiment.ExperimentDataModel?.GetExperiment();
@@ -873,9 +879,10 @@ namespace WelreDor.DockingManagerDataModels
                 {
                     // AllPhasesToPlot is replaced only for a loaded experiment; otherwise the plot
                     // keeps the phases it had.
-                    if (experiment != null && experiment.ExperimentDataModel?.IsLoaded == true)
+                    var phasesFrom = source ?? experiment?.ExperimentDataModel;
+                    if (phasesFrom?.IsLoaded == true)
                     {
-                        content.AllPhasesToPlot = experiment.ExperimentDataModel?.SampleFlowPhases?.ToList() ?? new List<SampleFlowPhase>();
+                        content.AllPhasesToPlot = phasesFrom.SampleFlowPhases?.ToList() ?? new List<SampleFlowPhase>();
                     }
 
                     content.RefreshPlot(spots, flowPhase, null, null, kinetics, isClearCanvas, experimentName); //Here, flowphase represent the current selected samples.
@@ -981,7 +988,7 @@ namespace WelreDor.DockingManagerDataModels
                         var end = s.FittingPhases.Last();
                         return start.T0 <= mint && !(end.T0 + end.TReBase < maxt);
                     }).FirstOrDefault();
-                    RefreshPlotViewer(item.Select(it => it.Item1).ToList(), item.First().Item4.ToList(), kinetic, isClearCanvas, cur.Item3.DisplayName);
+                    RefreshPlotViewer(item.Select(it => it.Item1).ToList(), item.First().Item4.ToList(), kinetic, isClearCanvas, cur.Item3.DisplayName, cur.Item3);
                     // Only the first group clears the canvas; later groups are drawn over it.
                     isClearCanvas = false;
                 }
