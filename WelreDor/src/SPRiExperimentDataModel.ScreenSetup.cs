@@ -613,7 +613,7 @@ namespace WelreDor
                     // indices.
                     double[] subA = binArr.Skip(p.T0 / 80).Take(p.TEnd / 80).ToArray();
                     double[] range = subA.Select((_, i) => (double)i).ToArray();
-                    double slope = MathNet.Numerics.LinearRegression.SimpleRegression.Fit(subA, range).Item2;
+                    double slope = MathNet.Numerics.LinearRegression.SimpleRegression.Fit(range, subA).Item2;
                     avetrend.Add(slope);
                     // The slope is recorded for every phase before this test. A nearly flat phase
                     // (deviation under 0.05) counts as neither uniform nor varying.
