@@ -221,8 +221,7 @@ public class KineticTitrationBaselineDriftDataModel : KineticTitrationDataModel
         }
         else
         {
-            // Outside (0, 1) no bound is formed; Math.Max then returns NaN, so PKOff1 becomes NaN
-            // in that case.
+            // Outside (0, 1) no bound is formed, and PKOff1 is the fitted off rate alone.
             r1 = double.NaN;
         }
         var log_r1 = Math.Log10(r1);
@@ -230,7 +229,7 @@ public class KineticTitrationBaselineDriftDataModel : KineticTitrationDataModel
 
         // 2. write into result
         r.PKOn1 = (float) (-e);
-        r.PKOff1 = (float) (-Math.Max(log_r1, l));
+        r.PKOff1 = (float) (-(double.IsNaN(log_r1) ? l : Math.Max(log_r1, l)));
         r.RMax = (float) b;
         r.Signal = (float) trlist;
        

@@ -251,8 +251,9 @@ public class KineticTitrationDataModel : BasicBindingDataModel
             // 2. write into result
             r.PKOn1 = (float) (-e);
             // The larger of the bound and the fitted log koff is negated, e.g. bound −4.3 and fit
-            // −5 give 4.3, so a fitted off rate below the bound is not reported.
-            r.PKOff1 = (float) (-Math.Max(log_r1_theoretial, l));
+            // −5 give 4.3, so a fitted off rate below the bound is not reported. Without a bound
+            // (NaN) the fitted off rate stands.
+            r.PKOff1 = (float) (-(double.IsNaN(log_r1_theoretial) ? l : Math.Max(log_r1_theoretial, l)));
             r.RMax = (float) b;
             r.Signal = (float) sig;
             r.Regeneration = (float) log_r1;
