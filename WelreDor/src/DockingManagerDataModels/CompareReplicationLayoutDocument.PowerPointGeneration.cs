@@ -153,7 +153,8 @@ namespace WelreDor.DockingManagerDataModels
                 // listed on this slide. The first model fills the pattern paragraph itself, and
                 // each further model gets a fresh copy appended at the end of the same parent text
                 // body. In each row the ProteinName and AnalysisCount runs are replaced, and the
-                // literal 24 in any run becomes that model's hit count.
+                // literal 24 in any other run becomes that model's hit count; each run is changed
+                // once, so a name or count holding 24 stays as written.
                 if (paragraph.InnerText.Contains("ProteinName"))
                 {
                     // Copied before any edit, so later rows start from placeholder text rather
@@ -169,12 +170,11 @@ namespace WelreDor.DockingManagerDataModels
                                 {
                                     text.Text = PrtName[i];
                                 }
-
-                                if (text.Text == "AnalysisCount")
+                                else if (text.Text == "AnalysisCount")
                                 {
                                     text.Text = PrtCount[i];
                                 }
-                                if (text.Text.Contains("24"))
+                                else if (text.Text.Contains("24"))
                                 {
                                     text.Text = text.Text.Replace("24", PrtHit[i].ToString());
                                 }
@@ -191,11 +191,11 @@ namespace WelreDor.DockingManagerDataModels
                             {
                                 text.Text = PrtName[i];
                             }
-                            if (text.Text == "AnalysisCount")
+                            else if (text.Text == "AnalysisCount")
                             {
                                 text.Text = PrtCount[i];
                             }
-                            if (text.Text.Contains("24"))
+                            else if (text.Text.Contains("24"))
                             {
                                 text.Text = text.Text.Replace("24", PrtHit[i].ToString());
                             }
@@ -235,11 +235,11 @@ namespace WelreDor.DockingManagerDataModels
                                             {
                                                 text.Text = PrtName[j];
                                             }
-                                            if (text.Text == "AnalysisCount")
+                                            else if (text.Text == "AnalysisCount")
                                             {
                                                 text.Text = PrtCount[j];
                                             }
-                                            if (text.Text.Contains("24"))
+                                            else if (text.Text.Contains("24"))
                                             {
                                                 text.Text = text.Text.Replace("24", PrtHit[j].ToString());
                                             }
@@ -254,11 +254,11 @@ namespace WelreDor.DockingManagerDataModels
                                         {
                                             text.Text = PrtName[j];
                                         }
-                                        if (text.Text == "AnalysisCount")
+                                        else if (text.Text == "AnalysisCount")
                                         {
                                             text.Text = PrtCount[j];
                                         }
-                                        if (text.Text.Contains("24"))
+                                        else if (text.Text.Contains("24"))
                                         {
                                             text.Text = text.Text.Replace("24", PrtHit[j].ToString());
                                         }
@@ -286,11 +286,11 @@ namespace WelreDor.DockingManagerDataModels
                                         {
                                             text.Text = PrtName[j];
                                         }
-                                        if (text.Text == "AnalysisCount")
+                                        else if (text.Text == "AnalysisCount")
                                         {
                                             text.Text = PrtCount[j];
                                         }
-                                        if (text.Text.Contains("24"))
+                                        else if (text.Text.Contains("24"))
                                         {
                                             text.Text = text.Text.Replace("24", PrtHit[j].ToString());
                                         }
@@ -305,11 +305,11 @@ namespace WelreDor.DockingManagerDataModels
                                     {
                                         text.Text = PrtName[j];
                                     }
-                                    if (text.Text == "AnalysisCount")
+                                    else if (text.Text == "AnalysisCount")
                                     {
                                         text.Text = PrtCount[j];
                                     }
-                                    if (text.Text.Contains("24"))
+                                    else if (text.Text.Contains("24"))
                                     {
                                         text.Text = text.Text.Replace("24", PrtHit[j].ToString());
                                     }
