@@ -257,11 +257,10 @@ public class ExperimentDataGridIndexer : IValueConverter, IMultiValueConverter
                 maxValue = (double)(value);
             }
 
-            // Checked on every pass, so a string parameter always overrides a bound string
-            // whenever at least one value is bound. Output keywords such as "BrushOpacity"
-            // therefore also serve as the mode, and they compute the default measure of whichever
-            // path runs.
-            if (parameter is string)
+            // Checked on every pass, so a string parameter serves as the mode only while no
+            // string is bound. Output keywords such as "BrushOpacity" then compute the default
+            // measure of whichever path runs.
+            if (parameter is string && mode == "")
             {
                 mode = parameter as string;
             }
