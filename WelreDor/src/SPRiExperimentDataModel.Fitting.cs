@@ -244,9 +244,11 @@ namespace WelreDor
                                         // A fitted value is written only when the absolute index
                                         // T0 + j falls in the range from Item1 up to but not
                                         // including Item2; Item4 is indexed relative to Item1, and
-                                        // outside the range no cell is written for that phase.
+                                        // outside the range the phase's cell is left empty.
                                         if (fr.PlottingData[tt1].Item1 <= (term1.T0 + j) && fr.PlottingData[tt1].Item2 > (term1.T0 + j))
                                             dataWriter.Write($"{fr.PlottingData[tt1].Item4[(term1.T0 + j) - fr.PlottingData[tt1].Item1] * 100f:F3}\t");
+                                        else
+                                            dataWriter.Write("\t");
                                     }
 
                                 dataWriter.WriteLine();

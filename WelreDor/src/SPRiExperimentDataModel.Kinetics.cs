@@ -312,7 +312,7 @@ namespace WelreDor
                     // Spots with no filter result for a phase count as not passed; the query is
                     // lazy and is evaluated again for Count and for the loop.
                     var hitPhases = SampleFlowPhases?.Where(s => s.ExcludeFromAnalysis == false)
-                        .Where(s => spgp.Where(ss => s.AssosiatedFilterResults?[ss.Row][ss.Col].IsFilterPassed ?? false).Count() > threshold);
+                        .Where(s => spgp.Where(ss => s.AssosiatedFilterResults?[ss.Row][ss.Col]?.IsFilterPassed ?? false).Count() > threshold);
                     if (hitPhases != null && hitPhases.Count() > 0)
                     {
                         // Each line reads key, colon, then phase names each followed by a comma;
