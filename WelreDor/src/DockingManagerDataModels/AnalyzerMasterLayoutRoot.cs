@@ -950,8 +950,8 @@ namespace WelreDor.DockingManagerDataModels
 
         /// <summary>
         /// Turns a selection into plot refreshes. Without results it plots only the spots and
-        /// clears the canvas; otherwise results are grouped by Item4, and each group sets
-        /// LocalCache from its experiment (Item3) and is drawn in turn.
+        /// clears the canvas; otherwise results are grouped by Item4, and each group is drawn in
+        /// turn with its experiment (Item3), from which RefreshPlotViewer sets LocalCache.
         /// </summary>
         private void SelectedChangedHandler(object sender, RefreshPlotEventArgs e)
         {
@@ -969,8 +969,6 @@ namespace WelreDor.DockingManagerDataModels
                 foreach (var item in res)
                 {
                     var cur = item.First();
-                    LocalCache.CurrentDataAccessor = cur.Item3.GetDataAccessor();
-                    LocalCache.CurrentDataModel = cur.Item3.GetExperiment();
 
                     // The time window comes from the group's first entry whose Item2 is a
                     // SampleSpotKinetics: the smallest Item1 and largest Item2 of its plotting
