@@ -475,8 +475,8 @@ namespace WeltaDor
         public float Concentration { get { return RepresentativeConcentration.Concentration; } }
         public ConcentrationTextExpression RepresentativeConcentration { get; protected set; }
         /// <summary>
-        /// The SE values divide the SD by the square root of TotalSpotCount, e.g. SD 0.4 over 4 spots
-        /// gives 0.2; PKDSE uses the count of spots with a pKD.
+        /// The SE values divide the SD by the square root of TotalSpotCount, e.g. SD 0.4 over 4
+        /// spots gives 0.2; PKDSE uses the count of spots with a pKD.
         /// </summary>
         public float AssosiationSE
         {

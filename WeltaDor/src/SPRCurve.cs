@@ -193,8 +193,8 @@ namespace WeltaDor
                 (double min, double minX) minP = (double.MaxValue, double.NaN);
                 var max = CVTools.多项式求值(coef, polynomialIndexes[0]);
 
-                // SolvePoly returns each complex root as two doubles, real then imaginary part. Only
-                // real roots strictly inside the grid's range are evaluated.
+                // SolvePoly returns each complex root as two doubles, real then imaginary part.
+                // Only real roots strictly inside the grid's range are evaluated.
                 var cCounter = dst.Rows * 2;
                 for (int i = 0; i < cCounter; i += 2)
                 {

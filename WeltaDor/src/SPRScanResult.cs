@@ -256,10 +256,10 @@ namespace WeltaDor
 
         /// <summary>
         /// For each pixel, takes the roots of the curve's derivative with Cv2.SolvePoly and
-        /// evaluates the curve at each real root lying strictly between the values of reference entries
-        /// 0 and ScanEndPos. The lowest value below 1 goes to minReflect, its position to
-        /// thickness, and acos of that position in degrees to angleThickness, so 0.7071 gives about
-        /// 45. Pixels run in parallel, and each writes only its own index.
+        /// evaluates the curve at each real root lying strictly between the values of reference
+        /// entries 0 and ScanEndPos. The lowest value below 1 goes to minReflect, its position to
+        /// thickness, and acos of that position in degrees to angleThickness, so 0.7071 gives
+        /// about 45. Pixels run in parallel, and each writes only its own index.
         /// </summary>
         private unsafe void ArgMinArray()
         {
