@@ -724,105 +724,113 @@ public class CPUBasedProcessor : IIntergratedProcessor, IDisposable, IImgSubList
         {
             var archives = new List<ZipArchive>();
             var fileNames = new List<string>();
-            foreach (var info in zipinfos)
+            try
             {
-                fileNames.Add(info.Name);
-                archives.Add(ZipFile.OpenRead(info.FullName));
-            }
-
-            if (archives.Count <= 1) return false;
-
-            var curveNames = archives[0].Entries.Select(s => s.Name).Where(s => s.EndsWith(".curve"));
-            for (int i = 1; i < archives.Count; i++)
-            {
-                var entryNames = archives[i].Entries.Select(s => s.FullName).ToArray();
-                foreach (var entry in archives[0].Entries)
+                foreach (var info in zipinfos)
                 {
-                    if (entry.FullName.EndsWith(".curve") && !entryNames.Contains(entry.FullName))
-                        throw new InvalidOperationException("Zips with different array size cannot be merged");
+                    fileNames.Add(info.Name);
+                    archives.Add(ZipFile.OpenRead(info.FullName));
                 }
-            }
 
-            using (var target = merged.CreateEntry("SpotDefinitions.xml").Open())
-            {
-                using (var source = archives[0].GetEntry("SpotDefinitions.xml").Open())
+                if (archives.Count <= 1) return false;
+
+                var curveNames = archives[0].Entries.Select(s => s.Name).Where(s => s.EndsWith(".curve"));
+                for (int i = 1; i < archives.Count; i++)
                 {
-                    source.CopyTo(target);
-                }
-            }
-
-            // Cumulative frame starts per archive, taken from each 0-0-p.curve length / 4.
-            // Example: lengths of 4000 and 8000 bytes give offsets 0, 1000 and 3000.
-            var frameOffsets = new List<int>() { 0 };
-            for (int i = 0; i < archives.Count - 1; i++)
-            {
-                var entry = archives[i].GetEntry("0-0-p.curve");
-                frameOffsets.Add(frameOffsets.Last() + (int)(entry.Length / 4));
-            }
-
-            // Video lists are joined only when every archive has one, in input order.
-            bool allHaveVideos = true;
-            for (int i = 0; i < archives.Count; i++)
-            {
-                allHaveVideos &= archives[i].Entries.Select(s => s.Name).Contains("AssosiatedVideos.txt");
-            }
-            if (allHaveVideos)
-            {
-                using (var target = merged.CreateEntry("AssosiatedVideos.txt").Open())
-                {
-                    for (int i = 0; i < archives.Count; i++)
+                    var entryNames = archives[i].Entries.Select(s => s.FullName).ToArray();
+                    foreach (var entry in archives[0].Entries)
                     {
-                        using (var source = archives[i].GetEntry("AssosiatedVideos.txt").Open())
+                        if (entry.FullName.EndsWith(".curve") && !entryNames.Contains(entry.FullName))
+                            throw new InvalidOperationException("Zips with different array size cannot be merged");
+                    }
+                }
+
+                using (var target = merged.CreateEntry("SpotDefinitions.xml").Open())
+                {
+                    using (var source = archives[0].GetEntry("SpotDefinitions.xml").Open())
+                    {
+                        source.CopyTo(target);
+                    }
+                }
+
+                // Cumulative frame starts per archive, taken from each 0-0-p.curve length / 4.
+                // Example: lengths of 4000 and 8000 bytes give offsets 0, 1000 and 3000.
+                var frameOffsets = new List<int>() { 0 };
+                for (int i = 0; i < archives.Count - 1; i++)
+                {
+                    var entry = archives[i].GetEntry("0-0-p.curve");
+                    frameOffsets.Add(frameOffsets.Last() + (int)(entry.Length / 4));
+                }
+
+                // Video lists are joined only when every archive has one, in input order.
+                bool allHaveVideos = true;
+                for (int i = 0; i < archives.Count; i++)
+                {
+                    allHaveVideos &= archives[i].Entries.Select(s => s.Name).Contains("AssosiatedVideos.txt");
+                }
+                if (allHaveVideos)
+                {
+                    using (var target = merged.CreateEntry("AssosiatedVideos.txt").Open())
+                    {
+                        for (int i = 0; i < archives.Count; i++)
                         {
-                            source.CopyTo(target);
+                            using (var source = archives[i].GetEntry("AssosiatedVideos.txt").Open())
+                            {
+                                source.CopyTo(target);
+                            }
                         }
                     }
                 }
-            }
 
-            var phases = new List<SampleFlowPhase>();
-            for (int i = 0; i < archives.Count; i++)
-            {
-                using (var source = archives[i].GetEntry("FlowDefinitions.xml").Open())
+                var phases = new List<SampleFlowPhase>();
+                for (int i = 0; i < archives.Count; i++)
+                {
+                    using (var source = archives[i].GetEntry("FlowDefinitions.xml").Open())
+                    {
+                        XmlSerializer serializer = new XmlSerializer(typeof(List<SampleFlowPhase>));
+                        if (serializer.Deserialize(source) is List<SampleFlowPhase> list)
+                        {
+                            foreach (var phase in list)
+                            {
+                                // Shifts each phase onto the merged time axis and records which
+                                // input file it came from.
+                                phase.TBase += frameOffsets[i];
+                                phase.OriginalFile = fileNames[i];
+                                phases.Add(phase);
+                            }
+                        }
+                    }
+                }
+
+                using (var target = merged.CreateEntry("FlowDefinitions.xml").Open())
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(List<SampleFlowPhase>));
-                    if (serializer.Deserialize(source) is List<SampleFlowPhase> list)
-                    {
-                        foreach (var phase in list)
-                        {
-                            // Shifts each phase onto the merged time axis and records which input
-                            // file it came from.
-                            phase.TBase += frameOffsets[i];
-                            phase.OriginalFile = fileNames[i];
-                            phases.Add(phase);
-                        }
-                    }
+                    serializer.Serialize(target, phases);
                 }
-            }
 
-            using (var target = merged.CreateEntry("FlowDefinitions.xml").Open())
-            {
-                XmlSerializer serializer = new XmlSerializer(typeof(List<SampleFlowPhase>));
-                serializer.Serialize(target, phases);
-            }
-
-            // Each curve entry of the result is the same-named entries of all archives appended in
-            // input order, which matches the frame offsets above.
-            foreach (var name in curveNames)
-            {
-                using (var target = merged.CreateEntry(name).Open())
+                // Each curve entry of the result is the same-named entries of all archives appended
+                // in input order, which matches the frame offsets above.
+                foreach (var name in curveNames)
                 {
-                    foreach (var archive in archives)
+                    using (var target = merged.CreateEntry(name).Open())
                     {
-                        using (var source = archive.GetEntry(name).Open())
+                        foreach (var archive in archives)
                         {
-                            source.CopyTo(target);
+                            using (var source = archive.GetEntry(name).Open())
+                            {
+                                source.CopyTo(target);
+                            }
                         }
                     }
                 }
-            }
 
-            return true;
+                return true;
+            }
+            finally
+            {
+                // The sources are released on every exit, the early return and a throw included.
+                foreach (var archive in archives) archive.Dispose();
+            }
         }
     }
 

@@ -86,6 +86,29 @@ public class ExperimentArchiveTests : IDisposable
     }
 
     [Fact]
+    public void MergedRecordingsFollowEachOtherAndReleaseTheirSources()
+    {
+        var first = WriteExperiment();
+        var second = Path.Combine(dir, "20240612-run02.zip");
+        File.Copy(first, second);
+        var merged = Path.Combine(dir, "merged.zip");
+
+        Assert.False(CPUBasedProcessor.MergeZipFiles(new[] { new FileInfo(first) }, merged));
+        Assert.True(CPUBasedProcessor.MergeZipFiles(new[] { new FileInfo(first), new FileInfo(second) }, merged));
+        // Neither the early return nor the merge leaves a source file open.
+        var open = Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget).ToList();
+        Assert.DoesNotContain(first, open);
+        Assert.DoesNotContain(second, open);
+
+        var experiment = new SpriExperiment(merged);
+        Assert.Equal(new[] { 0, 1, 16, 17 }, experiment.SampleFlowPhases.Select(p => p.T0));
+        Assert.Equal("20240612-run02.zip", experiment.SampleFlowPhases[3].OriginalFile);
+        var curves = experiment.DataAccessor[experiment.SampleSpotList[4], false, false, UnitMode.AU];
+        Assert.Equal(Spot(1, 1).Concat(Spot(1, 1)).Select(v => (double)v), curves.OriginalReadOuts);
+        experiment.DataAccessor.Dispose();
+    }
+
+    [Fact]
     public void SavedAnalysisReopensWithEditsResultsAndItsArchive()
     {
         var zip = WriteExperiment();
