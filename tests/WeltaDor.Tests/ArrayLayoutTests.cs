@@ -335,11 +335,18 @@ public class EntryHistoryTests
 
         // On a first run the history's folder does not exist yet; it is made, and values are kept.
         var firstLog = Path.Combine(Path.GetDirectoryName(appData), "new", "PlexArrayHT", "EditHistory.txt");
-        var firstRun = (EntryValueHistories)typeof(EntryValueHistories)
+        EntryValueHistories Open(string log) => (EntryValueHistories)typeof(EntryValueHistories)
             .GetConstructor(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, new[] { typeof(string) })
-            .Invoke(new object[] { firstLog });
+            .Invoke(new object[] { log });
+        var firstRun = Open(firstLog);
         Assert.True(firstRun.UpdateEntryRecord("Username", "ann"));
         Assert.Equal(new[] { "Username ann" }, File.ReadAllLines(firstLog));
+        // A value with a line break is kept in memory only, so the log still replays in full.
+        Assert.False(firstRun.UpdateEntryRecord("Project", "two\nlines"));
+        Assert.True(firstRun.TryGetValue("Project", out var project) && project.First() == "two\nlines");
+        Assert.True(firstRun.UpdateEntryRecord("Username", "bob"));
+        Assert.True(Open(firstLog).TryGetValue("Username", out var replayed));
+        Assert.Equal(new[] { "bob", "ann" }, replayed);
         Directory.Delete(Path.GetDirectoryName(appData), true);
     }
 }

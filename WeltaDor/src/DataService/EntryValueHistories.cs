@@ -104,6 +104,8 @@ namespace WeltaDor.DataService
 			var record = this[codeName];
 			record.Remove(value);
 			record.AddFirst(value);
+			// The log holds one event per line, so a value with a line break stays in memory only.
+			if (value.IndexOfAny(new[] { '\r', '\n' }) >= 0) return false;
 			return FileUpdateLines(codeName + " " + value);
 		}
 		private bool FileUpdateLines(params string[] lines)
