@@ -520,7 +520,7 @@ namespace WeltaDor.SprModeling
                 var result = new double[NRow, NCol, 2][];
                 // Holds two slots per cell, one for the main pixel set and one for the sub set.
                 // Each slot keeps that set's value from the first frame.
-                var normalizingFactor = new double[sampleSpotsCount * 2];
+                var normalizingFactor = new double[NRow * NCol * 2];
 
                 for (var i = 0; i < count; i++)
                 {
@@ -827,16 +827,24 @@ namespace WeltaDor.SprModeling
                     throw new ArgumentException("index out of range");
                 }
 
-                // Polls every 200 ms until the loader has stored the requested frame. Each call
-                // returns a newly decoded color Mat, which the caller must dispose.
+                // Polls every 200 ms until the loader has stored the requested frame, and throws
+                // once a finished or failed loader has not stored it. Each call returns a newly
+                // decoded color Mat, which the caller must dispose.
                 while (true)
                 {
+                    // Read first, so frames stored just before the loader ended are still seen.
+                    var loaderEnded = initImageRetrivalTask == null || initImageRetrivalTask.IsCompleted;
                     lock (imgBuffer)
                     {
                         if (imgBuffer.Count > frameIndex)
                         {
                             return OpenCvSharp.Cv2.ImDecode(imgBuffer[frameIndex], OpenCvSharp.ImreadModes.Color);
                         }
+                    }
+
+                    if (loaderEnded)
+                    {
+                        throw new ArgumentException("index out of range");
                     }
 
                     Task.Delay(200).Wait();
