@@ -120,7 +120,13 @@ namespace WeltaDor
             {
                 ffmpeg.avformat_close_input(ppFormatContext);
             }
+            // A custom IO context may have replaced its buffer, so the one it holds now is freed.
+            if (pIOContext != null) pIOBuffer = pIOContext->buffer;
             ffmpeg.av_free(pIOBuffer);
+            fixed (AVIOContext** ppIOContext = &pIOContext)
+            {
+                ffmpeg.avio_context_free(ppIOContext);
+            }
             fixed (AVFrame** ppFrame = &pFrame)
             {
                 ffmpeg.av_frame_free(ppFrame);
