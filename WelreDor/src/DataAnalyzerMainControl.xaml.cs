@@ -401,7 +401,21 @@ namespace WelreDor
                     progressBar.vm.ProcessingProgress = 80;
 
                 });
-                ZipFile.ExtractToDirectory(filePath + zipPath, filePath + dirPath);
+                try
+                {
+                    ZipFile.ExtractToDirectory(filePath + zipPath, filePath + dirPath);
+                }
+                catch
+                {
+                    // A corrupt or truncated download ends like a failed one.
+                    Dispatcher.Invoke(() =>
+                    {
+                        progressBar.vm.Message = "Fail to download files.";
+                    });
+                    isUpdating = false;
+                    Dispatcher.Invoke(() => progressBar.Close());
+                    return;
+                }
                 Dispatcher.Invoke(() =>
                 {
                     progressBar.vm.ProcessingProgress = 100;
