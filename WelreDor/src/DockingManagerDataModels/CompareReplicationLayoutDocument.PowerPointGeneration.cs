@@ -810,7 +810,7 @@ namespace WelreDor.DockingManagerDataModels
                                 {
                                     if (text.Text == "filePath")
                                     {
-                                        text.Text = model.ComparedFrom[i].Item1.FileName;
+                                        text.Text = IncludeFileName ? model.ComparedFrom[i].Item1.FileName : "";
                                     }
                                 }
                                 // The file-path copy goes directly after the flow-phase line just
@@ -879,10 +879,10 @@ namespace WelreDor.DockingManagerDataModels
                         Cv2.ImEncode(".png", Dest, out WholeimageBytes);
 
                         var ImageBytso = new List<byte[]>();
-                        // Produces one image per flow phase, in ascending concentration order.
-                        // Without a video, an empty byte array is added, so the list still has one
-                        // entry per phase.
-                        foreach (var info in model.ComparedFrom[i].Item2.OrderBy(it => it.Concentration))
+                        // Produces one image per flow phase, in ascending concentration order, and
+                        // none when the phases are null. Without a video, an empty byte array is
+                        // added, so the list still has one entry per phase.
+                        foreach (var info in model.ComparedFrom[i].Item2?.OrderBy(it => it.Concentration) ?? Enumerable.Empty<SampleFlowPhase>())
                         {
                             byte[] ImageBytes;
                             if (Accessor?.LowQualityVideo == null)
@@ -918,7 +918,7 @@ namespace WelreDor.DockingManagerDataModels
                         PowerPointTools.AddCompareVideo(SampleImageIntroPart, BaseImageBytes, WholeimageBytes, ImageBytso);
 
                         // The chip slide repeats this experiment's flow-phase summary and adds its
-                        // file name and its running Index.
+                        // file name, when IncludeFileName is set, and its running Index.
                         foreach (var paragraph in SampleImageIntroPart.Slide.Descendants<Paragraph>())
                         {
                             if (paragraph.InnerText.Contains("StartC"))
@@ -975,7 +975,7 @@ namespace WelreDor.DockingManagerDataModels
                                 {
                                     if (text.Text == "filePath")
                                     {
-                                        text.Text = model.ComparedFrom[i].Item1.FileName;
+                                        text.Text = IncludeFileName ? model.ComparedFrom[i].Item1.FileName : "";
                                     }
                                 }
                             }
