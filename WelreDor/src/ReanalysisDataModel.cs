@@ -517,13 +517,18 @@ namespace WelreDor
                     if (ct.IsCancellationRequested)
                         return;
                     ConcurrentQueue<Mat> q = new ConcurrentQueue<Mat>();
-                    // A reader decodes as fast as it can into its own queue. It stops at the end
-                    // of the video or on cancellation, disposing the unused Mat on the failed
-                    // read.
+                    // A reader decodes into its own queue and pauses while more than 32 frames
+                    // wait there. It stops at the end of the video or on cancellation, disposing
+                    // the unused Mat on the failed read.
                     capQueue.Enqueue((Task.Run(()=> {
                         using VideoCapture cap = new VideoCapture(vidurl, VideoCaptureAPIs.ANY);
                         while (!ct.IsCancellationRequested)
                         {
+                            if (q.Count > 32)
+                            {
+                                Thread.Sleep(50);
+                                continue;
+                            }
                             var mat = new Mat();
                             if (cap.Read(mat))
                             {
