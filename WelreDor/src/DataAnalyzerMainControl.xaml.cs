@@ -407,11 +407,7 @@ namespace WelreDor
                 }
                 catch
                 {
-                    // A corrupt or truncated download ends like a failed one.
-                    Dispatcher.Invoke(() =>
-                    {
-                        progressBar.vm.Message = "Fail to download files.";
-                    });
+                    // A corrupt or truncated download ends the update, as a failed one does.
                     isUpdating = false;
                     Dispatcher.Invoke(() => progressBar.Close());
                     return;
